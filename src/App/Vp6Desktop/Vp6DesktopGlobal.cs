@@ -1,0 +1,124 @@
+using AppVp6Desktop;
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+using BRANENO.Lib.FileDT;
+using BRANENO.Lib.VkHook;
+using BRANENO.Lib.Graphix;
+
+namespace BRANENO.App.Vp6Desktop
+{
+    [Serializable]
+    public class Vp6DesktopSetting
+    {
+        public int VersionSetting = 1;
+        public int IsRegistered = 0;
+        public int TimesExe;
+        public string UserName;
+        public string KeyCode;
+        public Version NewVersion;
+        public string PathUpdater;
+
+        public int NumberOfRack;
+        public int IndexRack;
+        public int[] RackIndexSlot = new int[32];
+        public int[] SlotIndexPainter = new int[32];
+        public SLOT_STATUS[] SlotStatus = new SLOT_STATUS[32];
+        public int[,] SlotRequest = new int[32, 8];
+        public bool[] SlotSignature = new bool[32];
+        public int[] ScoreRegisterd = new int[32];
+        public string[] ScoreTitle = new string[32];
+        public string[] ScoreDescription = new string[32];
+        public string[] ScoreAuthor = new string[32];
+        public string[] ScoreCopyright = new string[32];
+        public string[] ScoreUrl = new string[32];
+        public string[] ScoreBaseAgent = new string[32];
+        public string[] ScoreExtention;
+        public string ScoreFolder;
+
+        public string MotifFolder;
+        public string PathMotif;
+        public string PathPaint;
+        public int PaintMotifSizeX;
+        public int PaintMotifSizeY;
+        public uint MotifSoftID;
+        public int PaintLimitX;
+        public int PaintLimitY;
+
+        public int NumberOfFocusRect;
+        public Rectangle[] FocusRect;
+        public int[] FocusRotation;
+
+        public bool[] IsDoneMessage;
+
+        public bool IsViewMaterial;
+
+        public Rectangle WindowMain;
+        public bool IsWindowMainMaximized;
+        public Rectangle WindowPainters;
+        public bool IsWindowPaintersMaximized;
+        public Rectangle WindowMaterial;
+        public bool IsWindowMaterialMaximized;
+        public Rectangle WindowPainting;
+
+
+        public Vp6DesktopSetting()
+        {
+            NumberOfRack = 16;
+            for (int i = 0; i < 32; ++i)
+            {
+                SlotStatus[i] = SLOT_STATUS.Regular;
+                SlotRequest[i, 0] = 0;
+                for (int j = 1; j <= 5; ++j)
+                {
+                    SlotRequest[i, j] = 50;
+                }
+                ScoreTitle[i] = "";
+                ScoreDescription[i] = "";
+                ScoreAuthor[i] = "";
+                ScoreCopyright[i] = "";
+                ScoreUrl[i] = "";
+                ScoreBaseAgent[i] = "";
+            }
+            NumberOfFocusRect = 0;
+            FocusRect = new Rectangle[8];
+            FocusRotation = new int[8];
+            string path;
+            string pathex;
+            CoreFileDT.MakePath(out path, CoreFileDT.LocationType.AppDataRoot);
+            CoreFileDT.MakePath(out pathex, CoreFileDT.LocationType.Assets);
+            PathMotif = string.Format("{0}\\SampleMotif.jpg", path);
+            IsViewMaterial = true;
+            IsDoneMessage = new bool[4];
+
+
+        }
+    }
+    public class TitleInfo
+    {
+        public Bitmap SignBitmap;
+
+        public string SignText;
+
+        public string SignFontName;
+
+        public System.Drawing.FontStyle SignFontStyle;
+
+        public System.Drawing.Color SignFontColor;
+
+        public System.Drawing.Bitmap SignBackBitmap;
+
+        public System.Drawing.Bitmap InfoBitmap;
+
+        public string InfoText;
+
+        public string InfoFontName;
+
+        public System.Drawing.FontStyle InfoFontStyle;
+
+        public System.Drawing.Color InfoFontColor;
+
+        public System.Drawing.Bitmap InfoBackBitmap;
+
+    }
+}
