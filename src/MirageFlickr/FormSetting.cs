@@ -496,8 +496,8 @@ namespace MirageFlickr
                             case 1: Flickr.OptionSearch.ContentType = ContentTypeSearch.ScreenshotsOnly; break;
                             case 2: Flickr.OptionSearch.ContentType = ContentTypeSearch.OtherOnly; break;
                             case 3: Flickr.OptionSearch.ContentType = ContentTypeSearch.PhotosAndScreenshots; break;
-                            case 4: Flickr.OptionSearch.ContentType = ContentTypeSearch.ScreenshotsAndOther; break;
-                            case 5: Flickr.OptionSearch.ContentType = ContentTypeSearch.PhotosAndOther; break;
+                            case 4: Flickr.OptionSearch.ContentType = ContentTypeSearch.ScreenshotsAndOthers; break;
+                            case 5: Flickr.OptionSearch.ContentType = ContentTypeSearch.PhotosAndOthers; break;
                             case 6: Flickr.OptionSearch.ContentType = ContentTypeSearch.All; break;
                             default: Flickr.OptionSearch.ContentType = ContentTypeSearch.All; break;
                         }
@@ -532,8 +532,8 @@ namespace MirageFlickr
                     case 1: Flickr.OptionSearch.ContentType = ContentTypeSearch.ScreenshotsOnly; break;
                     case 2: Flickr.OptionSearch.ContentType = ContentTypeSearch.OtherOnly; break;
                     case 3: Flickr.OptionSearch.ContentType = ContentTypeSearch.PhotosAndScreenshots; break;
-                    case 4: Flickr.OptionSearch.ContentType = ContentTypeSearch.ScreenshotsAndOther; break;
-                    case 5: Flickr.OptionSearch.ContentType = ContentTypeSearch.PhotosAndOther; break;
+                    case 4: Flickr.OptionSearch.ContentType = ContentTypeSearch.ScreenshotsAndOthers; break;
+                    case 5: Flickr.OptionSearch.ContentType = ContentTypeSearch.PhotosAndOthers; break;
                     case 6: Flickr.OptionSearch.ContentType = ContentTypeSearch.All; break;
                     default: Flickr.OptionSearch.ContentType = ContentTypeSearch.All; break;
                 }

@@ -1,4 +1,4 @@
-using AppVp6Desktop;
+using static BRANENO.App.Vp6Desktop.AppVp6Desktop;
 using System;
 using System.Drawing;
 using System.Windows.Forms;

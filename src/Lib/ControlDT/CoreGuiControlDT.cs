@@ -181,14 +181,14 @@ namespace BRANENO.Lib.ControlDT
 			int sx = CntrolPicture.Image.Width;
 			int sy = CntrolPicture.Image.Height;
 
-			g.Clear( Color.White );
-			Pen pen2 = new Pen( Color.Gray, 1.0f );
+			g.Clear( System.Drawing.Color.White );
+			Pen pen2 = new Pen( System.Drawing.Color.Gray, 1.0f );
 			g.DrawRectangle( pen2, 0, 0, sx - 1, sy - 1 );
 			pen2.Dispose();
 
 			int i, j, yy;
 			int y0, y1;
-			pen2 = new Pen( Color.Black, 1.0f );
+			pen2 = new Pen( System.Drawing.Color.Black, 1.0f );
 			y1 = sy - 1 - sy * Data[0] / 256;
 			for(i = 1; i < sx; i++)
 			{
@@ -209,7 +209,7 @@ namespace BRANENO.Lib.ControlDT
 			}
 			if(IndexEdit >= 0)
 			{
-				pen2 = new Pen( Color.Blue, 1.0f );
+				pen2 = new Pen( System.Drawing.Color.Blue, 1.0f );
 				if(IndexEdit > 0)
 				{
 					x = PointDataToDispX( IndexEdit );
@@ -452,13 +452,13 @@ namespace BRANENO.Lib.ControlDT
 			int sx = CntrolPicture.Image.Width;
 			int sy = CntrolPicture.Image.Height;
 
-			g.Clear( Color.FromArgb( 0, 0, 0, 0 ) );
+			g.Clear( System.Drawing.Color.FromArgb( 0, 0, 0, 0 ) );
 
 			if(Range > 0)
 			{
-				Pen pen0 = new Pen( Color.FromArgb( 255, 0, 100, 255 ), 1.0f );
-				Pen pen1 = new Pen( Color.FromArgb( 255, 0, 50, 255 ), 1.0f );
-				Pen pen2 = new Pen( Color.FromArgb( 255, 255, 100, 0 ), 1.0f );
+				Pen pen0 = new Pen( System.Drawing.Color.FromArgb( 255, 0, 100, 255 ), 1.0f );
+				Pen pen1 = new Pen( System.Drawing.Color.FromArgb( 255, 0, 50, 255 ), 1.0f );
+				Pen pen2 = new Pen( System.Drawing.Color.FromArgb( 255, 255, 100, 0 ), 1.0f );
 				int i, j, k;
 				int index = -1;
 
@@ -605,7 +605,7 @@ namespace BRANENO.Lib.ControlDT
 		{
 			BitmapCanvas = new System.Drawing.Bitmap( CntrolPicture.Width, CntrolPicture.Height );
 			Graphics gCanvas = Graphics.FromImage( BitmapCanvas );
-			gCanvas.Clear( Color.White );
+			gCanvas.Clear( System.Drawing.Color.White );
 			gCanvas.Dispose();
 
 			CoreBitmapControl.SetBitmap( CntrolPicture, BitmapCanvas );
@@ -742,7 +742,7 @@ namespace BRANENO.Lib.ControlDT
 			{
 				if(RectImage[i].In( pointCursol.X, pointCursol.Y ) == true)	//	カーソルの下
 				{
-					Pen pen2 = new Pen( Color.DodgerBlue, Space );
+					Pen pen2 = new Pen( System.Drawing.Color.DodgerBlue, Space );
 					g.DrawRectangle( pen2, RectImage[i].x1 - Space, RectImage[i].y1 - Space, RectImage[i].Width() + 2 * Space, RectImage[i].Height() + 2 * Space );
 					isWithCursor = true;
 					break;
@@ -757,7 +757,7 @@ namespace BRANENO.Lib.ControlDT
 				{
 					space = 1;
 				}
-				Pen pen2 = new Pen( Color.DodgerBlue, space );
+				Pen pen2 = new Pen( System.Drawing.Color.DodgerBlue, space );
 				g.DrawRectangle( pen2, RectImage[i].x1 - Space, RectImage[i].y1 - Space, RectImage[i].Width() + 2 * Space, RectImage[i].Height() + 2 * Space );
 			}
 

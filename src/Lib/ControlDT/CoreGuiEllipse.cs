@@ -20,7 +20,7 @@ namespace BRANENO.Lib.ControlDT
         /// <summary>図形描画対象のGUI</summary>
         private PictureBox CntrolPicture;
         /// <summary>図形描画の元になる画像</summary>
-        private Bitmap OrgBitmap;
+        private System.Drawing.Bitmap OrgBitmap;
         /// <summary>作成可能なオブジェクト数</summary>
         private int MaxEllipse;
         /// <summary>元の画像に対する図形描画領域</summary>
@@ -52,7 +52,7 @@ namespace BRANENO.Lib.ControlDT
             CntrolPicture = picture;
             MaxEllipse = maxEllipse;
             if (OrgBitmap != null) { OrgBitmap.Dispose(); };
-            OrgBitmap = new Bitmap(CntrolPicture.Image);
+            OrgBitmap = new System.Drawing.Bitmap(CntrolPicture.Image);
             RectImage.Set(0, 0, CntrolPicture.Width, CntrolPicture.Height);
             RectImage.CorrectProportion(OrgBitmap.Width, OrgBitmap.Height,
                                 CoreRect.ProportionType.Normal);

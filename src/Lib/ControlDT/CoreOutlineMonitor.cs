@@ -29,9 +29,9 @@ namespace BRANENO.Lib.ControlDT
         /// <summary>座標変換用の行列=ビューポート変換込み</summary>
         private Matrix Mat;
         /// <summary>元の画像</summary>
-        private Bitmap OrgBitmap;
+        private System.Drawing.Bitmap OrgBitmap;
         /// <summary>図形データの表示領域 </summary>
-        private Bitmap Bitmap;
+        private System.Drawing.Bitmap Bitmap;
         private Image Texture;
         private Brush TextureBr;
         private CoreColor Color = new CoreColor(eCoreColorFlag.COLOR);
@@ -52,21 +52,21 @@ namespace BRANENO.Lib.ControlDT
             Mat.Translate(Cx, Cy, MatrixOrder.Append);
 
             if (this.Bitmap != null) { this.Bitmap.Dispose(); };
-            this.Bitmap = new Bitmap(CntrolPicture.Width, CntrolPicture.Height);
+            this.Bitmap = new System.Drawing.Bitmap(CntrolPicture.Width, CntrolPicture.Height);
 
             if (OrgBitmap != null) { OrgBitmap.Dispose(); };
             if (CntrolPicture.Image != null)
             {
-                OrgBitmap = new Bitmap(CntrolPicture.Image);
+                OrgBitmap = new System.Drawing.Bitmap(CntrolPicture.Image);
             }
             else
             {
-                OrgBitmap = new Bitmap(CntrolPicture.Width, CntrolPicture.Height);
+                OrgBitmap = new System.Drawing.Bitmap(CntrolPicture.Width, CntrolPicture.Height);
                 Graphics grp = Graphics.FromImage(OrgBitmap);
                 grp.Clear(System.Drawing.Color.Beige);
                 grp.Dispose();
             }
-            Texture = new Bitmap("texture.png");
+            Texture = new System.Drawing.Bitmap("texture.png");
             TextureBr = new TextureBrush(Texture);
         }
 

@@ -31,7 +31,7 @@ namespace BRANENO.Lib.File
             Pointer += size;
         }
 
-        public bool CheckID(string id, int offset)
+        public bool CheckID(string id, int offset = 0)
         {
             byte[] data = new byte[256];
             CoreAnsiText.SetString(data, id);

@@ -63,7 +63,7 @@ namespace BRANENO.Lib.FileDT
             }
 
             fullpath = path;
-            return Directory.Exists(fullpath);
+            return System.IO.Directory.Exists(fullpath);
         }
 
         /// <summary>
@@ -250,12 +250,12 @@ namespace BRANENO.Lib.FileDT
                     dstDir = dstDir + "\\" + folderDst;
 
                 //ファイルコピー先のディレクトリがなければ作成する
-                if (Directory.Exists(dstDir) == false)
+                if (System.IO.Directory.Exists(dstDir) == false)
                 {
-                    Directory.CreateDirectory(dstDir);
+                    System.IO.Directory.CreateDirectory(dstDir);
                 }
 
-                string[] fileCopy = Directory.GetFiles(srcDir);
+                string[] fileCopy = System.IO.Directory.GetFiles(srcDir);
                 for (int i = 0; i < fileCopy.Length; i++)
                 {
                     string fileSrc = fileCopy[i];
@@ -292,9 +292,9 @@ namespace BRANENO.Lib.FileDT
                     dstDir = dstDir + "\\" + folderDst;
 
                     //ファイルコピー先のディレクトリがなければ作成する
-                    if (Directory.Exists(dstDir) == false)
+                    if (System.IO.Directory.Exists(dstDir) == false)
                     {
-                        Directory.CreateDirectory(dstDir);
+                        System.IO.Directory.CreateDirectory(dstDir);
                         flag = true;
                     }
                 }

@@ -112,9 +112,9 @@ namespace BRANENO.Lib.FlickrEx
 		public void DeleteFlickrNetCacheFile()
 		{
 			Console.WriteLine(string.Format("*** DeleteFlickrNetCacheFile:{0}", FlickrNetCacheFile));
-			if (File.Exists(FlickrNetCacheFile))
+			if (System.IO.File.Exists(FlickrNetCacheFile))
 			{
-				File.Delete(FlickrNetCacheFile);
+				System.IO.File.Delete(FlickrNetCacheFile);
 				Console.WriteLine("done.");
 			}
 		}

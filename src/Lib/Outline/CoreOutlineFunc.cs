@@ -155,7 +155,7 @@ namespace BRANENO.Lib.Outline
             bool isPolygon = false;
             bool isLine = false;
 
-            if (File.Exists(filename)) {
+            if (System.IO.File.Exists(filename)) {
                 PathFile = string.Copy(filename);
                 using (StreamReader sr = new StreamReader(filename)) {
                     string line;

@@ -55,9 +55,9 @@ public class CoreNameRegist {
   //! 登録番号のチェック
   public bool CheckValid(string name, string key){
 
-    if (0 == String.Compare(MakeKey(name.Trim(), true), key.Trim()))
+    if (0 == System.String.Compare(MakeKey(name.Trim(), true), key.Trim()))
       return true;
-    if (0 == String.Compare(MakeKey(name.Trim(), false), key.Trim()))
+    if (0 == System.String.Compare(MakeKey(name.Trim(), false), key.Trim()))
       return true;
     return false;
   }
@@ -73,7 +73,7 @@ public class CoreNameRegist {
   }
   public bool CheckLoad(string path){
     bool ret = false;
-    if (File.Exists(path)){
+    if (System.IO.File.Exists(path)){
       string[] buff = new string[2];
       StreamReader stReader = new StreamReader(path);
       try {

@@ -38,7 +38,7 @@ public class CoreSerialRegist {
     return Code;
   }
   public string MakeCodeText(int x){
-    return String.Format("{0}-{1:0000}", x, MakeCode(x));
+    return System.String.Format("{0}-{1:0000}", x, MakeCode(x));
   }
   //! 登録番号のチェック
   public bool CheckValid(string serial){
@@ -87,7 +87,7 @@ public class CoreSerialRegist8 {
     return Code;
   }
   public string MakeCodeText(int x){
-    return String.Format("{0}{1:000}", x, MakeCode(x));
+    return System.String.Format("{0}{1:000}", x, MakeCode(x));
   }
   //! 登録番号のチェック
   public bool CheckValid(string serial){
@@ -104,7 +104,7 @@ public class CoreSerialRegist8 {
   }
   public bool CheckLoad(string path){
     bool ret = false;
-    if (File.Exists(path)){
+    if (System.IO.File.Exists(path)){
       StreamReader stReader = new StreamReader(path);
       try {
         string tmp = stReader.ReadLine();

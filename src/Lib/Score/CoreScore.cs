@@ -96,7 +96,7 @@ public class CoreScore {
         }
       }
     }catch(Exception e){
-      Console.WriteLine(String.Format("exception CoreScore::SetBlock:{0}",e.Message));
+      Console.WriteLine(System.String.Format("exception CoreScore::SetBlock:{0}",e.Message));
     }
   }
   //! ブロック処理の2次元レイヤー完了

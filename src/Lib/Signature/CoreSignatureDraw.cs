@@ -228,7 +228,7 @@ public class CoreSignatureDraw {
     int y2 = PictureCanvas.Height-RectSign.y1;
 
 #if _DEBUG_DRAW
-    Pen myPen = new Pen(Color.White, 1);
+    Pen myPen = new Pen(System.Drawing.Color.White, 1);
     graph.DrawLine(myPen, x1, y1, x2, y1);
     graph.DrawLine(myPen, x2, y1, x2, y2);
     graph.DrawLine(myPen, x2, y2, x1, y2);
@@ -238,7 +238,7 @@ public class CoreSignatureDraw {
 
     int size =7;
     int s2 = size/2;
-    SolidBrush myBrush = new SolidBrush(Color.White);
+    SolidBrush myBrush = new SolidBrush(System.Drawing.Color.White);
     graph.FillEllipse(myBrush, x1-s2, y1-s2, size, size);
     graph.FillEllipse(myBrush, x2-s2, y1-s2, size, size);
     graph.FillEllipse(myBrush, x1-s2, y2-s2, size, size);
@@ -430,11 +430,11 @@ public class CoreSignatureDraw {
   }
 
   //! 背景画像の取出し
-  public Bitmap GetBackgroundImage(int sizeX, int sizeY){
+  public System.Drawing.Bitmap GetBackgroundImage(int sizeX, int sizeY){
     CoreRect rectOrg = new CoreRect(RectCanvas);
     SetupCanvas(null,null);
-    Bitmap bmpBack = new Bitmap(sizeX, sizeY);
-    Bitmap bmpBase = new Bitmap(RectSign.Width(), RectSign.Height());
+    System.Drawing.Bitmap bmpBack = new System.Drawing.Bitmap(sizeX, sizeY);
+    System.Drawing.Bitmap bmpBase = new System.Drawing.Bitmap(RectSign.Width(), RectSign.Height());
 
     CoreBitmapLayerDT.Output(LayerCanvas, bmpBase, null, 0, 0, RectSign, true);
 

@@ -37,9 +37,10 @@ namespace BRANENO.Vp.Blot
             // ##### キャンバスの縮小・エッジ抽出
 
             param.Common.Abstract.CopyNearest(
-                srcImage: param.Common.Canvas,
-                srcIndex: 3,
-                dstIndex: 9);
+                src: param.Common.Canvas,
+                numLayer: 3,
+                indexLayerSrc: 3,
+                indexLayerDst: 9);
 
             ContrastEdge(
                 param.Common.Abstract,

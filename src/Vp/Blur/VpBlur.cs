@@ -160,10 +160,10 @@ namespace BRANENO.Vp.Blur
                         }
 
                         Bitmap.Blur(
-                            radius: blur,
-                            srcIndex: (int)CoreBitmapLayer.Channel.Edge0,
-                            dstIndex: (int)CoreBitmapLayer.Channel.Edge1,
-                            rect: null);
+                            length: blur,
+                            indexLayer: (int)CoreBitmapLayer.Channel.Edge0,
+                            indexLayerWork: (int)CoreBitmapLayer.Channel.Edge1,
+                            area: null);
 
                         for (var y = 0; y < SizeY; y++)
                         {
@@ -213,10 +213,10 @@ namespace BRANENO.Vp.Blur
                                 1);
 
                             Bitmap.Blur(
-                                radius: blur,
-                                srcIndex: (int)CoreBitmapLayer.Channel.Edge0,
-                                dstIndex: (int)CoreBitmapLayer.Channel.Edge1,
-                                rect: null);
+                                length: blur,
+                                indexLayer: (int)CoreBitmapLayer.Channel.Edge0,
+                                indexLayerWork: (int)CoreBitmapLayer.Channel.Edge1,
+                                area: null);
 
                             for (var y = 0; y < SizeY; y++)
                             {
@@ -473,15 +473,15 @@ namespace BRANENO.Vp.Blur
                 if (blurL > 0)
                 {
                     Bitmap.Blur(
-                        radius: blurL,
-                        srcIndex: c,
-                        dstIndex: (int)CoreBitmapLayer.Channel.Edge1,
-                        rect: null);
+                        length: blurL,
+                        indexLayer: c,
+                        indexLayerWork: (int)CoreBitmapLayer.Channel.Edge1,
+                        area: null);
 
                     Bitmap.Table(
-                        index: c,
-                        table: param.TblBlurRgbL.Tbl,
-                        mask: null);
+                        indexLayer: c,
+                        tbl: param.TblBlurRgbL.Tbl,
+                        area: null);
                 }
 
                 if (param.TblBlurLH.IsValid == true)
@@ -494,15 +494,15 @@ namespace BRANENO.Vp.Blur
                     if (blurH > 0)
                     {
                         Bitmap.Blur(
-                            radius: blurH,
-                            srcIndex: (int)CoreBitmapLayer.Channel.Edge0,
-                            dstIndex: (int)CoreBitmapLayer.Channel.Edge1,
-                            rect: null);
+                            length: blurH,
+                            indexLayer: (int)CoreBitmapLayer.Channel.Edge0,
+                            indexLayerWork: (int)CoreBitmapLayer.Channel.Edge1,
+                            area: null);
 
                         Bitmap.Table(
-                            index: (int)CoreBitmapLayer.Channel.Edge0,
-                            table: param.TblBlurRgbH.Tbl,
-                            mask: null);
+                            indexLayer: (int)CoreBitmapLayer.Channel.Edge0,
+                            tbl: param.TblBlurRgbH.Tbl,
+                            area: null);
                     }
 
                     unsafe
