@@ -788,35 +788,8 @@ namespace BRANENO.Vp.Score
                 {
                     if ((Procedure[indexProc].ParamTable[indexProp, 0, 1] >= 0) && (Procedure[indexProc].ParamTable[indexProp, 1, 1] >= 0) && (Procedure[indexProc].ParamTable[indexProp, 2, 1] >= 0))
                     {
-                        OverrideConvertTableCore(indexProc, indexProp);
+                        OverrideConvertTableCore(Procedure[indexProc], indexProp);
                     }
-                }
-            }
-        }
-
-        public void OverrideConvertTableCore(int nProc, int nProp)
-        {
-            int reqPrimary, i;
-            double vS, vE, vO, vL;
-
-            CoreTable tbl = new CoreTable();
-            for (reqPrimary = 0; reqPrimary < 3; reqPrimary++)
-            {
-                vS = Procedure[nProc].ParamTable[nProp, reqPrimary, 0] * 0.001;
-                vE = Procedure[nProc].ParamTable[nProp, reqPrimary, 1] * 0.01;
-                vO = Procedure[nProc].ParamTable[nProp, reqPrimary, 2] * 0.01;
-                vL = Procedure[nProc].ParamTable[nProp, reqPrimary, 3] * 0.01;
-                if (vS >= 0)
-                {
-                    tbl.Sigmoid(vS, vE, vO, vL);
-                }
-                else
-                {
-                    tbl.TwinSigmoid(-vS, vE, vO, vL);
-                }
-                for (i = 0; i < PROC_MAX; i++)
-                {
-                    Procedure[nProc].TableExpand[nProp, reqPrimary, i] = (byte)tbl.Tbl[i];
                 }
             }
         }
