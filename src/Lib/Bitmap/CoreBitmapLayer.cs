@@ -3,6 +3,18 @@ namespace BRANENO.Lib.Bitmap {
     using BRANENO.Lib.MathEx;
     using System;
 
+    //---  ColorType  ------------------------------------------
+    //
+    //  pixel format (the value is the layer count)
+    //
+    public enum ColorType {
+        Gray = 1,           // grey
+        GrayAlpha = 2,      // grey and alpha
+    }
+
+    // mix for CopyMove: the new value from the destination and the source value
+    public delegate byte FuncBitmapCopyMix(byte dst, byte src);
+
     /// ーーーー------------------------------------
     /// 
     /// バッファ管理オブジェクト
@@ -39,6 +51,17 @@ namespace BRANENO.Lib.Bitmap {
             Reverse,            // 上下左右反転
         }
 
+        //---  Channel  ----------------------------------------------
+        //
+        //  working layers
+        //
+        public enum Channel {
+            RGB0 = 0,           // painted B,G,R (0..2)
+            RGB3 = 3,           // source B,G,R (3..5)
+            Edge0 = 10,         // scratch
+            Edge1 = 11,         // scratch
+        }
+
         /// ーーーー------------------------------------
         /// 
         /// 初期化
@@ -46,6 +69,9 @@ namespace BRANENO.Lib.Bitmap {
         /// ーーーー------------------------------------
         public CoreBitmapLayer(int margin = 0) {
             this.Margin = margin;
+        }
+        public CoreBitmapLayer(ColorType type) {
+            this.Layers = (int)type;
         }
         public static int WidthBytes(int bits) {
             return (((bits) + 31) / 32 * 4);
@@ -79,6 +105,10 @@ namespace BRANENO.Lib.Bitmap {
             if (this.Size > this.Bitmap.Length | isReduce) {
                 Array.Resize(ref this.Bitmap, this.Size);
             }
+        }
+        // keeps the layer count (1 when there is none yet)
+        public void Setup(int sizeX, int sizeY) {
+            this.Setup(sizeX, sizeY, Math.Max(1, this.Layers));
         }
         public void Setup(CoreBitmapLayer src) {
             this.Setup(src.SizeX, src.SizeY, src.Layers, true);
@@ -2104,6 +2134,48 @@ namespace BRANENO.Lib.Bitmap {
                             p += this.SizeP;
                             s += src.SizeP;
                         }
+                    }
+                }
+            }
+        }
+        // func mixes each destination value with the (table converted) source value
+        public unsafe void CopyMove(
+            CoreBitmapLayer src,
+            int numLayer,
+            int indexLayerDst, CoreRect areaDst,
+            int indexLayerSrc, CoreRect areaSrc,
+            FuncBitmapCopyMix func,
+            byte[] tbl = null) {
+            if (func == null) {
+                this.CopyMove(src, numLayer, indexLayerDst, areaDst, indexLayerSrc, areaSrc, tbl);
+                return;
+            }
+            if (numLayer <= 0) {
+                numLayer = this.Layers;
+            }
+
+            int xSrc1, ySrc1, xSrc2, ySrc2, xDst1, yDst1, xDst2, yDst2;
+
+            this.SetArea(out xDst1, out yDst1, out xDst2, out yDst2, areaDst);
+            src.SetArea(out xSrc1, out ySrc1, out xSrc2, out ySrc2, areaSrc);
+
+            fixed (byte* pDst = &this.Bitmap[0], pSrc = &src.Bitmap[0]) {
+                int x;
+                int y;
+                byte* p;
+                byte* s;
+                int k;
+
+                for (y = yDst1; y < yDst2; y++) {
+                    p = pDst + this.GetIndex(xDst1, y, indexLayerDst);
+                    s = pSrc + src.GetIndex(xSrc1, ySrc1 + (y - yDst1), indexLayerSrc);
+
+                    for (x = xDst1; x < xDst2; x++) {
+                        for (k = 0; k < numLayer; k++) {
+                            p[k] = func(p[k], (tbl != null) ? tbl[s[k]] : s[k]);
+                        }
+                        p += this.SizeP;
+                        s += src.SizeP;
                     }
                 }
             }

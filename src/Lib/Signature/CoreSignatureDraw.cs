@@ -25,6 +25,9 @@ public class CoreSignatureDraw {
     PointBL = 5,                     //!< 変形 左下
     PointBR = 6,                     //!< 変形 右下
   }
+  public enum SignScaleType {        //!< anchor passed to SetupSign (typeAnchor)
+    Non     = 0,                     //!< top left
+  }
   public int Scale;                  //!< 相対スケール
   public int TypeAnchor;             //!< アンカータイプ
   public int PosX;                   //!< アンカー相対X
