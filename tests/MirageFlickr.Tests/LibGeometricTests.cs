@@ -1,0 +1,125 @@
+using System.Linq;
+using BRANENO.Lib.Bitmap;
+using BRANENO.Lib.Geometric;
+using BRANENO.Lib.MathEx;
+using Xunit;
+
+namespace MirageFlickr.Tests
+{
+    public class LibGeometricTests
+    {
+        static int[] Box(CoreRect r) => new[] { r.x1, r.y1, r.x2, r.y2 };
+
+        [Fact]
+        public void CoreRect_BoundsScaleAndProportion()
+        {
+            var r = new CoreRect();
+            r.InitBound();
+            r.SetBound(3, 7);
+            r.SetBound(5, 2);
+            r.FixBound();
+            Assert.Equal(new[] { 3, 2, 6, 8 }, Box(r));     // x2, y2 exclusive after FixBound
+            Assert.Equal(3, r.Width());
+            Assert.True(r.In(5, 7));
+            Assert.False(r.In(6, 7));
+
+            r.Set(0, 0, 100, 100);
+            r.Scale(50);                                      // percent, about the centre
+            Assert.Equal(new[] { 25, 25, 75, 75 }, Box(r));
+
+            r.Set(0, 0, 400, 400);
+            r.CorrectProportion(200, 100);                    // widest 2:1 inside, centred
+            Assert.Equal(new[] { 0, 100, 400, 300 }, Box(r));
+            r.Set(0, 0, 400, 400);
+            r.CorrectProportion(100, 200, CoreRect.ProportionType.Normal);
+            Assert.Equal(new[] { 100, 0, 300, 400 }, Box(r));
+        }
+
+        [Fact]
+        public void CoreMath_ClampWrapAndArrays()
+        {
+            Assert.Equal(255, CoreMath.MinMax(300, 0, 255));
+            Assert.Equal(255, CoreMath.Limited(256, 256));
+            Assert.Equal(0, CoreMath.Limited(-3, 256));
+            Assert.Equal(255, CoreMath.Circular(-1, 256));
+            Assert.Equal(8, CoreMath.Circular(260, 252));
+
+            int lo = 10, hi = 0;                              // VpStroke's run search
+            CoreMath.MaxLimit(ref lo, 4);
+            CoreMath.MinLimit(ref hi, 4);
+            Assert.Equal(4, lo);
+            Assert.Equal(4, hi);
+
+            var a = new byte[2];
+            CoreMath.InitArray(ref a, (byte)7, 5);
+            Assert.Equal(new byte[] { 7, 7, 7, 7, 7 }, a);
+
+            var stat = new CoreStat();
+            stat.Init();
+            stat.Set(-2);
+            stat.Set(5);
+            Assert.Equal(3, stat.Sum);
+            Assert.Equal(8, stat.Length());
+        }
+
+        [Fact]
+        public void CoreAngle_RoundTripAndTurn()
+        {
+            var ang = new CoreAngle();
+            for (int a = 0; a < 256; a++)
+            {
+                Assert.Equal(a, ang.GetAngle(ang.CosX(a, 1000), ang.SinX(a, 1000)));
+            }
+            Assert.Equal(64, ang.GetAngle(0, 5));             // +y (screen down) is a quarter turn
+
+            int x = 13, y = 4;
+            ang.Rotate(64, ref x, ref y, 10, 0);
+            Assert.Equal(new[] { 6, 3 }, new[] { x, y });
+            ang.Rotate(-64, ref x, ref y, 10, 0);
+            Assert.Equal(new[] { 13, 4 }, new[] { x, y });
+
+            Assert.Equal(0, ang.GetSub(0, 0, 5, 0, 10, 0));   // straight on
+            Assert.Equal(64, ang.GetSub(0, 0, 5, 0, 5, 5));   // right-angle turn
+            Assert.Equal(-1.0, CoreGeometric.AngleInnerProduct(0, 0, 5, 0, 10, 0), 6);
+            Assert.Equal(5.0, CoreGeometric.DistancePointToLimitedLine(13, 4, 0, 0, 10, 0), 6);
+        }
+
+        [Fact]
+        public void CoreDDA_VisitsEveryPixelOfTheLine()
+        {
+            var dda = new CoreDDA();
+            dda.Setup(0, 0, 5, -2, true);
+            var pts = new System.Collections.Generic.List<int[]>();
+            do { pts.Add(new[] { dda.X, dda.Y }); } while (dda.Next());
+            Assert.Equal(6, pts.Count);
+            Assert.Equal(new[] { 0, 0 }, pts.First());
+            Assert.Equal(new[] { 5, -2 }, pts.Last());
+            Assert.All(pts.Skip(1).Zip(pts, (p, q) => System.Math.Max(System.Math.Abs(p[0] - q[0]), System.Math.Abs(p[1] - q[1]))), d => Assert.Equal(1, d));
+
+            dda.Setup(0, 0, 5, -2, false);
+            int n = 1;
+            while (dda.Next()) n++;
+            Assert.Equal(5, n);                                // end point left out
+        }
+
+        [Fact]
+        public void CoreBitmapLayer_CopyMoveMixesThroughFunc()
+        {
+            var dst = new CoreBitmapLayer(2);
+            var src = new CoreBitmapLayer(2);
+            dst.Setup(3, 2);                                   // one layer
+            src.Setup(3, 2);
+            dst.Set(100, 0, 1);
+            src.Set(40, 0, 1);
+            var tbl = Enumerable.Range(0, 256).Select(i => (byte)(255 - i)).ToArray();
+
+            dst.CopyMove(src, 1, 0, new CoreRect(1, 0, 3, 2), 0, null, (d, s) => (byte)((d + s) / 2));
+            Assert.Equal(100, dst.Bitmap[dst.GetIndex(0, 0)]);          // outside the area
+            Assert.Equal(70, dst.Bitmap[dst.GetIndex(1, 1)]);
+            dst.CopyMove(src, 1, 0, null, 0, null, (d, s) => System.Math.Max(d, s), tbl);
+            Assert.Equal(215, dst.Bitmap[dst.GetIndex(2, 1)]);          // table applied to the source
+            dst.CopyMove(src, 1, 0, (CoreRect)null, 0, null, (FuncBitmapCopyMix)null);
+            Assert.Equal(40, dst.Bitmap[dst.GetIndex(2, 1)]);           // no func: plain copy
+        }
+    }
+}
