@@ -156,6 +156,70 @@ namespace BRANENO.Vp.Brush
             if(flag==false)total=0;
             return total;
         }
+        public unsafe int AddXRun(int offset,CoreBitmapLayer bitmap,int layer,int mask)
+        {
+            int x,y,gw0,gw1,count,runs,l;
+            l=offset;
+            fixed(byte*br=&bitmap.Bitmap[0],dp=&Data[0])
+            {
+                for(y=0;y<Head.SizeY;++y)
+                {
+                    byte*cp = br + bitmap.GetIndex(0,y,0);
+                    short*np = (short*)(dp+l);l+=2;
+                    gw0 = gw1 = count = runs = 0;
+                    for(x=0;x<=Head.SizeX;++x)
+                    {
+                        if(x < Head.SizeX){gw1=cp[layer]&mask;}else{gw1=-1;}
+                        if(x>0)
+                        {
+                            if((gw1!=gw0)||(count==255))
+                            {
+                                if(count>1){dp[l++]=(byte)(gw0|0x01);dp[l++]=(byte)count;}
+                                else{dp[l++]=(byte)(gw0&0xFE);}
+                                runs++;
+                                count=0;
+                            }
+                        }
+                        gw0=gw1;count+=1;
+                        cp+=bitmap.SizeP;
+                    }
+                    *np=(short)runs;
+                }
+            }
+            return l-offset;
+        }
+        public unsafe int AddYRun(int offset,CoreBitmapLayer bitmap,int layer,int mask)
+        {
+            int x,y,gw0,gw1,count,runs,l;
+            l=offset;
+            fixed(byte*br=&bitmap.Bitmap[0],dp=&Data[0])
+            {
+                for(x=0;x<Head.SizeX;++x)
+                {
+                    byte*cp = br + bitmap.GetIndex(x,0,0);
+                    short*np = (short*)(dp+l);l+=2;
+                    gw0 = gw1 = count = runs = 0;
+                    for(y=0;y<=Head.SizeY;++y)
+                    {
+                        if(y < Head.SizeY){gw1=cp[layer]&mask;}else{gw1=-1;}
+                        if(y>0)
+                        {
+                            if((gw1!=gw0)||(count==255))
+                            {
+                                if(count>1){dp[l++]=(byte)(gw0|0x01);dp[l++]=(byte)count;}
+                                else{dp[l++]=(byte)(gw0&0xFE);}
+                                runs++;
+                                count=0;
+                            }
+                        }
+                        gw0=gw1;count+=1;
+                        cp+=bitmap.SizeL;
+                    }
+                    *np=(short)runs;
+                }
+            }
+            return l-offset;
+        }
 
         public unsafe bool Decode(CoreBitmapLayer brushBitmap,int diagonal,int minLength)
         {
