@@ -367,6 +367,7 @@ namespace BRANENO.App.MirageFlickr
       {
         AppVp.SettingApp.SlotStatus[i] = AppVp6Desktop.SLOT_STATUS.Score;
       }
+      AppVp.SetupVpCache("MirageFlickr.Assets");
       for (int r = 0; r < AppVp.SettingApp.NumberOfRack; r++)
       {
         AppVp.SettingApp.RackIndexSlot[r] = r;
@@ -380,7 +381,7 @@ namespace BRANENO.App.MirageFlickr
           true);
       }
 
-      AppVp.SetupVpCache("MirageFlickr.Assets");
+      AppVp.SetupOverrideVpCache();
     }
 
     /// <summary>
@@ -816,7 +817,7 @@ namespace BRANENO.App.MirageFlickr
           {
             ApparProbPainter[i] = 1;
             AppearPainter[i] = SettingMirage.AppearPainter[i] * ApparProbPainter[i];
-            AppearPainterTotal = AppearPainter[i];
+            AppearPainterTotal += AppearPainter[i];
           }
         }
       }
