@@ -244,21 +244,25 @@ namespace BRANENO.Vp.Base
       return st.ParamInt[i, 1] + (st.ParamInt[i, 2] - st.ParamInt[i, 1]) * (r - REQUEST_MIDDLE) / REQUEST_MIDDLE;
     }
 
-    // table i for the request of its category; an invalid table stays the identity with IsValid off
+    // table i for the request of its category; a table with a range whose ParamTable[i, r, 1] is
+    // below 0 is invalid (VpProcEditor's rule) and stays the identity with IsValid off
     CoreTable ParamTable(VpProcManager.VpProcSt st, int i)
     {
       CoreTable tbl = new CoreTable();
-      if (st.ParamTable[i, VpProcManager.REQUEST_NORMAL, 1] < 0)
+      for (int range = 0; range < VpProcManager.REQUEST_RANGE; range++)
       {
-        return tbl;
+        if (st.ParamTable[i, range, 1] < 0)
+        {
+          return tbl;
+        }
       }
       int r = Request(st.CategoryTable[i]);
-      int range = (r < REQUEST_MIDDLE) ? VpProcManager.REQUEST_SUBTLE : VpProcManager.REQUEST_NORMAL;
+      int lower = (r < REQUEST_MIDDLE) ? VpProcManager.REQUEST_SUBTLE : VpProcManager.REQUEST_NORMAL;
       int w = (r < REQUEST_MIDDLE) ? r : r - REQUEST_MIDDLE;
       for (int k = 0; k < VpProcManager.PROC_MAX; k++)
       {
-        int v0 = st.TableExpand[i, range, k];
-        int v1 = st.TableExpand[i, range + 1, k];
+        int v0 = st.TableExpand[i, lower, k];
+        int v1 = st.TableExpand[i, lower + 1, k];
         tbl.Tbl[k] = (byte)(v0 + (v1 - v0) * w / REQUEST_MIDDLE);
       }
       tbl.IsValid = true;
@@ -290,11 +294,6 @@ namespace BRANENO.Vp.Base
         param.FocusDiffusion = ParamInt(st, 1);
         param.TblFocus = ParamTable(st, 0);
       }
-      Aware(param);
-    }
-
-    void Aware(VpAwareParam param)
-    {
       if (Setting.RequireMakeAbstract || IsAwareness == false)
       {
         IsAwareness = false;
