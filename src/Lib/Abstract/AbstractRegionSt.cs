@@ -1,5 +1,5 @@
 namespace BRANENO.Lib.Abstract {
-	public class AbstractRegionSt {
+	public struct AbstractRegionSt {
 		public byte Status;
 		public byte Code;
 		public byte Texture;

@@ -690,7 +690,7 @@ namespace BRANENO.Vp.Form
                             int v0 = SCALE * GridXn * x / SizeX;
                             xf = v0 / SCALE;
                             xp = v0 % (SCALE);
-                            ptr2 = data0 + yf * SCAN + xf;
+                            ptr2 = data0 + (v1 / SCALE) * SCAN + xf;
                             x1 = ptr2->x;
                             y1 = ptr2->y;
                             x2 = (ptr2 + 1)->x;
@@ -781,7 +781,7 @@ namespace BRANENO.Vp.Form
                                     xf = v0 / SCALE;
                                     xp = v0 % SCALE;
                                     //グリッドのデータ
-                                    ptr2 = data0 + yf * SCAN + xf;
+                                    ptr2 = data0 + (v1 / SCALE) * SCAN + xf;
                                     x1 = ptr2->x;
                                     y1 = ptr2->y;
                                     x2 = (ptr2 + 1)->x;
