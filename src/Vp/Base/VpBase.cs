@@ -75,27 +75,31 @@ namespace BRANENO.Vp.Base
     const string NameMirage = "Mirage";
     static readonly string[] PainterDescription = {
       "Rabica paints the photo as flat planes of a few colours.",
-      "Purts sweeps long diagonal strokes across a pale ground.",
-      "Quapeo bends the scene into waves and blots the colours together.",
-      "Plince traces the outlines with a fine brush on a soft wash.",
-      "Saplet dabs small strokes and dots the edges.",
-      "Patomis lays broad strokes over shaded planes.",
-      "Ponit builds the picture from dense points of colour.",
-      "Liks draws the scene with crossed hatching.",
-      "Estpa cuts the scene into layered planes with shadows.",
+      "Purts sweeps long diagonal strokes across a cream ground.",
+      "Quapeo bends the scene into waves and blots its colours together.",
+      "Plince draws fine dark lines along the edges over a pale wash.",
+      "Saplet dabs small ragged strokes over the planes and dots the edges.",
+      "Patomis lays broad bristled strokes over shaded planes.",
+      "Ponit builds the picture from points of colour on white.",
+      "Liks draws the scene in crossed hatching, denser in the shadows.",
+      "Estpa cuts the scene into layered planes with shadows, drawn as a heart.",
       "Illena dissolves the photo into soft watercolour.",
-      "Ira rounds the regions and lights them like a spot.",
+      "Ira paints the regions drawn toward the focus and streaks them.",
       "Gotchi paints with thick square strokes in a few colours.",
-      "Edleen traces the forms with a dark contour and fills them.",
-      "Vufea scatters wavy strokes and lets them run.",
+      "Edleen traces dark contours around the filled forms.",
+      "Vufea slants the scene and scatters wavy strokes that run.",
       "Parmi stretches the forms and melts the planes.",
-      "Farica engraves the scene in dark lines.",
+      "Farica engraves the scene in dark lines on white.",
       "Mirage paints from the score of its own slot."
     };
+    // the painters' procedure lists and the brushes and detail patterns they name
     static readonly string[] ResourceFiles = {
       "Rabica.vps", "Purts.vps", "Quapeo.vps", "Plince.vps", "Saplet.vps", "Patomis.vps",
       "Ponit.vps", "Liks.vps", "Estpa.vps", "Illena.vps", "Ira.vps", "Gotchi.vps",
-      "Edleen.vps", "Vufea.vps", "Parmi.vps", "Farica.vps", "Mirage.vps"
+      "Edleen.vps", "Vufea.vps", "Parmi.vps", "Farica.vps", "Mirage.vps",
+      "Edleen1.brs", "Edleen2.brs", "Gotchi1.brs", "Patomis1.brs", "Plince1.brs",
+      "Ponit1.brs", "Purts1.brs", "Saplet1.brs", "Vufea1.brs",
+      "x1.mat", "y1.mat", "xy1.mat", "yx1.mat", "dot1.mat", "quad1.mat"
     };
 
     public int NumberOfResourceFiles = ResourceFiles.Length;
