@@ -58,7 +58,7 @@ namespace BRANENO.Lib.Bitmap {
         public enum Channel {
             RGB0 = 0,           // painted B,G,R (0..2)
             RGB3 = 3,           // source B,G,R (3..5)
-            Edge0 = 10,         // scratch
+            Edge0 = 10,         // scratch (VpBlur.Contrast puts the lightness in 10 and blurs Edge0)
             Edge1 = 11,         // scratch
         }
 
