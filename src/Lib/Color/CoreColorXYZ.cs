@@ -2,14 +2,15 @@
  * A CoreColor that also holds the colour in a perceptual colour space: CIE L*a*b* (sRGB, D65
  * white), reached through CIE XYZ. R, G, B, H, S, L are as in CoreColor.
  *
- * HH, SS, LL: the colour's hue, chroma and lightness in that space, on the scales of H, S, L:
+ * HH, SS, LL: the colour's hue, saturation and lightness in that space, on the scales of H, S, L:
  *   HH 0..251 is the a*b* hue angle turned so that pure red is 0 (42 steps per 60 degrees),
- *   SS 0..255 is the chroma C* scaled so that the most chromatic sRGB colour (blue) is 255,
+ *   SS 0..255 is 255 * C* / (100 - |2 L* - 100|) (chroma over the room lightness leaves, like
+ *   HSL saturation; at most 255),
  *   LL 0..255 is L* * 2.55.
  * X, Y, Z: the coordinates the colour is clustered and compared in, 0..255 each, by Mode:
  *   RECT (1): X = a* + 128, Y = b* + 128, Z = LL (rectangular),
- *   HCL  (2): X = HH, Y = SS, Z = LL (hue, chroma, lightness).
- * ScaleZ: Z differences times ScaleZ / 256 are in the units of the X and Y differences.
+ *   HCL  (2): X = HH, Y = C* scaled so that the most chromatic sRGB colour (blue) is 255, Z = LL.
+ * ScaleZ: Z differences times ScaleZ / 256 are in the units of the Y differences.
  * TblXyzToHslH/S/L map an HH, SS, LL value to the H, S, L value of CoreColor's HSL that gives the
  * nearest HH, SS, LL (H at full saturation and mid lightness, S averaged over all hues at mid
  * lightness, L on greys), so colours chosen on the perceptual scales can be built with SetHsl.
@@ -180,7 +181,7 @@ namespace BRANENO.Lib.Color
       if (Form == Mode.HCL)
       {
         X = HH;
-        Y = SS;
+        Y = ToByte(Math.Sqrt(LabA * LabA + LabB * LabB) * 255.0 / ChromaMax);
       }
       else
       {
@@ -212,7 +213,8 @@ namespace BRANENO.Lib.Color
     {
       hh = (int)Math.Round((Math.Atan2(b, a) - HueRed) * HUE_RANGE / (2.0 * Math.PI));
       hh = ((hh % HUE_RANGE) + HUE_RANGE) % HUE_RANGE;
-      ss = ToByte(Math.Sqrt(a * a + b * b) * 255.0 / ChromaMax);
+      double room = 100.0 - Math.Abs(2.0 * l - 100.0);
+      ss = room > 0.0 ? ToByte(255.0 * Math.Sqrt(a * a + b * b) / room) : 0;
       ll = ToByte(l * SCALE_L);
     }
 

@@ -4,8 +4,8 @@
  * cell halving from the whole field down to one pixel and the amplitude of each octave
  * 2^(frac - 1) times the previous one (frac 0: smooth, 1: equal weights, rough), then stretches
  * the sum to 0..max. With tile the lattices wrap, so the field repeats seamlessly when its sizes
- * are powers of two. Get and SmoothGet wrap coordinates around the field; SmoothGet and Smooth
- * average over the 3 x 3 neighbourhood.
+ * are powers of two. Get and SmoothGet read coordinates outside the field wrapped around it
+ * (tile) or from its nearest edge; SmoothGet and Smooth average over the 3 x 3 neighbourhood.
  */
 using System;
 
@@ -17,6 +17,7 @@ namespace BRANENO.Lib.Noise
         private int Max = 255;
         private int SizeX;
         private int SizeY;
+        private bool IsTile;
         private int[] Field = new int[1];
         private RandomMD Random = new RandomMD();
 
@@ -30,6 +31,7 @@ namespace BRANENO.Lib.Noise
         {
             SizeX = Math.Max(1, xSize);
             SizeY = Math.Max(1, ySize);
+            IsTile = tile;
             Random.Randomize(seed);
 
             double[] sum = new double[SizeX * SizeY];
@@ -39,6 +41,9 @@ namespace BRANENO.Lib.Noise
                 cell *= 2;
             }
             double amplitude = 1.0;
+            int[] colX0 = new int[SizeX];
+            int[] colX1 = new int[SizeX];
+            double[] colF = new double[SizeX];
             for (; cell >= 1; cell /= 2)
             {
                 int nx = (SizeX + cell - 1) / cell + (tile ? 0 : 1);
@@ -48,21 +53,26 @@ namespace BRANENO.Lib.Noise
                 {
                     lattice[i] = Random.RandomDouble(2.0) - 1.0;
                 }
+                for (int x = 0; x < SizeX; x++)
+                {
+                    colX0[x] = (x / cell) % nx;
+                    colX1[x] = (x / cell + 1) % nx;
+                    colF[x] = Fade((double)(x % cell) / cell);
+                }
+                double[] row = new double[nx];
                 for (int y = 0; y < SizeY; y++)
                 {
-                    int y0 = y / cell;
                     double fy = Fade((double)(y % cell) / cell);
-                    int row0 = (y0 % ny) * nx;
-                    int row1 = ((y0 + 1) % ny) * nx;
+                    int row0 = (y / cell % ny) * nx;
+                    int row1 = ((y / cell + 1) % ny) * nx;
+                    for (int i = 0; i < nx; i++)
+                    {
+                        row[i] = lattice[row0 + i] + (lattice[row1 + i] - lattice[row0 + i]) * fy;
+                    }
+                    int index = y * SizeX;
                     for (int x = 0; x < SizeX; x++)
                     {
-                        int x0 = x / cell;
-                        int x1 = (x0 + 1) % nx;
-                        x0 %= nx;
-                        double fx = Fade((double)(x % cell) / cell);
-                        double top = lattice[row0 + x0] + (lattice[row0 + x1] - lattice[row0 + x0]) * fx;
-                        double bottom = lattice[row1 + x0] + (lattice[row1 + x1] - lattice[row1 + x0]) * fx;
-                        sum[y * SizeX + x] += amplitude * (top + (bottom - top) * fy);
+                        sum[index + x] += amplitude * (row[colX0[x]] + (row[colX1[x]] - row[colX0[x]]) * colF[x]);
                     }
                 }
                 amplitude *= Persistence;
@@ -102,10 +112,16 @@ namespace BRANENO.Lib.Noise
 
         public int Get(int x, int y)
         {
-            x %= SizeX;
-            y %= SizeY;
-            if (x < 0) x += SizeX;
-            if (y < 0) y += SizeY;
+            if (IsTile)
+            {
+                x = (x % SizeX + SizeX) % SizeX;
+                y = (y % SizeY + SizeY) % SizeY;
+            }
+            else
+            {
+                x = Math.Max(0, Math.Min(SizeX - 1, x));
+                y = Math.Max(0, Math.Min(SizeY - 1, y));
+            }
             return Field[y * SizeX + x];
         }
 
