@@ -99,7 +99,7 @@ namespace BRANENO.Lib.File
 
         public void SetName(string name, int size)
         {
-            byte[] dest = new byte[size];
+            byte[] dest = new byte[size + 1];
             Array.Clear(dest, 0, size);
             CoreAnsiText.SetString(dest, name);
             CoreAnsiText.Length(dest);
