@@ -12,7 +12,7 @@ if [ -z "$DISPLAY" ]; then run=(xvfb-run -a -s "-screen 0 1280x1024x24" "${run[@
 set +e
 "${run[@]}"
 code=$?
-passed=$(grep -o ' passed="[0-9]*"' "$result" | grep -o '[0-9]*' | awk '{s+=$1} END {print s+0}')
-failed=$(grep -o ' failed="[0-9]*"' "$result" | grep -o '[0-9]*' | awk '{s+=$1} END {print s+0}')
+passed=$(grep -o '<assembly [^>]*' "$result" | grep -o ' passed="[0-9]*"' | grep -o '[0-9]*' | awk '{s+=$1} END {print s+0}')
+failed=$(grep -o '<assembly [^>]*' "$result" | grep -o ' failed="[0-9]*"' | grep -o '[0-9]*' | awk '{s+=$1} END {print s+0}')
 echo "${passed:-0} passed, ${failed:-0} failed"
 [ "$code" -eq 0 ] && [ "${failed:-0}" -eq 0 ]
