@@ -1174,8 +1174,8 @@ namespace MirageFlickr
                 {
                     if ((DateTime.Now - TimeFullScreen).TotalSeconds > 1)
                     {
-                        if (!isMove || ((Control.MousePosition.X - PointLastMouse.X > 20)
-                                        || (Control.MousePosition.Y - PointLastMouse.Y > 20)))
+                        if (!isMove || ((Math.Abs(Control.MousePosition.X - PointLastMouse.X) > 20)
+                                        || (Math.Abs(Control.MousePosition.Y - PointLastMouse.Y) > 20)))
                         {
                             MakeFullScreen(false);
                         }
@@ -1183,8 +1183,8 @@ namespace MirageFlickr
                 }
                 else
                 {
-                    if (!isMove || ((Control.MousePosition.X - PointLastMouse.X > 20)
-                                    || (Control.MousePosition.Y - PointLastMouse.Y > 20)))
+                    if (!isMove || ((Math.Abs(Control.MousePosition.X - PointLastMouse.X) > 20)
+                                    || (Math.Abs(Control.MousePosition.Y - PointLastMouse.Y) > 20)))
                     {
                         PointLastMouse = Control.MousePosition;
                         TimeMaximam = DateTime.Now;
