@@ -1022,7 +1022,7 @@ namespace MirageFlickr
             {
                 await ShootingDrawAsync(pictureBoxPaint);
                 FormUpload fu = new FormUpload(MirageFlickr, MirageData, BitmapPaint);
-                fu.ShowDialog(this);
+                IsUploaded = fu.ShowDialog(this) == DialogResult.OK;
                 fu.Dispose();
             }
             else
