@@ -116,7 +116,7 @@ namespace BRANENO.Lib.ControlDT
 			Pen pen = new Pen( System.Drawing.Color.LightGray, WidthRing );
 			g.DrawEllipse( pen, rect );
 			pen.Dispose();
-			pen = new Pen( System.Drawing.Color.DimGray, WidthRing );
+			pen = new Pen( System.Drawing.Color.SteelBlue, WidthRing );
 			g.DrawArc( pen, rect, Angle, SweepAngle );
 			pen.Dispose();
 			g.Dispose();
