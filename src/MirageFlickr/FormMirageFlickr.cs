@@ -61,6 +61,15 @@ namespace MirageFlickr
         private bool IsTransition = false;
         private bool IsUploaded = false;
 
+        // Mono's X11 driver reads a maximized window back as Normal; while the window system
+        // says Normal, the state this form last asked for stands.
+        private FormWindowState StateAsked = FormWindowState.Normal;
+        private new FormWindowState WindowState
+        {
+            get { return base.WindowState == FormWindowState.Normal ? StateAsked : base.WindowState; }
+            set { StateAsked = value; base.WindowState = value; }
+        }
+
         private bool IsRequireLayout = false;
         private bool IsRequireClose = false;
 
