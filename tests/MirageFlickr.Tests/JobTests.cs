@@ -258,18 +258,91 @@ namespace MirageFlickr.Tests
             Close(form);
         }
 
-        // Mono 6.8 on 64 bits never reads Maximized back from X (it passes _NET_WM_STATE as 32-bit
-        // items where Xlib takes longs), and Xvfb has no window manager: the maximized layout and
-        // full screen (and the close and normal buttons shown there) cannot run here, only the
-        // maximize button's own part.
+        // Max gives the borderless layout with the clock; after IntervalFull idle seconds the form's
+        // 1 s timer brings full screen (controls and cursor hidden); a key leaves it; Normal gives
+        // the sizable layout back. Xvfb has no window manager to resize the window on maximize and
+        // restore (Mono only asks one through _NET_WM_STATE), so the test sets the bounds one would.
         [Fact]
-        public void J8_MaxTakesTheBorderAway()
+        public void J8_MaxThenIdleFullScreenAKeyLeavesItNormalRestores()
         {
             FormMirageFlickr form = Start();
-            Assert.Equal(FormBorderStyle.Sizable, form.FormBorderStyle);
+            Rectangle normal = form.Bounds;
             Get<Button>(form, "buttonMax").PerformClick();
+            form.Bounds = Screen.PrimaryScreen.Bounds;
             Assert.Equal(FormBorderStyle.None, form.FormBorderStyle);
+            Assert.True(Pump(() => !form.ControlBox, 10));
+            Assert.True(Get<Label>(form, "labelClock").Visible);
+            Assert.True(Get<Button>(form, "buttonNormal").Visible);
+            Assert.False(Get<Button>(form, "buttonMax").Visible);
+            Assert.True(Get<PictureBox>(form, "pictureBoxMotif").Left > Get<PictureBox>(form, "pictureBoxPaint").Right);
+
+            form.MirageFlickr.SettingMirage.IntervalFull = 1;
+            Assert.True(Pump(() => Get<int>(form, "FullScreenPercent") == 100, 10));
+            Assert.False(Get<Button>(form, "buttonSetting").Visible);
+            Assert.False(Get<PictureBox>(form, "pictureBoxMotif").Visible);
+            Assert.False(Get<bool>(form, "IsCursorShow"));
+            Assert.Equal(form.ClientSize.Width, Get<PictureBox>(form, "pictureBoxPaint").Width);
+
+            Thread.Sleep(1100);
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { new KeyEventArgs(Keys.Space) });
+            Assert.True(Pump(() => Get<int>(form, "FullScreenPercent") == 0, 10));
+            Assert.True(Get<bool>(form, "IsCursorShow"));
+            Assert.True(Get<Button>(form, "buttonSetting").Visible);
+
+            Get<Button>(form, "buttonNormal").PerformClick();
+            form.Bounds = normal;
+            Assert.Equal(FormBorderStyle.Sizable, form.FormBorderStyle);
+            Assert.True(Pump(() => form.ControlBox, 10));
+            Assert.False(Get<Label>(form, "labelClock").Visible);
+            Assert.True(Get<Button>(form, "buttonMax").Visible);
+            Assert.True(Get<PictureBox>(form, "pictureBoxMotif").Top > Get<PictureBox>(form, "pictureBoxPaint").Bottom);
             Close(form);
+        }
+
+        static void Click(Control control)
+        {
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty });
+        }
+
+        // The licence badge and the motif open the default browser (xdg-open, here a script first in
+        // PATH that records its argument) with the licence page and the author's page; with no
+        // browser reachable they show ErBrowse. Skipped while ExeBrowser relies on Process.Start(url):
+        // Mono 6.8 finds xdg-open in PATH but never runs it, so every link shows ErBrowse.
+        [Fact(Skip = "Mono 6.8's Process.Start(url) never runs xdg-open: every link shows ErBrowse")]
+        public void J9_LinksOpenTheBrowserWithTheirUrlAndAFailureShowsErBrowse()
+        {
+            string bin = Path.Combine(Folder, "bin"), browser = Path.Combine(bin, "xdg-open"), log = Path.Combine(Folder, "browsed.txt");
+            Directory.CreateDirectory(bin);
+            File.WriteAllText(browser, "#!/bin/sh\necho \"$1\" >> '" + log + "'\n");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("chmod", "+x " + browser) { UseShellExecute = false }).WaitForExit();
+            string oldPath = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + oldPath);
+            try
+            {
+                FormMirageFlickr form = Start();
+                Assert.True(Pump(() => Info(form).Length > 0 && !Get<bool>(form, "IsTransition")));
+                form.MirageFlickr.SettingMirage.IntervalFrame = 1000;
+                string author = Get<FlickrMirageData>(form, "MirageData").DataMotif.AuthorUrl;
+                List<string> messages = new List<string>();
+                OnDialogs(Message(messages), Message(messages));
+                Click(Get<PictureBox>(form, "pictureBoxCC"));
+                Click(Get<PictureBox>(form, "pictureBoxMotif"));
+                Assert.True(Pump(() => File.Exists(log) && File.ReadAllLines(log).Length == 2, 10));
+                Assert.Equal(new[] { Text("UrlCC"), author }, File.ReadAllLines(log));
+                Assert.Empty(messages);
+
+                File.Delete(browser);
+                Environment.SetEnvironmentVariable("PATH", bin);
+                Click(Get<PictureBox>(form, "pictureBoxCC"));
+                Click(Get<PictureBox>(form, "pictureBoxMotif"));
+                Assert.True(Pump(() => messages.Count == 2, 10));
+                Assert.All(messages, m => Assert.StartsWith(Text("ErBrowse") + "\n", m));
+                Close(form);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", oldPath);
+            }
         }
 
         [Fact]

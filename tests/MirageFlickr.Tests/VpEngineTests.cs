@@ -75,11 +75,12 @@ namespace MirageFlickr.Tests
             public void Report(int percent) { Reports++; Source.Cancel(); }
         }
 
-        // The 17th painter paints from its slot's Slot17_OR.vps, which a first run must fill from
-        // Mirage.vps before the slot folders enter the cache. Mono takes the app data root from
-        // XDG_CONFIG_HOME, so the run writes into a fresh temporary folder.
+        // J3: with one painter enabled in the settings, ExeVp draws that one; each of the 17 turns the
+        // photo into a painting of its own. The 17th paints from its slot's Slot17_OR.vps, which a
+        // first run must fill from Mirage.vps before the slot folders enter the cache. Mono takes
+        // the app data root from XDG_CONFIG_HOME, so the run writes into a fresh temporary folder.
         [Fact]
-        public void ExeVp_FirstRun_PaintsWithTheSlotPainter()
+        public void J3_EachOfThe17PaintersPaintsItsOwnPaintingAndOnlyTheEnabledOneIsDrawn()
         {
             string appData = Path.Combine(Path.GetTempPath(), "VpEngineTests" + Guid.NewGuid().ToString("N"));
             string old = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
@@ -89,16 +90,22 @@ namespace MirageFlickr.Tests
                 var app = new AppMirageFlickr("key", "secret");
                 Assert.StartsWith(appData, app.PathAppData);
                 app.LoadSetting(Path.Combine(app.PathAppData, "none.dat"));
-                for (int i = 0; i < 32; i++)
-                    app.SettingMirage.AppearPainter[i] = (i == 16) ? 1 : 0;
-                app.SetupAppearPainter(false);
-                CoreBitmapLayer photo = Photo(160, 120);
-                app.NewData.LayerMotif = photo;
-                app.NewData.LayerPaint = new CoreBitmapLayer(10);
                 MethodInfo exeVp = typeof(AppMirageFlickr).GetMethod("ExeVp", BindingFlags.NonPublic | BindingFlags.Instance);
-                Assert.Equal(16, (int)exeVp.Invoke(app, null));
-                Assert.Equal(photo.SizeX, app.NewData.LayerPaint.SizeX);
-                Assert.False(Same(photo, app.NewData.LayerPaint));
+                CoreBitmapLayer photo = Photo(160, 120);
+                var paintings = new CoreBitmapLayer[17];
+                for (int p = 0; p < 17; p++)
+                {
+                    for (int i = 0; i < 32; i++)
+                        app.SettingMirage.AppearPainter[i] = (i == p) ? 1 : 0;
+                    app.SetupAppearPainter(false);
+                    app.NewData.LayerMotif = photo;
+                    app.NewData.LayerPaint = paintings[p] = new CoreBitmapLayer(10);
+                    Assert.Equal(p, (int)exeVp.Invoke(app, null));
+                    Assert.Equal(photo.SizeX, paintings[p].SizeX);
+                    Assert.False(Same(photo, paintings[p]), "painter " + p);
+                    for (int q = 0; q < p; q++)
+                        Assert.False(Same(paintings[q], paintings[p]), "painters " + q + " and " + p);
+                }
             }
             finally
             {
