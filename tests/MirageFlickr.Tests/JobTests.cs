@@ -5,8 +5,12 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using BRANENO.App.MirageFlickr;
 using BRANENO.Lib.FlickrEx;
@@ -342,6 +346,62 @@ namespace MirageFlickr.Tests
             finally
             {
                 Environment.SetEnvironmentVariable("PATH", oldPath);
+            }
+        }
+
+        // The program's strings, but UrlNews at the test's own server.
+        class NewsAt : System.Resources.ResourceManager
+        {
+            readonly string Url;
+            public NewsAt(string url) : base("MirageFlickr.ResourceBraneno", typeof(FormMirageFlickr).Assembly) { Url = url; }
+            public override string GetString(string name) { return name == "UrlNews" ? Url : base.GetString(name); }
+        }
+
+        // At start the text at UrlNews shows in the balloon over the logo and is kept; a second
+        // start with the same text shows nothing.
+        [Fact]
+        public void J10_NewsShowsOnceInTheBalloonOverTheLogo()
+        {
+            const string news = "MirageFlickr 2 is out";
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            string url = string.Format("http://127.0.0.1:{0}/", ((IPEndPoint)free.LocalEndpoint).Port);
+            free.Stop();
+            HttpListener http = new HttpListener();
+            http.Prefixes.Add(url);
+            http.Start();
+            Task.Run(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        HttpListenerContext c = http.GetContext();
+                        byte[] text = Encoding.UTF8.GetBytes(news);
+                        c.Response.OutputStream.Write(text, 0, text.Length);
+                        c.Response.Close();
+                    }
+                }
+                catch (Exception) { }
+            });
+            try
+            {
+                for (int start = 0; start < 2; start++)
+                {
+                    FormMirageFlickr form = new FormMirageFlickr(false) { LocRM = new NewsAt(url + "news.txt") };
+                    bool done = false;
+                    Get<WebClient>(form, "DownloadClient").DownloadStringCompleted += (s, e) => done = true;
+                    form.Show();
+                    Assert.True(Pump(() => done, 30));
+                    Assert.Equal(news, form.MirageFlickr.SettingMirage.ShowedBranenoNews);
+                    Control balloon = Get<Control>(Get<ToolTip>(form, "toolTipBalloon"), "tooltip_window");
+                    Assert.Equal(start == 0, balloon.Visible && balloon.Text == news);
+                    Close(form);
+                }
+            }
+            finally
+            {
+                http.Close();
             }
         }
 
