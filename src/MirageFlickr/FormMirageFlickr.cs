@@ -656,7 +656,7 @@ namespace MirageFlickr
             return Task.Run(() => ShootingDraw(picture));
         }
 
-        private async void ShootingDraw(PictureBox picture)
+        private async Task ShootingDraw(PictureBox picture)
         {
             ShootingDelegate funcS = new ShootingDelegate(UpdateShooting);
             Shooting.Setup(picture, 12);
@@ -1078,7 +1078,7 @@ namespace MirageFlickr
             }
             try
             {
-                Process.Start(url);
+                CoreBrowser.Open(url);
             }
             catch (Exception expt)
             {

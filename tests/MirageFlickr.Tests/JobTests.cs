@@ -310,9 +310,8 @@ namespace MirageFlickr.Tests
 
         // The licence badge and the motif open the default browser (xdg-open, here a script first in
         // PATH that records its argument) with the licence page and the author's page; with no
-        // browser reachable they show ErBrowse. Skipped while ExeBrowser relies on Process.Start(url):
-        // Mono 6.8 finds xdg-open in PATH but never runs it, so every link shows ErBrowse.
-        [Fact(Skip = "Mono 6.8's Process.Start(url) never runs xdg-open: every link shows ErBrowse")]
+        // browser reachable they show ErBrowse.
+        [Fact]
         public void J9_LinksOpenTheBrowserWithTheirUrlAndAFailureShowsErBrowse()
         {
             string bin = Path.Combine(Folder, "bin"), browser = Path.Combine(bin, "xdg-open"), log = Path.Combine(Folder, "browsed.txt");

@@ -21,7 +21,7 @@ namespace BRANENO.Lib.ControlDT
 			{
 				if(browser == null)
 				{
-					Process.Start( url );
+					Open( url );
 				}
 				else
 				{
@@ -31,6 +31,23 @@ namespace BRANENO.Lib.ControlDT
 			catch(Exception e)
 			{
 				Console.WriteLine( "exception ExeBrowser:{0}", e.Message );
+			}
+		}
+
+		/**
+			@brief		URL を既定のブラウザで開きます。Mono はシェル実行で URL を開けないため、
+						Unix ではデスクトップの xdg-open に渡します。失敗すると例外を投げます。
+			@param[in]	url			開く URL。
+		*/
+		public static void Open( string url )
+		{
+			if(Environment.OSVersion.Platform == PlatformID.Unix)
+			{
+				Process.Start( "xdg-open", url );
+			}
+			else
+			{
+				Process.Start( url );
 			}
 		}
 	}
