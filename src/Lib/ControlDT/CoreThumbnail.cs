@@ -14,7 +14,6 @@ namespace BRANENO.Lib.ControlDT
 		public enum PosType
 		{
 			Center,		/**< @brief	中央	*/
-			TopLeft,	/**< @brief	左上	*/
 		}
 
 
