@@ -1,5 +1,5 @@
 /*
- * Uploads the painting for the signed-in user. Upload sends it through the FlickrNet stand-in with
+ * Uploads the painting for the signed-in user. Upload sends it through the FlickrNet library with
  * the tag PrefixTag, puts it into the album UploadAlbumTitle (created when the account has none of
  * that title), into the Mirage group when IsPostMirage and into the favourites when IsFavorite.
  * Each step and the outcome are listed with the strings Up1 to Up9, UpCanceled and UpError. Cancel

@@ -208,6 +208,7 @@ namespace BRANENO.Lib.FlickrEx
 							MineData.Description = photoCollection[index].Description;
 
 						var dateTaken = photoCollection[index].DateTaken;
+						MineData.DateTaken = photoCollection[index].DateTaken.ToShortDateString();
 						if (photoCollection[index].DateTaken.Year>1900)
 						{
 							if (photoCollection[index].DateTaken.Year < 2100)
@@ -335,6 +336,7 @@ namespace BRANENO.Lib.FlickrEx
 							MineData.Description = photoCollection[index].Description;
 
 						var dateTaken = photoCollection[index].DateTaken;
+						MineData.DateTaken = photoCollection[index].DateTaken.ToShortDateString();
 						if (photoCollection[index].DateTaken.Year > 1900)
 						{
 							if (photoCollection[index].DateTaken.Year < 2100)

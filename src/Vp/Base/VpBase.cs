@@ -508,7 +508,7 @@ namespace BRANENO.Vp.Base
     }
 
     // Brush loads "<name><number>.brs" for the Wipe or Trace that follows it; with an override
-    // the slot's "<override><number>.brs" stands in for it
+    // the slot's "<override><number>.brs" is loaded in its place
     void Brush(VpProcManager.VpProcSt st)
     {
       VpStrokeBrushParam param = new VpStrokeBrushParam();
