@@ -153,6 +153,7 @@ namespace MirageFlickr.Tests
             Close(form);
         }
 
+        // "painted" matches only the mirage-tagged photo, which the slideshow never shows
         [Fact]
         public void J4_KeywordBringsOnlyMatchingPhotosAndNoMatchShowsMotifNotFound()
         {
@@ -167,7 +168,7 @@ namespace MirageFlickr.Tests
                 Assert.Equal("Old oak", data.DataMotif.Title);
             }
 
-            Get<TextBox>(form, "textBoxKeyword").Text = "volcano";
+            Get<TextBox>(form, "textBoxKeyword").Text = "painted";
             Label wait = Get<Label>(form, "labelWait");
             Assert.True(Pump(() => wait.Text == Text("MotifNotFound") && wait.Visible));
             Assert.Null(Get<PictureBox>(form, "pictureBoxPaint").Image);
@@ -420,6 +421,48 @@ namespace MirageFlickr.Tests
             Assert.NotNull(Get<PictureBox>(form, "pictureBoxPaint").Image);
             Assert.Equal(1, form.MirageFlickr.SettingMirage.TimesExe);
             Assert.False(Get<Label>(form, "labelTitle").Visible);
+            Close(form);
+        }
+
+        // Begins behind the registration check: no key is made and IsRegistered stays false. After
+        // Shown the program is put into the state that registration and sign-in leave: Ann's OAuth
+        // info from accounts.tsv, SetupOAuth, personal mode, and IsAuthed as the settings dialog sets
+        // it on closing. Bob's photo matches all but the owner.
+        [Fact]
+        public void J12_PersonalModePaintsTheAccountsOwnPhotosAndAClickUploadsThePainting()
+        {
+            File.WriteAllText(Path.Combine(Folder, "accounts.tsv"), "10@N01\tAnn\tann-token\tann-secret\n");
+            FormMirageFlickr form = Start();
+            Assert.True(Pump(() => Get<bool>(form, "IsReady")));
+            CoreFlickr flickr = form.MirageFlickr.Flickr;
+            flickr.OAuthInfo = new FlickrOAuthInfo { Token = "ann-token", Secret = "ann-secret", Nsid = "10@N01", Name = "Ann" };
+            flickr.SetupOAuth();
+            flickr.IsPersonalMode = true;
+            typeof(FormMirageFlickr).GetField("IsAuthed", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, true);
+            form.MirageFlickr.SettingMirage.IntervalFrame = 1;
+            Assert.True(Pump(() => form.MirageFlickr.NumberOfHistory >= 3 && !Get<bool>(form, "IsTransition")));
+            FlickrMirageData data = new FlickrMirageData();
+            for (int i = 0; i < form.MirageFlickr.NumberOfHistory; i++)
+            {
+                form.MirageFlickr.GetData(data, i);
+                Assert.Equal("1", data.DataMotif.ID);
+            }
+            Assert.Equal("Red boat", Info(form));
+            Assert.Equal(new DateTime(2020, 5, 1).ToShortDateString(), Get<Label>(form, "labelDate").Text);
+            Assert.False(form.MirageFlickr.SettingMirage.IsRegistered);
+
+            OnDialogs(On<FormUpload>(f =>
+            {
+                Get<Button>(f, "buttonUpload").PerformClick();
+                Pump(() => !Get<bool>(f, "IsWorking"), 60);
+                Get<Button>(f, "buttonCancel").PerformClick();
+            }));
+            Click(Get<PictureBox>(form, "pictureBoxPaint"));
+            Assert.True(Pump(() => Get<bool>(form, "IsUploaded"), 60));
+            string[] photo = File.ReadAllLines(Path.Combine(Folder, "photos.tsv")).Last().Split('\t');
+            Assert.Equal(new[] { "10@N01", AppMirageFlickr.PrefixTag }, new[] { photo[1], photo[5] });
+            string[] album = File.ReadAllLines(Path.Combine(Folder, "photosets.tsv")).Single().Split('\t');
+            Assert.Equal(new[] { "10@N01", form.MirageFlickr.SettingMirage.UploadAlbumTitle, photo[0] }, new[] { album[1], album[2], album[4] });
             Close(form);
         }
     }

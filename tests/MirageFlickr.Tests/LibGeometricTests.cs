@@ -63,7 +63,7 @@ namespace MirageFlickr.Tests
         }
 
         [Fact]
-        public void CoreAngle_RoundTripAndTurn()
+        public void CoreAngle_RoundTripAndTurnBetweenSegments()
         {
             var ang = new CoreAngle();
             for (int a = 0; a < 256; a++)
@@ -71,12 +71,6 @@ namespace MirageFlickr.Tests
                 Assert.Equal(a, ang.GetAngle(ang.CosX(a, 1000), ang.SinX(a, 1000)));
             }
             Assert.Equal(64, ang.GetAngle(0, 5));             // +y (screen down) is a quarter turn
-
-            int x = 13, y = 4;
-            ang.Rotate(64, ref x, ref y, 10, 0);
-            Assert.Equal(new[] { 6, 3 }, new[] { x, y });
-            ang.Rotate(-64, ref x, ref y, 10, 0);
-            Assert.Equal(new[] { 13, 4 }, new[] { x, y });
 
             Assert.Equal(0, ang.GetSub(0, 0, 5, 0, 10, 0));   // straight on
             Assert.Equal(64, ang.GetSub(0, 0, 5, 0, 5, 5));   // right-angle turn

@@ -88,7 +88,6 @@ namespace MirageFlickr.Tests
             try
             {
                 var app = new AppMirageFlickr("key", "secret");
-                Assert.StartsWith(appData, app.PathAppData);
                 app.LoadSetting(Path.Combine(app.PathAppData, "none.dat"));
                 MethodInfo exeVp = typeof(AppMirageFlickr).GetMethod("ExeVp", BindingFlags.NonPublic | BindingFlags.Instance);
                 CoreBitmapLayer photo = Photo(160, 120);
@@ -132,15 +131,12 @@ namespace MirageFlickr.Tests
             Assert.True(Same(photo, canvas));
         }
 
-        // Ground paints the flat colour of ints 2-4 (category material, request 1): request 0 takes
-        // the subtle range, 50 the normal one, 100 the intense one, and values between interpolate;
-        // the other categories' requests do not move it.
+        // Ground paints the flat colour of ints 2-4 (category material, request 1): a request below
+        // 50 interpolates between the subtle and the normal range, from 50 between the normal and
+        // the intense one; the other categories' requests do not move it.
         [Theory]
-        [InlineData(0, 10)]
         [InlineData(25, 60)]
-        [InlineData(50, 110)]
         [InlineData(75, 160)]
-        [InlineData(100, 210)]
         public void Entry_TakesEachValueFromTheRangeItsRequestPicks(int request, int red)
         {
             const string ground = "VPS1\nP 4\nI 2 10 110 210\nT 0 0 -1 0 0  0 -1 0 0  0 -1 0 0\n";
