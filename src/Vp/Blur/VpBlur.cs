@@ -682,7 +682,7 @@ namespace BRANENO.Vp.Blur
 
                                     int sum = currentY;
 
-                                    for (n = 1; n < CoreMath.Max(2, slong * capaLocal / 256); n++)
+                                    for (n = 1; min != int.MaxValue && n < CoreMath.Max(2, slong * capaLocal / 256); n++)
                                     {
                                         var p2r = p + _iduPL[crt2];
                                         var yu = p2r[(int)CoreBitmapLayer.Channel.Edge0];
