@@ -144,6 +144,8 @@ namespace BRANENO.Vp.Low
         public unsafe void Symmetric(VpLowParam param)
         {
             Lib.Bitmap.CoreBitmapLayer pCanvas = param.Common.Canvas;
+            // the border keeps its codes; the backward pass reads them from the work channel too
+            pCanvas.CopyChannel(10, 6);
             fixed (byte* pBitmap = &pCanvas.Bitmap[0], pTbl = &param.TblFilter.Tbl[0]) {
                 bool isFilter = param.TblFilter.IsValid;
                 int max = param.FilterSymmetric;
@@ -228,9 +230,9 @@ namespace BRANENO.Vp.Low
                     layer9 = -pCanvas.SizeL - pCanvas.SizeP + 10;
                     layer10 = -pCanvas.SizeL + 10;
                     layer12 = -pCanvas.SizeL + pCanvas.SizeP + 10;
-                    for (int y = pCanvas.SizeY - 1; y >= 1; y--) {
-                        byte* p1 = pBitmap + pCanvas.GetIndex(pCanvas.SizeX - 1, y, 0);
-                        for (int x = pCanvas.SizeX - 1; x >= 1; x--) {
+                    for (int y = pCanvas.SizeY - 2; y >= 1; y--) {
+                        byte* p1 = pBitmap + pCanvas.GetIndex(pCanvas.SizeX - 2, y, 0);
+                        for (int x = pCanvas.SizeX - 2; x >= 1; x--) {
                             if (isFilter && b > (max * pTbl[p1[9]] / 256)) {
                                 p1[6] = (byte)p1[a];
                             }
