@@ -7,7 +7,10 @@ using BRANENO.App.MirageFlickr;
 using BRANENO.Lib.Bitmap;
 using BRANENO.Lib.File;
 using BRANENO.Lib.Geometric;
+using BRANENO.Lib.Table;
 using BRANENO.Vp.Base;
+using BRANENO.Vp.Blur;
+using BRANENO.Vp.Low;
 using BRANENO.Vp.Proc;
 using Xunit;
 
@@ -129,6 +132,29 @@ namespace MirageFlickr.Tests
             Assert.ThrowsAny<OperationCanceledException>(() => Paint(list, normal, progress.Source.Token, progress, canvas));
             Assert.Equal(1, progress.Reports);
             Assert.True(Same(photo, canvas));
+        }
+
+        // a uniform canvas of VpBase's layout (12 channels, margin 10) stays uniform up to its borders:
+        // Filter's slit scan on a canvas shorter than the stroke (no direction stays inside) keeps
+        // the colour, Low's symmetric filter keeps the palette code
+        [Fact]
+        public void Modules_KeepAUniformCanvasUniformUpToItsBorders()
+        {
+            var canvas = new CoreBitmapLayer(10);
+            canvas.Setup(12, 9, 12);
+            canvas.Set(90, 0, 6);
+            canvas.Set(4, 6);
+            var common = new VpCommonParam { Canvas = canvas };
+            var t = new CoreTable();
+            new VpBlur().Exe(new VpBlurParam { Common = common, SlickLoop = 1, SlickDir = 8, SlickLen = 40, SlickCapa = 255,
+                TblWight = t, TblBlurLH = t, TblBlurRgbL = t, TblBlurRgbH = t, TblSoftCapa = t, TblSlickLen = t, TblSlickCapa = t, TblSpot = t });
+            new VpLow().Symmetric(new VpLowParam { Common = common, FilterSymmetric = 1, TblFilter = t });
+            for (int y = 0; y < canvas.SizeY; y++)
+                for (int x = 0; x < canvas.SizeX; x++)
+                {
+                    Assert.Equal(90, canvas.Bitmap[canvas.GetIndex(x, y, 2)]);
+                    Assert.Equal(4, canvas.Bitmap[canvas.GetIndex(x, y, 6)]);
+                }
         }
 
         // Ground paints the flat colour of ints 2-4 (category material, request 1): a request below
