@@ -3458,6 +3458,7 @@ namespace BRANENO.Vp.Score
                             {
                                 iw++;
                             }
+                            qy += BitmapScoore.SizeP;
                         }
                         qy = qScore + BitmapScoore.GetIndex(boundObj.x1, boundObj.y2 - 1);
                         for (x = boundObj.x1; x < boundObj.x2; x++)
@@ -3466,6 +3467,7 @@ namespace BRANENO.Vp.Score
                             {
                                 iw++;
                             }
+                            qy += BitmapScoore.SizeP;
                         }
                         qy = qScore + BitmapScoore.GetIndex(boundObj.x1, boundObj.y1);
                         for (y = boundObj.y1; y < boundObj.y2; y++)
@@ -3474,6 +3476,7 @@ namespace BRANENO.Vp.Score
                             {
                                 iw++;
                             }
+                            qy += BitmapScoore.SizeL;
                         }
                         qy = qScore + BitmapScoore.GetIndex(boundObj.x2 - 1, boundObj.y1);
                         for (y = boundObj.y1; y < boundObj.y2; y++)
@@ -3482,6 +3485,7 @@ namespace BRANENO.Vp.Score
                             {
                                 iw++;
                             }
+                            qy += BitmapScoore.SizeL;
                         }
 
                         // 境界処理による欠損線合計が枠全体の半分以下（最小限）
