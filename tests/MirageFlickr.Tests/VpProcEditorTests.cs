@@ -1,9 +1,13 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using BRANENO.Lib.Bitmap;
 using BRANENO.Lib.File;
 using BRANENO.Lib.FileDT;
+using BRANENO.Lib.Geometric;
 using BRANENO.Vp.Proc;
+using BRANENO.Vp.Score;
 using Xunit;
 using static BRANENO.Vp.Proc.VpProcManager;
 
@@ -109,6 +113,37 @@ namespace MirageFlickr.Tests
             var ed = new VpProcEditor();
             Assert.False(Load(ed, Encoding.ASCII.GetBytes(text)));
             Assert.Equal(0, ed.NumberOfProcedure);
+        }
+
+        // a score drawn with the score's own pieces: the header class, and Low's class with its
+        // P_LowFlat value box (a bar of 20 out of 50) whose top-left pixel has gone to the frame
+        [Fact]
+        public void DecodeScore_ReadsAValueBoxWhoseFrameMissesACornerPixel()
+        {
+            var score = new VpProcScore(new CoreFileDT(), Path.GetTempPath());
+            for (int i = 0; i < VpProcScore.NumberOfProperty; i++)
+            {
+                var pict = new CoreBitmapLayer(2);
+                pict.Setup(6, 6, 3);
+                pict.Set(i, 0);
+                pict.Set(200, 1);
+                score.SetupPictClass(i, pict);
+                score.SetupPictProperty(i, pict);
+            }
+            Assert.True(Load(score, Encoding.ASCII.GetBytes("VPS1\nP 5\n")));
+            CoreBitmapLayer layer = score.BitmapScoore;
+            layer.Setup(200, 200, 6);
+            layer.Set(255, 0, 3);
+            score.EncodeAddClass(0, 30, 30, 1, 0, 190);
+            score.EncodeAddClass(5, 170, 75, 1, 0, 90);
+            var box = new CoreBitmapLayer(10);
+            box.Setup(VpProcScore.ScoreVolumeSizeX, VpProcScore.ScoreVolumeSizeY, 4);
+            box.Set(255, 3);
+            score.EncodeBar(box, null, 20, 50);
+            score.EncodeAddProperty(false, Array.IndexOf(score.TextProperty, "P_LowFlat"), box, 0, 74, out _, out _);
+            layer.Set(VpProcScore.ColorProperty, 0, 3, new CoreRect(26, 32, 27, 33));
+            Assert.True(score.DecodeScore(false));
+            Assert.Equal(20, score.Procedure[0].ParamInt[4, 1]);
         }
     }
 }
