@@ -234,6 +234,7 @@ namespace BRANENO.Vp.Proc
 			public byte[,,] TableExpand;
 			public VpProcSt ()
 			{
+				NameProc = "";
 				NameInt = new string[PROC_MAX_PARAM];
 				ParamInt = new int[PROC_MAX_PARAM, REQUEST_RANGE];
 				CategoryInt = new int[PROC_MAX_PARAM];
