@@ -115,6 +115,19 @@ namespace MirageFlickr.Tests
             Assert.Equal(0, ed.NumberOfProcedure);
         }
 
+        // Get and Copy take procedures no list has named yet
+        [Fact]
+        public void GetAndCopy_TakeProceduresThatWereNeverNamed()
+        {
+            var ed = new VpProcEditor();
+            var st = new VpProcSt();
+            ed.Get(st);
+            Assert.Equal("", st.NameProc);
+            st.NameProc = "Low";
+            st.Copy(new VpProcSt());
+            Assert.Equal("", st.NameProc);
+        }
+
         // a score drawn with the score's own pieces: the header class, and Low's class with its
         // P_LowFlat value box (a bar of 20 out of 50) whose top-left pixel has gone to the frame
         [Fact]
