@@ -72,7 +72,7 @@ namespace BRANENO.Vp.Blot
 
             // ##### 筆払い
 
-            for (var l1 = 0; l1 <= loop; l1++)
+            for (var l1 = 0; l1 < loop; l1++)
             {
                 // ##### ランダムウィンドウ
 
