@@ -413,7 +413,7 @@ namespace BRANENO.Vp.Brush
             Head.TextureZoom=file.GetInt32();
             Head.HoleZoom=file.GetInt32();
 
-            if(Head.SizeData<(1000*1000))
+            if(Head.SizeData>=0 && Head.SizeData<=file.Size-36 && Head.SizeData<(1000*1000))
             {
                 Array.Resize(ref Data,Head.SizeData);
                 Array.Copy(file.Data,36,Data,0,Head.SizeData);
