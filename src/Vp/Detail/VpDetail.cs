@@ -36,7 +36,7 @@ namespace BRANENO.Vp.Detail
                 {
                     Name=param.Name;
                     String filename = String.Format("{0}.mat",Name);
-                    if(Load(param.Common.FileData,filename)==false){return;}
+                    if(Load(param.Common.FileData,filename)==false){Name="";return;}
                 }
                 NoiseX.Setup(param.FractalDim/100.0,255);
                 NoiseY.Setup(param.FractalDim/100.0,255);
