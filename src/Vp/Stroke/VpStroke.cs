@@ -258,7 +258,7 @@ namespace BRANENO.Vp.Stroke
 					AddX = -StepX; StartX = SizeX + BrushSizeX / 2; EndX = -BrushSizeX / 2;
 					AddY = StepY; StartY = -BrushSizeY / 2; EndY = SizeY + BrushSizeY / 2; break;
 				case DOWN_RIGHT:
-					AddX = StepX; StartX = 0; EndX = SizeX + BrushSizeX / 2;
+					AddX = StepX; StartX = -BrushSizeX / 2; EndX = SizeX + BrushSizeX / 2;
 					AddY = -StepY; StartY = SizeY + BrushSizeY / 2; EndY = -BrushSizeY / 2; break;
 				default:
 					return;
@@ -331,7 +331,7 @@ namespace BRANENO.Vp.Stroke
 								{	pk = SumF / PixNum;
 									if (NoiseF > 0) { pk += Random.RandomPlusMinus( NoiseF ); CoreMath.MinMaxLimit( ref pk, 0, 255 ); }
 									if ((param.TblMinVariance.IsValid) || (param.TblMaxVariance.IsValid))
-									{	StatV = (StatV - PixNum * ((AvgB * AvgB) + (AvgG * AvgG) + (AvgR * AvgR))) / PixNum;
+									{	StatV = (StatV - (long)PixNum * ((AvgB * AvgB) + (AvgG * AvgG) + (AvgR * AvgR))) / PixNum;
 										if ((StatV > TblMaxVariance[MaxF]) || (StatV < TblMinVariance[MinF])) { goto L1; }
 									}
 									if (ModeContrast == CONTRAST_RGB) { AvgR = TblContrast[AvgR]; AvgG = TblContrast[AvgG]; AvgB = TblContrast[AvgB]; }
