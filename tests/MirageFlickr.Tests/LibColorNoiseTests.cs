@@ -1,8 +1,10 @@
 using System;
 using System.Linq;
+using BRANENO.Lib.Bitmap;
 using BRANENO.Lib.Clustering;
 using BRANENO.Lib.Color;
 using BRANENO.Lib.Noise;
+using BRANENO.Lib.Palette;
 using Xunit;
 
 namespace MirageFlickr.Tests
@@ -104,6 +106,27 @@ namespace MirageFlickr.Tests
             Assert.NotEqual(dark, light);
             Assert.InRange(cluster.GetCluster(dark, 1), 37, 43);
             Assert.InRange(cluster.GetCluster(light, 2), 197, 203);
+        }
+
+        // 256 clusters asked of a photo with more than 256 colours: one entry stays for the background
+        [Fact]
+        public void CorePalette_KeepsRoomForTheBackgroundEntry()
+        {
+            var bitmap = new CoreBitmapLayer();
+            bitmap.Setup(32, 32, 3);
+            for (int y = 0; y < 32; y++)
+                for (int x = 0; x < 32; x++)
+                {
+                    int i = bitmap.GetIndex(x, y, 0);
+                    bitmap.Bitmap[i] = (byte)(8 * x);
+                    bitmap.Bitmap[i + 1] = (byte)(8 * y);
+                    bitmap.Bitmap[i + 2] = (byte)(255 - 4 * (x + y));
+                }
+            var palette = new CorePalette();
+            palette.Setup(bitmap, 256, 2, 1, 0, 1, 1);
+            Assert.InRange(palette.NumberOfColor, 2, 255);
+            Assert.Equal(palette.NumberOfColor + 1, palette.NumberOfPalette);
+            Assert.Equal(255, palette.PalL[palette.NumberOfColor]);
         }
     }
 }

@@ -92,7 +92,7 @@ namespace BRANENO.Lib.Palette
 			int c;
 
 			// 色数を制限する。
-			MxS.MinMaxLimit( ref colors , 2 , 256 );
+			MxS.MinMaxLimit( ref colors , 2 , 255 );
 			MxS.MinMaxLimit( ref step , 1 , 16 );
 
 			// 
