@@ -1,5 +1,8 @@
 using System.Linq;
+using System.Drawing;
+using System.Drawing.Imaging;
 using BRANENO.Lib.Bitmap;
+using BRANENO.Lib.BitmapDT;
 using BRANENO.Lib.Geometric;
 using BRANENO.Lib.MathEx;
 using Xunit;
@@ -114,6 +117,36 @@ namespace MirageFlickr.Tests
             Assert.Equal(215, dst.Bitmap[dst.GetIndex(2, 1)]);          // table applied to the source
             dst.CopyMove(src, 1, 0, (CoreRect)null, 0, null, (FuncBitmapCopyMix)null);
             Assert.Equal(40, dst.Bitmap[dst.GetIndex(2, 1)]);           // no func: plain copy
+        }
+
+        // Input of a source sub-area fills only its own size; Output24 of a one-channel layer takes only that channel
+        [Fact]
+        public void CoreBitmapLayerDT_InputAndOutputKeepToTheirAreaAndChannels()
+        {
+            var layer = new CoreBitmapLayer();
+            layer.Setup(8, 8, 3);
+            layer.Set(7, 0, 3);
+            using (var src = new Bitmap(8, 8, PixelFormat.Format32bppArgb))
+            {
+                for (int y = 0; y < 8; y++)
+                    for (int x = 0; x < 8; x++)
+                        src.SetPixel(x, y, Color.FromArgb(255, 200, 100, 50));
+                CoreBitmapLayerDT.Input(layer, src, new CoreRect(0, 0, 4, 4), 3, 0, null, false);
+            }
+            Assert.Equal(new byte[] { 50, 100, 200 }, layer.Bitmap.Skip(layer.GetIndex(3, 3)).Take(3).ToArray());
+            Assert.Equal(new byte[] { 7, 7, 7 }, layer.Bitmap.Skip(layer.GetIndex(4, 3)).Take(3).ToArray());
+            Assert.Equal(new byte[] { 7, 7, 7 }, layer.Bitmap.Skip(layer.GetIndex(0, 4)).Take(3).ToArray());
+
+            var grey = new CoreBitmapLayer(ColorType.Gray);
+            grey.Setup(2, 1);
+            grey.Bitmap[grey.GetIndex(0, 0)] = 10;
+            grey.Bitmap[grey.GetIndex(1, 0)] = 20;
+            using (var dst = new Bitmap(2, 1, PixelFormat.Format24bppRgb))
+            {
+                CoreBitmapLayerDT.Output24(grey, dst, null, 0, 0, null, false);
+                Assert.Equal(Color.FromArgb(255, 0, 0, 10), dst.GetPixel(0, 0));
+                Assert.Equal(Color.FromArgb(255, 0, 0, 20), dst.GetPixel(1, 0));
+            }
         }
     }
 }

@@ -30,6 +30,8 @@ namespace BRANENO.Lib.BitmapDT
                 {
                     rect = new Rectangle(0, 0, src.Width, src.Height);
                 }
+                x1 = Math.Min(x1, x0 + rect.Width);
+                y1 = Math.Min(y1, y0 + rect.Height);
                 var p1 = src.LockBits(rect, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
                 fixed (byte* top = &layer.Bitmap[0])
                 {
@@ -85,6 +87,8 @@ namespace BRANENO.Lib.BitmapDT
                 {
                     rect = new Rectangle(0, 0, src.Width, src.Height);
                 }
+                x1 = Math.Min(x1, x0 + rect.Width);
+                y1 = Math.Min(y1, y0 + rect.Height);
                 var p1 = src.LockBits(rect, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
                 fixed (byte* dst = &layer.Bitmap[0])
                 {
@@ -141,6 +145,8 @@ namespace BRANENO.Lib.BitmapDT
                 {
                     rect = new Rectangle(0, 0, dst.Width, dst.Height);
                 }
+                x1 = Math.Min(x1, x0 + rect.Width);
+                y1 = Math.Min(y1, y0 + rect.Height);
                 var p1 = dst.LockBits(rect, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
                 fixed (byte* top = &layer.Bitmap[0])
                 {
@@ -200,6 +206,8 @@ namespace BRANENO.Lib.BitmapDT
                 {
                     rect = new Rectangle(0, 0, dst.Width, dst.Height);
                 }
+                x1 = Math.Min(x1, x0 + rect.Width);
+                y1 = Math.Min(y1, y0 + rect.Height);
                 var p1 = dst.LockBits(rect, ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
                 fixed (byte* top = &layer.Bitmap[0])
                 {
