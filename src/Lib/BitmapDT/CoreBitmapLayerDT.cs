@@ -225,7 +225,7 @@ namespace BRANENO.Lib.BitmapDT
                         }
                         for (int x = x0; x < x1; x++)
                         {
-                            for (int k = 0; k < 3; k++)
+                            for (int k = 0; k < Math.Min(3, numLayer); k++)
                             {
                                 p[k] = p2[k];
                             }
