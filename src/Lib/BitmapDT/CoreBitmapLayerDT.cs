@@ -285,9 +285,11 @@ namespace BRANENO.Lib.BitmapDT
             try
             {
                 FileStream fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read);
-                Bitmap bitmap = new Bitmap(fileStream);
+                MemoryStream memoryStream = new MemoryStream();
+                fileStream.CopyTo(memoryStream);
                 fileStream.Close();
                 fileStream.Dispose();
+                Bitmap bitmap = new Bitmap(memoryStream);
                 return bitmap;
             }
             catch (Exception ex)
