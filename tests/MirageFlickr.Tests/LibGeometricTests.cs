@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Drawing;
 using System.Drawing.Imaging;
+using BRANENO.Lib.Abstract;
 using BRANENO.Lib.Bitmap;
 using BRANENO.Lib.BitmapDT;
 using BRANENO.Lib.Geometric;
@@ -147,6 +148,37 @@ namespace MirageFlickr.Tests
                 Assert.Equal(Color.FromArgb(255, 0, 0, 10), dst.GetPixel(0, 0));
                 Assert.Equal(Color.FromArgb(255, 0, 0, 20), dst.GetPixel(1, 0));
             }
+        }
+
+        // a flat grey 64x48 photo whose focus layer holds the squares (x1, y1, x2, y2, focus), later ones on top
+        static CoreAbstract Aware(params int[][] squares)
+        {
+            var photo = new CoreBitmapLayer();
+            photo.Setup(64, 48, 3);
+            photo.Set(128, 0, 3);
+            var abst = new CoreAbstract();
+            abst.Setup(photo, CoreAbstract.LEVEL_FOCUS, 64);
+            abst.Abstract.Set(0, CoreAbstract.LAYER_FOCUS);
+            foreach (int[] s in squares)
+                abst.Abstract.Set(s[4], CoreAbstract.LAYER_FOCUS, new CoreRect(s[0], s[1], s[2], s[3]));
+            abst.MakeAware();
+            return abst;
+        }
+
+        [Fact]
+        public void CoreAbstract_MakeAwareKeepsTheBestElementsAndRects()
+        {
+            // nested squares: edges at 12, 29 and 37 and two inner columns/rows; 34 lies within 37's margin
+            CoreAbstract nested = Aware(new[] { 10, 10, 38, 38, 100 }, new[] { 12, 12, 30, 30, 200 });
+            for (int k = 0; k < 2; k++)
+                Assert.Equal(new[] { 12, 17, 22, 29, 37 }, Enumerable.Range(0, nested.NumberOfAwareElement[k]).Select(i => nested.AwareElement[k, i].Pos));
+
+            // two separate squares: one rect on each
+            CoreAbstract two = Aware(new[] { 30, 16, 38, 25, 240 }, new[] { 41, 24, 55, 34, 200 });
+            var rects = two.AwareRect.Take(two.NumberOfAwareRect).ToArray();
+            Assert.Equal(2, rects.Length);
+            Assert.Contains(rects, r => r.x1 <= 34 && 34 < r.x2 && r.y1 <= 20 && 20 < r.y2);
+            Assert.Contains(rects, r => r.x1 <= 48 && 48 < r.x2 && r.y1 <= 29 && 29 < r.y2);
         }
     }
 }

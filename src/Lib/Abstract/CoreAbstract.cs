@@ -1090,7 +1090,7 @@ namespace BRANENO.Lib.Abstract
 						if (flagSkip == false) {
 							for (i = 0; i < NumberOfAwareElement[0]; i++) {
 								if (score > AwareElement[0, i].Score) {
-									for (j = NumberOfAwareElement[0] - 1; j > i; j--) {
+									for (j = Min(NumberOfAwareElement[0], CoreAbstract.MAX_ELEMENT - 1); j > i; j--) {
 										AwareElement[0, j] = AwareElement[0, j - 1];
 									}
 									break;
@@ -1155,7 +1155,7 @@ namespace BRANENO.Lib.Abstract
 						if (flagSkip == false) {
 							for (i = 0; i < NumberOfAwareElement[1]; i++) {
 								if (score > AwareElement[1, i].Score) {
-									for (j = NumberOfAwareElement[1] - 1; j > i; j--) {
+									for (j = Min(NumberOfAwareElement[1], CoreAbstract.MAX_ELEMENT - 1); j > i; j--) {
 										AwareElement[1, j] = AwareElement[1, j - 1];
 									}
 									break;
@@ -1271,7 +1271,7 @@ namespace BRANENO.Lib.Abstract
 											if (flagSkip == false) {
 												for (index = 0; index < NumberOfAwareRect; index++) {
 													if (score > ScoreAwareRect[index]) {
-														for (j = NumberOfAwareRect - 1; j > index; j--) {
+														for (j = Min(NumberOfAwareRect, CoreAbstract.MAX_RECT - 1); j > index; j--) {
 															ScoreAwareRect[j] = ScoreAwareRect[j - 1];
 															AwareRect[j] = AwareRect[j - 1];
 														}
