@@ -4,6 +4,7 @@ using System.Drawing.Imaging;
 using BRANENO.Lib.Abstract;
 using BRANENO.Lib.Bitmap;
 using BRANENO.Lib.BitmapDT;
+using BRANENO.Lib.Draw;
 using BRANENO.Lib.Geometric;
 using BRANENO.Lib.MathEx;
 using Xunit;
@@ -179,6 +180,32 @@ namespace MirageFlickr.Tests
             Assert.Equal(2, rects.Length);
             Assert.Contains(rects, r => r.x1 <= 34 && 34 < r.x2 && r.y1 <= 20 && 20 < r.y2);
             Assert.Contains(rects, r => r.x1 <= 48 && 48 < r.x2 && r.y1 <= 29 && 29 < r.y2);
+        }
+
+        // draws the polyline (x, y pairs, radius 3) in full-alpha colour B 50, G 100, R 200 with alpha into channel 3
+        static CoreBitmapLayer Stroke(params int[] xy)
+        {
+            var layer = new CoreBitmapLayer();
+            layer.Setup(64, 64, 4);
+            var draw = new CoreDraw();
+            for (int i = 0; i < xy.Length; i += 2)
+                draw.AddPoint(new CoreDrawPointSt { x = xy[i], y = xy[i + 1], r = 3 });
+            draw.Decode(new CoreDrawParam
+            {
+                Bitmap = layer, IndexLayerRGB = 0, IndexLayerAlpha = 3, IndexPointS = 0, IndexPointE = xy.Length / 2 - 1,
+                AjagScale = 4, ColorR = 200, ColorG = 100, ColorB = 50, ColorA = 255
+            });
+            return layer;
+        }
+
+        [Fact]
+        public void CoreDraw_DrawsTheFinalSegmentInEveryBandWithFullAlpha()
+        {
+            CoreBitmapLayer flat = Stroke(10, 10, 30, 10, 50, 10);       // the final segment in a band already open
+            Assert.Equal(new byte[] { 50, 100, 200, 255 }, flat.Bitmap.Skip(flat.GetIndex(20, 10)).Take(4).ToArray());
+            Assert.Equal(new byte[] { 50, 100, 200, 255 }, flat.Bitmap.Skip(flat.GetIndex(40, 10)).Take(4).ToArray());
+            CoreBitmapLayer turn = Stroke(10, 50, 10, 20, 40, 10);       // the final segment alone in the bands above 17
+            Assert.Equal(new byte[] { 50, 100, 200, 255 }, turn.Bitmap.Skip(turn.GetIndex(34, 12)).Take(4).ToArray());
         }
     }
 }

@@ -233,7 +233,7 @@ namespace BRANENO.Lib.Draw
                     }
                     else
                     {
-                        if (iu1 < bandY0 || iu0 > bandY1 || j == Param.IndexPointE - 1)
+                        if (iu1 < bandY0 || iu0 > bandY1)
                         {
                             NumberOfTotalBand++;
                             if (NumberOfTotalBand >= Band.Length)
@@ -246,6 +246,14 @@ namespace BRANENO.Lib.Draw
                         {
                             Band[NumberOfTotalBand].NumberOfData++;
                         }
+                    }
+                }
+                if (t == true)
+                {
+                    NumberOfTotalBand++;
+                    if (NumberOfTotalBand >= Band.Length)
+                    {
+                        Array.Resize(ref Band, NumberOfTotalBand + 100);
                     }
                 }
             }
@@ -403,7 +411,7 @@ namespace BRANENO.Lib.Draw
                                     }
                                     if (offsetA >= 0)
                                     {
-                                        pY1[offsetA] = (byte)(ColorA * scan / AjagTotal);
+                                        pY1[offsetA] = (byte)(255 * scan / AjagTotal);
                                     }
                                     if (offsetB >= 0)
                                     {
