@@ -2303,6 +2303,9 @@ namespace BRANENO.Lib.Bitmap {
                                 q += src.SizeL;
                             }
                             p[k] = (byte)(val / num);
+                            if (tbl != null) {
+                                p[k] = tbl[p[k]];
+                            }
                         }
                         p += this.SizeP;
                     }
@@ -2363,6 +2366,9 @@ namespace BRANENO.Lib.Bitmap {
                             pl = q[k] + ((q + src.SizeP)[k] - q[k]) * dx / 256;
                             pl2 = (q + src.SizeL)[k] + ((q + src.SizeL + src.SizeP)[k] - (q + src.SizeL)[k]) * dx / 256;
                             p[k] = (byte)(pl + (pl2 - pl) * dy / 256);
+                            if (tbl != null) {
+                                p[k] = tbl[p[k]];
+                            }
                         }
                         p += this.SizeP;
                     }
@@ -2485,6 +2491,9 @@ namespace BRANENO.Lib.Bitmap {
                             xnd2 = (int)(tblW0 * *(pdd - src.SizeP) + tblW1 * *(pdd +              0) + tblW2 * *(pdd +     src.SizeP) + tblW3 * *(pdd + 2 * src.SizeP)) / 256;
 
                             p[l] = (byte)Math.Min(0xff, Math.Max(0, (tblH0 * xnd0 + tblH1 * xnd + tblH2 * xnd1 + tblH3 * xnd2) / 256));
+                            if (tbl != null) {
+                                p[l] = tbl[p[l]];
+                            }
                         }
                         p += this.SizeP;
                     }
