@@ -207,5 +207,45 @@ namespace MirageFlickr.Tests
             CoreBitmapLayer turn = Stroke(10, 50, 10, 20, 40, 10);       // the final segment alone in the bands above 17
             Assert.Equal(new byte[] { 50, 100, 200, 255 }, turn.Bitmap.Skip(turn.GetIndex(34, 12)).Take(4).ToArray());
         }
+
+        // a 4x4 layer with the given margin, 200 in the area and 0 elsewhere
+        static CoreBitmapLayer Block(int margin, CoreRect area)
+        {
+            var layer = new CoreBitmapLayer(margin);
+            layer.Setup(4, 4, 1);
+            layer.Set(0);
+            layer.Set(200, 0, area);
+            return layer;
+        }
+
+        static byte[] Enlarged(CoreBitmapLayer src, byte[] tbl = null)
+        {
+            var dst = new CoreBitmapLayer();
+            dst.Setup(16, 16, 1);
+            dst.Copy(src, 1, 0, null, 0, null, tbl);
+            return Enumerable.Range(0, 256).Select(i => dst.Bitmap[dst.GetIndex(i % 16, i / 16)]).ToArray();
+        }
+
+        [Fact]
+        public void CoreBitmapLayer_CopyResizesThroughTheTableAndTheEdges()
+        {
+            // enlarging: a transposed source gives the transposed result, and no margin gives what a margin gives
+            byte[] left = Enlarged(Block(2, new CoreRect(0, 0, 1, 4)));
+            byte[] top = Enlarged(Block(2, new CoreRect(0, 0, 4, 1)));
+            Assert.Equal(left, Enumerable.Range(0, 256).Select(i => top[(i % 16) * 16 + i / 16]));
+            Assert.Equal(left, Enlarged(Block(0, new CoreRect(0, 0, 1, 4))));
+
+            // the table applies when the sizes differ, enlarging, reducing or interpolating linearly
+            byte[] invert = Enumerable.Range(0, 256).Select(i => (byte)(255 - i)).ToArray();
+            Assert.Equal(left.Select(v => invert[v]), Enlarged(Block(2, new CoreRect(0, 0, 1, 4)), invert));
+            var small = new CoreBitmapLayer();
+            small.Setup(2, 2, 1);
+            small.Copy(Block(2, new CoreRect(0, 0, 4, 4)), 1, 0, null, 0, null, invert);
+            Assert.Equal(55, small.Bitmap[small.GetIndex(1, 1)]);
+            var linear = new CoreBitmapLayer();
+            linear.Setup(8, 8, 1);
+            linear.CopyLinear(Block(2, new CoreRect(0, 0, 4, 4)), 1, 0, null, 0, null, invert);
+            Assert.Equal(55, linear.Bitmap[linear.GetIndex(3, 3)]);
+        }
     }
 }

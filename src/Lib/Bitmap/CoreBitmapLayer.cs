@@ -2432,6 +2432,11 @@ namespace BRANENO.Lib.Bitmap {
                 this.IsReadyCubicTbl = true;
             }
 
+            if (src.Margin < 1) {
+                CoreBitmapLayer withMargin = new CoreBitmapLayer(1);
+                withMargin.Setup(src);
+                src = withMargin;
+            }
             src.CopyMargin();
 
             int* tblCubic = stackalloc int[256 * 4];
@@ -2474,7 +2479,7 @@ namespace BRANENO.Lib.Bitmap {
                         tblW2 = tblCubic[dx + 512];
                         tblW3 = tblCubic[dx + 768];
 
-                        byte* pd = pSrc + src.GetIndex(xSrc1 + xs - 1, ySrc1 + y1 - 1, indexLayerSrc);
+                        byte* pd = pSrc + src.GetIndex(xSrc1 + xs, ySrc1 + y1 - 1, indexLayerSrc);
                         for (l = 0; l < numLayer; l++) {
                             byte* pdd;
                             pdd = pd + l;
