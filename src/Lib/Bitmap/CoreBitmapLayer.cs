@@ -2303,6 +2303,9 @@ namespace BRANENO.Lib.Bitmap {
                                 q += src.SizeL;
                             }
                             p[k] = (byte)(val / num);
+                            if (tbl != null) {
+                                p[k] = tbl[p[k]];
+                            }
                         }
                         p += this.SizeP;
                     }
@@ -2363,6 +2366,9 @@ namespace BRANENO.Lib.Bitmap {
                             pl = q[k] + ((q + src.SizeP)[k] - q[k]) * dx / 256;
                             pl2 = (q + src.SizeL)[k] + ((q + src.SizeL + src.SizeP)[k] - (q + src.SizeL)[k]) * dx / 256;
                             p[k] = (byte)(pl + (pl2 - pl) * dy / 256);
+                            if (tbl != null) {
+                                p[k] = tbl[p[k]];
+                            }
                         }
                         p += this.SizeP;
                     }
@@ -2426,6 +2432,11 @@ namespace BRANENO.Lib.Bitmap {
                 this.IsReadyCubicTbl = true;
             }
 
+            if (src.Margin < 1) {
+                CoreBitmapLayer withMargin = new CoreBitmapLayer(1);
+                withMargin.Setup(src);
+                src = withMargin;
+            }
             src.CopyMargin();
 
             int* tblCubic = stackalloc int[256 * 4];
@@ -2468,7 +2479,7 @@ namespace BRANENO.Lib.Bitmap {
                         tblW2 = tblCubic[dx + 512];
                         tblW3 = tblCubic[dx + 768];
 
-                        byte* pd = pSrc + src.GetIndex(xSrc1 + xs - 1, ySrc1 + y1 - 1, indexLayerSrc);
+                        byte* pd = pSrc + src.GetIndex(xSrc1 + xs, ySrc1 + y1 - 1, indexLayerSrc);
                         for (l = 0; l < numLayer; l++) {
                             byte* pdd;
                             pdd = pd + l;
@@ -2485,6 +2496,9 @@ namespace BRANENO.Lib.Bitmap {
                             xnd2 = (int)(tblW0 * *(pdd - src.SizeP) + tblW1 * *(pdd +              0) + tblW2 * *(pdd +     src.SizeP) + tblW3 * *(pdd + 2 * src.SizeP)) / 256;
 
                             p[l] = (byte)Math.Min(0xff, Math.Max(0, (tblH0 * xnd0 + tblH1 * xnd + tblH2 * xnd1 + tblH3 * xnd2) / 256));
+                            if (tbl != null) {
+                                p[l] = tbl[p[l]];
+                            }
                         }
                         p += this.SizeP;
                     }

@@ -30,6 +30,8 @@ namespace BRANENO.Lib.BitmapDT
                 {
                     rect = new Rectangle(0, 0, src.Width, src.Height);
                 }
+                x1 = Math.Min(x1, x0 + rect.Width);
+                y1 = Math.Min(y1, y0 + rect.Height);
                 var p1 = src.LockBits(rect, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
                 fixed (byte* top = &layer.Bitmap[0])
                 {
@@ -85,6 +87,8 @@ namespace BRANENO.Lib.BitmapDT
                 {
                     rect = new Rectangle(0, 0, src.Width, src.Height);
                 }
+                x1 = Math.Min(x1, x0 + rect.Width);
+                y1 = Math.Min(y1, y0 + rect.Height);
                 var p1 = src.LockBits(rect, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
                 fixed (byte* dst = &layer.Bitmap[0])
                 {
@@ -141,6 +145,8 @@ namespace BRANENO.Lib.BitmapDT
                 {
                     rect = new Rectangle(0, 0, dst.Width, dst.Height);
                 }
+                x1 = Math.Min(x1, x0 + rect.Width);
+                y1 = Math.Min(y1, y0 + rect.Height);
                 var p1 = dst.LockBits(rect, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
                 fixed (byte* top = &layer.Bitmap[0])
                 {
@@ -200,6 +206,8 @@ namespace BRANENO.Lib.BitmapDT
                 {
                     rect = new Rectangle(0, 0, dst.Width, dst.Height);
                 }
+                x1 = Math.Min(x1, x0 + rect.Width);
+                y1 = Math.Min(y1, y0 + rect.Height);
                 var p1 = dst.LockBits(rect, ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
                 fixed (byte* top = &layer.Bitmap[0])
                 {
@@ -217,7 +225,7 @@ namespace BRANENO.Lib.BitmapDT
                         }
                         for (int x = x0; x < x1; x++)
                         {
-                            for (int k = 0; k < 3; k++)
+                            for (int k = 0; k < Math.Min(3, numLayer); k++)
                             {
                                 p[k] = p2[k];
                             }
@@ -277,9 +285,11 @@ namespace BRANENO.Lib.BitmapDT
             try
             {
                 FileStream fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read);
-                Bitmap bitmap = new Bitmap(fileStream);
+                MemoryStream memoryStream = new MemoryStream();
+                fileStream.CopyTo(memoryStream);
                 fileStream.Close();
                 fileStream.Dispose();
+                Bitmap bitmap = new Bitmap(memoryStream);
                 return bitmap;
             }
             catch (Exception ex)
