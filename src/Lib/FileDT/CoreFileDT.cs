@@ -89,7 +89,7 @@ namespace BRANENO.Lib.FileDT
                     break;
                 //マイピクチャフォルダ
                 case LocationType.Picture:
-                    path = string.Format("{0}{1}", Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), name);
+                    path = string.Format("{0}\\{1}", Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), name);
                     break;
             }
 
@@ -121,7 +121,7 @@ namespace BRANENO.Lib.FileDT
                     break;
                 //マイピクチャフォルダ
                 case LocationType.Picture:
-                    path = string.Format("{0}{1}.{2}", Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), name, ext);
+                    path = string.Format("{0}\\{1}.{2}", Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), name, ext);
                     break;
             }
 
