@@ -162,7 +162,7 @@ namespace BRANENO.Lib.FileDT
             {
                 Fullpath = string.Copy(path);
                 FileStream file = new FileStream(path, FileMode.Create, FileAccess.Write);
-                file.Write(FileData.Data, 0, FileData.Data.Length);
+                file.Write(FileData.Data, 0, FileData.Size > 0 ? FileData.Size : FileData.Data.Length); // Size のないデータ(Set で組んだもの)はバッファ全体
                 file.Close();
 
                 return true;
