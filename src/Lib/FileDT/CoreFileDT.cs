@@ -180,12 +180,13 @@ namespace BRANENO.Lib.FileDT
         {
             try
             {
-                Stream stream = assembly.GetManifestResourceStream(path);
+                Stream stream = assembly.GetManifestResourceStream(path) ?? throw new FileNotFoundException(path);
 
                 FileData.Alloc((int)stream.Length);
                 stream.Read(FileData.Data, 0, FileData.Size);
 
                 Fullpath = path;
+                stream.Close();
                 stream = null;
 
                 return true;
