@@ -58,6 +58,7 @@ namespace BRANENO.Lib.String
             }
 
             CoreMath.MaxLimit(ref maxlen, src.Length - off);
+            maxlen = Length(src, maxlen, off);
 
             if (isUnicode == true)
             {
