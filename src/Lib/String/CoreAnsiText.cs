@@ -237,7 +237,7 @@ namespace BRANENO.Lib.String
             {
                 string buff = Convert.ToString(val);
 
-                SetString(dst, buff);
+                SetString(dst, buff, maxlen, off);
             }
             catch (FormatException)
             {
@@ -290,7 +290,7 @@ namespace BRANENO.Lib.String
             {
                 string buff = Convert.ToString(val);
 
-                SetString(dst, buff);
+                SetString(dst, buff, maxlen, off);
             }
             catch (FormatException)
             {
