@@ -322,7 +322,7 @@ namespace BRANENO.Lib.String
             for (i = 0; i < numArray; i++)
             {
                 int j = Search(buff, 44, 256, n);
-                if (j > 0)
+                if (j >= 0)
                 {
                     buff[j] = 0;
 
@@ -353,7 +353,7 @@ namespace BRANENO.Lib.String
             for (i = 0; i < numArray; i++)
             {
                 int j = Search(buff, 44, 256, n);
-                if (j > 0)
+                if (j >= 0)
                 {
                     buff[j] = 0;
 
