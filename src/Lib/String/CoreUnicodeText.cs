@@ -2,7 +2,7 @@ namespace BRANENO.Lib.String
 {
     public class CoreUnicodeText
     {
-        public static void Copy(string dst, string src)
+        public static void Copy(ref string dst, string src)
         {
             dst = src;
         }
