@@ -626,7 +626,7 @@ namespace BRANENO.Lib.ControlDT
 
 			int i;
 			int numListXY;
-			int areaMax = 0;
+			int areaMax = -1;
 
 			int oldSizeX = this.SizeImage.Width;
 			int oldSizeY = this.SizeImage.Height;
