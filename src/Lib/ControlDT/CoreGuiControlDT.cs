@@ -307,7 +307,7 @@ namespace BRANENO.Lib.ControlDT
 						if(CoreGeometric.DistancePointToLimitedLine( x, y, x0, y0, x1, y1 ) < MinDistancePoint)
 						{
 							IndexEdit = i + 1;
-							AddPoint( i, PointDispToDataX( x ), PointDispToDataY( y ) );
+							AddPoint( i, PointDispToDataX( pointControl.X ), PointDispToDataY( pointControl.Y ) );
 							return IndexEdit;
 						}
 					}
