@@ -744,6 +744,7 @@ namespace BRANENO.Lib.ControlDT
 				{
 					Pen pen2 = new Pen( System.Drawing.Color.DodgerBlue, Space );
 					g.DrawRectangle( pen2, RectImage[i].x1 - Space, RectImage[i].y1 - Space, RectImage[i].Width() + 2 * Space, RectImage[i].Height() + 2 * Space );
+					pen2.Dispose();
 					isWithCursor = true;
 					break;
 				}
@@ -759,6 +760,7 @@ namespace BRANENO.Lib.ControlDT
 				}
 				Pen pen2 = new Pen( System.Drawing.Color.DodgerBlue, space );
 				g.DrawRectangle( pen2, RectImage[i].x1 - Space, RectImage[i].y1 - Space, RectImage[i].Width() + 2 * Space, RectImage[i].Height() + 2 * Space );
+				pen2.Dispose();
 			}
 
 			g.Dispose();
