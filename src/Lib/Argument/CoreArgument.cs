@@ -140,7 +140,7 @@ namespace BRANENO.Lib.Argument {
 					}
 					lenKey = *(short*)P2;
 					P2 += 2;
-					lenData = *(short*)P2;
+					lenData = *(ushort*)P2;
 					P2 += 2;
 					if (lenKey <= 0 || lenData <= 0) {
 						break;
