@@ -78,7 +78,7 @@ namespace BRANENO.Lib.Argument {
 
 		public void Get(string key, string defaults, out string result, int maxlen=0, bool isUnicode=false) {
 			if (maxlen <= 0) {
-				maxlen = SIZE_KEY_MAX;
+				maxlen = SIZE_VAL_MAX;
 			}
 			byte[] temp = new byte[maxlen+1];
 			byte[] temp2 = new byte[maxlen+1];
