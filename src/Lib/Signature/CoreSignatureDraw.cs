@@ -303,24 +303,28 @@ public class CoreSignatureDraw {
           case MouseOpType.PointTL:    //左上
             Fx1 += dx;
             SizeLimitFX1();
+            dw = Fx2-Fx1;
             dh = dw*LayerSign.SizeY/LayerSign.SizeX;
             Fy1 = Fy2-dh ;
             break;
           case MouseOpType.PointTR:    //右上
             Fx2 += dx;
             SizeLimitFX2();
+            dw = Fx2-Fx1;
             dh = dw*LayerSign.SizeY/LayerSign.SizeX;
             Fy1 = Fy2-dh;
             break;
           case MouseOpType.PointBL:    //左下
             Fx1 += dx;
             SizeLimitFX1();
+            dw = Fx2-Fx1;
             dh = dw*LayerSign.SizeY/LayerSign.SizeX;
             Fy2 = Fy1+dh;
             break;
           case MouseOpType.PointBR:    //右下
             Fx2 += dx;
             SizeLimitFX2();
+            dw = Fx2-Fx1;
             dh = dw*LayerSign.SizeY/LayerSign.SizeX;
             Fy2 = Fy1+dh;
             break;
