@@ -184,6 +184,7 @@ namespace BRANENO.Lib.ControlDT
                 }
                 br.Dispose();
             }
+            gp.Dispose();
         }
     }
 }
