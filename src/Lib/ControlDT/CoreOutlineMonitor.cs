@@ -66,6 +66,8 @@ namespace BRANENO.Lib.ControlDT
                 grp.Clear(System.Drawing.Color.Beige);
                 grp.Dispose();
             }
+            if (TextureBr != null) { TextureBr.Dispose(); };
+            if (Texture != null) { Texture.Dispose(); };
             Texture = new System.Drawing.Bitmap("texture.png");
             TextureBr = new TextureBrush(Texture);
         }
