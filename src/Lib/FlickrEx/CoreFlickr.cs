@@ -799,8 +799,9 @@ namespace BRANENO.Lib.FlickrEx
 					EnumAlbum();
 				}
 
-				// put into album
-				FlickrNet.PhotosetsAddPhoto(albumID, photoID);
+				// put into album (a new album already holds the photo as its primary)
+				if (found)
+					FlickrNet.PhotosetsAddPhoto(albumID, photoID);
 				return true;
 			}
 			catch (Exception e)
