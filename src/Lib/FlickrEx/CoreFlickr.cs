@@ -654,8 +654,6 @@ namespace BRANENO.Lib.FlickrEx
 				}
 				if ((AlbumID != null) && (AlbumID != ReadyAlbumID))
 				{
-					ReadyAlbumID = AlbumID;
-
 					PhotoSearchExtras optionalInfo = PhotoSearchExtras.None;
 					optionalInfo = optionalInfo | PhotoSearchExtras.License;
 					optionalInfo = optionalInfo | PhotoSearchExtras.DateTaken;
@@ -676,6 +674,7 @@ namespace BRANENO.Lib.FlickrEx
 					{
 						AlbumPhotoInfo = FlickrNet.PhotosetsGetPhotos(AlbumID);
 					}
+					ReadyAlbumID = AlbumID;
 				}
 
 				NumPhotoIneAlbum = AlbumPhotoInfo.Count;
