@@ -307,7 +307,7 @@ namespace BRANENO.Lib.ControlDT
 						if(CoreGeometric.DistancePointToLimitedLine( x, y, x0, y0, x1, y1 ) < MinDistancePoint)
 						{
 							IndexEdit = i + 1;
-							AddPoint( i, PointDispToDataX( x ), PointDispToDataY( y ) );
+							AddPoint( i, PointDispToDataX( pointControl.X ), PointDispToDataY( pointControl.Y ) );
 							return IndexEdit;
 						}
 					}
@@ -626,7 +626,7 @@ namespace BRANENO.Lib.ControlDT
 
 			int i;
 			int numListXY;
-			int areaMax = 0;
+			int areaMax = -1;
 
 			int oldSizeX = this.SizeImage.Width;
 			int oldSizeY = this.SizeImage.Height;
@@ -744,6 +744,7 @@ namespace BRANENO.Lib.ControlDT
 				{
 					Pen pen2 = new Pen( System.Drawing.Color.DodgerBlue, Space );
 					g.DrawRectangle( pen2, RectImage[i].x1 - Space, RectImage[i].y1 - Space, RectImage[i].Width() + 2 * Space, RectImage[i].Height() + 2 * Space );
+					pen2.Dispose();
 					isWithCursor = true;
 					break;
 				}
@@ -759,6 +760,7 @@ namespace BRANENO.Lib.ControlDT
 				}
 				Pen pen2 = new Pen( System.Drawing.Color.DodgerBlue, space );
 				g.DrawRectangle( pen2, RectImage[i].x1 - Space, RectImage[i].y1 - Space, RectImage[i].Width() + 2 * Space, RectImage[i].Height() + 2 * Space );
+				pen2.Dispose();
 			}
 
 			g.Dispose();

@@ -89,7 +89,7 @@ namespace BRANENO.Lib.FileDT
                     break;
                 //マイピクチャフォルダ
                 case LocationType.Picture:
-                    path = string.Format("{0}{1}", Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), name);
+                    path = string.Format("{0}\\{1}", Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), name);
                     break;
             }
 
@@ -121,7 +121,7 @@ namespace BRANENO.Lib.FileDT
                     break;
                 //マイピクチャフォルダ
                 case LocationType.Picture:
-                    path = string.Format("{0}{1}.{2}", Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), name, ext);
+                    path = string.Format("{0}\\{1}.{2}", Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), name, ext);
                     break;
             }
 
@@ -162,7 +162,7 @@ namespace BRANENO.Lib.FileDT
             {
                 Fullpath = string.Copy(path);
                 FileStream file = new FileStream(path, FileMode.Create, FileAccess.Write);
-                file.Write(FileData.Data, 0, FileData.Data.Length);
+                file.Write(FileData.Data, 0, FileData.Size > 0 ? FileData.Size : FileData.Data.Length); // Size のないデータ(Set で組んだもの)はバッファ全体
                 file.Close();
 
                 return true;
@@ -180,12 +180,13 @@ namespace BRANENO.Lib.FileDT
         {
             try
             {
-                Stream stream = assembly.GetManifestResourceStream(path);
+                Stream stream = assembly.GetManifestResourceStream(path) ?? throw new FileNotFoundException(path);
 
                 FileData.Alloc((int)stream.Length);
                 stream.Read(FileData.Data, 0, FileData.Size);
 
                 Fullpath = path;
+                stream.Close();
                 stream = null;
 
                 return true;

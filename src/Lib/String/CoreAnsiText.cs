@@ -58,6 +58,7 @@ namespace BRANENO.Lib.String
             }
 
             CoreMath.MaxLimit(ref maxlen, src.Length - off);
+            maxlen = Length(src, maxlen, off);
 
             if (isUnicode == true)
             {
@@ -236,7 +237,7 @@ namespace BRANENO.Lib.String
             {
                 string buff = Convert.ToString(val);
 
-                SetString(dst, buff);
+                SetString(dst, buff, maxlen, off);
             }
             catch (FormatException)
             {
@@ -289,7 +290,7 @@ namespace BRANENO.Lib.String
             {
                 string buff = Convert.ToString(val);
 
-                SetString(dst, buff);
+                SetString(dst, buff, maxlen, off);
             }
             catch (FormatException)
             {
@@ -321,7 +322,7 @@ namespace BRANENO.Lib.String
             for (i = 0; i < numArray; i++)
             {
                 int j = Search(buff, 44, 256, n);
-                if (j > 0)
+                if (j >= 0)
                 {
                     buff[j] = 0;
 
@@ -352,7 +353,7 @@ namespace BRANENO.Lib.String
             for (i = 0; i < numArray; i++)
             {
                 int j = Search(buff, 44, 256, n);
-                if (j > 0)
+                if (j >= 0)
                 {
                     buff[j] = 0;
 
