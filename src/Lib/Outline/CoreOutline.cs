@@ -77,6 +77,7 @@ namespace BRANENO.Lib.Outline
             IsBezier = obj.IsBezier;
             Alpha = obj.Alpha;
             MapTh = obj.MapTh; MapSx = obj.MapSx; MapSy = obj.MapSy; MapMx = obj.MapMx; MapMy = obj.MapMy;
+            FractalP = obj.FractalP; FractalD = obj.FractalD;
             TblColorH.Copy(obj.TblColorH);
             TblColorS.Copy(obj.TblColorS);
             TblColorL.Copy(obj.TblColorL);
