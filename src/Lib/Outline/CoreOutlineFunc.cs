@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
 using BRANENO.Lib.Color;
@@ -134,7 +135,7 @@ namespace BRANENO.Lib.Outline
             }
 
             if (flag > 0) {
-                value = Convert.ToSingle(substr);
+                value = Convert.ToSingle(substr, CultureInfo.InvariantCulture);
             }
 
             return value;
