@@ -607,7 +607,7 @@ namespace BRANENO.Lib.Outline
                 int numGeo, numElement;
                 int iElemet = 0;
                 for (int i = 0; i < NumberOfGeo; i++) {
-                    str = string.Format("<path opacity=\"{0:0.00}\" fill=\"#{1:X2}{2:X2}{3:X2}\" ", Geo[i].ColorFill.A / 255.0, Geo[i].ColorFill.R, Geo[i].ColorFill.G, Geo[i].ColorFill.B);
+                    str = string.Format(CultureInfo.InvariantCulture, "<path opacity=\"{0:0.00}\" fill=\"#{1:X2}{2:X2}{3:X2}\" ", Geo[i].ColorFill.A / 255.0, Geo[i].ColorFill.R, Geo[i].ColorFill.G, Geo[i].ColorFill.B);
                     outputFile.WriteLine(str);
                     str = string.Format("d=\"");
                     numGeo = Geo[i].NumberOfElement;
@@ -620,7 +620,7 @@ namespace BRANENO.Lib.Outline
                         else {
                             numElement = NumberOfPoint - iElemet;
                         }
-                        str = string.Format("{0}M{1:0.00},{2:0.00}", str, (double)sizeX * Point[iElemet].x / BASE_OUTLINE, (double)sizeY * Point[iElemet].y / BASE_OUTLINE);
+                        str = string.Format(CultureInfo.InvariantCulture, "{0}M{1:0.00},{2:0.00}", str, (double)sizeX * Point[iElemet].x / BASE_OUTLINE, (double)sizeY * Point[iElemet].y / BASE_OUTLINE);
                         for (int k = 0; k < numElement - 1; k = k + 3) {
                             int i2 = (k + 1) % numElement;
                             int i3 = (k + 2) % numElement;
@@ -631,7 +631,7 @@ namespace BRANENO.Lib.Outline
                             double y3 = (double)sizeY * Point[iElemet + i3].y / BASE_OUTLINE;
                             double x4 = (double)sizeX * Point[iElemet + i4].x / BASE_OUTLINE;
                             double y4 = (double)sizeY * Point[iElemet + i4].y / BASE_OUTLINE;
-                            str = string.Format("{0}C{1:0.00},{2:0.00}{3:0.00},{4:0.00}{5:0.00},{6:0.00}", str, x2, y2, x3, y3, x4, y4);
+                            str = string.Format(CultureInfo.InvariantCulture, "{0}C{1:0.00},{2:0.00}{3:0.00},{4:0.00}{5:0.00},{6:0.00}", str, x2, y2, x3, y3, x4, y4);
                         }
                         str = string.Format("{0}z", str);
                     }
