@@ -427,7 +427,7 @@ namespace BRANENO.Lib.Outline
                     continue;
                 }
 
-                if (Char.IsDigit(character)) {
+                if (Char.IsDigit(character) || character == '-' || character == '.') {
                     character = lastCommand;
                 }
                 else {
