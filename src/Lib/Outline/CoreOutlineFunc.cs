@@ -442,7 +442,7 @@ namespace BRANENO.Lib.Outline
                     isCom = true;
                     SvgIsAnc = false;
                     AddElement();
-                    lastCommand = 'L';
+                    lastCommand = (character == 'm') ? 'l' : 'L';
                     x = ToF(data, i, out i);
                     y = ToF(data, i, out i);
                     if (character == 'm') {
