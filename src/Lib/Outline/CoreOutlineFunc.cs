@@ -544,6 +544,8 @@ namespace BRANENO.Lib.Outline
                 else if (character == 'Z' || character == 'z') {
                     isCom = true;
                     SvgIsAnc = false;
+                    SvgPosX = Point[Element[NumberOfElement - 1]].x;
+                    SvgPosY = Point[Element[NumberOfElement - 1]].y;
                 }
                 else if (character == '"' || character == '/' || character == '>' || !isCom) {
                     break;
