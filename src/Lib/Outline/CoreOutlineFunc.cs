@@ -287,8 +287,8 @@ namespace BRANENO.Lib.Outline
                         }
                     }
                     if (NumberOfGeo > 0) {
-                        AdjustScale();
                         FinishGeo();
+                        AdjustScale();
                         if (copy != null) {
                             copy.Copy(this);
                         }
