@@ -1302,6 +1302,7 @@ namespace BRANENO.Lib.Outline
                             }
                         }
                     }
+                    FinishGeo();
                 }
                 AdjustScale();
                 FinishGeo();
