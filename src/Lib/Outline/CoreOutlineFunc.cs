@@ -633,7 +633,7 @@ namespace BRANENO.Lib.Outline
                             double y3 = (double)sizeY * Point[iElemet + i3].y / BASE_OUTLINE;
                             double x4 = (double)sizeX * Point[iElemet + i4].x / BASE_OUTLINE;
                             double y4 = (double)sizeY * Point[iElemet + i4].y / BASE_OUTLINE;
-                            str = string.Format(CultureInfo.InvariantCulture, "{0}C{1:0.00},{2:0.00}{3:0.00},{4:0.00}{5:0.00},{6:0.00}", str, x2, y2, x3, y3, x4, y4);
+                            str = string.Format(CultureInfo.InvariantCulture, "{0}C{1:0.00},{2:0.00} {3:0.00},{4:0.00} {5:0.00},{6:0.00}", str, x2, y2, x3, y3, x4, y4);
                         }
                         str = string.Format("{0}z", str);
                     }
