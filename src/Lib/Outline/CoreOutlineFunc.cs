@@ -611,7 +611,7 @@ namespace BRANENO.Lib.Outline
                 for (int i = 0; i < NumberOfGeo; i++) {
                     str = string.Format(CultureInfo.InvariantCulture, "<path opacity=\"{0:0.00}\" fill=\"#{1:X2}{2:X2}{3:X2}\" ", Geo[i].ColorFill.A / 255.0, Geo[i].ColorFill.R, Geo[i].ColorFill.G, Geo[i].ColorFill.B);
                     outputFile.WriteLine(str);
-                    str = string.Format("d=\"");
+                    str = string.Format(" d=\"");
                     numGeo = Geo[i].NumberOfElement;
                     int ptElement = Geo[i].PointOfElement;
                     for (int j = 0; j < numGeo; j++) {
