@@ -1316,6 +1316,8 @@ namespace BRANENO.Lib.Outline
             Array.Resize(ref Geo, NumberOfGeo + obj.NumberOfGeo);
             Array.Copy(obj.Geo, 0, Geo, NumberOfGeo, obj.NumberOfGeo);
             for (int i = 0; i < obj.NumberOfGeo; i++) {
+                Geo[NumberOfGeo + i] = new OutlineGeoSt();
+                Geo[NumberOfGeo + i].Copy(obj.Geo[i]);
                 Geo[NumberOfGeo + i].PointOfElement += NumberOfElement;
             }
             NumberOfGeo += obj.NumberOfGeo;
