@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
 using BRANENO.Lib.Color;
@@ -134,7 +135,7 @@ namespace BRANENO.Lib.Outline
             }
 
             if (flag > 0) {
-                value = Convert.ToSingle(substr);
+                value = Convert.ToSingle(substr, CultureInfo.InvariantCulture);
             }
 
             return value;
@@ -286,8 +287,8 @@ namespace BRANENO.Lib.Outline
                         }
                     }
                     if (NumberOfGeo > 0) {
-                        AdjustScale();
                         FinishGeo();
+                        AdjustScale();
                         if (copy != null) {
                             copy.Copy(this);
                         }
@@ -426,7 +427,7 @@ namespace BRANENO.Lib.Outline
                     continue;
                 }
 
-                if (Char.IsDigit(character)) {
+                if (Char.IsDigit(character) || character == '-' || character == '.') {
                     character = lastCommand;
                 }
                 else {
@@ -441,7 +442,7 @@ namespace BRANENO.Lib.Outline
                     isCom = true;
                     SvgIsAnc = false;
                     AddElement();
-                    lastCommand = 'L';
+                    lastCommand = (character == 'm') ? 'l' : 'L';
                     x = ToF(data, i, out i);
                     y = ToF(data, i, out i);
                     if (character == 'm') {
@@ -543,6 +544,8 @@ namespace BRANENO.Lib.Outline
                 else if (character == 'Z' || character == 'z') {
                     isCom = true;
                     SvgIsAnc = false;
+                    SvgPosX = Point[Element[NumberOfElement - 1]].x;
+                    SvgPosY = Point[Element[NumberOfElement - 1]].y;
                 }
                 else if (character == '"' || character == '/' || character == '>' || !isCom) {
                     break;
@@ -606,9 +609,9 @@ namespace BRANENO.Lib.Outline
                 int numGeo, numElement;
                 int iElemet = 0;
                 for (int i = 0; i < NumberOfGeo; i++) {
-                    str = string.Format("<path opacity=\"{0:0.00}\" fill=\"#{1:X2}{2:X2}{3:X2}\" ", Geo[i].ColorFill.A / 255.0, Geo[i].ColorFill.R, Geo[i].ColorFill.G, Geo[i].ColorFill.B);
+                    str = string.Format(CultureInfo.InvariantCulture, "<path opacity=\"{0:0.00}\" fill=\"#{1:X2}{2:X2}{3:X2}\" ", Geo[i].ColorFill.A / 255.0, Geo[i].ColorFill.R, Geo[i].ColorFill.G, Geo[i].ColorFill.B);
                     outputFile.WriteLine(str);
-                    str = string.Format("d=\"");
+                    str = string.Format(" d=\"");
                     numGeo = Geo[i].NumberOfElement;
                     int ptElement = Geo[i].PointOfElement;
                     for (int j = 0; j < numGeo; j++) {
@@ -619,7 +622,7 @@ namespace BRANENO.Lib.Outline
                         else {
                             numElement = NumberOfPoint - iElemet;
                         }
-                        str = string.Format("{0}M{1:0.00},{2:0.00}", str, (double)sizeX * Point[iElemet].x / BASE_OUTLINE, (double)sizeY * Point[iElemet].y / BASE_OUTLINE);
+                        str = string.Format(CultureInfo.InvariantCulture, "{0}M{1:0.00},{2:0.00}", str, (double)sizeX * Point[iElemet].x / BASE_OUTLINE, (double)sizeY * Point[iElemet].y / BASE_OUTLINE);
                         for (int k = 0; k < numElement - 1; k = k + 3) {
                             int i2 = (k + 1) % numElement;
                             int i3 = (k + 2) % numElement;
@@ -630,7 +633,7 @@ namespace BRANENO.Lib.Outline
                             double y3 = (double)sizeY * Point[iElemet + i3].y / BASE_OUTLINE;
                             double x4 = (double)sizeX * Point[iElemet + i4].x / BASE_OUTLINE;
                             double y4 = (double)sizeY * Point[iElemet + i4].y / BASE_OUTLINE;
-                            str = string.Format("{0}C{1:0.00},{2:0.00}{3:0.00},{4:0.00}{5:0.00},{6:0.00}", str, x2, y2, x3, y3, x4, y4);
+                            str = string.Format(CultureInfo.InvariantCulture, "{0}C{1:0.00},{2:0.00} {3:0.00},{4:0.00} {5:0.00},{6:0.00}", str, x2, y2, x3, y3, x4, y4);
                         }
                         str = string.Format("{0}z", str);
                     }
@@ -1299,6 +1302,7 @@ namespace BRANENO.Lib.Outline
                             }
                         }
                     }
+                    FinishGeo();
                 }
                 AdjustScale();
                 FinishGeo();
@@ -1312,6 +1316,8 @@ namespace BRANENO.Lib.Outline
             Array.Resize(ref Geo, NumberOfGeo + obj.NumberOfGeo);
             Array.Copy(obj.Geo, 0, Geo, NumberOfGeo, obj.NumberOfGeo);
             for (int i = 0; i < obj.NumberOfGeo; i++) {
+                Geo[NumberOfGeo + i] = new OutlineGeoSt();
+                Geo[NumberOfGeo + i].Copy(obj.Geo[i]);
                 Geo[NumberOfGeo + i].PointOfElement += NumberOfElement;
             }
             NumberOfGeo += obj.NumberOfGeo;
