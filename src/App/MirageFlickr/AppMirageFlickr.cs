@@ -270,7 +270,7 @@ namespace BRANENO.App.MirageFlickr
       try
       {
         BinaryFormatter bf = new BinaryFormatter();
-        FileStream fs = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write);
+        FileStream fs = new FileStream(path, FileMode.Create, FileAccess.Write);
 
         SettingMirage.IsPersonalMode = Flickr.IsPersonalMode;
         SettingMirage.OAuthInfo = Flickr.OAuthInfo;
@@ -300,9 +300,12 @@ namespace BRANENO.App.MirageFlickr
       try
       {
         BinaryFormatter bf = new BinaryFormatter();
-        FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
-        object obj = bf.Deserialize(fs);
-        fs.Close();
+        object obj;
+        using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
+        {
+          obj = bf.Deserialize(fs);
+          fs.Close();
+        }
         // A successful read replaces SettingMirage wholesale; on failure the current object stays
         // in use, which is the defaults on a first load.
         if (obj != null)
