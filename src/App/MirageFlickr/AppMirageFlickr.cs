@@ -455,16 +455,21 @@ namespace BRANENO.App.MirageFlickr
     {
       try
       {
-        if (IsWorking)
+        // Two tasks started together must not both pass the check, so it is made with the set
+        // under the lock.
+        lock (this)
         {
-          return;
-        }
-        if (Flickr.IsMineWorking)
-        {
-          return;
-        }
+          if (IsWorking)
+          {
+            return;
+          }
+          if (Flickr.IsMineWorking)
+          {
+            return;
+          }
 
-        IsWorking = true;
+          IsWorking = true;
+        }
         IsFinishPaint = false;
         IsCancel = false;
 
