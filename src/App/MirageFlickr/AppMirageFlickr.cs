@@ -511,32 +511,36 @@ namespace BRANENO.App.MirageFlickr
               return;
             }
 
-            // When History is full, the oldest entry at 0 is dropped by shifting each later entry
-            // down one place; with capacity 5, entries 1 to 4 move to 0 to 3 and the new result
-            // lands at 4.
-            if (NumberOfHistory >= NumberOfHistoryMax)
+            // Updated under the lock GetData reads with, so it never returns a half-shifted entry.
+            lock (this)
             {
-              History[0].IndexPainter = 0;
-              History[0].DataMotif = null;
-              History[0].LayerMotif = null;
-              History[0].LayerPaint = null;
-              for (int i = 0; i < (NumberOfHistory - 1); i++)
+              // When History is full, the oldest entry at 0 is dropped by shifting each later entry
+              // down one place; with capacity 5, entries 1 to 4 move to 0 to 3 and the new result
+              // lands at 4.
+              if (NumberOfHistory >= NumberOfHistoryMax)
               {
-                History[i].IndexPainter = History[i + 1].IndexPainter;
-                History[i].DataMotif = History[i + 1].DataMotif;
-                History[i].LayerMotif = History[i + 1].LayerMotif;
-                History[i].LayerPaint = History[i + 1].LayerPaint;
+                History[0].IndexPainter = 0;
+                History[0].DataMotif = null;
+                History[0].LayerMotif = null;
+                History[0].LayerPaint = null;
+                for (int i = 0; i < (NumberOfHistory - 1); i++)
+                {
+                  History[i].IndexPainter = History[i + 1].IndexPainter;
+                  History[i].DataMotif = History[i + 1].DataMotif;
+                  History[i].LayerMotif = History[i + 1].LayerMotif;
+                  History[i].LayerPaint = History[i + 1].LayerPaint;
+                }
               }
-            }
-            else
-            {
-              NumberOfHistory++;
-            }
+              else
+              {
+                NumberOfHistory++;
+              }
 
-            History[NumberOfHistory - 1].IndexPainter = NewData.IndexPainter;
-            History[NumberOfHistory - 1].DataMotif = NewData.DataMotif;
-            History[NumberOfHistory - 1].LayerMotif = NewData.LayerMotif;
-            History[NumberOfHistory - 1].LayerPaint = NewData.LayerPaint;
+              History[NumberOfHistory - 1].IndexPainter = NewData.IndexPainter;
+              History[NumberOfHistory - 1].DataMotif = NewData.DataMotif;
+              History[NumberOfHistory - 1].LayerMotif = NewData.LayerMotif;
+              History[NumberOfHistory - 1].LayerPaint = NewData.LayerPaint;
+            }
 
             // Set only on full success; IsWorking is cleared after the catch, so it also resets
             // after an exception.
