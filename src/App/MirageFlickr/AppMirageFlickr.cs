@@ -623,10 +623,12 @@ namespace BRANENO.App.MirageFlickr
         bool done = false;
         if (NewData.DataMotif != null && NewData.DataMotif.ImageUrl!=null && NewData.DataMotif.ImageUrl.Length > 0)
         {
-          Stream st = Client.OpenRead(NewData.DataMotif.ImageUrl);
-          Bitmap bmp = new Bitmap(st);
-          st.Close();
-          st.Dispose();
+          Bitmap bmp;
+          using (Stream st = Client.OpenRead(NewData.DataMotif.ImageUrl))
+          {
+            bmp = new Bitmap(st);
+            st.Close();
+          }
 
           if (bmp.Width >= 100 && bmp.Height >= 100) 
           {
@@ -636,6 +638,7 @@ namespace BRANENO.App.MirageFlickr
 
             done = CheckValidImage(NewData.LayerMotif);
           }
+          bmp.Dispose();
           bmp = null;
         }
         return done;
