@@ -814,7 +814,7 @@ namespace BRANENO.App.MirageFlickr
     /// <summary>
     /// Each of the first 17 painters gets a weight of its flag times its built-in weight; with the
     /// default flags of 1 the total is 88. When isRequireSelect is set and the total is not
-    /// positive, the built-in weights are reset to 1 and the weights recomputed.
+    /// positive, every painter's flag is set back to 1 and the weights recomputed.
     /// </summary>
     public void SetupAppearPainter(bool isRequireSelect)
     {
@@ -830,7 +830,7 @@ namespace BRANENO.App.MirageFlickr
         {
           for (int i = 0; i < 17; i++)
           {
-            ApparProbPainter[i] = 1;
+            SettingMirage.AppearPainter[i] = 1;
             AppearPainter[i] = SettingMirage.AppearPainter[i] * ApparProbPainter[i];
             AppearPainterTotal += AppearPainter[i];
           }
