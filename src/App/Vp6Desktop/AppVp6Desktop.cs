@@ -157,7 +157,7 @@ namespace BRANENO.App.Vp6Desktop
                 CoreRectangle.SetRect( ref SettingApp.WindowPainting, WindowPainting );
 
                 BinaryFormatter bf = new BinaryFormatter();
-                FileStream fs = new FileStream(path,FileMode.OpenOrCreate,FileAccess.Write);
+                FileStream fs = new FileStream(path,FileMode.Create,FileAccess.Write);
                 bf.Serialize(fs,SettingApp);
                 fs.Close();
             }
@@ -179,9 +179,12 @@ namespace BRANENO.App.Vp6Desktop
                 {
                     BinaryFormatter bf = new BinaryFormatter();
                     bf.Binder = new SettingBinder();
-                    FileStream fs = new FileStream(path,FileMode.Open,FileAccess.Read);
-                    Vp6DesktopSetting setting = (Vp6DesktopSetting)bf.Deserialize(fs);
-                    fs.Close();
+                    Vp6DesktopSetting setting;
+                    using(FileStream fs = new FileStream(path,FileMode.Open,FileAccess.Read))
+                    {
+                        setting = (Vp6DesktopSetting)bf.Deserialize(fs);
+                        fs.Close();
+                    }
                     if(setting != null)
                     {
                         if(setting.VersionSetting == VersionSetting)
