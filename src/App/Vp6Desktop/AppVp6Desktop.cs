@@ -302,6 +302,7 @@ namespace BRANENO.App.Vp6Desktop
                     layer.Set(255,2);
                     CoreBitmapLayerDT.InputWithAlpha(layer,bitmap);
                     Manager.SetupPictBase(i,layer);
+                    bitmap.Dispose();
                 }
             }
 
@@ -317,6 +318,7 @@ namespace BRANENO.App.Vp6Desktop
                     layer.Setup(bitmap.Width,bitmap.Height,3);
                     CoreBitmapLayerDT.Input(layer,bitmap);
                     Manager.SetupPictClass(i,layer);
+                    bitmap.Dispose();
                 }
             }
 
@@ -332,6 +334,7 @@ namespace BRANENO.App.Vp6Desktop
                     layer.Setup(bitmap.Width,bitmap.Height,3);
                     CoreBitmapLayerDT.Input(layer,bitmap);
                     Manager.SetupPictSuffix(i,layer);
+                    bitmap.Dispose();
                 }
             }
 
@@ -347,6 +350,7 @@ namespace BRANENO.App.Vp6Desktop
                     layer.Setup(bitmap.Width,bitmap.Height,3);
                     CoreBitmapLayerDT.Input(layer,bitmap);
                     Manager.SetupPictAtr(i,layer);
+                    bitmap.Dispose();
                 }
             }
 
@@ -362,6 +366,7 @@ namespace BRANENO.App.Vp6Desktop
                     layer.Setup(bitmap.Width,bitmap.Height,3);
                     CoreBitmapLayerDT.Input(layer,bitmap);
                     Manager.SetupPictProperty(i,layer);
+                    bitmap.Dispose();
                 }
             }
         }
