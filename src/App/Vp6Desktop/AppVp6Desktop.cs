@@ -454,6 +454,7 @@ namespace BRANENO.App.Vp6Desktop
                 if(System.IO.File.Exists(titleName))
                 {
                     var image = new Bitmap(titleName);
+                    if(RackSign[indexRack] != null){ RackSign[indexRack].Dispose(); }
                     RackSign[indexRack] = new Bitmap(image);
                     image.Dispose();
                     image = null;
@@ -462,6 +463,7 @@ namespace BRANENO.App.Vp6Desktop
                 if(System.IO.File.Exists(infoName))
                 {
                     var image = new Bitmap(infoName);
+                    if(RackCard[indexRack] != null){ RackCard[indexRack].Dispose(); }
                     RackCard[indexRack] = new Bitmap(image);
                     image.Dispose();
                     image = null;
