@@ -274,7 +274,8 @@ namespace MirageFlickr
         {
             StopPolling();
             timerFlow.Stop();
-            MirageFlickr.SettingMirage.TimesExe++;
+            // A close put off by a running transition is counted once, at its first try.
+            if (!IsRequireClose) MirageFlickr.SettingMirage.TimesExe++;
             MirageFlickr.SettingMirage.BitmapMotif = this.BitmapMotif;
             MirageFlickr.SettingMirage.BitmapPaint = this.BitmapPaint;
             MirageFlickr.SettingMirage.DataMotif = this.MirageData.DataMotif;
