@@ -445,6 +445,10 @@ namespace MirageFlickr
 
                 labelTitle.Visible = false;
 
+                // Released once the picture boxes show their successors.
+                Bitmap bitmapPaintOld = BitmapPaint;
+                Bitmap bitmapMotifOld = BitmapMotif;
+
                 CoreBitmapLayer layer = MirageData.LayerPaint;
                 if (layer != null && layer.SizeX > 0 && layer.SizeY > 0)
                 {
@@ -523,6 +527,8 @@ namespace MirageFlickr
                 }
                 CoreBitmapControl.SetBitmap(pictureBoxPaint, BitmapPaint);
                 CoreBitmapControl.SetBitmap(pictureBoxMotif, BitmapMotif);
+                if (bitmapPaintOld != null && bitmapPaintOld != BitmapPaint) bitmapPaintOld.Dispose();
+                if (bitmapMotifOld != null && bitmapMotifOld != BitmapMotif) bitmapMotifOld.Dispose();
             }
             catch (Exception expt)
             {
@@ -639,6 +645,7 @@ namespace MirageFlickr
             {
                 if (layer.SizeX != BitmapPaint.Width || layer.SizeY != BitmapPaint.Height)
                 {
+                    BitmapPaint.Dispose();
                     BitmapPaint = new Bitmap(layer.SizeX, layer.SizeY);
                 }
                 CoreBitmapLayerDT.Output(layer, BitmapPaint, null, 0, 0, null, true);
