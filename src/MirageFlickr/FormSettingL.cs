@@ -182,7 +182,7 @@ namespace MirageFlickr
             // The user counts as signed in only when OAuthInfo exists and its Nsid is non-empty.
             // If OAuthInfo or Nsid is null, the lifted comparison is false and the user counts as
             // signed out.
-            bool loginOA = (this.Flickr.OAuthInfo?.Nsid.Length > 0);
+            bool loginOA = (this.Flickr.OAuthInfo?.Nsid?.Length > 0);
             this.buttonOA.Visible = !loginOA;
             this.labelOA.Visible = !loginOA;
             this.comboSafe.Enabled = loginOA;
