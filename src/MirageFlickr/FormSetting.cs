@@ -6,8 +6,8 @@
  * metadata is enumerated asynchronously. UpdateControls is the hub that every event calls: when
  * the album or collection tab is visible and its metadata is ready, it starts a background loop
  * that downloads each thumbnail and hands it to the UI thread through Invoke, so the ImageList and
- * ListView grow in the same index order. The IsDownload…Ready flags and an item-count check keep
- * lists that already match the metadata from being reloaded.
+ * ListView grow in the same order, each item keeping its metadata index. The IsDownload…Ready
+ * flags and an item-count check keep lists that already match the metadata from being reloaded.
  */
 using System;
 using System.Collections.Generic;
@@ -58,6 +58,11 @@ namespace MirageFlickr
         /// </summary>
         bool IsWorking = false;
         /// <summary>
+        /// The last thumbnail loop asked for. Each new loop is chained after it, so the loops, which
+        /// share Client, run one after another and none is skipped.
+        /// </summary>
+        Task TaskThumb = Task.CompletedTask;
+        /// <summary>
         /// Up and down arrow images for buttonVpList. They are loaded from embedded resources in
         /// FormSetting_Shown and swapped whenever the painter list opens or closes.
         /// </summary>
@@ -103,8 +108,8 @@ namespace MirageFlickr
         private System.Windows.Forms.ComboBox comboContent;
         private System.Windows.Forms.Label label5;
         /// <summary>
-        /// Item i is expected to correspond to Flickr.ListCollection[i]. buttonOK_Click turns
-        /// SelectedIndices straight into collection indices.
+        /// Each item keeps the index of its Flickr.ListCollection entry in Tag, since a failed
+        /// thumbnail leaves no item. buttonOK_Click turns selected items into collection indices.
         /// </summary>
         private System.Windows.Forms.ListView listViewCollection;
         private System.Windows.Forms.Button buttonOA;
@@ -136,8 +141,8 @@ namespace MirageFlickr
         private System.Windows.Forms.TabPage tabPage4;
         private System.Windows.Forms.TabPage tabPage5;
         /// <summary>
-        /// Item i is expected to correspond to Flickr.AlbumInfo[i]. buttonOK_Click maps
-        /// SelectedIndices to AlbumInfo[].PhotosetId.
+        /// Each item keeps the index of its Flickr.AlbumInfo entry in Tag. buttonOK_Click maps
+        /// selected items to AlbumInfo[].PhotosetId.
         /// </summary>
         private System.Windows.Forms.ListView listViewAlbum;
         private System.Windows.Forms.ImageList imageListAlbum;
@@ -221,7 +226,12 @@ namespace MirageFlickr
             }
 
             // Personal Site
-            Flickr.PersonalSite = FlickrPersonalSite.All;
+            switch (Flickr.PersonalSite)
+            {
+                case FlickrPersonalSite.Album      : tabSite.SelectedIndex = 1; break;
+                case FlickrPersonalSite.Collection : tabSite.SelectedIndex = 2; break;
+                default                            : tabSite.SelectedIndex = 0; break;
+            }
 
             // Time Frame
             switch (Mirage.SettingMirage.IntervalFrame)
@@ -432,11 +442,10 @@ namespace MirageFlickr
                 {
                     case 1  : // Album
                         Flickr.PersonalSite = FlickrPersonalSite.Album;
-                        // Each selected list position is used as an AlbumInfo index, which assumes
-                        // item i was built from AlbumInfo[i].
+                        // Each selected item gives the AlbumInfo index it was built from.
                         for (int i = 0; i < listViewAlbum.SelectedIndices.Count; i++)
                         {
-                            int selIndex = listViewAlbum.SelectedIndices[i];
+                            int selIndex = (int)listViewAlbum.Items[listViewAlbum.SelectedIndices[i]].Tag;
                             Flickr.ListMineAlbums.Add(Flickr.AlbumInfo[selIndex].PhotosetId);
                         }
                         // A null AlbumID means the albums to show come from ListMineAlbums rather
@@ -459,7 +468,7 @@ namespace MirageFlickr
                         // Add Album
                         for (int i = 0; i < listViewCollection.SelectedIndices.Count; i++)
                         {
-                            int selIndex = listViewCollection.SelectedIndices[i];
+                            int selIndex = (int)listViewCollection.Items[listViewCollection.SelectedIndices[i]].Tag;
                             // Every album ID of each selected collection is added. Selected is set
                             // inside the inner loop, so a collection with no albums is never
                             // marked. For example, picking collections with 3 and 0 albums yields
@@ -590,7 +599,7 @@ namespace MirageFlickr
         private void buttonCancel_Click(object sender, EventArgs e)
         {
             // Nothing from the controls is written on Cancel. Changes already made directly on
-            // Flickr, such as the PersonalSite reset in Shown or a completed sign-in, remain.
+            // Flickr, such as a completed sign-in, remain.
             Close();
         }
 
@@ -677,19 +686,19 @@ namespace MirageFlickr
             // receives the last item.
             listViewAlbum.Clear();
             listViewAlbum.Cursor = Cursors.WaitCursor;
-            return Task.Run(() => DownloadThumbAlbum());
+            return TaskThumb = TaskThumb.ContinueWith(t => DownloadThumbAlbum(), TaskScheduler.Default);
         }
         private void DownloadThumbAlbum()
         {
-            // Returns immediately when another thumbnail loop, for either list, is still running.
+            // Returns immediately when another thumbnail loop, for either list, is still running;
+            // TaskThumb starts each loop only after the one before it ended.
             if (true == IsWorking) return;
             IsWorking = true;
 
             // Invoke is synchronous: the worker waits until the UI thread has added the image and
             // item. Only after that are the bitmap and thumbnail disposed.
             UpdateListViewAlbumDelegate UpdateDelegate = new UpdateListViewAlbumDelegate(this.UpdateListViewAlbum);
-            listViewAlbum.Clear();
-            imageListAlbum.Images.Clear();
+            this.Invoke((MethodInvoker)delegate { listViewAlbum.Clear(); imageListAlbum.Images.Clear(); });
             if (true == Flickr.IsAlbumInfoReady)
             {
                 // Album enumeration
@@ -756,7 +765,7 @@ namespace MirageFlickr
         {
             listViewCollection.Clear();
             listViewCollection.Cursor = Cursors.WaitCursor;
-            return Task.Run(() => DownloadThumbCollection());
+            return TaskThumb = TaskThumb.ContinueWith(t => DownloadThumbCollection(), TaskScheduler.Default);
         }
         private void DownloadThumbCollection()
         {
@@ -766,8 +775,7 @@ namespace MirageFlickr
             IsWorking = true;
 
             UpdateListViewCollectionDelegate UpdateDelegate = new UpdateListViewCollectionDelegate(this.UpdateListViewCollection);
-            listViewCollection.Clear();
-            imageListCollection.Images.Clear();
+            this.Invoke((MethodInvoker)delegate { listViewCollection.Clear(); imageListCollection.Images.Clear(); });
             if (true == Flickr.IsCollectionInfoReady)
             {
                 // Collection enumeration
@@ -815,13 +823,14 @@ namespace MirageFlickr
         /// </summary>
         private void UpdateListViewCollection(int total, int index, Image thumbnail, string title, bool isSelected)
         {
-            // Runs on the UI thread through Invoke. The image is appended and the new item uses
-            // index as its image index, so the item and image lists advance together.
+            // Runs on the UI thread through Invoke. The image is appended and the new item shows it,
+            // keeping index, its place in the metadata, in Tag.
             imageListCollection.Images.Add(thumbnail);
-            listViewCollection.Items.Add(title, index);
+            ListViewItem item = listViewCollection.Items.Add(title, imageListCollection.Images.Count - 1);
+            item.Tag = index;
             if (isSelected)
             {
-                listViewCollection.Items[index].Selected = true;
+                item.Selected = true;
             }
 
             // Only the item whose index is the last one (total - 1) focuses the list and switches
@@ -840,10 +849,11 @@ namespace MirageFlickr
         {
             // Same behaviour as the collection version, for the album list and imageListAlbum.
             imageListAlbum.Images.Add(thumbnail);
-            listViewAlbum.Items.Add(title, index);
+            ListViewItem item = listViewAlbum.Items.Add(title, imageListAlbum.Images.Count - 1);
+            item.Tag = index;
             if (isSelected)
             {
-                listViewAlbum.Items[index].Selected = true;
+                item.Selected = true;
             }
 
             if (index >= (total-1))

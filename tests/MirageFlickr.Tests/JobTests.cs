@@ -465,5 +465,78 @@ namespace MirageFlickr.Tests
             Assert.Equal(new[] { "10@N01", form.MirageFlickr.SettingMirage.UploadAlbumTitle, photo[0] }, new[] { album[1], album[2], album[4] });
             Close(form);
         }
+
+        // Behind the registration check as in J12: Ann is signed in in code, IsRegistered is left
+        // alone and personal mode off (the dialog opens on its public page, no FormRegist); her last
+        // personal choice was an album. The first album's photo is missing and four are large, so a
+        // thumbnail pass takes a while; passes asked for while one runs (the album list again, the
+        // collection list) follow it. Every item shows its own thumbnail, the saved album is
+        // selected, and Cancel keeps the choice.
+        [Fact]
+        public void J12_SettingsListAlbumsAndCollectionsAndCancelKeepsTheAlbumChoice()
+        {
+            File.WriteAllText(Path.Combine(Folder, "accounts.tsv"), "10@N01\tAnn\tann-token\tann-secret\n");
+            using (Bitmap bitmap = new Bitmap(2400, 1800))
+            using (Graphics g = Graphics.FromImage(bitmap))
+            {
+                g.FillRectangle(new LinearGradientBrush(new Rectangle(0, 0, 2400, 1800), Color.Navy, Color.Orange, 45f), 0, 0, 2400, 1800);
+                bitmap.Save(Path.Combine(Folder, "wide.jpg"), ImageFormat.Jpeg);
+            }
+            File.AppendAllText(Path.Combine(Folder, "photos.tsv"),
+                "4\t10@N01\tAnn\tGone\t\t\t0\t2020-05-02\t0\t1\t1\t1\tgone.jpg\n" +
+                "5\t10@N01\tAnn\tWide\t\t\t0\t2020-05-03\t0\t1\t1\t1\twide.jpg\n");
+            File.WriteAllText(Path.Combine(Folder, "photosets.tsv"), "100\t10@N01\tGone\t\t4\n101\t10@N01\tSea\t\t1\n" +
+                string.Concat(Enumerable.Range(1, 4).Select(i => (101 + i) + "\t10@N01\tWide " + i + "\t\t5\n")));
+            File.WriteAllText(Path.Combine(Folder, "collections.tsv"), "c1\t10@N01\t\tShore\t101\nc2\t10@N01\t\tWoods\t102\n");
+            FormMirageFlickr form = Start();
+            Assert.True(Pump(() => Get<bool>(form, "IsReady")));
+            CoreFlickr flickr = form.MirageFlickr.Flickr;
+            flickr.OAuthInfo = new FlickrOAuthInfo { Token = "ann-token", Secret = "ann-secret", Nsid = "10@N01", Name = "Ann" };
+            flickr.SetupOAuth();
+            flickr.PersonalSite = FlickrPersonalSite.Album;
+            flickr.ListMineAlbums.Add("101");
+
+            string[] albums = null, selected = null, collections = null;
+            int[] images = null;
+            Cursor cursor = null;
+            OnDialogs(On<FormSetting>(f =>
+            {
+                Pump(() => flickr.IsAlbumInfoReady && flickr.IsCollectionInfoReady, 30);
+                ListView albumList = Get<ListView>(f, "listViewAlbum"), collectionList = Get<ListView>(f, "listViewCollection");
+                MethodInfo album = typeof(FormSetting).GetMethod("DownloadThumbAlbumAsync", BindingFlags.Instance | BindingFlags.NonPublic);
+                MethodInfo collection = typeof(FormSetting).GetMethod("DownloadThumbCollectionAsync", BindingFlags.Instance | BindingFlags.NonPublic);
+                // the lists get their windows, as on the personal pages a registered user sees
+                _ = albumList.Handle;
+                _ = collectionList.Handle;
+                Control.CheckForIllegalCrossThreadCalls = true;
+                try
+                {
+                    album.Invoke(f, null);
+                    Pump(() => albumList.Items.Count > 0, 30);
+                    album.Invoke(f, null);
+                    collection.Invoke(f, null);
+                    Pump(() => collectionList.Items.Count == 2 && !Get<bool>(f, "IsWorking"), 60);
+                }
+                finally
+                {
+                    Control.CheckForIllegalCrossThreadCalls = false;
+                }
+                albums = albumList.Items.Cast<ListViewItem>().Select(item => item.Text).ToArray();
+                selected = albumList.Items.Cast<ListViewItem>().Where(item => item.Selected).Select(item => item.Text).ToArray();
+                images = albumList.Items.Cast<ListViewItem>().Select(item => item.ImageIndex).ToArray();
+                collections = collectionList.Items.Cast<ListViewItem>().Select(item => item.Text).ToArray();
+                cursor = collectionList.Cursor;
+                Get<Button>(f, "buttonCancel").PerformClick();
+            }));
+            Get<Button>(form, "buttonSetting").PerformClick();
+            Assert.Equal(new[] { "Sea (1)", "Wide 1 (1)", "Wide 2 (1)", "Wide 3 (1)", "Wide 4 (1)" }, albums);
+            Assert.Equal(new[] { "Sea (1)" }, selected);
+            Assert.Equal(new[] { 0, 1, 2, 3, 4 }, images);
+            Assert.Equal(new[] { "Shore (1)", "Woods (1)" }, collections);
+            Assert.Equal(Cursors.Hand, cursor);
+            Assert.Equal(FlickrPersonalSite.Album, flickr.PersonalSite);
+            Assert.Equal(new[] { "101" }, flickr.ListMineAlbums);
+            Close(form);
+        }
     }
 }
