@@ -270,7 +270,7 @@ namespace BRANENO.App.MirageFlickr
       try
       {
         BinaryFormatter bf = new BinaryFormatter();
-        FileStream fs = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write);
+        FileStream fs = new FileStream(path, FileMode.Create, FileAccess.Write);
 
         SettingMirage.IsPersonalMode = Flickr.IsPersonalMode;
         SettingMirage.OAuthInfo = Flickr.OAuthInfo;
@@ -300,9 +300,12 @@ namespace BRANENO.App.MirageFlickr
       try
       {
         BinaryFormatter bf = new BinaryFormatter();
-        FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
-        object obj = bf.Deserialize(fs);
-        fs.Close();
+        object obj;
+        using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
+        {
+          obj = bf.Deserialize(fs);
+          fs.Close();
+        }
         // A successful read replaces SettingMirage wholesale; on failure the current object stays
         // in use, which is the defaults on a first load.
         if (obj != null)
@@ -452,16 +455,21 @@ namespace BRANENO.App.MirageFlickr
     {
       try
       {
-        if (IsWorking)
+        // Two tasks started together must not both pass the check, so it is made with the set
+        // under the lock.
+        lock (this)
         {
-          return;
-        }
-        if (Flickr.IsMineWorking)
-        {
-          return;
-        }
+          if (IsWorking)
+          {
+            return;
+          }
+          if (Flickr.IsMineWorking)
+          {
+            return;
+          }
 
-        IsWorking = true;
+          IsWorking = true;
+        }
         IsFinishPaint = false;
         IsCancel = false;
 
@@ -503,32 +511,36 @@ namespace BRANENO.App.MirageFlickr
               return;
             }
 
-            // When History is full, the oldest entry at 0 is dropped by shifting each later entry
-            // down one place; with capacity 5, entries 1 to 4 move to 0 to 3 and the new result
-            // lands at 4.
-            if (NumberOfHistory >= NumberOfHistoryMax)
+            // Updated under the lock GetData reads with, so it never returns a half-shifted entry.
+            lock (this)
             {
-              History[0].IndexPainter = 0;
-              History[0].DataMotif = null;
-              History[0].LayerMotif = null;
-              History[0].LayerPaint = null;
-              for (int i = 0; i < (NumberOfHistory - 1); i++)
+              // When History is full, the oldest entry at 0 is dropped by shifting each later entry
+              // down one place; with capacity 5, entries 1 to 4 move to 0 to 3 and the new result
+              // lands at 4.
+              if (NumberOfHistory >= NumberOfHistoryMax)
               {
-                History[i].IndexPainter = History[i + 1].IndexPainter;
-                History[i].DataMotif = History[i + 1].DataMotif;
-                History[i].LayerMotif = History[i + 1].LayerMotif;
-                History[i].LayerPaint = History[i + 1].LayerPaint;
+                History[0].IndexPainter = 0;
+                History[0].DataMotif = null;
+                History[0].LayerMotif = null;
+                History[0].LayerPaint = null;
+                for (int i = 0; i < (NumberOfHistory - 1); i++)
+                {
+                  History[i].IndexPainter = History[i + 1].IndexPainter;
+                  History[i].DataMotif = History[i + 1].DataMotif;
+                  History[i].LayerMotif = History[i + 1].LayerMotif;
+                  History[i].LayerPaint = History[i + 1].LayerPaint;
+                }
               }
-            }
-            else
-            {
-              NumberOfHistory++;
-            }
+              else
+              {
+                NumberOfHistory++;
+              }
 
-            History[NumberOfHistory - 1].IndexPainter = NewData.IndexPainter;
-            History[NumberOfHistory - 1].DataMotif = NewData.DataMotif;
-            History[NumberOfHistory - 1].LayerMotif = NewData.LayerMotif;
-            History[NumberOfHistory - 1].LayerPaint = NewData.LayerPaint;
+              History[NumberOfHistory - 1].IndexPainter = NewData.IndexPainter;
+              History[NumberOfHistory - 1].DataMotif = NewData.DataMotif;
+              History[NumberOfHistory - 1].LayerMotif = NewData.LayerMotif;
+              History[NumberOfHistory - 1].LayerPaint = NewData.LayerPaint;
+            }
 
             // Set only on full success; IsWorking is cleared after the catch, so it also resets
             // after an exception.
@@ -611,10 +623,12 @@ namespace BRANENO.App.MirageFlickr
         bool done = false;
         if (NewData.DataMotif != null && NewData.DataMotif.ImageUrl!=null && NewData.DataMotif.ImageUrl.Length > 0)
         {
-          Stream st = Client.OpenRead(NewData.DataMotif.ImageUrl);
-          Bitmap bmp = new Bitmap(st);
-          st.Close();
-          st.Dispose();
+          Bitmap bmp;
+          using (Stream st = Client.OpenRead(NewData.DataMotif.ImageUrl))
+          {
+            bmp = new Bitmap(st);
+            st.Close();
+          }
 
           if (bmp.Width >= 100 && bmp.Height >= 100) 
           {
@@ -624,6 +638,7 @@ namespace BRANENO.App.MirageFlickr
 
             done = CheckValidImage(NewData.LayerMotif);
           }
+          bmp.Dispose();
           bmp = null;
         }
         return done;
@@ -799,7 +814,7 @@ namespace BRANENO.App.MirageFlickr
     /// <summary>
     /// Each of the first 17 painters gets a weight of its flag times its built-in weight; with the
     /// default flags of 1 the total is 88. When isRequireSelect is set and the total is not
-    /// positive, the built-in weights are reset to 1 and the weights recomputed.
+    /// positive, every painter's flag is set back to 1 and the weights recomputed.
     /// </summary>
     public void SetupAppearPainter(bool isRequireSelect)
     {
@@ -815,7 +830,7 @@ namespace BRANENO.App.MirageFlickr
         {
           for (int i = 0; i < 17; i++)
           {
-            ApparProbPainter[i] = 1;
+            SettingMirage.AppearPainter[i] = 1;
             AppearPainter[i] = SettingMirage.AppearPainter[i] * ApparProbPainter[i];
             AppearPainterTotal += AppearPainter[i];
           }

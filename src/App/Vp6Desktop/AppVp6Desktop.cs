@@ -157,7 +157,7 @@ namespace BRANENO.App.Vp6Desktop
                 CoreRectangle.SetRect( ref SettingApp.WindowPainting, WindowPainting );
 
                 BinaryFormatter bf = new BinaryFormatter();
-                FileStream fs = new FileStream(path,FileMode.OpenOrCreate,FileAccess.Write);
+                FileStream fs = new FileStream(path,FileMode.Create,FileAccess.Write);
                 bf.Serialize(fs,SettingApp);
                 fs.Close();
             }
@@ -179,9 +179,12 @@ namespace BRANENO.App.Vp6Desktop
                 {
                     BinaryFormatter bf = new BinaryFormatter();
                     bf.Binder = new SettingBinder();
-                    FileStream fs = new FileStream(path,FileMode.Open,FileAccess.Read);
-                    Vp6DesktopSetting setting = (Vp6DesktopSetting)bf.Deserialize(fs);
-                    fs.Close();
+                    Vp6DesktopSetting setting;
+                    using(FileStream fs = new FileStream(path,FileMode.Open,FileAccess.Read))
+                    {
+                        setting = (Vp6DesktopSetting)bf.Deserialize(fs);
+                        fs.Close();
+                    }
                     if(setting != null)
                     {
                         if(setting.VersionSetting == VersionSetting)
@@ -299,6 +302,7 @@ namespace BRANENO.App.Vp6Desktop
                     layer.Set(255,2);
                     CoreBitmapLayerDT.InputWithAlpha(layer,bitmap);
                     Manager.SetupPictBase(i,layer);
+                    bitmap.Dispose();
                 }
             }
 
@@ -314,6 +318,7 @@ namespace BRANENO.App.Vp6Desktop
                     layer.Setup(bitmap.Width,bitmap.Height,3);
                     CoreBitmapLayerDT.Input(layer,bitmap);
                     Manager.SetupPictClass(i,layer);
+                    bitmap.Dispose();
                 }
             }
 
@@ -329,6 +334,7 @@ namespace BRANENO.App.Vp6Desktop
                     layer.Setup(bitmap.Width,bitmap.Height,3);
                     CoreBitmapLayerDT.Input(layer,bitmap);
                     Manager.SetupPictSuffix(i,layer);
+                    bitmap.Dispose();
                 }
             }
 
@@ -344,6 +350,7 @@ namespace BRANENO.App.Vp6Desktop
                     layer.Setup(bitmap.Width,bitmap.Height,3);
                     CoreBitmapLayerDT.Input(layer,bitmap);
                     Manager.SetupPictAtr(i,layer);
+                    bitmap.Dispose();
                 }
             }
 
@@ -359,6 +366,7 @@ namespace BRANENO.App.Vp6Desktop
                     layer.Setup(bitmap.Width,bitmap.Height,3);
                     CoreBitmapLayerDT.Input(layer,bitmap);
                     Manager.SetupPictProperty(i,layer);
+                    bitmap.Dispose();
                 }
             }
         }
@@ -446,6 +454,7 @@ namespace BRANENO.App.Vp6Desktop
                 if(System.IO.File.Exists(titleName))
                 {
                     var image = new Bitmap(titleName);
+                    if(RackSign[indexRack] != null){ RackSign[indexRack].Dispose(); }
                     RackSign[indexRack] = new Bitmap(image);
                     image.Dispose();
                     image = null;
@@ -454,6 +463,7 @@ namespace BRANENO.App.Vp6Desktop
                 if(System.IO.File.Exists(infoName))
                 {
                     var image = new Bitmap(infoName);
+                    if(RackCard[indexRack] != null){ RackCard[indexRack].Dispose(); }
                     RackCard[indexRack] = new Bitmap(image);
                     image.Dispose();
                     image = null;
