@@ -424,12 +424,9 @@ namespace MirageFlickr.Tests
             Close(form);
         }
 
-        // Begins behind the registration check: no key is made and IsRegistered stays false. After
-        // Shown the program is put into the state that registration and sign-in leave: Ann's OAuth
-        // info from accounts.tsv, SetupOAuth, personal mode, and IsAuthed as the settings dialog sets
-        // it on closing. Bob's photo matches all but the owner.
-        [Fact]
-        public void J12_PersonalModePaintsTheAccountsOwnPhotosAndAClickUploadsThePainting()
+        // Ann's sign-in as registration and sign-in leave it, put in place in code after Shown:
+        // no key is made and IsRegistered stays as it is.
+        FormMirageFlickr StartSignedInAsAnn()
         {
             File.WriteAllText(Path.Combine(Folder, "accounts.tsv"), "10@N01\tAnn\tann-token\tann-secret\n");
             FormMirageFlickr form = Start();
@@ -437,6 +434,18 @@ namespace MirageFlickr.Tests
             CoreFlickr flickr = form.MirageFlickr.Flickr;
             flickr.OAuthInfo = new FlickrOAuthInfo { Token = "ann-token", Secret = "ann-secret", Nsid = "10@N01", Name = "Ann" };
             flickr.SetupOAuth();
+            return form;
+        }
+
+        // Begins behind the registration check: no key is made and IsRegistered stays false. After
+        // Shown the program is put into the state that registration and sign-in leave: Ann's OAuth
+        // info from accounts.tsv, SetupOAuth, personal mode, and IsAuthed as the settings dialog sets
+        // it on closing. Bob's photo matches all but the owner.
+        [Fact]
+        public void J12_PersonalModePaintsTheAccountsOwnPhotosAndAClickUploadsThePainting()
+        {
+            FormMirageFlickr form = StartSignedInAsAnn();
+            CoreFlickr flickr = form.MirageFlickr.Flickr;
             flickr.IsPersonalMode = true;
             typeof(FormMirageFlickr).GetField("IsAuthed", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, true);
             form.MirageFlickr.SettingMirage.IntervalFrame = 1;
@@ -475,7 +484,6 @@ namespace MirageFlickr.Tests
         [Fact]
         public void J12_SettingsListAlbumsAndCollectionsAndCancelKeepsTheAlbumChoice()
         {
-            File.WriteAllText(Path.Combine(Folder, "accounts.tsv"), "10@N01\tAnn\tann-token\tann-secret\n");
             using (Bitmap bitmap = new Bitmap(2400, 1800))
             using (Graphics g = Graphics.FromImage(bitmap))
             {
@@ -488,11 +496,8 @@ namespace MirageFlickr.Tests
             File.WriteAllText(Path.Combine(Folder, "photosets.tsv"), "100\t10@N01\tGone\t\t4\n101\t10@N01\tSea\t\t1\n" +
                 string.Concat(Enumerable.Range(1, 4).Select(i => (101 + i) + "\t10@N01\tWide " + i + "\t\t5\n")));
             File.WriteAllText(Path.Combine(Folder, "collections.tsv"), "c1\t10@N01\t\tShore\t101\nc2\t10@N01\t\tWoods\t102\n");
-            FormMirageFlickr form = Start();
-            Assert.True(Pump(() => Get<bool>(form, "IsReady")));
+            FormMirageFlickr form = StartSignedInAsAnn();
             CoreFlickr flickr = form.MirageFlickr.Flickr;
-            flickr.OAuthInfo = new FlickrOAuthInfo { Token = "ann-token", Secret = "ann-secret", Nsid = "10@N01", Name = "Ann" };
-            flickr.SetupOAuth();
             flickr.PersonalSite = FlickrPersonalSite.Album;
             flickr.ListMineAlbums.Add("101");
 
