@@ -289,6 +289,7 @@ namespace BRANENO.Lib.BitmapDT
                 fileStream.CopyTo(memoryStream);
                 fileStream.Close();
                 fileStream.Dispose();
+                memoryStream.Position = 0;
                 Bitmap bitmap = new Bitmap(memoryStream);
                 return bitmap;
             }
