@@ -336,7 +336,7 @@ namespace MirageFlickr
                 MirageFlickr.IsFinishPaint = false;
                 MirageFlickr.Flickr.IsSearchAvailble = true;
     
-                MirageFlickr.Randamize();
+                MirageFlickr.Randomize();
             }
             TimeOpen = DateTime.Now;
         }

@@ -587,7 +587,7 @@ namespace BRANENO.App.MirageFlickr
       return false;
     }
 
-    public void Randamize()
+    public void Randomize()
     {
       // Seeds from the low 32 bits of the current time; or-ing in 1 keeps the seed odd, so it is
       // never zero.
