@@ -149,7 +149,7 @@ namespace BRANENO.App.MirageFlickr
     public const string PrefixTag = "mirage";
     public const string MirageGroupID = "2866927@N22";
 
-    public const int NumberOfReguler = 17;
+    public const int NumberOfRegular = 17;
     public const int NumberOfPainter = 17;
     /// <summary>
     /// Built-in relative weights for the 17 painters; with every painter enabled they sum to 88, so
