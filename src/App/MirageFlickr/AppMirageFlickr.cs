@@ -155,7 +155,7 @@ namespace BRANENO.App.MirageFlickr
     /// Built-in relative weights for the 17 painters; with every painter enabled they sum to 88, so
     /// each of indices 13 to 15 is drawn with weight 10 out of 88.
     /// </summary>
-    int[] ApparProbPainter = { 5, 5, 2, 5, 5, 8, 5, 2, 2, 2, 2, 5, 5, 10, 10, 10, 5 };
+    int[] AppearProbPainter = { 5, 5, 2, 5, 5, 8, 5, 2, 2, 2, 2, 5, 5, 10, 10, 10, 5 };
 
     public string PathAppData;
     public FlickrMirageSetting SettingMirage;
@@ -823,7 +823,7 @@ namespace BRANENO.App.MirageFlickr
         AppearPainterTotal = 0;
         for (int i = 0; i < 17; i++)
         {
-          AppearPainter[i] = SettingMirage.AppearPainter[i] * ApparProbPainter[i];
+          AppearPainter[i] = SettingMirage.AppearPainter[i] * AppearProbPainter[i];
           AppearPainterTotal += AppearPainter[i];
         }
         if (isRequireSelect && (AppearPainterTotal <= 0))
@@ -831,7 +831,7 @@ namespace BRANENO.App.MirageFlickr
           for (int i = 0; i < 17; i++)
           {
             SettingMirage.AppearPainter[i] = 1;
-            AppearPainter[i] = SettingMirage.AppearPainter[i] * ApparProbPainter[i];
+            AppearPainter[i] = SettingMirage.AppearPainter[i] * AppearProbPainter[i];
             AppearPainterTotal += AppearPainter[i];
           }
         }
