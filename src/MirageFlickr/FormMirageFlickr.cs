@@ -155,8 +155,8 @@ namespace MirageFlickr
 
             VpBase vp = this.MirageFlickr.AppVp.Vp;
 
-            ImageArtist = new Image[17];
-            for (int i = 0; i < 17; i++)
+            ImageArtist = new Image[AppMirageFlickr.NumberOfPainter];
+            for (int i = 0; i < AppMirageFlickr.NumberOfPainter; i++)
             {
                 string name = vp.GetPainterName(i);
                 ImageArtist[i] = Image.FromStream(ass.GetManifestResourceStream(string.Format("MirageFlickr.Assets.{0}.png", name)));

@@ -279,7 +279,7 @@ namespace MirageFlickr
             listBoxPainter.Items.Clear();
             // Adds 17 painter names and checks each entry whose AppearPainter flag is nonzero. The
             // list position equals the flag index that buttonOK_Click writes back.
-            for (int i = 0; i < 17; i++)
+            for (int i = 0; i < AppMirageFlickr.NumberOfPainter; i++)
             {
                 listBoxPainter.Items.Add(Mirage.AppVp.Vp.GetPainterName(i), (Mirage.SettingMirage.AppearPainter[i] != 0) );
             }
@@ -577,7 +577,7 @@ namespace MirageFlickr
             Flickr.Resolution = (FlickrResolution)(comboReso.SelectedIndex);
 
             // Painter
-            for(int i=0; i<17; i++)
+            for(int i=0; i<AppMirageFlickr.NumberOfPainter; i++)
             {
                 // All 17 flags are cleared first, so an unchecked painter ends as 0. Then each
                 // checked index is set to 1.

@@ -169,7 +169,7 @@ namespace MirageFlickr
             this.listBoxPainter.Items.Clear();
             // The painter count of 17 is fixed here and in buttonOK_Click. Item i is painter
             // number i, and a nonzero AppearPainter entry shows as checked.
-            for (int i = 0; i < 17; i++)
+            for (int i = 0; i < AppMirageFlickr.NumberOfPainter; i++)
             {
                 this.listBoxPainter.Items.Add(Mirage.AppVp.Vp.GetPainterName(i), Mirage.SettingMirage.AppearPainter[i] != 0);
             }
@@ -298,7 +298,7 @@ namespace MirageFlickr
             // All 17 flags are cleared first so unchecked painters end as 0. Then each checked
             // index is set to 1, and that index equals the painter number added in the Shown
             // handler.
-            for (int i = 0; i < 17; i++)
+            for (int i = 0; i < AppMirageFlickr.NumberOfPainter; i++)
             {
                 this.Mirage.SettingMirage.AppearPainter[i] = 0;
             }

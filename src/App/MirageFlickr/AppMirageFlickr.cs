@@ -821,14 +821,14 @@ namespace BRANENO.App.MirageFlickr
       try
       {
         AppearPainterTotal = 0;
-        for (int i = 0; i < 17; i++)
+        for (int i = 0; i < NumberOfPainter; i++)
         {
           AppearPainter[i] = SettingMirage.AppearPainter[i] * AppearProbPainter[i];
           AppearPainterTotal += AppearPainter[i];
         }
         if (isRequireSelect && (AppearPainterTotal <= 0))
         {
-          for (int i = 0; i < 17; i++)
+          for (int i = 0; i < NumberOfPainter; i++)
           {
             SettingMirage.AppearPainter[i] = 1;
             AppearPainter[i] = SettingMirage.AppearPainter[i] * AppearProbPainter[i];
