@@ -310,8 +310,7 @@ namespace BRANENO.App.MirageFlickr
         // in use, which is the defaults on a first load.
         if (obj != null)
         {
-          FlickrMirageSetting setting = (FlickrMirageSetting)obj;
-          SettingMirage = setting;
+          SettingMirage = (FlickrMirageSetting)obj;
         }
       }
       catch (Exception e)
