@@ -57,7 +57,7 @@ namespace MirageFlickr
         private bool IsReady = false;
         private bool IsAuthed = false;
 
-        private bool IsPoling = false;
+        private bool IsPolling = false;
         private bool IsTransition = false;
         private bool IsUploaded = false;
 
@@ -328,9 +328,9 @@ namespace MirageFlickr
 
         private void StartPolling()
         {
-            if (!IsPoling)
+            if (!IsPolling)
             {
-                IsPoling = true;
+                IsPolling = true;
                 labelWait.Text = LocRM.GetString("MessageWait");
                 WaitRing.Start();
                 MirageFlickr.IsFinishPaint = false;
@@ -343,7 +343,7 @@ namespace MirageFlickr
 
         private void StopPolling()
         {
-            IsPoling = false;
+            IsPolling = false;
             if (MirageFlickr.SettingMirage.TimesExe > 0) WaitRing.Stop();
             MirageFlickr.Cancel();
             TimeOpen = DateTime.Now;
@@ -353,7 +353,7 @@ namespace MirageFlickr
         {
             try
             {
-                if (IsPoling)
+                if (IsPolling)
                 {
                     double time = (DateTime.Now - TimeOpen).TotalSeconds;
                     if (!IsTransition && time >= MirageFlickr.SettingMirage.IntervalFrame)

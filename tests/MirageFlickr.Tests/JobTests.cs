@@ -187,7 +187,7 @@ namespace MirageFlickr.Tests
             Assert.Equal(newest - 1, Get<int>(form, "PointOfHistory"));
             form.MirageFlickr.GetData(history, newest - 1);
             Assert.Same(history.DataMotif, Get<FlickrMirageData>(form, "MirageData").DataMotif);
-            Assert.False(Get<bool>(form, "IsPoling"));
+            Assert.False(Get<bool>(form, "IsPolling"));
 
             Get<Button>(form, "buttonNext").PerformClick();
             Assert.Equal(newest, Get<int>(form, "PointOfHistory"));
@@ -195,9 +195,9 @@ namespace MirageFlickr.Tests
             Assert.Same(history.DataMotif, Get<FlickrMirageData>(form, "MirageData").DataMotif);
             while (Get<int>(form, "PointOfHistory") < form.MirageFlickr.NumberOfHistory - 1)
                 Get<Button>(form, "buttonNext").PerformClick();
-            Assert.False(Get<bool>(form, "IsPoling"));
+            Assert.False(Get<bool>(form, "IsPolling"));
             Get<Button>(form, "buttonNext").PerformClick();
-            Assert.True(Get<bool>(form, "IsPoling"));
+            Assert.True(Get<bool>(form, "IsPolling"));
             Close(form);
         }
 
