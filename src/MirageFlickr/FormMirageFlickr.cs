@@ -51,7 +51,7 @@ namespace MirageFlickr
 
         private DateTime TimeOpen;
         private DateTime TimeKeyin;
-        private DateTime TimeMaximam;
+        private DateTime TimeMaximized;
         private DateTime TimeFullScreen;
 
         private bool IsReady = false;
@@ -258,7 +258,7 @@ namespace MirageFlickr
             timerFlow.Start();
 
             TimeKeyin = DateTime.Now;
-            TimeMaximam = DateTime.Now;
+            TimeMaximized = DateTime.Now;
 
             UpdateSetting();
 
@@ -409,7 +409,7 @@ namespace MirageFlickr
                     {
                         if (FormWindowState.Maximized == this.WindowState && MirageFlickr.SettingMirage.IntervalFull > 0)
                         {
-                            if ((DateTime.Now - TimeMaximam).TotalSeconds > MirageFlickr.SettingMirage.IntervalFull)
+                            if ((DateTime.Now - TimeMaximized).TotalSeconds > MirageFlickr.SettingMirage.IntervalFull)
                             {
                                 MakeFullScreen(true);
                             }
@@ -1012,7 +1012,7 @@ namespace MirageFlickr
             {
                 this.FormBorderStyle = FormBorderStyle.None;
                 this.WindowState = FormWindowState.Maximized;
-                TimeMaximam = DateTime.Now;
+                TimeMaximized = DateTime.Now;
                 UpdateSetting();
             }
         }
@@ -1159,7 +1159,7 @@ namespace MirageFlickr
             }
             if (isFull)
                 PointLastMouse = Control.MousePosition;
-            TimeMaximam = DateTime.Now;
+            TimeMaximized = DateTime.Now;
         }
 
         private void FormMirageFlickr_KeyDown(object sender, KeyEventArgs e)
@@ -1204,7 +1204,7 @@ namespace MirageFlickr
                                     || (Math.Abs(Control.MousePosition.Y - PointLastMouse.Y) > 20)))
                     {
                         PointLastMouse = Control.MousePosition;
-                        TimeMaximam = DateTime.Now;
+                        TimeMaximized = DateTime.Now;
                     }
                 }
             }
