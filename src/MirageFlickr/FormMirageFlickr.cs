@@ -303,14 +303,14 @@ namespace MirageFlickr
         private void UpdateSetting()
         {
             string tipBrowse = this.LocRM.GetString("TipBrowse");
-            string tipUplaod = this.LocRM.GetString("TipUplaod");
+            string tipUpload = this.LocRM.GetString("TipUplaod");
 
             if (FormWindowState.Normal == this.WindowState)
             {
                 if (MirageFlickr.Flickr.IsPersonalMode)
                 {
-                    toolTipMain.SetToolTip(pictureBoxPaint, tipUplaod);
-                    toolTipMain.SetToolTip(labelTitle, tipUplaod);
+                    toolTipMain.SetToolTip(pictureBoxPaint, tipUpload);
+                    toolTipMain.SetToolTip(labelTitle, tipUpload);
                 }
                 else
                 {
