@@ -760,7 +760,7 @@ namespace MirageFlickr
                 pictureBoxPaint.Bounds = new Rectangle(x, y, w, h);
 
                 width = w - this.labelClock.Width * 2;
-                x = labelClock.Width; ;
+                x = labelClock.Width;
                 labelTitle.Bounds = new Rectangle(x, y, width, h);
 
                 width = pictureProgRing.Width;
