@@ -121,7 +121,7 @@ namespace MirageFlickr
 
             LocRM = new ResourceManager("MirageFlickr.ResourceBraneno", Assembly.GetExecutingAssembly());
 
-            MirageFlickr = new AppMirageFlickr("YOUR_FLICKR_API_KEY", "YOUR_FLICKR_API_SECRET", 5);
+            MirageFlickr = new AppMirageFlickr(AppMirageFlickr.ApiKey, AppMirageFlickr.ApiSecret, 5);
             MirageData = new FlickrMirageData();
             LayerTransition = new CoreBitmapLayer(10);
 
