@@ -119,7 +119,7 @@ namespace MirageFlickr
             //
             InitializeComponent();
 
-            LocRM = new ResourceManager("MirageFlickr.ResourceBraneno", Assembly.GetExecutingAssembly());
+            LocRM = new ResourceManager(AppMirageFlickr.ResName, Assembly.GetExecutingAssembly());
 
             MirageFlickr = new AppMirageFlickr(AppMirageFlickr.ApiKey, AppMirageFlickr.ApiSecret, 5);
             MirageData = new FlickrMirageData();

@@ -36,7 +36,7 @@ namespace MirageFlickr
         /// MessageRegistOk and the Url entries. They come from the named resource set in the
         /// assembly that contains FormMirageFlickr.
         /// </summary>
-        ResourceManager LocRM = new ResourceManager("MirageFlickr.ResourceBraneno", typeof(FormMirageFlickr).Assembly);
+        ResourceManager LocRM = new ResourceManager(AppMirageFlickr.ResName, typeof(FormMirageFlickr).Assembly);
         /// <summary>
         /// Shared application object that owns SettingMirage, AppVp and NumberOfHistory. The dialog
         /// writes into it directly rather than into a copy.

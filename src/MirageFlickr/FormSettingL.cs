@@ -37,7 +37,7 @@ namespace MirageFlickr
         /// <summary>
         /// Looks up the localized strings OAuthNG, UrlHelp and UrlCommons.
         /// </summary>
-        private ResourceManager LocRM = new ResourceManager("MirageFlickr.ResourceBraneno", typeof(FormMirageFlickr).Assembly);
+        private ResourceManager LocRM = new ResourceManager(AppMirageFlickr.ResName, typeof(FormMirageFlickr).Assembly);
         /// <summary>
         /// Arrow images for buttonVpList: U while the painter list is open, D while it is closed.
         /// They are loaded in the Shown handler, so they stay null until the form is first shown.

@@ -25,7 +25,7 @@ namespace MirageFlickr
         private CoreFlickr Flickr;
         private FlickrMirageData MirageData;
         private Bitmap BitmapPaint;
-        private ResourceManager LocRM = new ResourceManager("MirageFlickr.ResourceBraneno", typeof(FormMirageFlickr).Assembly);
+        private ResourceManager LocRM = new ResourceManager(AppMirageFlickr.ResName, typeof(FormMirageFlickr).Assembly);
 
         private bool IsWorking = false;
         private bool IsCancel = false;
