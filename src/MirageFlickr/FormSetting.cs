@@ -615,12 +615,12 @@ namespace MirageFlickr
             // step 4 when no access token came back.
             if (0 < Flickr.RequestUrl.Length )
             {
-                FormOA FormBorOA = new FormOA(Flickr);
+                FormOA formOA = new FormOA(Flickr);
                 // The sign-in page opens in FormOA's web view as a modal dialog. Afterwards the
                 // verifier is read back from Flickr.AccessVerifier.
-                FormBorOA.webViewOA.Navigate( Flickr.RequestUrl );
-                FormBorOA.ShowDialog(this);
-                FormBorOA.Dispose();
+                formOA.webViewOA.Navigate( Flickr.RequestUrl );
+                formOA.ShowDialog(this);
+                formOA.Dispose();
                 if ( (null != Flickr) && (null != Flickr.AccessVerifier) )
                 {
                     if (0 < Flickr.AccessVerifier.Length)
