@@ -103,32 +103,32 @@ namespace MirageFlickr
             // user later cancels.
             this.Flickr.PersonalSite = FlickrPersonalSite.All;
 
-            int num;
+            int index;
             // Stored frame intervals 5, 10, 15, 30 and 60 become indexes 0 to 4. Any other value,
             // for example 20, falls to index 0, so pressing OK would then save 5.
             int val = this.Mirage.SettingMirage.IntervalFrame;
             switch (val)
             {
                 case 5:
-                    num = 0;
+                    index = 0;
                     break;
                 case 10:
-                    num = 1;
+                    index = 1;
                     break;
                 case 15:
-                    num = 2;
+                    index = 2;
                     break;
                 case 30:
-                    num = 3;
+                    index = 3;
                     break;
                 case 60:
-                    num = 4;
+                    index = 4;
                     break;
                 default:
-                    num = 0;
+                    index = 0;
                     break;
             }
-            this.comboTime.SelectedIndex = num;
+            this.comboTime.SelectedIndex = index;
 
             // Uses the same table plus 0 at index 5, which is comboFull's extra sixth item. An
             // unknown value such as 45 also shows index 0.
@@ -136,28 +136,28 @@ namespace MirageFlickr
             switch (val)
             {
                 case 5:
-                    num = 0;
+                    index = 0;
                     break;
                 case 10:
-                    num = 1;
+                    index = 1;
                     break;
                 case 15:
-                    num = 2;
+                    index = 2;
                     break;
                 case 30:
-                    num = 3;
+                    index = 3;
                     break;
                 case 60:
-                    num = 4;
+                    index = 4;
                     break;
                 case 0:
-                    num = 5;
+                    index = 5;
                     break;
                 default:
-                    num = 0;
+                    index = 0;
                     break;
             }
-            this.comboFull.SelectedIndex = num;
+            this.comboFull.SelectedIndex = index;
 
             // SafetyLevel Safe, Moderate and Restricted are 1 to 3, so subtracting one gives
             // indexes 0 to 2. A value of 0 would give -1, which Math.Max raises to 0.
