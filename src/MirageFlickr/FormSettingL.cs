@@ -106,8 +106,8 @@ namespace MirageFlickr
             int index;
             // Stored frame intervals 5, 10, 15, 30 and 60 become indexes 0 to 4. Any other value,
             // for example 20, falls to index 0, so pressing OK would then save 5.
-            int val = this.Mirage.SettingMirage.IntervalFrame;
-            switch (val)
+            int interval = this.Mirage.SettingMirage.IntervalFrame;
+            switch (interval)
             {
                 case 5:
                     index = 0;
@@ -132,8 +132,8 @@ namespace MirageFlickr
 
             // Uses the same table plus 0 at index 5, which is comboFull's extra sixth item. An
             // unknown value such as 45 also shows index 0.
-            val = this.Mirage.SettingMirage.IntervalFull;
-            switch (val)
+            interval = this.Mirage.SettingMirage.IntervalFull;
+            switch (interval)
             {
                 case 5:
                     index = 0;
@@ -197,7 +197,7 @@ namespace MirageFlickr
             if (this.checkCommons.Checked) { this.Flickr.PublicSite = FlickrPublicSite.Commons; }
             else { this.Flickr.PublicSite = FlickrPublicSite.All; }
 
-            int val;
+            int interval;
 
             // Indexes 0 to 2 give Safe, Moderate and Restricted; any other index falls back to
             // Safe.
@@ -248,52 +248,52 @@ namespace MirageFlickr
             switch (this.comboTime.SelectedIndex)
             {
                 case 0:
-                    val = 5;
+                    interval = 5;
                     break;
                 case 1:
-                    val = 10;
+                    interval = 10;
                     break;
                 case 2:
-                    val = 15;
+                    interval = 15;
                     break;
                 case 3:
-                    val = 30;
+                    interval = 30;
                     break;
                 case 4:
-                    val = 60;
+                    interval = 60;
                     break;
                 default:
-                    val = 5;
+                    interval = 5;
                     break;
             }
-            this.Mirage.SettingMirage.IntervalFrame = val;
+            this.Mirage.SettingMirage.IntervalFrame = interval;
 
             // Index 5 stores 0, the only way this dialog sets IntervalFull to 0.
             switch (this.comboFull.SelectedIndex)
             {
                 case 0:
-                    val = 5;
+                    interval = 5;
                     break;
                 case 1:
-                    val = 10;
+                    interval = 10;
                     break;
                 case 2:
-                    val = 15;
+                    interval = 15;
                     break;
                 case 3:
-                    val = 30;
+                    interval = 30;
                     break;
                 case 4:
-                    val = 60;
+                    interval = 60;
                     break;
                 case 5:
-                    val = 0;
+                    interval = 0;
                     break;
                 default:
-                    val = 5;
+                    interval = 5;
                     break;
             }
-            this.Mirage.SettingMirage.IntervalFull = val;
+            this.Mirage.SettingMirage.IntervalFull = interval;
 
             // All 17 flags are cleared first so unchecked painters end as 0. Then each checked
             // index is set to 1, and that index equals the painter number added in the Shown
