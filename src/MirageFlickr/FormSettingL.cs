@@ -304,8 +304,8 @@ namespace MirageFlickr
             }
             for (int i = 0; i < this.listBoxPainter.CheckedIndices.Count; i++)
             {
-                int l = this.listBoxPainter.CheckedIndices[i];
-                this.Mirage.SettingMirage.AppearPainter[l] = 1;
+                int index = this.listBoxPainter.CheckedIndices[i];
+                this.Mirage.SettingMirage.AppearPainter[index] = 1;
             }
 
             // All values are stored before the dialog closes; no DialogResult is set here.
