@@ -21,18 +21,18 @@ namespace BRANENO.App.Vp6Desktop
 
         public int NumberOfRack;
         public int IndexRack;
-        public int[] RackIndexSlot = new int[32];
-        public int[] SlotIndexPainter = new int[32];
-        public SLOT_STATUS[] SlotStatus = new SLOT_STATUS[32];
-        public int[,] SlotRequest = new int[32, 8];
-        public bool[] SlotSignature = new bool[32];
-        public int[] ScoreRegisterd = new int[32];
-        public string[] ScoreTitle = new string[32];
-        public string[] ScoreDescription = new string[32];
-        public string[] ScoreAuthor = new string[32];
-        public string[] ScoreCopyright = new string[32];
-        public string[] ScoreUrl = new string[32];
-        public string[] ScoreBaseAgent = new string[32];
+        public int[] RackIndexSlot = new int[MaxSlot];
+        public int[] SlotIndexPainter = new int[MaxSlot];
+        public SLOT_STATUS[] SlotStatus = new SLOT_STATUS[MaxSlot];
+        public int[,] SlotRequest = new int[MaxSlot, 8];
+        public bool[] SlotSignature = new bool[MaxSlot];
+        public int[] ScoreRegisterd = new int[MaxSlot];
+        public string[] ScoreTitle = new string[MaxSlot];
+        public string[] ScoreDescription = new string[MaxSlot];
+        public string[] ScoreAuthor = new string[MaxSlot];
+        public string[] ScoreCopyright = new string[MaxSlot];
+        public string[] ScoreUrl = new string[MaxSlot];
+        public string[] ScoreBaseAgent = new string[MaxSlot];
         public string[] ScoreExtention;
         public string ScoreFolder;
 
@@ -65,7 +65,7 @@ namespace BRANENO.App.Vp6Desktop
         public Vp6DesktopSetting()
         {
             NumberOfRack = 16;
-            for (int i = 0; i < 32; ++i)
+            for (int i = 0; i < MaxSlot; ++i)
             {
                 SlotStatus[i] = SLOT_STATUS.Regular;
                 SlotRequest[i, 0] = 0;
