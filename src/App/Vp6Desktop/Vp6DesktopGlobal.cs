@@ -64,7 +64,7 @@ namespace BRANENO.App.Vp6Desktop
 
         public Vp6DesktopSetting()
         {
-            NumberOfRack = 16;
+            NumberOfRack = MaxPainter;
             for (int i = 0; i < MaxSlot; ++i)
             {
                 SlotStatus[i] = SLOT_STATUS.Regular;
@@ -81,15 +81,15 @@ namespace BRANENO.App.Vp6Desktop
                 ScoreBaseAgent[i] = "";
             }
             NumberOfFocusRect = 0;
-            FocusRect = new Rectangle[8];
-            FocusRotation = new int[8];
+            FocusRect = new Rectangle[MaxFocusRect];
+            FocusRotation = new int[MaxFocusRect];
             string path;
             string pathex;
             CoreFileDT.MakePath(out path, CoreFileDT.LocationType.AppDataRoot);
             CoreFileDT.MakePath(out pathex, CoreFileDT.LocationType.Assets);
             PathMotif = string.Format("{0}\\SampleMotif.jpg", path);
             IsViewMaterial = true;
-            IsDoneMessage = new bool[4];
+            IsDoneMessage = new bool[MaxDoneMessage];
 
 
         }
