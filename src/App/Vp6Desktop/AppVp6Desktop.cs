@@ -286,7 +286,6 @@ namespace BRANENO.App.Vp6Desktop
         //
         public void LoadScoreImage(string assets)
         {
-            Assembly myAssembly = Assembly.GetExecutingAssembly();
             // Score/ペインター名.png
             for(int i=0;i<AppVp6Desktop.MaxPainter;i++)
             {
@@ -431,7 +430,6 @@ namespace BRANENO.App.Vp6Desktop
         {
             try
             {
-                Assembly myAssembly = Assembly.GetExecutingAssembly();
                 int indexSlot = SettingApp.RackIndexSlot[indexRack];
                 int indexPainter = SettingApp.SlotIndexPainter[indexSlot];
 
