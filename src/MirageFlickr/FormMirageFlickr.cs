@@ -51,13 +51,13 @@ namespace MirageFlickr
 
         private DateTime TimeOpen;
         private DateTime TimeKeyin;
-        private DateTime TimeMaximam;
+        private DateTime TimeMaximized;
         private DateTime TimeFullScreen;
 
         private bool IsReady = false;
         private bool IsAuthed = false;
 
-        private bool IsPoling = false;
+        private bool IsPolling = false;
         private bool IsTransition = false;
         private bool IsUploaded = false;
 
@@ -119,9 +119,9 @@ namespace MirageFlickr
             //
             InitializeComponent();
 
-            LocRM = new ResourceManager("MirageFlickr.ResourceBraneno", Assembly.GetExecutingAssembly());
+            LocRM = new ResourceManager(AppMirageFlickr.ResName, Assembly.GetExecutingAssembly());
 
-            MirageFlickr = new AppMirageFlickr("YOUR_FLICKR_API_KEY", "YOUR_FLICKR_API_SECRET", 5);
+            MirageFlickr = new AppMirageFlickr(AppMirageFlickr.ApiKey, AppMirageFlickr.ApiSecret, 5);
             MirageData = new FlickrMirageData();
             LayerTransition = new CoreBitmapLayer(10);
 
@@ -155,8 +155,8 @@ namespace MirageFlickr
 
             VpBase vp = this.MirageFlickr.AppVp.Vp;
 
-            ImageArtist = new Image[17];
-            for (int i = 0; i < 17; i++)
+            ImageArtist = new Image[AppMirageFlickr.NumberOfPainter];
+            for (int i = 0; i < AppMirageFlickr.NumberOfPainter; i++)
             {
                 string name = vp.GetPainterName(i);
                 ImageArtist[i] = Image.FromStream(ass.GetManifestResourceStream(string.Format("MirageFlickr.Assets.{0}.png", name)));
@@ -258,7 +258,7 @@ namespace MirageFlickr
             timerFlow.Start();
 
             TimeKeyin = DateTime.Now;
-            TimeMaximam = DateTime.Now;
+            TimeMaximized = DateTime.Now;
 
             UpdateSetting();
 
@@ -303,14 +303,14 @@ namespace MirageFlickr
         private void UpdateSetting()
         {
             string tipBrowse = this.LocRM.GetString("TipBrowse");
-            string tipUplaod = this.LocRM.GetString("TipUplaod");
+            string tipUpload = this.LocRM.GetString("TipUplaod");
 
             if (FormWindowState.Normal == this.WindowState)
             {
                 if (MirageFlickr.Flickr.IsPersonalMode)
                 {
-                    toolTipMain.SetToolTip(pictureBoxPaint, tipUplaod);
-                    toolTipMain.SetToolTip(labelTitle, tipUplaod);
+                    toolTipMain.SetToolTip(pictureBoxPaint, tipUpload);
+                    toolTipMain.SetToolTip(labelTitle, tipUpload);
                 }
                 else
                 {
@@ -328,22 +328,22 @@ namespace MirageFlickr
 
         private void StartPolling()
         {
-            if (!IsPoling)
+            if (!IsPolling)
             {
-                IsPoling = true;
+                IsPolling = true;
                 labelWait.Text = LocRM.GetString("MessageWait");
                 WaitRing.Start();
                 MirageFlickr.IsFinishPaint = false;
                 MirageFlickr.Flickr.IsSearchAvailble = true;
     
-                MirageFlickr.Randamize();
+                MirageFlickr.Randomize();
             }
             TimeOpen = DateTime.Now;
         }
 
         private void StopPolling()
         {
-            IsPoling = false;
+            IsPolling = false;
             if (MirageFlickr.SettingMirage.TimesExe > 0) WaitRing.Stop();
             MirageFlickr.Cancel();
             TimeOpen = DateTime.Now;
@@ -353,7 +353,7 @@ namespace MirageFlickr
         {
             try
             {
-                if (IsPoling)
+                if (IsPolling)
                 {
                     double time = (DateTime.Now - TimeOpen).TotalSeconds;
                     if (!IsTransition && time >= MirageFlickr.SettingMirage.IntervalFrame)
@@ -409,7 +409,7 @@ namespace MirageFlickr
                     {
                         if (FormWindowState.Maximized == this.WindowState && MirageFlickr.SettingMirage.IntervalFull > 0)
                         {
-                            if ((DateTime.Now - TimeMaximam).TotalSeconds > MirageFlickr.SettingMirage.IntervalFull)
+                            if ((DateTime.Now - TimeMaximized).TotalSeconds > MirageFlickr.SettingMirage.IntervalFull)
                             {
                                 MakeFullScreen(true);
                             }
@@ -760,7 +760,7 @@ namespace MirageFlickr
                 pictureBoxPaint.Bounds = new Rectangle(x, y, w, h);
 
                 width = w - this.labelClock.Width * 2;
-                x = labelClock.Width; ;
+                x = labelClock.Width;
                 labelTitle.Bounds = new Rectangle(x, y, width, h);
 
                 width = pictureProgRing.Width;
@@ -1012,7 +1012,7 @@ namespace MirageFlickr
             {
                 this.FormBorderStyle = FormBorderStyle.None;
                 this.WindowState = FormWindowState.Maximized;
-                TimeMaximam = DateTime.Now;
+                TimeMaximized = DateTime.Now;
                 UpdateSetting();
             }
         }
@@ -1159,7 +1159,7 @@ namespace MirageFlickr
             }
             if (isFull)
                 PointLastMouse = Control.MousePosition;
-            TimeMaximam = DateTime.Now;
+            TimeMaximized = DateTime.Now;
         }
 
         private void FormMirageFlickr_KeyDown(object sender, KeyEventArgs e)
@@ -1204,7 +1204,7 @@ namespace MirageFlickr
                                     || (Math.Abs(Control.MousePosition.Y - PointLastMouse.Y) > 20)))
                     {
                         PointLastMouse = Control.MousePosition;
-                        TimeMaximam = DateTime.Now;
+                        TimeMaximized = DateTime.Now;
                     }
                 }
             }

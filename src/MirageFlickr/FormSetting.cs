@@ -36,7 +36,7 @@ namespace MirageFlickr
         /// MessageRegistOk and the Url entries. They come from the named resource set in the
         /// assembly that contains FormMirageFlickr.
         /// </summary>
-        ResourceManager LocRM = new ResourceManager("MirageFlickr.ResourceBraneno", typeof(FormMirageFlickr).Assembly);
+        ResourceManager LocRM = new ResourceManager(AppMirageFlickr.ResName, typeof(FormMirageFlickr).Assembly);
         /// <summary>
         /// Shared application object that owns SettingMirage, AppVp and NumberOfHistory. The dialog
         /// writes into it directly rather than into a copy.
@@ -279,7 +279,7 @@ namespace MirageFlickr
             listBoxPainter.Items.Clear();
             // Adds 17 painter names and checks each entry whose AppearPainter flag is nonzero. The
             // list position equals the flag index that buttonOK_Click writes back.
-            for (int i = 0; i < 17; i++)
+            for (int i = 0; i < AppMirageFlickr.NumberOfPainter; i++)
             {
                 listBoxPainter.Items.Add(Mirage.AppVp.Vp.GetPainterName(i), (Mirage.SettingMirage.AppearPainter[i] != 0) );
             }
@@ -577,7 +577,7 @@ namespace MirageFlickr
             Flickr.Resolution = (FlickrResolution)(comboReso.SelectedIndex);
 
             // Painter
-            for(int i=0; i<17; i++)
+            for(int i=0; i<AppMirageFlickr.NumberOfPainter; i++)
             {
                 // All 17 flags are cleared first, so an unchecked painter ends as 0. Then each
                 // checked index is set to 1.
@@ -615,12 +615,12 @@ namespace MirageFlickr
             // step 4 when no access token came back.
             if (0 < Flickr.RequestUrl.Length )
             {
-                FormOA FormBorOA = new FormOA(Flickr);
+                FormOA formOA = new FormOA(Flickr);
                 // The sign-in page opens in FormOA's web view as a modal dialog. Afterwards the
                 // verifier is read back from Flickr.AccessVerifier.
-                FormBorOA.webViewOA.Navigate( Flickr.RequestUrl );
-                FormBorOA.ShowDialog(this);
-                FormBorOA.Dispose();
+                formOA.webViewOA.Navigate( Flickr.RequestUrl );
+                formOA.ShowDialog(this);
+                formOA.Dispose();
                 if ( (null != Flickr) && (null != Flickr.AccessVerifier) )
                 {
                     if (0 < Flickr.AccessVerifier.Length)

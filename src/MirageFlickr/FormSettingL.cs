@@ -37,7 +37,7 @@ namespace MirageFlickr
         /// <summary>
         /// Looks up the localized strings OAuthNG, UrlHelp and UrlCommons.
         /// </summary>
-        private ResourceManager LocRM = new ResourceManager("MirageFlickr.ResourceBraneno", typeof(FormMirageFlickr).Assembly);
+        private ResourceManager LocRM = new ResourceManager(AppMirageFlickr.ResName, typeof(FormMirageFlickr).Assembly);
         /// <summary>
         /// Arrow images for buttonVpList: U while the painter list is open, D while it is closed.
         /// They are loaded in the Shown handler, so they stay null until the form is first shown.
@@ -103,61 +103,61 @@ namespace MirageFlickr
             // user later cancels.
             this.Flickr.PersonalSite = FlickrPersonalSite.All;
 
-            int num;
+            int index;
             // Stored frame intervals 5, 10, 15, 30 and 60 become indexes 0 to 4. Any other value,
             // for example 20, falls to index 0, so pressing OK would then save 5.
-            int val = this.Mirage.SettingMirage.IntervalFrame;
-            switch (val)
+            int interval = this.Mirage.SettingMirage.IntervalFrame;
+            switch (interval)
             {
                 case 5:
-                    num = 0;
+                    index = 0;
                     break;
                 case 10:
-                    num = 1;
+                    index = 1;
                     break;
                 case 15:
-                    num = 2;
+                    index = 2;
                     break;
                 case 30:
-                    num = 3;
+                    index = 3;
                     break;
                 case 60:
-                    num = 4;
+                    index = 4;
                     break;
                 default:
-                    num = 0;
+                    index = 0;
                     break;
             }
-            this.comboTime.SelectedIndex = num;
+            this.comboTime.SelectedIndex = index;
 
             // Uses the same table plus 0 at index 5, which is comboFull's extra sixth item. An
             // unknown value such as 45 also shows index 0.
-            val = this.Mirage.SettingMirage.IntervalFull;
-            switch (val)
+            interval = this.Mirage.SettingMirage.IntervalFull;
+            switch (interval)
             {
                 case 5:
-                    num = 0;
+                    index = 0;
                     break;
                 case 10:
-                    num = 1;
+                    index = 1;
                     break;
                 case 15:
-                    num = 2;
+                    index = 2;
                     break;
                 case 30:
-                    num = 3;
+                    index = 3;
                     break;
                 case 60:
-                    num = 4;
+                    index = 4;
                     break;
                 case 0:
-                    num = 5;
+                    index = 5;
                     break;
                 default:
-                    num = 0;
+                    index = 0;
                     break;
             }
-            this.comboFull.SelectedIndex = num;
+            this.comboFull.SelectedIndex = index;
 
             // SafetyLevel Safe, Moderate and Restricted are 1 to 3, so subtracting one gives
             // indexes 0 to 2. A value of 0 would give -1, which Math.Max raises to 0.
@@ -169,7 +169,7 @@ namespace MirageFlickr
             this.listBoxPainter.Items.Clear();
             // The painter count of 17 is fixed here and in buttonOK_Click. Item i is painter
             // number i, and a nonzero AppearPainter entry shows as checked.
-            for (int i = 0; i < 17; i++)
+            for (int i = 0; i < AppMirageFlickr.NumberOfPainter; i++)
             {
                 this.listBoxPainter.Items.Add(Mirage.AppVp.Vp.GetPainterName(i), Mirage.SettingMirage.AppearPainter[i] != 0);
             }
@@ -197,7 +197,7 @@ namespace MirageFlickr
             if (this.checkCommons.Checked) { this.Flickr.PublicSite = FlickrPublicSite.Commons; }
             else { this.Flickr.PublicSite = FlickrPublicSite.All; }
 
-            int val;
+            int interval;
 
             // Indexes 0 to 2 give Safe, Moderate and Restricted; any other index falls back to
             // Safe.
@@ -248,64 +248,64 @@ namespace MirageFlickr
             switch (this.comboTime.SelectedIndex)
             {
                 case 0:
-                    val = 5;
+                    interval = 5;
                     break;
                 case 1:
-                    val = 10;
+                    interval = 10;
                     break;
                 case 2:
-                    val = 15;
+                    interval = 15;
                     break;
                 case 3:
-                    val = 30;
+                    interval = 30;
                     break;
                 case 4:
-                    val = 60;
+                    interval = 60;
                     break;
                 default:
-                    val = 5;
+                    interval = 5;
                     break;
             }
-            this.Mirage.SettingMirage.IntervalFrame = val;
+            this.Mirage.SettingMirage.IntervalFrame = interval;
 
             // Index 5 stores 0, the only way this dialog sets IntervalFull to 0.
             switch (this.comboFull.SelectedIndex)
             {
                 case 0:
-                    val = 5;
+                    interval = 5;
                     break;
                 case 1:
-                    val = 10;
+                    interval = 10;
                     break;
                 case 2:
-                    val = 15;
+                    interval = 15;
                     break;
                 case 3:
-                    val = 30;
+                    interval = 30;
                     break;
                 case 4:
-                    val = 60;
+                    interval = 60;
                     break;
                 case 5:
-                    val = 0;
+                    interval = 0;
                     break;
                 default:
-                    val = 5;
+                    interval = 5;
                     break;
             }
-            this.Mirage.SettingMirage.IntervalFull = val;
+            this.Mirage.SettingMirage.IntervalFull = interval;
 
             // All 17 flags are cleared first so unchecked painters end as 0. Then each checked
             // index is set to 1, and that index equals the painter number added in the Shown
             // handler.
-            for (int i = 0; i < 17; i++)
+            for (int i = 0; i < AppMirageFlickr.NumberOfPainter; i++)
             {
                 this.Mirage.SettingMirage.AppearPainter[i] = 0;
             }
             for (int i = 0; i < this.listBoxPainter.CheckedIndices.Count; i++)
             {
-                int l = this.listBoxPainter.CheckedIndices[i];
-                this.Mirage.SettingMirage.AppearPainter[l] = 1;
+                int index = this.listBoxPainter.CheckedIndices[i];
+                this.Mirage.SettingMirage.AppearPainter[index] = 1;
             }
 
             // All values are stored before the dialog closes; no DialogResult is set here.

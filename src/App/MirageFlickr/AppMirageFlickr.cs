@@ -149,13 +149,13 @@ namespace BRANENO.App.MirageFlickr
     public const string PrefixTag = "mirage";
     public const string MirageGroupID = "2866927@N22";
 
-    public const int NumberOfReguler = 17;
+    public const int NumberOfRegular = 17;
     public const int NumberOfPainter = 17;
     /// <summary>
     /// Built-in relative weights for the 17 painters; with every painter enabled they sum to 88, so
     /// each of indices 13 to 15 is drawn with weight 10 out of 88.
     /// </summary>
-    int[] ApparProbPainter = { 5, 5, 2, 5, 5, 8, 5, 2, 2, 2, 2, 5, 5, 10, 10, 10, 5 };
+    int[] AppearProbPainter = { 5, 5, 2, 5, 5, 8, 5, 2, 2, 2, 2, 5, 5, 10, 10, 10, 5 };
 
     public string PathAppData;
     public FlickrMirageSetting SettingMirage;
@@ -310,8 +310,7 @@ namespace BRANENO.App.MirageFlickr
         // in use, which is the defaults on a first load.
         if (obj != null)
         {
-          FlickrMirageSetting setting = (FlickrMirageSetting)obj;
-          SettingMirage = setting;
+          SettingMirage = (FlickrMirageSetting)obj;
         }
       }
       catch (Exception e)
@@ -587,7 +586,7 @@ namespace BRANENO.App.MirageFlickr
       return false;
     }
 
-    public void Randamize()
+    public void Randomize()
     {
       // Seeds from the low 32 bits of the current time; or-ing in 1 keeps the seed odd, so it is
       // never zero.
@@ -821,17 +820,17 @@ namespace BRANENO.App.MirageFlickr
       try
       {
         AppearPainterTotal = 0;
-        for (int i = 0; i < 17; i++)
+        for (int i = 0; i < NumberOfPainter; i++)
         {
-          AppearPainter[i] = SettingMirage.AppearPainter[i] * ApparProbPainter[i];
+          AppearPainter[i] = SettingMirage.AppearPainter[i] * AppearProbPainter[i];
           AppearPainterTotal += AppearPainter[i];
         }
         if (isRequireSelect && (AppearPainterTotal <= 0))
         {
-          for (int i = 0; i < 17; i++)
+          for (int i = 0; i < NumberOfPainter; i++)
           {
             SettingMirage.AppearPainter[i] = 1;
-            AppearPainter[i] = SettingMirage.AppearPainter[i] * ApparProbPainter[i];
+            AppearPainter[i] = SettingMirage.AppearPainter[i] * AppearProbPainter[i];
             AppearPainterTotal += AppearPainter[i];
           }
         }
