@@ -2569,28 +2569,28 @@ namespace BRANENO.Lib.Bitmap {
                     byte* p = pDst + this.GetIndex(xDst1, y, 0);
 
                     dyy = (int)((256L * (hr - 1) * (y - yDst1)) / hd);
-                    dx = dyy % 256;
+                    dy = dyy % 256;
                     y1 = dyy / 256;
 
                     for (x = xDst1; x < xDst2; x++) {
                         dxx = (int)((256L * (wt - 1) * (x - xDst1)) / wd);
-                        dy = dxx % 256;
+                        dx = dxx % 256;
                         x1 = dxx / 256;
 
                         byte* q = pSrc + src.GetIndex(xSrc1 + x1, ySrc1 + y1, 0);
 
-                        pl = q[3] + ((q + src.SizeP)[3] - q[3]) * dy / 256;
-                        pl2 = (q + src.SizeL)[3] + ((q + src.SizeL + src.SizeP)[3] - (q + src.SizeL)[3]) * dy / 256;
-                        wgt = pl + (pl2 - pl) * dx / 256;
+                        pl = q[3] + ((q + src.SizeP)[3] - q[3]) * dx / 256;
+                        pl2 = (q + src.SizeL)[3] + ((q + src.SizeL + src.SizeP)[3] - (q + src.SizeL)[3]) * dx / 256;
+                        wgt = pl + (pl2 - pl) * dy / 256;
 
                         wgt = wgt * wight / 256;
                         if (wgt > 8) {
                             wgt += 1;
                             for (k = 0; k < 3; k++) {
-                                pl = q[k] + ((q + src.SizeP)[k] - q[k]) * dy / 256;
-                                pl2 = (q + src.SizeL)[k] + ((q + src.SizeL + src.SizeP)[k] - (q + src.SizeL)[k]) * dy / 256;
+                                pl = q[k] + ((q + src.SizeP)[k] - q[k]) * dx / 256;
+                                pl2 = (q + src.SizeL)[k] + ((q + src.SizeL + src.SizeP)[k] - (q + src.SizeL)[k]) * dx / 256;
 
-                                pl2 = pl + (pl2 - pl) * dx / 256;
+                                pl2 = pl + (pl2 - pl) * dy / 256;
 
                                 pl = p[k];
                                 p[k] = (byte)(pl + (pl2 - pl) * wgt / 256);
