@@ -2484,16 +2484,16 @@ namespace BRANENO.Lib.Bitmap {
                             byte* pdd;
                             pdd = pd + l;
 
-                            xnd0 = (int)(tblW0 * *(pdd - src.SizeP) + tblW1 * *(pdd +              0) + tblW2 * *(pdd +     src.SizeP) + tblW3 * *(pdd + 2 * src.SizeP)) / 256;
+                            xnd0 = (tblW0 * *(pdd - src.SizeP) + tblW1 * *(pdd +              0) + tblW2 * *(pdd +     src.SizeP) + tblW3 * *(pdd + 2 * src.SizeP)) / 256;
 
                             pdd += src.SizeL;
-                            xnd = (int)(tblW0 * *(pdd - src.SizeP) + tblW1 * *(pdd +              0) + tblW2 * *(pdd +     src.SizeP) + tblW3 * *(pdd + 2 * src.SizeP)) / 256;
+                            xnd = (tblW0 * *(pdd - src.SizeP) + tblW1 * *(pdd +              0) + tblW2 * *(pdd +     src.SizeP) + tblW3 * *(pdd + 2 * src.SizeP)) / 256;
 
                             pdd += src.SizeL;
-                            xnd1 = (int)(tblW0 * *(pdd - src.SizeP) + tblW1 * *(pdd +              0) + tblW2 * *(pdd +     src.SizeP) + tblW3 * *(pdd + 2 * src.SizeP)) / 256;
+                            xnd1 = (tblW0 * *(pdd - src.SizeP) + tblW1 * *(pdd +              0) + tblW2 * *(pdd +     src.SizeP) + tblW3 * *(pdd + 2 * src.SizeP)) / 256;
 
                             pdd += src.SizeL;
-                            xnd2 = (int)(tblW0 * *(pdd - src.SizeP) + tblW1 * *(pdd +              0) + tblW2 * *(pdd +     src.SizeP) + tblW3 * *(pdd + 2 * src.SizeP)) / 256;
+                            xnd2 = (tblW0 * *(pdd - src.SizeP) + tblW1 * *(pdd +              0) + tblW2 * *(pdd +     src.SizeP) + tblW3 * *(pdd + 2 * src.SizeP)) / 256;
 
                             p[l] = (byte)Math.Min(0xff, Math.Max(0, (tblH0 * xnd0 + tblH1 * xnd + tblH2 * xnd1 + tblH3 * xnd2) / 256));
                             if (tbl != null) {
