@@ -290,8 +290,7 @@ namespace BRANENO.Lib.BitmapDT
                 fileStream.Close();
                 fileStream.Dispose();
                 memoryStream.Position = 0;
-                Bitmap bitmap = new Bitmap(memoryStream);
-                return bitmap;
+                return new Bitmap(memoryStream);
             }
             catch (Exception ex)
             {
@@ -317,10 +316,10 @@ namespace BRANENO.Lib.BitmapDT
                 }
                 Bitmap bitmap = new Bitmap(sizeX, sizeY);
                 Output(layer, bitmap, null, numLayer, indexLayerSrc, areaSrc, isRvsY);
-                bool flag = SaveBitmap(filename, bitmap);
+                bool isSaved = SaveBitmap(filename, bitmap);
                 bitmap.Dispose();
                 bitmap = null;
-                return flag;
+                return isSaved;
             }
             catch (Exception ex)
             {
