@@ -84,7 +84,7 @@ namespace MirageFlickr.Tests
         }
 
         [Fact]
-        public void CopyAndApend_KeepFractalParametersAndLeaveTheSourceShapes()
+        public void CopyAndAppend_KeepFractalParametersAndLeaveTheSourceShapes()
         {
             CoreOutlineFunc src = Load("M0,0L100,0L100,100z");
             src.FractalP = 0.5;
@@ -95,7 +95,7 @@ namespace MirageFlickr.Tests
             Assert.Equal(1.5, copy.FractalD);
 
             CoreOutlineFunc dst = Load("M0,0L50,0L50,50z");
-            Invoke(dst, "Apend", src);
+            Invoke(dst, "Append", src);
             Assert.Equal(2, dst.NumberOfGeo);
             Assert.Equal(1, dst.Geo[1].PointOfElement);
             Assert.Equal(0, src.Geo[0].PointOfElement);

@@ -1311,7 +1311,7 @@ namespace BRANENO.Lib.Outline
         }
 
         // 文字データを追記
-        void Apend(CoreOutline obj)
+        void Append(CoreOutline obj)
         {
             Array.Resize(ref Geo, NumberOfGeo + obj.NumberOfGeo);
             Array.Copy(obj.Geo, 0, Geo, NumberOfGeo, obj.NumberOfGeo);
