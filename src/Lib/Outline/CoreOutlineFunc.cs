@@ -1355,10 +1355,10 @@ namespace BRANENO.Lib.Outline
             coy = -cx * sx * sinTh - cy * sy * cosTh + cy + sMy;
 
             for (int i = 0; i < obj.NumberOfPoint; i++) {
-                ty = c00 * obj.Point[i].x + c01 * obj.Point[i].y + cox;
-                tx = c10 * obj.Point[i].x + c11 * obj.Point[i].y + coy;
-                Point[NumberOfPoint + i].x = (int)ty;
-                Point[NumberOfPoint + i].y = (int)tx;
+                tx = c00 * obj.Point[i].x + c01 * obj.Point[i].y + cox;
+                ty = c10 * obj.Point[i].x + c11 * obj.Point[i].y + coy;
+                Point[NumberOfPoint + i].x = (int)tx;
+                Point[NumberOfPoint + i].y = (int)ty;
             }
             NumberOfPoint += obj.NumberOfPoint;
         }
