@@ -80,7 +80,7 @@ namespace BRANENO.Lib.Abstract
 
 		private const int BitDone = 0x80;
 
-		private CoreColorXYZ Color = new CoreColorXYZ(1);
+		private CoreColorXYZ Color = new CoreColorXYZ(CoreColorXYZ.Mode.RECT);
 
 		private CoreTable Table = new CoreTable();
 		private CoreConstPalette	ConstPalette = new CoreConstPalette();

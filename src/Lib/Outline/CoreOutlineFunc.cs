@@ -33,7 +33,7 @@ namespace BRANENO.Lib.Outline
             Modified = new CoreRect();
             Bound = new CoreRect();
 
-            Color = new CoreColor(1);
+            Color = new CoreColor(eCoreColorFlag.COLOR);
             Angle = new CoreAngle();
             PolygonControl = new CorePolygon();
             PointPolygon = new CorePointSt[16];

@@ -15,7 +15,7 @@ namespace BRANENO.Lib.Palette
 		/// <summary>
 		/// 色空間
 		/// </summary>
-		public Color.CoreColorXYZ Color = new Color.CoreColorXYZ( 1 );
+		public Color.CoreColorXYZ Color = new Color.CoreColorXYZ( Lib.Color.CoreColorXYZ.Mode.RECT );
 		/// <summary>
 		/// 赤
 		/// </summary>

@@ -61,7 +61,7 @@ namespace BRANENO.Lib.Palette
 		/// <summary>
 		/// 色空間
 		/// </summary>
-		private Color.CoreColorXYZ Color = new Color.CoreColorXYZ( 1 );
+		private Color.CoreColorXYZ Color = new Color.CoreColorXYZ( Lib.Color.CoreColorXYZ.Mode.RECT );
 		/// <summary>
 		/// クラスター
 		/// </summary>
