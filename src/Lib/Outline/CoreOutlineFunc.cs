@@ -171,8 +171,7 @@ namespace BRANENO.Lib.Outline
                         }
                         if (isSvg) {
                             if (line.IndexOf("<g ") >= 0) {
-                                int tmp_num;
-                                GetSvgAtr(line, out GroupId, out CoreColorSt tmp_collFill, out CoreColorSt tmp_collStroke, out tmp_num);
+                                GetSvgAtr(line, out GroupId, out _, out _, out _);
                             }
                             if (line.IndexOf("<path ") >= 0) {
                                 isPath = true;
