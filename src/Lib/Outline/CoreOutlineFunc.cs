@@ -814,7 +814,7 @@ namespace BRANENO.Lib.Outline
             int x, y;
             double cx0, cx1, cx2, cx3;
             double cy0, cy1, cy2, cy3;
-            double t, dt, s, w2, w3, w4;
+            double t, dt, fx, w2, w3, w4;
             double scaleAll;
             double cs, sn;
             double mapSx, mapSy;
@@ -899,14 +899,14 @@ namespace BRANENO.Lib.Outline
                         if (d00 > resolution || d10 > resolution) {
                             dt = 0.1;
                             for (t = 0; t < 1.0; t = t + dt) {
-                                double t2 = (1 - t) * (1 - t) * (1 - t);
+                                double w1 = (1 - t) * (1 - t) * (1 - t);
                                 w2 = 3 * (1 - t) * (1 - t) * t;
                                 w3 = 3 * (1 - t) * t * t;
                                 w4 = t * t * t;
-                                s = t2 * cx0 + w2 * cx1 + w3 * cx2 + w4 * cx3;
-                                var t3 = t2 * cy0 + w2 * cy1 + w3 * cy2 + w4 * cy3;
-                                x = (int)s;
-                                y = (int)t3;
+                                fx = w1 * cx0 + w2 * cx1 + w3 * cx2 + w4 * cx3;
+                                var fy = w1 * cy0 + w2 * cy1 + w3 * cy2 + w4 * cy3;
+                                x = (int)fx;
+                                y = (int)fy;
                                 if (isRvsY) {
                                     y = param.Bitmap.SizeY - 1 - y;
                                 }
@@ -1004,14 +1004,14 @@ namespace BRANENO.Lib.Outline
                             // 短い場合は分割を省略
                             if (len > resolution) {
                                 len = resolution / len;
-                                float t2;
+                                float w2;
                                 for (float t = 0; t < 1.0; t = t + len) {
-                                    float t3 = (1 - t) * (1 - t) * (1 - t);
-                                    t2 = 3 * (1 - t) * (1 - t) * t;
-                                    float t4 = 3 * (1 - t) * t * t;
-                                    float cxr = t * t * t;
-                                    float cx = t3 * cx0 + t2 * cx1 + t4 * cx2 + cxr * cx3;
-                                    float cy = t3 * cy0 + t2 * cy1 + t4 * cy2 + cxr * cy3;
+                                    float w1 = (1 - t) * (1 - t) * (1 - t);
+                                    w2 = 3 * (1 - t) * (1 - t) * t;
+                                    float w3 = 3 * (1 - t) * t * t;
+                                    float w4 = t * t * t;
+                                    float cx = w1 * cx0 + w2 * cx1 + w3 * cx2 + w4 * cx3;
+                                    float cy = w1 * cy0 + w2 * cy1 + w3 * cy2 + w4 * cy3;
                                     AddPoint(cx, cy);
                                 }
                             }
@@ -1038,7 +1038,7 @@ namespace BRANENO.Lib.Outline
             double xMax, xMin, yMax, yMin;
             double x, y;
             double x0, y0, x1, y1, x2, y2, x3, y3;
-            double t1, t2, t3;
+            double w2, w3, w4;
             int lastPoint;
 
             for (int k = 0; k < NumberOfGeo; k++) {
@@ -1073,12 +1073,12 @@ namespace BRANENO.Lib.Outline
                         yMin = Math.Min(y0, Math.Min(y1, Math.Min(y2, y3)));
                         dt = Math.Max(0.01, Math.Min(0.5, (double)resolution / (double)((xMax - xMin) + (yMax - yMin))));
                         for (t = 0; t < 1.0; t = t + dt) {
-                            var t12 = (1 - t) * (1 - t) * (1 - t);
-                            t2 = 3 * (1 - t) * (1 - t) * t;
-                            t3 = 3 * (1 - t) * t * t;
-                            t1 = t * t * t;
-                            x = t12 * x0 + t2 * x1 + t3 * x2 + t1 * x3;
-                            y = t12 * y0 + t2 * y1 + t3 * y2 + t1 * y3;
+                            var w1 = (1 - t) * (1 - t) * (1 - t);
+                            w2 = 3 * (1 - t) * (1 - t) * t;
+                            w3 = 3 * (1 - t) * t * t;
+                            w4 = t * t * t;
+                            x = w1 * x0 + w2 * x1 + w3 * x2 + w4 * x3;
+                            y = w1 * y0 + w2 * y1 + w3 * y2 + w4 * y3;
                             AddPointPolygon((int)x, (int)y, 2);
                             Bound.SetBound((int)x, (int)y);
                         }
