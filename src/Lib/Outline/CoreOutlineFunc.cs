@@ -1071,7 +1071,7 @@ namespace BRANENO.Lib.Outline
                         xMin = Math.Min(x0, Math.Min(x1, Math.Min(x2, x3)));
                         yMax = Math.Max(y0, Math.Max(y1, Math.Max(y2, y3)));
                         yMin = Math.Min(y0, Math.Min(y1, Math.Min(y2, y3)));
-                        dt = Math.Max(0.01, Math.Min(0.5, (double)resolution / (double)((xMax - xMin) + (yMax - yMin))));
+                        dt = Math.Max(0.01, Math.Min(0.5, resolution / ((xMax - xMin) + (yMax - yMin))));
                         for (t = 0; t < 1.0; t = t + dt) {
                             var w1 = (1 - t) * (1 - t) * (1 - t);
                             w2 = 3 * (1 - t) * (1 - t) * t;
