@@ -319,13 +319,13 @@ namespace BRANENO.Lib.Palette
 			int a;
 			int b;
 			int c;
-			int e;
-			int* Buffer = stackalloc int[256];
+			int maxCount;
+			int* count = stackalloc int[256];
 			BackCode = 0;
 			c = 0;
 			while ( c < NumberOfColor )
 			{
-				Buffer[c] = 0;
+				count[c] = 0;
 				c++;
 			}
 			fixed ( byte* pB = &bitmap.Bitmap[0] ) {
@@ -336,10 +336,8 @@ namespace BRANENO.Lib.Palette
 				a = 0;
 				while ( a < bitmap.SizeX )
 				{
-					int* temp_pointer = Buffer + p1[layerCode];
-					*temp_pointer += 1;
-					int* temp_pointer1 = Buffer + p0[layerCode];
-					*temp_pointer1 += 1;
+					count[p1[layerCode]]++;
+					count[p0[layerCode]]++;
 					p1 += bitmap.SizeP;
 					p0 += bitmap.SizeP;
 					a++;
@@ -348,22 +346,20 @@ namespace BRANENO.Lib.Palette
 				while ( b < bitmap.SizeY )
 				{
 					p1 = pB + bitmap.GetIndex( 0 , b , 0 );
-					int* temp_pointer2 = Buffer + p1[layerCode];
-					*temp_pointer2 += 1;
+					count[p1[layerCode]]++;
 					p1 = pB + bitmap.GetIndex( bitmap.SizeX - 1 , b , 0 );
-					int* temp_pointer3 = Buffer + p1[layerCode];
-					*temp_pointer3 += 1;
+					count[p1[layerCode]]++;
 					b++;
 				}
 			}
 
 			// 最多のもの
-			e = 0;
+			maxCount = 0;
 			c = 0;
 			while ( c < NumberOfColor )
 			{
-				if ( Buffer[c] > e ) {
-					e = Buffer[c];
+				if ( count[c] > maxCount ) {
+					maxCount = count[c];
 					BackCode = c;
 				}
 				c++;
