@@ -614,38 +614,38 @@ namespace BRANENO.Lib.Polygon
 								mic = (int)(Param.ColorA * MxS.Min( Ajag[e] , AjagTotal ) / AjagTotal);
 								if ( mic > 0 ) {
 									mic++;
-									int b_ = Param.ColorB;
-									int ay;
-									int cp = Param.ColorG;
-									int dm;
-									ay = Param.ColorR;
-									int dq;
-									int dx;
-									dm = ( pAlpha )[0];
-									dx = ( pAlpha )[1];
-									dq = ( pAlpha )[2];
+									int colorB = Param.ColorB;
+									int colorR;
+									int colorG = Param.ColorG;
+									int dstB;
+									colorR = Param.ColorR;
+									int dstR;
+									int dstG;
+									dstB = ( pAlpha )[0];
+									dstG = ( pAlpha )[1];
+									dstR = ( pAlpha )[2];
 
 									// 黒で塗る場合、下地が黒なら白で塗る。
 									if ( Param.ColorR == 0 && Param.ColorG == 0 && Param.ColorB == 0 ) {
-										if ( dq < 1 && dx < 1 && dm < 1 ) {
-											b_ = cp = ay = 255;
+										if ( dstR < 1 && dstG < 1 && dstB < 1 ) {
+											colorB = colorG = colorR = 255;
 										}
 									}
 
 									( pAlpha )[0] =
 										(byte)(  //B
-											 dm +
-											( b_ - dm ) * mic / 256
+											 dstB +
+											( colorB - dstB ) * mic / 256
 											 );
 									( pAlpha )[1] =
 										(byte)(
-											 dx +
-											( cp - dx ) * mic / 256
+											 dstG +
+											( colorG - dstG ) * mic / 256
 											 );
 									( pAlpha )[2] =
 										(byte)(
-											 dq +
-											( ay - dq ) * mic / 256
+											 dstR +
+											( colorR - dstR ) * mic / 256
 											 );
 
 								}
