@@ -40,7 +40,7 @@ namespace BRANENO.Lib.Abstract
 
 		public const int NUM_FOCUS_GRID = 6;
 
-		public const int RADIUS_DEVIDE = 64;
+		public const int RADIUS_DIVIDE = 64;
 
 		public const int CONTOUR_BACK = 0;
 		public const int CONTOUR_FORE = 1;
@@ -1375,7 +1375,7 @@ namespace BRANENO.Lib.Abstract
 			Seed[0].x = x;
 			Seed[0].y = y;
 			pixels = textureSigma = focusSigma = gravitySigmaX = gravitySigmaY = 0;
-			columnLocational = (Radius3[Size*x/SizeX] + Radius3[Size*y/SizeY])/RADIUS_DEVIDE;
+			columnLocational = (Radius3[Size*x/SizeX] + Radius3[Size*y/SizeY])/RADIUS_DIVIDE;
 
 			fixed( byte* bpArray0 = &Abstract.Bitmap[0] ){
 				while( NumberOfSeed > 0 ){
@@ -1387,7 +1387,7 @@ namespace BRANENO.Lib.Abstract
 						columnIndex = Radius3[Size*seedY/SizeY];
 						byte* pbArray = pbArray0 - Abstract.SizeP;
 						for( i=seedX-1; i>=0; i-- ){
-							if( *(pbArray + LAYER_CODE) != code || (Radius3[Size*i/SizeX]+columnIndex)/RADIUS_DEVIDE != columnLocational ){
+							if( *(pbArray + LAYER_CODE) != code || (Radius3[Size*i/SizeX]+columnIndex)/RADIUS_DIVIDE != columnLocational ){
 								break;
 							}
 							pbArray -= Abstract.SizeP;
@@ -1395,7 +1395,7 @@ namespace BRANENO.Lib.Abstract
 						x1 = i+1;
 						pbArray = pbArray0 + Abstract.SizeP;
 						for( i=seedX+1; i<SizeX; i++ ){
-							if( *(pbArray + LAYER_CODE) != code || (Radius3[Size*i/SizeX]+columnIndex)/RADIUS_DEVIDE != columnLocational ){
+							if( *(pbArray + LAYER_CODE) != code || (Radius3[Size*i/SizeX]+columnIndex)/RADIUS_DIVIDE != columnLocational ){
 								break;
 							}
 							pbArray += Abstract.SizeP;
@@ -1454,7 +1454,7 @@ namespace BRANENO.Lib.Abstract
 				pbArray = bpArray0 + Abstract.GetIndex( x1, y, 0 );
 				for( i=x1; i<=x2; i++ ){
 					if( flagSeed == false ){
-						if( *(pbArray + LAYER_CODE) == code && (Radius3[Size*i/SizeX]+columnIndex)/RADIUS_DEVIDE == radius ){
+						if( *(pbArray + LAYER_CODE) == code && (Radius3[Size*i/SizeX]+columnIndex)/RADIUS_DIVIDE == radius ){
 							flagSeed = true;
 							Seed[NumberOfSeed].x = i;
 							Seed[NumberOfSeed].y = y;
@@ -1465,7 +1465,7 @@ namespace BRANENO.Lib.Abstract
 						}
 					}
 					else{
-						if( *(pbArray + LAYER_CODE) != code || (Radius3[Size*i/SizeX]+columnIndex)/RADIUS_DEVIDE != radius ){
+						if( *(pbArray + LAYER_CODE) != code || (Radius3[Size*i/SizeX]+columnIndex)/RADIUS_DIVIDE != radius ){
 							flagSeed = false;
 						}
 					}
