@@ -296,7 +296,7 @@ namespace BRANENO.Lib.Abstract
 			int i;
 			int score;
 			int minscore;
-			int ax,ay;
+			int count,countSq;
 			int valR,valG,valB;
 			int sumR,sumG,sumB;
 			int sumRR,sumGG,sumBB;
@@ -305,8 +305,8 @@ namespace BRANENO.Lib.Abstract
 			byte* pbArray2;
 
 			fixed( byte* bpArray0 = &Abstract.Bitmap[0] ){
-				ax = 5;
-				ay = ax * ax;
+				count = 5;
+				countSq = count * count;
 				dirB = dirG = dirR = 0;
 				for( y=0; y<SizeY; y++ ){
 					pbArray = bpArray0 + Abstract.GetIndex( 0, y, 0 );
@@ -331,12 +331,12 @@ namespace BRANENO.Lib.Abstract
 									sumBB += valB*valB;
 									pbArray2 += VecP[index];
 								}
-								sumRR = 256*sumRR/ax - 256*sumR*sumR/ay;
-								sumGG = 256*sumGG/ax - 256*sumG*sumG/ay;
-								sumBB = 256*sumBB/ax - 256*sumB*sumB/ay;
-								sumR /= ax;
-								sumG /= ax;
-								sumB /= ax;
+								sumRR = 256*sumRR/count - 256*sumR*sumR/countSq;
+								sumGG = 256*sumGG/count - 256*sumG*sumG/countSq;
+								sumBB = 256*sumBB/count - 256*sumB*sumB/countSq;
+								sumR /= count;
+								sumG /= count;
+								sumB /= count;
 								score = sumRR + sumGG + sumBB;
 								if( score < minscore ){
 									minscore = score;
