@@ -195,7 +195,7 @@ namespace BRANENO.Lib.Abstract
 					Radius2[i] = (byte)Min( 255.0, (255*System.Math.Pow( (double)System.Math.Abs( i-center ), g )/max) );
 				}
 			}
-			for( index=0; index<CoreAbstract.MAX_RECT; index++ ){
+			for( index=0; index<VecX.Length; index++ ){
 				VecP[index] = VecX[index]*Abstract.SizeP + VecY[index]*Abstract.SizeL;
 			}
 			if( progress != null ){
@@ -648,7 +648,7 @@ namespace BRANENO.Lib.Abstract
 					for( x=0; x<SizeX; x++ ){
 						index = 0;
 						Color.SetRgb( pbArray[LAYER_RED], pbArray[LAYER_GREEN], *pbArray );
-						for( dirIndex=0; dirIndex<CoreAbstract.MAX_RECT; dirIndex++ ){
+						for( dirIndex=0; dirIndex<VecX.Length; dirIndex++ ){
 							vecX = (x + VecX[dirIndex]);
 							vecY = (y + VecY[dirIndex]);
 							if( vecX >= 0 && vecX < SizeX && vecY >= 0 && vecY < SizeY ){
