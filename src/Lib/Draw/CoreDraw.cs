@@ -99,7 +99,7 @@ namespace BRANENO.Lib.Draw
         {
             int i, j, x0, y0, x1, y1, r0, r1, bandY0, bandY1, iu0, iu1, tx0, ty0, tx1, ty1, maxR = 1;
             double dx, dy, nx, ny, A, Ay, B, C, D, E, K, R0, R1, a, b, c, d, PXX, PYY;
-            bool t;
+            bool isInBand;
 
             for (i = Param.IndexPointS; i <= Param.IndexPointE; i++)
             {
@@ -203,7 +203,7 @@ namespace BRANENO.Lib.Draw
                 OffsetBand[i] = NumberOfTotalBand;
                 bandY0 = AjagScale * SizeY * i / CORE_DRAW_BAND;
                 bandY1 = AjagScale * SizeY * (i + 1) / CORE_DRAW_BAND;
-                t = false;
+                isInBand = false;
                 for (j = Param.IndexPointS; j < Param.IndexPointE; j++)
                 {
                     y0 = Point[j].y;
@@ -221,14 +221,14 @@ namespace BRANENO.Lib.Draw
                         iu0 = y0 - r0;
                         iu1 = y0 + r0;
                     }
-                    if (t == false)
+                    if (isInBand == false)
                     {
                         if (iu1 >= bandY0 && iu0 <= bandY1)
                         {
                             NumberOfBand[i]++;
                             Band[NumberOfTotalBand].Offset = j;
                             Band[NumberOfTotalBand].NumberOfData = 1;
-                            t = true;
+                            isInBand = true;
                         }
                     }
                     else
@@ -240,7 +240,7 @@ namespace BRANENO.Lib.Draw
                             {
                                 Array.Resize(ref Band, NumberOfTotalBand + 100);
                             }
-                            t = false;
+                            isInBand = false;
                         }
                         else
                         {
@@ -248,7 +248,7 @@ namespace BRANENO.Lib.Draw
                         }
                     }
                 }
-                if (t == true)
+                if (isInBand == true)
                 {
                     NumberOfTotalBand++;
                     if (NumberOfTotalBand >= Band.Length)
