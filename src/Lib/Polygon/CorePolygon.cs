@@ -400,7 +400,7 @@ namespace BRANENO.Lib.Polygon
 			int r;
 			int s;
 			int v;
-			int mic;
+			int alpha;
 			int mox;
 
 			// 
@@ -611,9 +611,9 @@ namespace BRANENO.Lib.Polygon
 							e = y;
 							while ( e <= z )
 							{
-								mic = (int)(Param.ColorA * MxS.Min( Ajag[e] , AjagTotal ) / AjagTotal);
-								if ( mic > 0 ) {
-									mic++;
+								alpha = (int)(Param.ColorA * MxS.Min( Ajag[e] , AjagTotal ) / AjagTotal);
+								if ( alpha > 0 ) {
+									alpha++;
 									int colorB = Param.ColorB;
 									int colorR;
 									int colorG = Param.ColorG;
@@ -635,17 +635,17 @@ namespace BRANENO.Lib.Polygon
 									( pAlpha )[0] =
 										(byte)(  //B
 											 dstB +
-											( colorB - dstB ) * mic / 256
+											( colorB - dstB ) * alpha / 256
 											 );
 									( pAlpha )[1] =
 										(byte)(
 											 dstG +
-											( colorG - dstG ) * mic / 256
+											( colorG - dstG ) * alpha / 256
 											 );
 									( pAlpha )[2] =
 										(byte)(
 											 dstR +
-											( colorR - dstR ) * mic / 256
+											( colorR - dstR ) * alpha / 256
 											 );
 
 								}
@@ -661,23 +661,23 @@ namespace BRANENO.Lib.Polygon
 							e = y;
 							while ( e <= z )
 							{
-								mic = (int)(Param.ColorA * MxS.Min( Ajag[e] , AjagTotal ) / AjagTotal);
+								alpha = (int)(Param.ColorA * MxS.Min( Ajag[e] , AjagTotal ) / AjagTotal);
 								( pAlpha )[Param.IndexLayerRGB] = (byte)(
 									 ( pAlpha )[Param.IndexLayerRGB] +
-									( Param.ColorB - ( pAlpha )[Param.IndexLayerRGB] ) * mic / 256
+									( Param.ColorB - ( pAlpha )[Param.IndexLayerRGB] ) * alpha / 256
 									 );
 								( pAlpha + Param.IndexLayerRGB )[1] = (byte)(
 									 ( pAlpha + Param.IndexLayerRGB )[1] +
-									( Param.ColorG - ( pAlpha + Param.IndexLayerRGB )[1] ) * mic / 256
+									( Param.ColorG - ( pAlpha + Param.IndexLayerRGB )[1] ) * alpha / 256
 									 );
 								( pAlpha + Param.IndexLayerRGB )[2] = (byte)(
 									 ( pAlpha + Param.IndexLayerRGB )[2] +
-									( Param.ColorR - ( pAlpha + Param.IndexLayerRGB )[2] ) * mic / 256
+									( Param.ColorR - ( pAlpha + Param.IndexLayerRGB )[2] ) * alpha / 256
 									 );
 								if ( Param.Code < 0 ) {
-									( pAlpha )[Param.IndexLayerAlpha] = (byte)(Math.Max( mic , (int)( pAlpha )[Param.IndexLayerAlpha] ));
+									( pAlpha )[Param.IndexLayerAlpha] = (byte)(Math.Max( alpha , (int)( pAlpha )[Param.IndexLayerAlpha] ));
 								} else {
-									if ( mic > 128 )
+									if ( alpha > 128 )
 										( pAlpha )[Param.IndexLayerAlpha] = (byte)Param.Code;
 								}
 								pAlpha += Param.Bitmap.SizeP;
