@@ -611,7 +611,7 @@ namespace BRANENO.Lib.Polygon
 							e = y;
 							while ( e <= z )
 							{
-								alpha = (int)(Param.ColorA * MxS.Min( Ajag[e] , AjagTotal ) / AjagTotal);
+								alpha = Param.ColorA * MxS.Min( Ajag[e] , AjagTotal ) / AjagTotal;
 								if ( alpha > 0 ) {
 									alpha++;
 									int colorB = Param.ColorB;
@@ -661,7 +661,7 @@ namespace BRANENO.Lib.Polygon
 							e = y;
 							while ( e <= z )
 							{
-								alpha = (int)(Param.ColorA * MxS.Min( Ajag[e] , AjagTotal ) / AjagTotal);
+								alpha = Param.ColorA * MxS.Min( Ajag[e] , AjagTotal ) / AjagTotal;
 								( pAlpha )[Param.IndexLayerRGB] = (byte)(
 									 ( pAlpha )[Param.IndexLayerRGB] +
 									( Param.ColorB - ( pAlpha )[Param.IndexLayerRGB] ) * alpha / 256
