@@ -558,7 +558,7 @@ namespace BRANENO.Lib.Outline
             float fx, fy;
             char character;
 
-            int numElement = Element[NumberOfElement - 1];
+            int firstPoint = Element[NumberOfElement - 1];
 
             while (i < data.Length) {
                 character = data[i];
@@ -574,7 +574,7 @@ namespace BRANENO.Lib.Outline
                 fx = ToF(data, i, out i);
                 fy = ToF(data, i, out i);
 
-                if (NumberOfPoint == numElement) {
+                if (NumberOfPoint == firstPoint) {
                     AddPoint(fx, fy);
                     SvgPosX = fx;
                     SvgPosY = fy;
@@ -589,10 +589,10 @@ namespace BRANENO.Lib.Outline
 
         public void ClosePolygon()
         {
-            int num = Element[NumberOfElement - 1];
-            AddPoint(SvgPosX, SvgPosY, Point[num].x, Point[num].y, Point[num].x, Point[num].y);
-            SvgPosX = Point[num].x;
-            SvgPosY = Point[num].y;
+            int firstPoint = Element[NumberOfElement - 1];
+            AddPoint(SvgPosX, SvgPosY, Point[firstPoint].x, Point[firstPoint].y, Point[firstPoint].x, Point[firstPoint].y);
+            SvgPosX = Point[firstPoint].x;
+            SvgPosY = Point[firstPoint].y;
         }
 
         public bool SaveSVG(string filename, int sizeX, int sizeY)
