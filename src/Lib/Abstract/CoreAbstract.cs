@@ -40,7 +40,7 @@ namespace BRANENO.Lib.Abstract
 
 		public const int NUM_FOCUS_GRID = 6;
 
-		public const int RADIUS_DEVIDE = 64;
+		public const int RADIUS_DIVIDE = 64;
 
 		public const int CONTOUR_BACK = 0;
 		public const int CONTOUR_FORE = 1;
@@ -80,7 +80,7 @@ namespace BRANENO.Lib.Abstract
 
 		private const int BitDone = 0x80;
 
-		private CoreColorXYZ Color = new CoreColorXYZ(1);
+		private CoreColorXYZ Color = new CoreColorXYZ(CoreColorXYZ.Mode.RECT);
 
 		private CoreTable Table = new CoreTable();
 		private CoreConstPalette	ConstPalette = new CoreConstPalette();
@@ -195,7 +195,7 @@ namespace BRANENO.Lib.Abstract
 					Radius2[i] = (byte)Min( 255.0, (255*System.Math.Pow( (double)System.Math.Abs( i-center ), g )/max) );
 				}
 			}
-			for( index=0; index<CoreAbstract.MAX_RECT; index++ ){
+			for( index=0; index<VecX.Length; index++ ){
 				VecP[index] = VecX[index]*Abstract.SizeP + VecY[index]*Abstract.SizeL;
 			}
 			if( progress != null ){
@@ -296,7 +296,7 @@ namespace BRANENO.Lib.Abstract
 			int i;
 			int score;
 			int minscore;
-			int ax,ay;
+			int count,countSq;
 			int valR,valG,valB;
 			int sumR,sumG,sumB;
 			int sumRR,sumGG,sumBB;
@@ -305,8 +305,8 @@ namespace BRANENO.Lib.Abstract
 			byte* pbArray2;
 
 			fixed( byte* bpArray0 = &Abstract.Bitmap[0] ){
-				ax = 5;
-				ay = ax * ax;
+				count = 5;
+				countSq = count * count;
 				dirB = dirG = dirR = 0;
 				for( y=0; y<SizeY; y++ ){
 					pbArray = bpArray0 + Abstract.GetIndex( 0, y, 0 );
@@ -331,12 +331,12 @@ namespace BRANENO.Lib.Abstract
 									sumBB += valB*valB;
 									pbArray2 += VecP[index];
 								}
-								sumRR = 256*sumRR/ax - 256*sumR*sumR/ay;
-								sumGG = 256*sumGG/ax - 256*sumG*sumG/ay;
-								sumBB = 256*sumBB/ax - 256*sumB*sumB/ay;
-								sumR /= ax;
-								sumG /= ax;
-								sumB /= ax;
+								sumRR = 256*sumRR/count - 256*sumR*sumR/countSq;
+								sumGG = 256*sumGG/count - 256*sumG*sumG/countSq;
+								sumBB = 256*sumBB/count - 256*sumB*sumB/countSq;
+								sumR /= count;
+								sumG /= count;
+								sumB /= count;
 								score = sumRR + sumGG + sumBB;
 								if( score < minscore ){
 									minscore = score;
@@ -648,7 +648,7 @@ namespace BRANENO.Lib.Abstract
 					for( x=0; x<SizeX; x++ ){
 						index = 0;
 						Color.SetRgb( pbArray[LAYER_RED], pbArray[LAYER_GREEN], *pbArray );
-						for( dirIndex=0; dirIndex<CoreAbstract.MAX_RECT; dirIndex++ ){
+						for( dirIndex=0; dirIndex<VecX.Length; dirIndex++ ){
 							vecX = (x + VecX[dirIndex]);
 							vecY = (y + VecY[dirIndex]);
 							if( vecX >= 0 && vecX < SizeX && vecY >= 0 && vecY < SizeY ){
@@ -1375,7 +1375,7 @@ namespace BRANENO.Lib.Abstract
 			Seed[0].x = x;
 			Seed[0].y = y;
 			pixels = textureSigma = focusSigma = gravitySigmaX = gravitySigmaY = 0;
-			columnLocational = (Radius3[Size*x/SizeX] + Radius3[Size*y/SizeY])/RADIUS_DEVIDE;
+			columnLocational = (Radius3[Size*x/SizeX] + Radius3[Size*y/SizeY])/RADIUS_DIVIDE;
 
 			fixed( byte* bpArray0 = &Abstract.Bitmap[0] ){
 				while( NumberOfSeed > 0 ){
@@ -1387,7 +1387,7 @@ namespace BRANENO.Lib.Abstract
 						columnIndex = Radius3[Size*seedY/SizeY];
 						byte* pbArray = pbArray0 - Abstract.SizeP;
 						for( i=seedX-1; i>=0; i-- ){
-							if( *(pbArray + LAYER_CODE) != code || (Radius3[Size*i/SizeX]+columnIndex)/RADIUS_DEVIDE != columnLocational ){
+							if( *(pbArray + LAYER_CODE) != code || (Radius3[Size*i/SizeX]+columnIndex)/RADIUS_DIVIDE != columnLocational ){
 								break;
 							}
 							pbArray -= Abstract.SizeP;
@@ -1395,7 +1395,7 @@ namespace BRANENO.Lib.Abstract
 						x1 = i+1;
 						pbArray = pbArray0 + Abstract.SizeP;
 						for( i=seedX+1; i<SizeX; i++ ){
-							if( *(pbArray + LAYER_CODE) != code || (Radius3[Size*i/SizeX]+columnIndex)/RADIUS_DEVIDE != columnLocational ){
+							if( *(pbArray + LAYER_CODE) != code || (Radius3[Size*i/SizeX]+columnIndex)/RADIUS_DIVIDE != columnLocational ){
 								break;
 							}
 							pbArray += Abstract.SizeP;
@@ -1454,7 +1454,7 @@ namespace BRANENO.Lib.Abstract
 				pbArray = bpArray0 + Abstract.GetIndex( x1, y, 0 );
 				for( i=x1; i<=x2; i++ ){
 					if( flagSeed == false ){
-						if( *(pbArray + LAYER_CODE) == code && (Radius3[Size*i/SizeX]+columnIndex)/RADIUS_DEVIDE == radius ){
+						if( *(pbArray + LAYER_CODE) == code && (Radius3[Size*i/SizeX]+columnIndex)/RADIUS_DIVIDE == radius ){
 							flagSeed = true;
 							Seed[NumberOfSeed].x = i;
 							Seed[NumberOfSeed].y = y;
@@ -1465,7 +1465,7 @@ namespace BRANENO.Lib.Abstract
 						}
 					}
 					else{
-						if( *(pbArray + LAYER_CODE) != code || (Radius3[Size*i/SizeX]+columnIndex)/RADIUS_DEVIDE != radius ){
+						if( *(pbArray + LAYER_CODE) != code || (Radius3[Size*i/SizeX]+columnIndex)/RADIUS_DIVIDE != radius ){
 							flagSeed = false;
 						}
 					}

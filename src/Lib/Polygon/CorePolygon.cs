@@ -400,7 +400,7 @@ namespace BRANENO.Lib.Polygon
 			int r;
 			int s;
 			int v;
-			int mic;
+			int alpha;
 			int mox;
 
 			// 
@@ -611,41 +611,41 @@ namespace BRANENO.Lib.Polygon
 							e = y;
 							while ( e <= z )
 							{
-								mic = (int)(Param.ColorA * MxS.Min( Ajag[e] , AjagTotal ) / AjagTotal);
-								if ( mic > 0 ) {
-									mic++;
-									int b_ = Param.ColorB;
-									int ay;
-									int cp = Param.ColorG;
-									int dm;
-									ay = Param.ColorR;
-									int dq;
-									int dx;
-									dm = ( pAlpha )[0];
-									dx = ( pAlpha )[1];
-									dq = ( pAlpha )[2];
+								alpha = Param.ColorA * MxS.Min( Ajag[e] , AjagTotal ) / AjagTotal;
+								if ( alpha > 0 ) {
+									alpha++;
+									int colorB = Param.ColorB;
+									int colorR;
+									int colorG = Param.ColorG;
+									int dstB;
+									colorR = Param.ColorR;
+									int dstR;
+									int dstG;
+									dstB = ( pAlpha )[0];
+									dstG = ( pAlpha )[1];
+									dstR = ( pAlpha )[2];
 
 									// 黒で塗る場合、下地が黒なら白で塗る。
 									if ( Param.ColorR == 0 && Param.ColorG == 0 && Param.ColorB == 0 ) {
-										if ( dq < 1 && dx < 1 && dm < 1 ) {
-											b_ = cp = ay = 255;
+										if ( dstR < 1 && dstG < 1 && dstB < 1 ) {
+											colorB = colorG = colorR = 255;
 										}
 									}
 
 									( pAlpha )[0] =
 										(byte)(  //B
-											 dm +
-											( b_ - dm ) * mic / 256
+											 dstB +
+											( colorB - dstB ) * alpha / 256
 											 );
 									( pAlpha )[1] =
 										(byte)(
-											 dx +
-											( cp - dx ) * mic / 256
+											 dstG +
+											( colorG - dstG ) * alpha / 256
 											 );
 									( pAlpha )[2] =
 										(byte)(
-											 dq +
-											( ay - dq ) * mic / 256
+											 dstR +
+											( colorR - dstR ) * alpha / 256
 											 );
 
 								}
@@ -661,23 +661,23 @@ namespace BRANENO.Lib.Polygon
 							e = y;
 							while ( e <= z )
 							{
-								mic = (int)(Param.ColorA * MxS.Min( Ajag[e] , AjagTotal ) / AjagTotal);
+								alpha = Param.ColorA * MxS.Min( Ajag[e] , AjagTotal ) / AjagTotal;
 								( pAlpha )[Param.IndexLayerRGB] = (byte)(
 									 ( pAlpha )[Param.IndexLayerRGB] +
-									( Param.ColorB - ( pAlpha )[Param.IndexLayerRGB] ) * mic / 256
+									( Param.ColorB - ( pAlpha )[Param.IndexLayerRGB] ) * alpha / 256
 									 );
 								( pAlpha + Param.IndexLayerRGB )[1] = (byte)(
 									 ( pAlpha + Param.IndexLayerRGB )[1] +
-									( Param.ColorG - ( pAlpha + Param.IndexLayerRGB )[1] ) * mic / 256
+									( Param.ColorG - ( pAlpha + Param.IndexLayerRGB )[1] ) * alpha / 256
 									 );
 								( pAlpha + Param.IndexLayerRGB )[2] = (byte)(
 									 ( pAlpha + Param.IndexLayerRGB )[2] +
-									( Param.ColorR - ( pAlpha + Param.IndexLayerRGB )[2] ) * mic / 256
+									( Param.ColorR - ( pAlpha + Param.IndexLayerRGB )[2] ) * alpha / 256
 									 );
 								if ( Param.Code < 0 ) {
-									( pAlpha )[Param.IndexLayerAlpha] = (byte)(Math.Max( mic , (int)( pAlpha )[Param.IndexLayerAlpha] ));
+									( pAlpha )[Param.IndexLayerAlpha] = (byte)(Math.Max( alpha , (int)( pAlpha )[Param.IndexLayerAlpha] ));
 								} else {
-									if ( mic > 128 )
+									if ( alpha > 128 )
 										( pAlpha )[Param.IndexLayerAlpha] = (byte)Param.Code;
 								}
 								pAlpha += Param.Bitmap.SizeP;
