@@ -16,7 +16,7 @@ namespace BRANENO.Lib.ControlDT
 	public class CoreGuiTable
 	{
 		/**	@brief	内容が変更されたかのフラグです。	*/
-		public bool			IsModefied;
+		public bool			IsModified;
 
 
 		const int			MaxControlPoint = 16;	/**< @brief	制御点の最大個数。				*/
@@ -47,7 +47,7 @@ namespace BRANENO.Lib.ControlDT
 			RectImage.Set( 0, 0, CntrolPicture.Width, CntrolPicture.Height );
 			RectImage.CorrectProportion( CntrolPicture.Image.Width, CntrolPicture.Image.Height, CoreRect.ProportionType.Normal );
 			SetupControlPoint();
-			IsModefied = false;
+			IsModified = false;
 			Draw( true );
 		}
 
@@ -394,7 +394,7 @@ namespace BRANENO.Lib.ControlDT
 				SetupControlPoint();
 				IndexEdit = -1;
 				Draw( true );
-				IsModefied = true;
+				IsModified = true;
 			}
 		}
 	}

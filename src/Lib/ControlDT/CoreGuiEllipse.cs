@@ -13,7 +13,7 @@ namespace BRANENO.Lib.ControlDT
         /// <summary>ユーザーが何を編集したかの状態管理域</summary>
         public enum MOUSE_OP { nop, Move, L, R, T, B, Rorate };
         /// <summary>編集したかどうかのフラグ</summary>
-        public bool IsModefied;
+        public bool IsModified;
         /// <summary>すでに作成されているオブジェクト数</summary>
         public int NumberOfEllipse;
 
@@ -60,7 +60,7 @@ namespace BRANENO.Lib.ControlDT
             NumberOfEllipse = numberOfEllipse;
             RectEllipse = rect;
             Rotation = rotation;
-            IsModefied = false;
+            IsModified = false;
             MouseOp = MOUSE_OP.nop;
             IndexEdit = -1;
             Draw();
@@ -124,7 +124,7 @@ namespace BRANENO.Lib.ControlDT
                 RectEllipse[NumberOfEllipse].y2 = y + 500;
                 Rotation[NumberOfEllipse] = 0;
                 NumberOfEllipse++;
-                IsModefied = true;
+                IsModified = true;
                 Draw(true);
             }
         }
@@ -138,7 +138,7 @@ namespace BRANENO.Lib.ControlDT
                 Rotation[i] = Rotation[i + 1];
             }
             NumberOfEllipse -= 1;
-            IsModefied = true;
+            IsModified = true;
             Draw(true);
         }
 
@@ -311,7 +311,7 @@ namespace BRANENO.Lib.ControlDT
         /// <summary>編集用の基础データ取得</summary>
         private void SetupEditCore(int index, MOUSE_OP op)
         {
-            IsModefied = true;
+            IsModified = true;
             IndexEdit = index;
             MouseOp = op;
             OrgFocusRect.Set(RectEllipse[index]);
