@@ -27,7 +27,7 @@ namespace BRANENO.Lib.ControlDT
 		private int[]		ControlPointY = new int[MaxControlPoint];	/**< @brief	制御点の y 座標(内部値)	*/
 
 		private CoreRect	RectImage = new CoreRect();		/**< @brief	表示矩形(表示値)				*/
-		private PictureBox	CntrolPicture;					/**< @brief	表示に使用する PictureBox		*/
+		private PictureBox	ControlPicture;					/**< @brief	表示に使用する PictureBox		*/
 		private byte[]		Data;							/**< @brief	編集対象のデータ				*/
 		private int			NumberOfControlPoint;			/**< @brief	制御点の個数					*/
 		private int			IndexEdit;						/**< @brief	編集中の制御点のインデックス	*/
@@ -42,10 +42,10 @@ namespace BRANENO.Lib.ControlDT
 		*/
 		public void Setup( PictureBox picture, byte[] table )
 		{
-			CntrolPicture = picture;
+			ControlPicture = picture;
 			Data = table;
-			RectImage.Set( 0, 0, CntrolPicture.Width, CntrolPicture.Height );
-			RectImage.CorrectProportion( CntrolPicture.Image.Width, CntrolPicture.Image.Height, CoreRect.ProportionType.Normal );
+			RectImage.Set( 0, 0, ControlPicture.Width, ControlPicture.Height );
+			RectImage.CorrectProportion( ControlPicture.Image.Width, ControlPicture.Image.Height, CoreRect.ProportionType.Normal );
 			SetupControlPoint();
 			IsModified = false;
 			Draw( true );
@@ -177,9 +177,9 @@ namespace BRANENO.Lib.ControlDT
 		*/
 		public void Draw( bool isRedraw = false )
 		{
-			Graphics g = Graphics.FromImage( CntrolPicture.Image );
-			int sx = CntrolPicture.Image.Width;
-			int sy = CntrolPicture.Image.Height;
+			Graphics g = Graphics.FromImage( ControlPicture.Image );
+			int sx = ControlPicture.Image.Width;
+			int sy = ControlPicture.Image.Height;
 
 			g.Clear( System.Drawing.Color.White );
 			Pen pen2 = new Pen( System.Drawing.Color.Gray, 1.0f );
@@ -231,7 +231,7 @@ namespace BRANENO.Lib.ControlDT
 			g.Dispose();
 			if(isRedraw == true)
 			{
-				CntrolPicture.Refresh();
+				ControlPicture.Refresh();
 			}
 		}
 
@@ -244,7 +244,7 @@ namespace BRANENO.Lib.ControlDT
 		private int PointDataToDispX( int index )
 		{
 			CoreMath.MinMaxLimit( ref index, 0, NumberOfControlPoint - 1 );
-			return CntrolPicture.Image.Width * ControlPointX[index] / 256;
+			return ControlPicture.Image.Width * ControlPointX[index] / 256;
 		}
 
 
@@ -256,7 +256,7 @@ namespace BRANENO.Lib.ControlDT
 		private int PointDataToDispY( int index )
 		{
 			CoreMath.MinMaxLimit( ref index, 0, NumberOfControlPoint - 1 );
-			return CntrolPicture.Image.Height - 1 - CntrolPicture.Image.Height * ControlPointY[index] / 256;
+			return ControlPicture.Image.Height - 1 - ControlPicture.Image.Height * ControlPointY[index] / 256;
 		}
 
 
@@ -267,7 +267,7 @@ namespace BRANENO.Lib.ControlDT
 		*/
 		public int EditMouseDown( Point pointScreen )
 		{
-			Point pointControl = CntrolPicture.PointToClient( pointScreen );
+			Point pointControl = ControlPicture.PointToClient( pointScreen );
 
 			IndexEdit = -1;
 			OrgMousePos = pointScreen;
@@ -327,7 +327,7 @@ namespace BRANENO.Lib.ControlDT
 		{
 			if(IndexEdit >= 0)
 			{
-				Point pointControl = CntrolPicture.PointToClient( pointScreen );
+				Point pointControl = ControlPicture.PointToClient( pointScreen );
 	
 				if(IndexEdit > 0 && IndexEdit < NumberOfControlPoint - 1)		// 両端でないならば
 				{
@@ -405,7 +405,7 @@ namespace BRANENO.Lib.ControlDT
 	*/
 	public class CoreGuiProb
 	{
-		private PictureBox				CntrolPicture;		/**< @brief	表示に使用する PictureBox		*/
+		private PictureBox				ControlPicture;		/**< @brief	表示に使用する PictureBox		*/
 		private System.Drawing.Bitmap	Bitmap;				/**< @brief	確率テーブル表示用画像			*/
 		public byte[]					Prob;				/**< @brief	編集対象の確率テーブル			*/
 		public int						Range;				/**< @brief	対象範囲						*/
@@ -419,9 +419,9 @@ namespace BRANENO.Lib.ControlDT
 		*/
 		public void Setup( PictureBox picture )
 		{
-			CntrolPicture = picture;
+			ControlPicture = picture;
 			Bitmap = new System.Drawing.Bitmap( picture.Width, picture.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb );
-			CntrolPicture.Image = Bitmap;
+			ControlPicture.Image = Bitmap;
 		}
 
 
@@ -448,9 +448,9 @@ namespace BRANENO.Lib.ControlDT
 		*/
 		public void Draw( bool isRedraw = false )
 		{
-			Graphics g = Graphics.FromImage( CntrolPicture.Image );
-			int sx = CntrolPicture.Image.Width;
-			int sy = CntrolPicture.Image.Height;
+			Graphics g = Graphics.FromImage( ControlPicture.Image );
+			int sx = ControlPicture.Image.Width;
+			int sy = ControlPicture.Image.Height;
 
 			g.Clear( System.Drawing.Color.FromArgb( 0, 0, 0, 0 ) );
 
@@ -488,7 +488,7 @@ namespace BRANENO.Lib.ControlDT
 			g.Dispose();
 			if(isRedraw == true)
 			{
-				CntrolPicture.Refresh();
+				ControlPicture.Refresh();
 			}
 		}
 
@@ -500,9 +500,9 @@ namespace BRANENO.Lib.ControlDT
 		*/
 		public void EditMouseDown( Point pointScreen )
 		{
-			Point pointControl = CntrolPicture.PointToClient( pointScreen );
+			Point pointControl = ControlPicture.PointToClient( pointScreen );
 
-			int i = Range * pointControl.X / CntrolPicture.Image.Width;
+			int i = Range * pointControl.X / ControlPicture.Image.Width;
 			State = Math.Max( 0, Math.Min( i, Range - 1 ) );
 			Draw( true );
 		}
@@ -515,9 +515,9 @@ namespace BRANENO.Lib.ControlDT
 		*/
 		public void EditMouseDrag( Point pointScreen )
 		{
-			Point pointControl = CntrolPicture.PointToClient( pointScreen );
-			int i = Range * pointControl.X / CntrolPicture.Image.Width;
-			int j = 255 - 256 * pointControl.Y / CntrolPicture.Image.Height;
+			Point pointControl = ControlPicture.PointToClient( pointScreen );
+			int i = Range * pointControl.X / ControlPicture.Image.Width;
+			int j = 255 - 256 * pointControl.Y / ControlPicture.Image.Height;
 			State = Math.Max( 0, Math.Min( i, Range - 1 ) );
 			Prob[State] = (byte)Math.Max( 0, Math.Min( j, 255 ) );
 			Draw( true );
@@ -530,7 +530,7 @@ namespace BRANENO.Lib.ControlDT
 	*/
 	public class CoreGuiSelectImage
 	{
-		private PictureBox									CntrolPicture;		/**< @brief	表示に使用する PictureBox		*/
+		private PictureBox									ControlPicture;		/**< @brief	表示に使用する PictureBox		*/
 		private CoreBitmapLayer[]							LayerImage;			/**< @brief	表示画像のレイヤ				*/
 		private System.Drawing.Bitmap						BitmapCanvas;		/**< @brief	表示画像をタイルで結合したキャンバス	*/
 		private System.Drawing.Size							SizeImage;			/**< @brief	元画像サイズ					*/
@@ -571,11 +571,11 @@ namespace BRANENO.Lib.ControlDT
 		public void Setup( PictureBox picture, int space, int aspectX, int aspectY, int minImageSize,
 			int numberOfImage, int indexOfImage )
 		{
-			CntrolPicture = picture;
-			if(CntrolPicture.Image == null)
+			ControlPicture = picture;
+			if(ControlPicture.Image == null)
 			{
-				System.Drawing.Bitmap canvas = new System.Drawing.Bitmap( CntrolPicture.Width, CntrolPicture.Height );
-				CntrolPicture.Image = canvas;
+				System.Drawing.Bitmap canvas = new System.Drawing.Bitmap( ControlPicture.Width, ControlPicture.Height );
+				ControlPicture.Image = canvas;
 			}
 
 			Space = space;
@@ -603,12 +603,12 @@ namespace BRANENO.Lib.ControlDT
 		*/
 		public void Clear()
 		{
-			BitmapCanvas = new System.Drawing.Bitmap( CntrolPicture.Width, CntrolPicture.Height );
+			BitmapCanvas = new System.Drawing.Bitmap( ControlPicture.Width, ControlPicture.Height );
 			Graphics gCanvas = Graphics.FromImage( BitmapCanvas );
 			gCanvas.Clear( System.Drawing.Color.White );
 			gCanvas.Dispose();
 
-			CoreBitmapControl.SetBitmap( CntrolPicture, BitmapCanvas );
+			CoreBitmapControl.SetBitmap( ControlPicture, BitmapCanvas );
 			Draw( true );
 		}
 
@@ -619,7 +619,7 @@ namespace BRANENO.Lib.ControlDT
 		*/
 		public bool MakeLayout()
 		{
-			if(CntrolPicture == null)
+			if(ControlPicture == null)
 			{
 				return false;
 			}
@@ -638,7 +638,7 @@ namespace BRANENO.Lib.ControlDT
 					numListXY++;
 				}
 
-				CoreRect rectSize = new CoreRect( 0, 0, CntrolPicture.Width / i - 2 * Space, CntrolPicture.Height / numListXY - 2 * Space );
+				CoreRect rectSize = new CoreRect( 0, 0, ControlPicture.Width / i - 2 * Space, ControlPicture.Height / numListXY - 2 * Space );
 				int sizeX, sizeY;
 				int area;
 
@@ -659,8 +659,8 @@ namespace BRANENO.Lib.ControlDT
 				}
 			}
 
-			PosListX = (CntrolPicture.Width - NumListX * SizeListX) / 2;
-			PosListY = (CntrolPicture.Height - NumListY * SizeListY) / 2;
+			PosListX = (ControlPicture.Width - NumListX * SizeListX) / 2;
+			PosListY = (ControlPicture.Height - NumListY * SizeListY) / 2;
 			int col, row;
 			int xx, yy;
 
@@ -695,7 +695,7 @@ namespace BRANENO.Lib.ControlDT
 						IsReadyImage[i] = true;
 					}
 				}
-				CoreBitmapControl.SetBitmap( CntrolPicture, BitmapCanvas );
+				CoreBitmapControl.SetBitmap( ControlPicture, BitmapCanvas );
 				Draw( true );
 				return false;
 			}
@@ -717,7 +717,7 @@ namespace BRANENO.Lib.ControlDT
 				LayerImage[index].Setup( RectImage[index].Width(), RectImage[index].Height(), 3, false );	// ここからリサンプリングしながらコピー
 				LayerImage[index].Copy( layer, 0, 0, null, 0, null, null );
 				CoreBitmapLayerDT.Output( LayerImage[index], BitmapCanvas, RectImage[index], 0, 0, null, true );
-				CoreBitmapControl.SetBitmap( CntrolPicture, BitmapCanvas );
+				CoreBitmapControl.SetBitmap( ControlPicture, BitmapCanvas );
 				IsReadyImage[index] = true;
 				Draw();
 			}
@@ -731,13 +731,13 @@ namespace BRANENO.Lib.ControlDT
 		*/
 		public void Draw( bool isRedraw = false )
 		{
-			Graphics g = Graphics.FromImage( CntrolPicture.Image );
+			Graphics g = Graphics.FromImage( ControlPicture.Image );
 			g.DrawImage( BitmapCanvas, 0, 0 );
 
 			int i;
 			bool isWithCursor = false;
 			Point pointCursol = Cursor.Position;
-			pointCursol = CntrolPicture.PointToClient( pointCursol );
+			pointCursol = ControlPicture.PointToClient( pointCursol );
 			for(i = 0; i < NumberOfImage; i++)
 			{
 				if(RectImage[i].In( pointCursol.X, pointCursol.Y ) == true)	//	カーソルの下
@@ -766,7 +766,7 @@ namespace BRANENO.Lib.ControlDT
 			g.Dispose();
 			if(isRedraw == true)
 			{
-				CntrolPicture.Refresh();
+				ControlPicture.Refresh();
 			}
 		}
 
@@ -778,7 +778,7 @@ namespace BRANENO.Lib.ControlDT
 		*/
 		public void EditMouseMove( Point pointScreen )
 		{
-			Point pointControl = CntrolPicture.PointToClient( pointScreen );
+			Point pointControl = ControlPicture.PointToClient( pointScreen );
 
 			IndexOfImage = IndexOfOrgImage;
 			for(int i = 0; i < NumberOfImage; i++)
@@ -800,7 +800,7 @@ namespace BRANENO.Lib.ControlDT
 		*/
 		public int EditMouseClick( Point pointScreen )
 		{
-			Point pointControl = CntrolPicture.PointToClient( pointScreen );
+			Point pointControl = ControlPicture.PointToClient( pointScreen );
 
 			for(int i = 0; i < NumberOfImage; i++)
 			{

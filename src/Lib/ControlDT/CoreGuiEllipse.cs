@@ -18,7 +18,7 @@ namespace BRANENO.Lib.ControlDT
         public int NumberOfEllipse;
 
         /// <summary>図形描画対象のGUI</summary>
-        private PictureBox CntrolPicture;
+        private PictureBox ControlPicture;
         /// <summary>図形描画の元になる画像</summary>
         private System.Drawing.Bitmap OrgBitmap;
         /// <summary>作成可能なオブジェクト数</summary>
@@ -49,11 +49,11 @@ namespace BRANENO.Lib.ControlDT
         public void Setup(PictureBox picture, int maxEllipse, int numberOfEllipse,
                         CoreRect[] rect, int[] rotation)
         {
-            CntrolPicture = picture;
+            ControlPicture = picture;
             MaxEllipse = maxEllipse;
             if (OrgBitmap != null) { OrgBitmap.Dispose(); };
-            OrgBitmap = new System.Drawing.Bitmap(CntrolPicture.Image);
-            RectImage.Set(0, 0, CntrolPicture.Width, CntrolPicture.Height);
+            OrgBitmap = new System.Drawing.Bitmap(ControlPicture.Image);
+            RectImage.Set(0, 0, ControlPicture.Width, ControlPicture.Height);
             RectImage.CorrectProportion(OrgBitmap.Width, OrgBitmap.Height,
                                 CoreRect.ProportionType.Normal);
 
@@ -69,7 +69,7 @@ namespace BRANENO.Lib.ControlDT
         /// <summary>オブジェクトの描画</summary>
         public void Draw(bool isRedraw = false)
         {
-            Graphics grp = Graphics.FromImage(CntrolPicture.Image);
+            Graphics grp = Graphics.FromImage(ControlPicture.Image);
             if (OrgBitmap != null)
             {
                 grp.DrawImage(OrgBitmap, 0, 0);
@@ -106,7 +106,7 @@ namespace BRANENO.Lib.ControlDT
             grp.Dispose();
             if (isRedraw)
             {
-                CntrolPicture.Refresh();
+                ControlPicture.Refresh();
             }
         }
 
@@ -170,7 +170,7 @@ namespace BRANENO.Lib.ControlDT
         {
             if ((RectImage.Width() > 0) && (RectImage.Height() > 0))
             {
-                Point pointClient = CntrolPicture.PointToClient(pointScreen);
+                Point pointClient = ControlPicture.PointToClient(pointScreen);
                 int cx = OrgFocusCenter.X;
                 int cy = OrgFocusCenter.Y;
                 int px = pointClient.X - RectImage.x1;
@@ -212,7 +212,7 @@ namespace BRANENO.Lib.ControlDT
         /// <summary>オブジェクトの編集を始める</summary>
         public int EditMouseDown(Point pointScreen)
         {
-            Point pointClient = CntrolPicture.PointToClient(pointScreen);
+            Point pointClient = ControlPicture.PointToClient(pointScreen);
             IndexEdit = -1;
             OrgMousePos = pointScreen;
             if ((RectImage.Width() > 0) && (RectImage.Height() > 0))

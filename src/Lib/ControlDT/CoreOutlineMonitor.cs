@@ -15,7 +15,7 @@ namespace BRANENO.Lib.ControlDT
         /// <summary>図形データ</summary>
         private List<CoreOutline> Obj;
         /// <summary>描画対象Gui</summary>
-        private PictureBox CntrolPicture;
+        private PictureBox ControlPicture;
         /// <summary>アンチエイリアス</summary>
         private bool IsAntiAlias;
         /// <summary>描画原点X座標</summary>
@@ -39,29 +39,29 @@ namespace BRANENO.Lib.ControlDT
         /// <summary>初期化</summary>
         public void Setup(PictureBox picture, List<CoreOutline> obj, bool isAntiAlias)
         {
-            CntrolPicture = picture;
+            ControlPicture = picture;
             Obj = obj;
             IsAntiAlias = isAntiAlias;
-            Cx = CntrolPicture.Width / 2;
-            Cy = CntrolPicture.Height / 2;
+            Cx = ControlPicture.Width / 2;
+            Cy = ControlPicture.Height / 2;
             R = (int)Math.Sqrt(Cx * Cx + Cy * Cy);
-            SizeFrame = Math.Min(CntrolPicture.Width, CntrolPicture.Height);
+            SizeFrame = Math.Min(ControlPicture.Width, ControlPicture.Height);
             Mat = new Matrix();
             Mat.Translate(-800f, -800f, MatrixOrder.Append);
             Mat.Scale(SizeFrame / 1600.0f, SizeFrame / 1600.0f, MatrixOrder.Append);
             Mat.Translate(Cx, Cy, MatrixOrder.Append);
 
             if (this.Bitmap != null) { this.Bitmap.Dispose(); };
-            this.Bitmap = new System.Drawing.Bitmap(CntrolPicture.Width, CntrolPicture.Height);
+            this.Bitmap = new System.Drawing.Bitmap(ControlPicture.Width, ControlPicture.Height);
 
             if (OrgBitmap != null) { OrgBitmap.Dispose(); };
-            if (CntrolPicture.Image != null)
+            if (ControlPicture.Image != null)
             {
-                OrgBitmap = new System.Drawing.Bitmap(CntrolPicture.Image);
+                OrgBitmap = new System.Drawing.Bitmap(ControlPicture.Image);
             }
             else
             {
-                OrgBitmap = new System.Drawing.Bitmap(CntrolPicture.Width, CntrolPicture.Height);
+                OrgBitmap = new System.Drawing.Bitmap(ControlPicture.Width, ControlPicture.Height);
                 Graphics grp = Graphics.FromImage(OrgBitmap);
                 grp.Clear(System.Drawing.Color.Beige);
                 grp.Dispose();
@@ -95,7 +95,7 @@ namespace BRANENO.Lib.ControlDT
             }
             grp.Dispose();
 
-            grp = CntrolPicture.CreateGraphics();
+            grp = ControlPicture.CreateGraphics();
             grp.DrawImage(this.Bitmap, 0, 0);
             grp.Dispose();
         }
