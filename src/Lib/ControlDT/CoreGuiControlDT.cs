@@ -736,11 +736,11 @@ namespace BRANENO.Lib.ControlDT
 
 			int i;
 			bool isWithCursor = false;
-			Point pointCursol = Cursor.Position;
-			pointCursol = ControlPicture.PointToClient( pointCursol );
+			Point pointCursor = Cursor.Position;
+			pointCursor = ControlPicture.PointToClient( pointCursor );
 			for(i = 0; i < NumberOfImage; i++)
 			{
-				if(RectImage[i].In( pointCursol.X, pointCursol.Y ) == true)	//	カーソルの下
+				if(RectImage[i].In( pointCursor.X, pointCursor.Y ) == true)	//	カーソルの下
 				{
 					Pen pen2 = new Pen( System.Drawing.Color.DodgerBlue, Space );
 					g.DrawRectangle( pen2, RectImage[i].x1 - Space, RectImage[i].y1 - Space, RectImage[i].Width() + 2 * Space, RectImage[i].Height() + 2 * Space );
