@@ -218,7 +218,7 @@ namespace BRANENO.Lib.ControlDT
             if ((RectImage.Width() > 0) && (RectImage.Height() > 0))
             {
                 int margin = 10;
-                int min = 0;
+                int indexMin = 0;
                 MOUSE_OP mouseOp = MOUSE_OP.nop;
                 int dist;
 
@@ -242,7 +242,7 @@ namespace BRANENO.Lib.ControlDT
                     if (dist < margin)
                     {
                         margin = dist;
-                        min = i;
+                        indexMin = i;
                         mouseOp = MOUSE_OP.L;
                     }
 
@@ -250,7 +250,7 @@ namespace BRANENO.Lib.ControlDT
                     if (dist < margin)
                     {
                         margin = dist;
-                        min = i;
+                        indexMin = i;
                         mouseOp = MOUSE_OP.R;
                     }
 
@@ -258,7 +258,7 @@ namespace BRANENO.Lib.ControlDT
                     if (dist < margin)
                     {
                         margin = dist;
-                        min = i;
+                        indexMin = i;
                         mouseOp = MOUSE_OP.T;
                     }
 
@@ -266,7 +266,7 @@ namespace BRANENO.Lib.ControlDT
                     if (dist < margin)
                     {
                         margin = dist;
-                        min = i;
+                        indexMin = i;
                         mouseOp = MOUSE_OP.B;
                     }
 
@@ -274,7 +274,7 @@ namespace BRANENO.Lib.ControlDT
                     if (dist < margin)
                     {
                         margin = dist;
-                        min = i;
+                        indexMin = i;
                         mouseOp = MOUSE_OP.Move;
                     }
 
@@ -290,8 +290,8 @@ namespace BRANENO.Lib.ControlDT
                 }
                 if (mouseOp != MOUSE_OP.nop)
                 {
-                    SetupEditCore(min, mouseOp);
-                    return (min);
+                    SetupEditCore(indexMin, mouseOp);
+                    return (indexMin);
                 }
                 if (indexContains >= 0)
                 {
