@@ -52,7 +52,7 @@ namespace BRANENO.Lib.FlickrEx
 		public PhotosetCollection AlbumInfo;
 		public PhotosetPhotoCollection AlbumPhotoInfo;
 		private string ReadyAlbumID;
-		private int NumPhotoIneAlbum;
+		private int NumPhotoInAlbum;
 		private int DevideAlbum;
 		private int CounterAlbum;
 
@@ -677,8 +677,8 @@ namespace BRANENO.Lib.FlickrEx
 					ReadyAlbumID = AlbumID;
 				}
 
-				NumPhotoIneAlbum = AlbumPhotoInfo.Count;
-				if (NumPhotoIneAlbum <= 0)
+				NumPhotoInAlbum = AlbumPhotoInfo.Count;
+				if (NumPhotoInAlbum <= 0)
 				{
 					IsMineWorking = false;
 					return;
@@ -686,13 +686,13 @@ namespace BRANENO.Lib.FlickrEx
 
 				AlbumTitle = AlbumPhotoInfo.Title;
 				DevideAlbum = 1;
-				if (NumPhotoIneAlbum > 4)
+				if (NumPhotoInAlbum > 4)
 				{
 					DevideAlbum = 2;
-					if (NumPhotoIneAlbum > 16)
+					if (NumPhotoInAlbum > 16)
 					{
 						DevideAlbum = 3;
-						if (NumPhotoIneAlbum > 32)
+						if (NumPhotoInAlbum > 32)
 						{
 							DevideAlbum = 4;
 						}
@@ -700,7 +700,7 @@ namespace BRANENO.Lib.FlickrEx
 				}
 
 
-				int indexIn = Random.RandomInt(NumPhotoIneAlbum);
+				int indexIn = Random.RandomInt(NumPhotoInAlbum);
 				MineData.ID = AlbumPhotoInfo[indexIn].PhotoId;
 				MineData.Secret = AlbumPhotoInfo[indexIn].Secret;
 
