@@ -53,7 +53,7 @@ namespace BRANENO.Lib.FlickrEx
 		public PhotosetPhotoCollection AlbumPhotoInfo;
 		private string ReadyAlbumID;
 		private int NumPhotoInAlbum;
-		private int DevideAlbum;
+		private int DivideAlbum;
 		private int CounterAlbum;
 
 		// Collection
@@ -100,7 +100,7 @@ namespace BRANENO.Lib.FlickrEx
 
 			OptionSearch.SortOrder = PhotoSearchSortOrder.DatePostedDescending;
 
-			DevideAlbum = 4;
+			DivideAlbum = 4;
 		}
 
 		public void SetupOAuth()
@@ -634,7 +634,7 @@ namespace BRANENO.Lib.FlickrEx
 				var scanalbumID = "";
 
 				CounterAlbum++;
-				if ((AlbumID == null) || ((CounterAlbum % DevideAlbum) == 0))
+				if ((AlbumID == null) || ((CounterAlbum % DivideAlbum) == 0))
 				{
 					if (ListMineAlbums.Count > 0)
 					{
@@ -685,16 +685,16 @@ namespace BRANENO.Lib.FlickrEx
 				}
 
 				AlbumTitle = AlbumPhotoInfo.Title;
-				DevideAlbum = 1;
+				DivideAlbum = 1;
 				if (NumPhotoInAlbum > 4)
 				{
-					DevideAlbum = 2;
+					DivideAlbum = 2;
 					if (NumPhotoInAlbum > 16)
 					{
-						DevideAlbum = 3;
+						DivideAlbum = 3;
 						if (NumPhotoInAlbum > 32)
 						{
-							DevideAlbum = 4;
+							DivideAlbum = 4;
 						}
 					}
 				}
