@@ -902,11 +902,11 @@ namespace BRANENO.Lib.FlickrEx
 			string normalizedUrl;
 
 			Uri requestUri = new Uri(uri);
-			string debugurl = "http://www.oauth-callback.example";
-			string sig = oAuth.GenerateSignature(requestUri, ApiKey, ApiSecret, string.Empty, string.Empty, "GET", timeStamp, nonce, debugurl, string.Empty, OAuthBase.SignatureTypes.HMACSHA1, out normalizedUrl, out signature);
+			string callbackUrl = "http://www.oauth-callback.example";
+			string sig = oAuth.GenerateSignature(requestUri, ApiKey, ApiSecret, string.Empty, string.Empty, "GET", timeStamp, nonce, callbackUrl, string.Empty, OAuthBase.SignatureTypes.HMACSHA1, out normalizedUrl, out signature);
 			signature = oAuth.UrlEncode(sig);
 
-			string url = uri + "?oauth_nonce=" + nonce + "&oauth_timestamp=" + timeStamp + "&oauth_consumer_key=" + ApiKey + "&oauth_signature_method=HMAC-SHA1&oauth_version=1.0&oauth_signature=" + signature + "&oauth_callback=" + debugurl;
+			string url = uri + "?oauth_nonce=" + nonce + "&oauth_timestamp=" + timeStamp + "&oauth_consumer_key=" + ApiKey + "&oauth_signature_method=HMAC-SHA1&oauth_version=1.0&oauth_signature=" + signature + "&oauth_callback=" + callbackUrl;
 			string response = await GetWebRequest(url);
 			string[] requestParam = response.Split('&');
 			RequestToken = string.Empty;
@@ -953,7 +953,7 @@ namespace BRANENO.Lib.FlickrEx
 			return;
 		}
 
-		public static void MineParam(string text, string key, string separater, out string value)
+		public static void MineParam(string text, string key, string separator, out string value)
 		{
 			value = string.Empty;
 
