@@ -207,7 +207,6 @@ namespace BRANENO.Lib.FlickrEx
 						if (photoCollection[index].Description != null)
 							MineData.Description = photoCollection[index].Description;
 
-						var dateTaken = photoCollection[index].DateTaken;
 						MineData.DateTaken = photoCollection[index].DateTaken.ToShortDateString();
 						if (photoCollection[index].DateTaken.Year>1900)
 						{
@@ -335,7 +334,6 @@ namespace BRANENO.Lib.FlickrEx
 						if (photoCollection[index].Description != null)
 							MineData.Description = photoCollection[index].Description;
 
-						var dateTaken = photoCollection[index].DateTaken;
 						MineData.DateTaken = photoCollection[index].DateTaken.ToShortDateString();
 						if (photoCollection[index].DateTaken.Year > 1900)
 						{
@@ -714,7 +712,6 @@ namespace BRANENO.Lib.FlickrEx
 				else
 					MineData.Description = "";
 
-				var dateTaken = AlbumPhotoInfo[indexIn].DateTaken;
 				if ((AlbumPhotoInfo[indexIn].DateTaken.Year > 1900) && (AlbumPhotoInfo[indexIn].DateTaken.Year < 2100))
 					MineData.DateTaken = AlbumPhotoInfo[indexIn].DateTaken.ToShortDateString();
 				else
