@@ -334,7 +334,7 @@ namespace MirageFlickr
                 labelWait.Text = LocRM.GetString("MessageWait");
                 WaitRing.Start();
                 MirageFlickr.IsFinishPaint = false;
-                MirageFlickr.Flickr.IsSearchAvailble = true;
+                MirageFlickr.Flickr.IsSearchAvailable = true;
     
                 MirageFlickr.Randamize();
             }
@@ -372,7 +372,7 @@ namespace MirageFlickr
                     {
                         if ((DateTime.Now - TimeKeyin).TotalSeconds > 3)
                         {
-                            if (MirageFlickr.Flickr.IsSearchAvailble)
+                            if (MirageFlickr.Flickr.IsSearchAvailable)
                             {
                                 if (BitmapPaint != null && MirageFlickr.SettingMirage.TimesExe > 0)
                                     labelTitle.Visible = false;

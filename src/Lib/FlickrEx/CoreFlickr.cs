@@ -41,7 +41,7 @@ namespace BRANENO.Lib.FlickrEx
 		public FlickrResolution Resolution;
 		public bool IsMineWorking;
 		public bool IsValid;
-		public bool IsSearchAvailble;
+		public bool IsSearchAvailable;
 
 		// Album
 		public bool IsAlbumInfoReady;
@@ -86,7 +86,7 @@ namespace BRANENO.Lib.FlickrEx
 			ListMineAlbums = new List<string>();
 			ListCollection = new List<FlickrCollectionData>();
 			
-			IsSearchAvailble = true;
+			IsSearchAvailable = true;
 
 			// DEFAULT!!
 			// 公開＆パブリック＆画像だけ、ライセンスもOK
@@ -228,7 +228,7 @@ namespace BRANENO.Lib.FlickrEx
 						return;
 					}
 				}
-				IsSearchAvailble = false;
+				IsSearchAvailable = false;
 			}
 			catch (Exception e)
 			{
@@ -354,7 +354,7 @@ namespace BRANENO.Lib.FlickrEx
 						return;
 					}
 				}
-				IsSearchAvailble = false;
+				IsSearchAvailable = false;
 			}
 			catch (Exception e)
 			{
@@ -466,7 +466,7 @@ namespace BRANENO.Lib.FlickrEx
 						return;
 					}
 				}
-				IsSearchAvailble = false;
+				IsSearchAvailable = false;
 			}
 			catch (Exception e)
 			{
