@@ -204,7 +204,7 @@ namespace BRANENO.Lib.Table
             }
         }
 
-        public void Conect(byte[] tbl1, byte[] tbl2, byte mx, byte my)
+        public void Connect(byte[] tbl1, byte[] tbl2, byte mx, byte my)
         {
             for (int i = 0; i < SIZE; i++)
             {

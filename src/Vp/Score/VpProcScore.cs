@@ -809,7 +809,7 @@ namespace BRANENO.Vp.Score
 
                 int cx = Procedure[nProc].ParamInt[nPropCx, reqPrimary];
                 int cy = Procedure[nProc].ParamInt[nPropCy, reqPrimary];
-                cCalc.Conect(tbl1.Tbl, tbl2.Tbl, (byte)cx, (byte)cy);
+                cCalc.Connect(tbl1.Tbl, tbl2.Tbl, (byte)cx, (byte)cy);
 
                 s = "";
                 for (int i = 0; i < PROC_MAX; ++i)
