@@ -237,7 +237,7 @@ namespace BRANENO.Lib.Table
             }
         }
 
-        public void FlatHistgram(int[] hist, int smooth, double limitPower)
+        public void FlatHistogram(int[] hist, int smooth, double limitPower)
         {
             int[] sumHist = new int[SIZE];
             byte[] upper = new byte[SIZE];
