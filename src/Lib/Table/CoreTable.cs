@@ -89,7 +89,7 @@ namespace BRANENO.Lib.Table
             vmin = vmin * MAXVAL;
             vmax = vmax * MAXVAL;
 
-            bool revers;
+            bool isReverse;
             int i, v;
 
             if (vmin == vmax)
@@ -116,12 +116,12 @@ namespace BRANENO.Lib.Table
 
             if (p < 0)
             {
-                revers = true;
+                isReverse = true;
                 p = -p;
             }
             else
             {
-                revers = false;
+                isReverse = false;
             }
 
             m = m * MAXVAL;
@@ -136,7 +136,7 @@ namespace BRANENO.Lib.Table
 
             for (i = 0; i <= MAXVAL; i++)
             {
-                if (revers == false)
+                if (isReverse == false)
                 {
                     tv = vmin + (a * (((vmax - vmin) / (1 + Math.Exp(p * (m - i)))) - b));
                 }
