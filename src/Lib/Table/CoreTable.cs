@@ -266,7 +266,7 @@ namespace BRANENO.Lib.Table
                 sumHist[i] = sumHist[i - 1] + hist[i];
             }
 
-            int sz = sumHist[255] - sumHist[0];
+            int sz = sumHist[MAXVAL] - sumHist[0];
             if (sz > 0)
             {
                 for (i = 0; i < SIZE; i++)
@@ -289,11 +289,11 @@ namespace BRANENO.Lib.Table
             if (smooth > 0)
             {
                 Tbl[0] = 0;
-                Tbl[255] = 255;
+                Tbl[MAXVAL] = MAXVAL;
                 int j;
                 for (j = 0; j < smooth; j++)
                 {
-                    for (i = 1; i < 255; i++)
+                    for (i = 1; i < MAXVAL; i++)
                     {
                         Tbl[i] = (byte)((Tbl[i - 1] + Tbl[i] + Tbl[i] + Tbl[i + 1]) / 4);
                     }
