@@ -255,12 +255,12 @@ public class CoreSignatureDraw {
   public bool MouseDown(){
     if (!IsLButtonDown) {
       IsLButtonDown = true;
-      Point seigai = Cursor.Position;
-      Point seigaiClient = PictureCanvas.PointToClient(seigai);
-      seigaiClient.Y = PictureCanvas.Height - seigaiClient.Y;
+      Point pointScreen = Cursor.Position;
+      Point pointClient = PictureCanvas.PointToClient(pointScreen);
+      pointClient.Y = PictureCanvas.Height - pointClient.Y;
 
-      MouseOrgPoint = seigaiClient;
-      return SetOpType(seigaiClient);
+      MouseOrgPoint = pointClient;
+      return SetOpType(pointClient);
     }
     return false;
 
@@ -279,14 +279,14 @@ public class CoreSignatureDraw {
   }
   //! マウスの移動
   public bool MouseMove(){
-    Point seigai = Cursor.Position;
-    Point seigaiClient = PictureCanvas.PointToClient(seigai);
-    seigaiClient.Y = PictureCanvas.Height-seigaiClient.Y;
+    Point pointScreen = Cursor.Position;
+    Point pointClient = PictureCanvas.PointToClient(pointScreen);
+    pointClient.Y = PictureCanvas.Height-pointClient.Y;
 
     if (IsLButtonDown){
-      if (MouseOP != MouseOpType.Nop && seigaiClient!=MouseOrgPoint){
-        double dx = seigaiClient.X-MouseOrgPoint.X;
-        double dy = seigaiClient.Y-MouseOrgPoint.Y;
+      if (MouseOP != MouseOpType.Nop && pointClient!=MouseOrgPoint){
+        double dx = pointClient.X-MouseOrgPoint.X;
+        double dy = pointClient.Y-MouseOrgPoint.Y;
 
         double dw = Fx2-Fx1;
         double dh = Fy2-Fy1;
@@ -349,13 +349,13 @@ public class CoreSignatureDraw {
 
         RectSign.Set(RectCanvas.x1+(int)Fx1, RectCanvas.y1+(int)Fy1, RectCanvas.x1+(int)Fx2, RectCanvas.y1+(int)Fy2);
 
-        MouseOrgPoint = seigaiClient;
+        MouseOrgPoint = pointClient;
 
         DrawUI();
         return true;
       }
     }else{
-      SetOpType(seigaiClient);
+      SetOpType(pointClient);
     }
 
     return false;
