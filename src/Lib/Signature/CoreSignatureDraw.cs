@@ -448,7 +448,7 @@ public class CoreSignatureDraw {
     Graphics   pGraph;
     pGraph =   Graphics.FromImage(bmpBack);
     pGraph.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-    pGraph.DrawImage((System.Drawing.Image)bmpBase, 0, 0, sizeX, sizeY);
+    pGraph.DrawImage(bmpBase, 0, 0, sizeX, sizeY);
 
     bmpBase.Dispose();
     pGraph.Dispose();
