@@ -91,9 +91,9 @@ namespace BRANENO.Lib.Argument {
 			} else {
 				result = defaults;
 			}
-			int ii = result.IndexOf('\0');
-			if (ii >= 0) {
-				result = result.Substring(0, ii);
+			int indexEnd = result.IndexOf('\0');
+			if (indexEnd >= 0) {
+				result = result.Substring(0, indexEnd);
 			}
 		}
 		public int Get(string key, int defaults) {
