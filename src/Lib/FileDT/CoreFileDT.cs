@@ -279,7 +279,7 @@ namespace BRANENO.Lib.FileDT
             try
             {
 
-                bool flag = false;
+                bool isCopyNeeded = false;
 
 
                 string srcDir = string.Format("{0}\\Assets", Environment.CurrentDirectory);
@@ -296,7 +296,7 @@ namespace BRANENO.Lib.FileDT
                     if (System.IO.Directory.Exists(dstDir) == false)
                     {
                         System.IO.Directory.CreateDirectory(dstDir);
-                        flag = true;
+                        isCopyNeeded = true;
                     }
                 }
 
@@ -305,13 +305,13 @@ namespace BRANENO.Lib.FileDT
 
                 if ((!System.IO.File.Exists(fileDst)) || System.IO.File.GetLastWriteTime(fileDst) < System.IO.File.GetLastWriteTime(fileSrc))
                 {
-                    flag = true;
+                    isCopyNeeded = true;
                 }
-                if (flag && isDoCopy)
+                if (isCopyNeeded && isDoCopy)
                 {
                     System.IO.File.Copy(fileSrc, fileDst, true);
                 }
-                return flag;
+                return isCopyNeeded;
             }
             catch (System.IO.IOException ee)
             {
