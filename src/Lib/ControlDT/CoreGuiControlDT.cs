@@ -108,7 +108,7 @@ namespace BRANENO.Lib.ControlDT
 					for(i = x0 + 2; i < x1 - 2; i++)
 					{
 						y = Data[i];
-						distance = CoreGeometric.DistancePointToLimitedLine( (double)i, (double)y, (double)x0, (double)y0, (double)x1, (double)y1 );
+						distance = CoreGeometric.DistancePointToLimitedLine( i, y, x0, y0, x1, y1 );
 						if(distance > distanceMax)
 						{
 							distanceMax = distance;
