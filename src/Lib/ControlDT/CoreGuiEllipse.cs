@@ -13,12 +13,12 @@ namespace BRANENO.Lib.ControlDT
         /// <summary>ユーザーが何を編集したかの状態管理域</summary>
         public enum MOUSE_OP { nop, Move, L, R, T, B, Rorate };
         /// <summary>編集したかどうかのフラグ</summary>
-        public bool IsModefied;
+        public bool IsModified;
         /// <summary>すでに作成されているオブジェクト数</summary>
         public int NumberOfEllipse;
 
         /// <summary>図形描画対象のGUI</summary>
-        private PictureBox CntrolPicture;
+        private PictureBox ControlPicture;
         /// <summary>図形描画の元になる画像</summary>
         private System.Drawing.Bitmap OrgBitmap;
         /// <summary>作成可能なオブジェクト数</summary>
@@ -49,18 +49,18 @@ namespace BRANENO.Lib.ControlDT
         public void Setup(PictureBox picture, int maxEllipse, int numberOfEllipse,
                         CoreRect[] rect, int[] rotation)
         {
-            CntrolPicture = picture;
+            ControlPicture = picture;
             MaxEllipse = maxEllipse;
             if (OrgBitmap != null) { OrgBitmap.Dispose(); };
-            OrgBitmap = new System.Drawing.Bitmap(CntrolPicture.Image);
-            RectImage.Set(0, 0, CntrolPicture.Width, CntrolPicture.Height);
+            OrgBitmap = new System.Drawing.Bitmap(ControlPicture.Image);
+            RectImage.Set(0, 0, ControlPicture.Width, ControlPicture.Height);
             RectImage.CorrectProportion(OrgBitmap.Width, OrgBitmap.Height,
                                 CoreRect.ProportionType.Normal);
 
             NumberOfEllipse = numberOfEllipse;
             RectEllipse = rect;
             Rotation = rotation;
-            IsModefied = false;
+            IsModified = false;
             MouseOp = MOUSE_OP.nop;
             IndexEdit = -1;
             Draw();
@@ -69,7 +69,7 @@ namespace BRANENO.Lib.ControlDT
         /// <summary>オブジェクトの描画</summary>
         public void Draw(bool isRedraw = false)
         {
-            Graphics grp = Graphics.FromImage(CntrolPicture.Image);
+            Graphics grp = Graphics.FromImage(ControlPicture.Image);
             if (OrgBitmap != null)
             {
                 grp.DrawImage(OrgBitmap, 0, 0);
@@ -106,7 +106,7 @@ namespace BRANENO.Lib.ControlDT
             grp.Dispose();
             if (isRedraw)
             {
-                CntrolPicture.Refresh();
+                ControlPicture.Refresh();
             }
         }
 
@@ -124,7 +124,7 @@ namespace BRANENO.Lib.ControlDT
                 RectEllipse[NumberOfEllipse].y2 = y + 500;
                 Rotation[NumberOfEllipse] = 0;
                 NumberOfEllipse++;
-                IsModefied = true;
+                IsModified = true;
                 Draw(true);
             }
         }
@@ -138,7 +138,7 @@ namespace BRANENO.Lib.ControlDT
                 Rotation[i] = Rotation[i + 1];
             }
             NumberOfEllipse -= 1;
-            IsModefied = true;
+            IsModified = true;
             Draw(true);
         }
 
@@ -170,7 +170,7 @@ namespace BRANENO.Lib.ControlDT
         {
             if ((RectImage.Width() > 0) && (RectImage.Height() > 0))
             {
-                Point pointClient = CntrolPicture.PointToClient(pointScreen);
+                Point pointClient = ControlPicture.PointToClient(pointScreen);
                 int cx = OrgFocusCenter.X;
                 int cy = OrgFocusCenter.Y;
                 int px = pointClient.X - RectImage.x1;
@@ -212,13 +212,13 @@ namespace BRANENO.Lib.ControlDT
         /// <summary>オブジェクトの編集を始める</summary>
         public int EditMouseDown(Point pointScreen)
         {
-            Point pointClient = CntrolPicture.PointToClient(pointScreen);
+            Point pointClient = ControlPicture.PointToClient(pointScreen);
             IndexEdit = -1;
             OrgMousePos = pointScreen;
             if ((RectImage.Width() > 0) && (RectImage.Height() > 0))
             {
                 int margin = 10;
-                int min = 0;
+                int indexMin = 0;
                 MOUSE_OP mouseOp = MOUSE_OP.nop;
                 int dist;
 
@@ -242,7 +242,7 @@ namespace BRANENO.Lib.ControlDT
                     if (dist < margin)
                     {
                         margin = dist;
-                        min = i;
+                        indexMin = i;
                         mouseOp = MOUSE_OP.L;
                     }
 
@@ -250,7 +250,7 @@ namespace BRANENO.Lib.ControlDT
                     if (dist < margin)
                     {
                         margin = dist;
-                        min = i;
+                        indexMin = i;
                         mouseOp = MOUSE_OP.R;
                     }
 
@@ -258,7 +258,7 @@ namespace BRANENO.Lib.ControlDT
                     if (dist < margin)
                     {
                         margin = dist;
-                        min = i;
+                        indexMin = i;
                         mouseOp = MOUSE_OP.T;
                     }
 
@@ -266,7 +266,7 @@ namespace BRANENO.Lib.ControlDT
                     if (dist < margin)
                     {
                         margin = dist;
-                        min = i;
+                        indexMin = i;
                         mouseOp = MOUSE_OP.B;
                     }
 
@@ -274,7 +274,7 @@ namespace BRANENO.Lib.ControlDT
                     if (dist < margin)
                     {
                         margin = dist;
-                        min = i;
+                        indexMin = i;
                         mouseOp = MOUSE_OP.Move;
                     }
 
@@ -290,8 +290,8 @@ namespace BRANENO.Lib.ControlDT
                 }
                 if (mouseOp != MOUSE_OP.nop)
                 {
-                    SetupEditCore(min, mouseOp);
-                    return (min);
+                    SetupEditCore(indexMin, mouseOp);
+                    return (indexMin);
                 }
                 if (indexContains >= 0)
                 {
@@ -311,7 +311,7 @@ namespace BRANENO.Lib.ControlDT
         /// <summary>編集用の基础データ取得</summary>
         private void SetupEditCore(int index, MOUSE_OP op)
         {
-            IsModefied = true;
+            IsModified = true;
             IndexEdit = index;
             MouseOp = op;
             OrgFocusRect.Set(RectEllipse[index]);

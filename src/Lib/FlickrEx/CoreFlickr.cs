@@ -41,7 +41,7 @@ namespace BRANENO.Lib.FlickrEx
 		public FlickrResolution Resolution;
 		public bool IsMineWorking;
 		public bool IsValid;
-		public bool IsSearchAvailble;
+		public bool IsSearchAvailable;
 
 		// Album
 		public bool IsAlbumInfoReady;
@@ -52,8 +52,8 @@ namespace BRANENO.Lib.FlickrEx
 		public PhotosetCollection AlbumInfo;
 		public PhotosetPhotoCollection AlbumPhotoInfo;
 		private string ReadyAlbumID;
-		private int NumPhotoIneAlbum;
-		private int DevideAlbum;
+		private int NumPhotoInAlbum;
+		private int DivideAlbum;
 		private int CounterAlbum;
 
 		// Collection
@@ -86,7 +86,7 @@ namespace BRANENO.Lib.FlickrEx
 			ListMineAlbums = new List<string>();
 			ListCollection = new List<FlickrCollectionData>();
 			
-			IsSearchAvailble = true;
+			IsSearchAvailable = true;
 
 			// DEFAULT!!
 			// 公開＆パブリック＆画像だけ、ライセンスもOK
@@ -100,7 +100,7 @@ namespace BRANENO.Lib.FlickrEx
 
 			OptionSearch.SortOrder = PhotoSearchSortOrder.DatePostedDescending;
 
-			DevideAlbum = 4;
+			DivideAlbum = 4;
 		}
 
 		public void SetupOAuth()
@@ -207,7 +207,6 @@ namespace BRANENO.Lib.FlickrEx
 						if (photoCollection[index].Description != null)
 							MineData.Description = photoCollection[index].Description;
 
-						var dateTaken = photoCollection[index].DateTaken;
 						MineData.DateTaken = photoCollection[index].DateTaken.ToShortDateString();
 						if (photoCollection[index].DateTaken.Year>1900)
 						{
@@ -229,7 +228,7 @@ namespace BRANENO.Lib.FlickrEx
 						return;
 					}
 				}
-				IsSearchAvailble = false;
+				IsSearchAvailable = false;
 			}
 			catch (Exception e)
 			{
@@ -335,7 +334,6 @@ namespace BRANENO.Lib.FlickrEx
 						if (photoCollection[index].Description != null)
 							MineData.Description = photoCollection[index].Description;
 
-						var dateTaken = photoCollection[index].DateTaken;
 						MineData.DateTaken = photoCollection[index].DateTaken.ToShortDateString();
 						if (photoCollection[index].DateTaken.Year > 1900)
 						{
@@ -356,7 +354,7 @@ namespace BRANENO.Lib.FlickrEx
 						return;
 					}
 				}
-				IsSearchAvailble = false;
+				IsSearchAvailable = false;
 			}
 			catch (Exception e)
 			{
@@ -468,7 +466,7 @@ namespace BRANENO.Lib.FlickrEx
 						return;
 					}
 				}
-				IsSearchAvailble = false;
+				IsSearchAvailable = false;
 			}
 			catch (Exception e)
 			{
@@ -634,7 +632,7 @@ namespace BRANENO.Lib.FlickrEx
 				var scanalbumID = "";
 
 				CounterAlbum++;
-				if ((AlbumID == null) || ((CounterAlbum % DevideAlbum) == 0))
+				if ((AlbumID == null) || ((CounterAlbum % DivideAlbum) == 0))
 				{
 					if (ListMineAlbums.Count > 0)
 					{
@@ -677,30 +675,30 @@ namespace BRANENO.Lib.FlickrEx
 					ReadyAlbumID = AlbumID;
 				}
 
-				NumPhotoIneAlbum = AlbumPhotoInfo.Count;
-				if (NumPhotoIneAlbum <= 0)
+				NumPhotoInAlbum = AlbumPhotoInfo.Count;
+				if (NumPhotoInAlbum <= 0)
 				{
 					IsMineWorking = false;
 					return;
 				}
 
 				AlbumTitle = AlbumPhotoInfo.Title;
-				DevideAlbum = 1;
-				if (NumPhotoIneAlbum > 4)
+				DivideAlbum = 1;
+				if (NumPhotoInAlbum > 4)
 				{
-					DevideAlbum = 2;
-					if (NumPhotoIneAlbum > 16)
+					DivideAlbum = 2;
+					if (NumPhotoInAlbum > 16)
 					{
-						DevideAlbum = 3;
-						if (NumPhotoIneAlbum > 32)
+						DivideAlbum = 3;
+						if (NumPhotoInAlbum > 32)
 						{
-							DevideAlbum = 4;
+							DivideAlbum = 4;
 						}
 					}
 				}
 
 
-				int indexIn = Random.RandomInt(NumPhotoIneAlbum);
+				int indexIn = Random.RandomInt(NumPhotoInAlbum);
 				MineData.ID = AlbumPhotoInfo[indexIn].PhotoId;
 				MineData.Secret = AlbumPhotoInfo[indexIn].Secret;
 
@@ -714,7 +712,6 @@ namespace BRANENO.Lib.FlickrEx
 				else
 					MineData.Description = "";
 
-				var dateTaken = AlbumPhotoInfo[indexIn].DateTaken;
 				if ((AlbumPhotoInfo[indexIn].DateTaken.Year > 1900) && (AlbumPhotoInfo[indexIn].DateTaken.Year < 2100))
 					MineData.DateTaken = AlbumPhotoInfo[indexIn].DateTaken.ToShortDateString();
 				else
@@ -902,11 +899,11 @@ namespace BRANENO.Lib.FlickrEx
 			string normalizedUrl;
 
 			Uri requestUri = new Uri(uri);
-			string debugurl = "http://www.oauth-callback.example";
-			string sig = oAuth.GenerateSignature(requestUri, ApiKey, ApiSecret, string.Empty, string.Empty, "GET", timeStamp, nonce, debugurl, string.Empty, OAuthBase.SignatureTypes.HMACSHA1, out normalizedUrl, out signature);
+			string callbackUrl = "http://www.oauth-callback.example";
+			string sig = oAuth.GenerateSignature(requestUri, ApiKey, ApiSecret, string.Empty, string.Empty, "GET", timeStamp, nonce, callbackUrl, string.Empty, OAuthBase.SignatureTypes.HMACSHA1, out normalizedUrl, out signature);
 			signature = oAuth.UrlEncode(sig);
 
-			string url = uri + "?oauth_nonce=" + nonce + "&oauth_timestamp=" + timeStamp + "&oauth_consumer_key=" + ApiKey + "&oauth_signature_method=HMAC-SHA1&oauth_version=1.0&oauth_signature=" + signature + "&oauth_callback=" + debugurl;
+			string url = uri + "?oauth_nonce=" + nonce + "&oauth_timestamp=" + timeStamp + "&oauth_consumer_key=" + ApiKey + "&oauth_signature_method=HMAC-SHA1&oauth_version=1.0&oauth_signature=" + signature + "&oauth_callback=" + callbackUrl;
 			string response = await GetWebRequest(url);
 			string[] requestParam = response.Split('&');
 			RequestToken = string.Empty;
@@ -953,7 +950,7 @@ namespace BRANENO.Lib.FlickrEx
 			return;
 		}
 
-		public static void MineParam(string text, string key, string separater, out string value)
+		public static void MineParam(string text, string key, string separator, out string value)
 		{
 			value = string.Empty;
 

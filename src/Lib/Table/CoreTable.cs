@@ -89,7 +89,7 @@ namespace BRANENO.Lib.Table
             vmin = vmin * MAXVAL;
             vmax = vmax * MAXVAL;
 
-            bool revers;
+            bool isReverse;
             int i, v;
 
             if (vmin == vmax)
@@ -116,12 +116,12 @@ namespace BRANENO.Lib.Table
 
             if (p < 0)
             {
-                revers = true;
+                isReverse = true;
                 p = -p;
             }
             else
             {
-                revers = false;
+                isReverse = false;
             }
 
             m = m * MAXVAL;
@@ -136,7 +136,7 @@ namespace BRANENO.Lib.Table
 
             for (i = 0; i <= MAXVAL; i++)
             {
-                if (revers == false)
+                if (isReverse == false)
                 {
                     tv = vmin + (a * (((vmax - vmin) / (1 + Math.Exp(p * (m - i)))) - b));
                 }
@@ -204,7 +204,7 @@ namespace BRANENO.Lib.Table
             }
         }
 
-        public void Conect(byte[] tbl1, byte[] tbl2, byte mx, byte my)
+        public void Connect(byte[] tbl1, byte[] tbl2, byte mx, byte my)
         {
             for (int i = 0; i < SIZE; i++)
             {
@@ -237,7 +237,7 @@ namespace BRANENO.Lib.Table
             }
         }
 
-        public void FlatHistgram(int[] hist, int smooth, double limitPower)
+        public void FlatHistogram(int[] hist, int smooth, double limitPower)
         {
             int[] sumHist = new int[SIZE];
             byte[] upper = new byte[SIZE];
@@ -266,7 +266,7 @@ namespace BRANENO.Lib.Table
                 sumHist[i] = sumHist[i - 1] + hist[i];
             }
 
-            int sz = sumHist[255] - sumHist[0];
+            int sz = sumHist[MAXVAL] - sumHist[0];
             if (sz > 0)
             {
                 for (i = 0; i < SIZE; i++)
@@ -289,11 +289,11 @@ namespace BRANENO.Lib.Table
             if (smooth > 0)
             {
                 Tbl[0] = 0;
-                Tbl[255] = 255;
+                Tbl[MAXVAL] = MAXVAL;
                 int j;
                 for (j = 0; j < smooth; j++)
                 {
-                    for (i = 1; i < 255; i++)
+                    for (i = 1; i < MAXVAL; i++)
                     {
                         Tbl[i] = (byte)((Tbl[i - 1] + Tbl[i] + Tbl[i] + Tbl[i + 1]) / 4);
                     }
