@@ -60,9 +60,9 @@ namespace BRANENO.Vp.Form
         public void Exe(VpFormParam param)
         {
             Param = param;
-            Canvas = (CoreBitmapLayer)Param.Common.Canvas;
-            Abstract = (CoreBitmapLayer)Param.Common.Abstract;
-            Awareness = (CoreAbstract)Param.Common.Awareness;
+            Canvas = Param.Common.Canvas;
+            Abstract = Param.Common.Abstract;
+            Awareness = Param.Common.Awareness;
             SizeX = Canvas.SizeX;
             SizeY = Canvas.SizeY;
             if (SizeX >= SizeY)
@@ -526,7 +526,7 @@ namespace BRANENO.Vp.Form
             {
                 for (y = 0; y <= GridYn; ++y)
                 {
-                    ptr0 = (CorePointSt*)(data0 + y * SCAN);
+                    ptr0 = data0 + y * SCAN;
                     for (x = 0; x <= GridXn; x++)
                     {
                         if (x < GridXn / 2)
