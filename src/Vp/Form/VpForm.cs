@@ -251,8 +251,8 @@ namespace BRANENO.Vp.Form
             int cy;
             int i;
             int a;
-            int min_x  = int.MaxValue;
-            int min_y = 0;
+            int nearestX  = int.MaxValue;
+            int nearestY = 0;
             int d;
             CorePointSt* ptr0;
             fixed (CorePointSt* data0 = &Grid[MARGIN, MARGIN])
@@ -262,8 +262,8 @@ namespace BRANENO.Vp.Form
                     ptr0 = data0 + y * SCAN;
                     for (x = 0; x <= GridXn; x++)
                     {
-                        min_x = 0;
-                        min_y = 0;
+                        nearestX = 0;
+                        nearestY = 0;
                         a = int.MaxValue;
                         for (i = 0; i < Awareness.NumberOfFocusPoint; i++)
                         {
@@ -273,12 +273,12 @@ namespace BRANENO.Vp.Form
                             if (d < a)
                             {
                                 a = d;
-                                min_x = cx;
-                                min_y = cy;
+                                nearestX = cx;
+                                nearestY = cy;
                             }
                         }
-                        ptr0->x += (min_x - ptr0->x) * degree / SCALE;
-                        ptr0->y += (min_y - ptr0->y) * degree / SCALE;
+                        ptr0->x += (nearestX - ptr0->x) * degree / SCALE;
+                        ptr0->y += (nearestY - ptr0->y) * degree / SCALE;
                         ptr0++;
                     }
                 }
@@ -396,7 +396,7 @@ namespace BRANENO.Vp.Form
 
             int x;
             int y;
-            int tmp = SCALE * CoreMath.Max(SizeX, SizeY) * degree / SCALE;
+            int amplitude = SCALE * CoreMath.Max(SizeX, SizeY) * degree / SCALE;
             int w;
             int a;
             int wight;
@@ -410,7 +410,7 @@ namespace BRANENO.Vp.Form
                     {
                         a = Awareness.GetValue(ptr0->x, ptr0->y, RandomMagic, SCALE * SizeX, SCALE * SizeY);
                         wight = wightL + (wightH - wightL) * a / SCALE;
-                        w = tmp * wight / SCALE;
+                        w = amplitude * wight / SCALE;
                         ptr0->x += w * (NoiseX.SmoothGet(x, y) - GRIDSIZE) / GRIDSIZE;
                         ptr0->y += w * (NoiseY.SmoothGet(x, y) - GRIDSIZE) / GRIDSIZE;
                         ptr0++;
