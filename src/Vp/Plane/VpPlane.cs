@@ -81,11 +81,11 @@ namespace BRANENO.Vp.Plane
 
             if (Param.Target == 2)
             {
-                Region = (VpRegion) Param.Common.RegionReal;
+                Region = Param.Common.RegionReal;
             }
             else
             {
-                Region = (VpRegion) Param.Common.RegionAbst;
+                Region = Param.Common.RegionAbst;
             }
 
             Target = Region.Target;
@@ -147,11 +147,11 @@ namespace BRANENO.Vp.Plane
                     {
                         if (Param.TblMerge.IsValid)
                         {
-                            total = total + (((int) Region.HistgramFocus[focus]) * Param.TblMerge.Tbl[focus]) / 256;
+                            total = total + (Region.HistgramFocus[focus] * Param.TblMerge.Tbl[focus]) / 256;
                         }
                         else
                         {
-                            total = total + ((int) Region.HistgramFocus[focus]);
+                            total = total + Region.HistgramFocus[focus];
                         }
                     }
                 }
@@ -167,11 +167,11 @@ namespace BRANENO.Vp.Plane
                         {
                             if (Param.TblMerge.IsValid)
                             {
-                                count = count + (((int) Region.HistgramFocus[focus]) * Param.TblMerge.Tbl[focus]) / 256;
+                                count = count + (Region.HistgramFocus[focus] * Param.TblMerge.Tbl[focus]) / 256;
                             }
                             else
                             {
-                                count = count + (int) Region.HistgramFocus[focus];
+                                count = count + Region.HistgramFocus[focus];
                             }
 
                             if (count >= targetCount)
@@ -743,7 +743,7 @@ namespace BRANENO.Vp.Plane
                 dest.Set(0, 10, null);
                 for (layerIndex = 0; layerIndex < NumberOfLayer; layerIndex++)
                 {
-                    if ((param.LayerBit & ((int)1 << (layerIndex + 1))) != 0)
+                    if ((param.LayerBit & (1 << (layerIndex + 1))) != 0)
                     {
                         firstPlane = Layer[layerIndex].IndexPlane;
                         lastPlane = Layer[layerIndex].IndexPlane + Layer[layerIndex].NumberOfPlane - 1;
@@ -828,7 +828,7 @@ namespace BRANENO.Vp.Plane
 
             for (layerIndex = 0; layerIndex < NumberOfLayer; layerIndex++)
             {
-                if ((param.LayerBit & ((int)1 << (layerIndex + 1))) != 0)
+                if ((param.LayerBit & (1 << (layerIndex + 1))) != 0)
                 {
                     firstPlane = Layer[layerIndex].IndexPlane;
                     lastPlane = Layer[layerIndex].IndexPlane + Layer[layerIndex].NumberOfPlane - 1;
