@@ -467,10 +467,10 @@ namespace BRANENO.Vp.Plane
                         {
                             int pointIndex;
                             int element = Plane[i].IndexElement + j;
-                            int h, num;
+                            int h, count;
                             int start = Element[element];
-                            num = Element[element + 1] - start;
-                            for (h = 0; h < num; h++)
+                            count = Element[element + 1] - start;
+                            for (h = 0; h < count; h++)
                             {
                                 pointIndex = start + h;
                                 Point[pointIndex].x = (int) ((long) SizeRealX * Point[pointIndex].x / SizeX);
