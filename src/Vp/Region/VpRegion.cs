@@ -220,10 +220,10 @@ namespace BRANENO.Vp.Region
 			this.Region [NumberOfRegion].A = (byte)255;
 			this.Region [NumberOfRegion].Focus = (byte)n;
 			this.Region [NumberOfRegion].Code = (byte)code;
-			this.Region [NumberOfRegion].Pixels = (int)cc;
+			this.Region [NumberOfRegion].Pixels = cc;
 			this.Region [NumberOfRegion].NumberOfStroke = NumberOfStroke - start;
 			this.Region [NumberOfRegion].IndexStroke = start;
-			HistgramFocus [n] += (int)cc;
+			HistgramFocus [n] += cc;
 			if (q > MaxOutside) {
 				MaxOutside = q;
 				BackIndex = NumberOfRegion;
