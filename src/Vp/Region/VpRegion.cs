@@ -236,7 +236,7 @@ namespace BRANENO.Vp.Region
 
 	public unsafe void RegionFillSearch (int x1, int x2, int y, int code)
 	{
-		bool flg = false;
+		bool inRun = false;
         int x;
 
         fixed (byte* ptr = &Target.Bitmap[0])
@@ -244,11 +244,11 @@ namespace BRANENO.Vp.Region
             byte* p = ptr + Target.GetIndex(x1, y, 0);
             for (x = x1; x <= x2; x++)
             {
-                if (!flg)
+                if (!inRun)
                 {
                     if ((p[IndexWork] & BIT_DONE) == 0 && p[IndexCode] == code)
                     {
-                        flg = true;
+                        inRun = true;
                         if (NumberOfSeed >= Seed.Length)
                         {
                             Array.Resize(ref this.Seed, NumberOfSeed + 1000);
@@ -261,7 +261,7 @@ namespace BRANENO.Vp.Region
                 else
                 {
                     if ((p[IndexWork] & BIT_DONE) != 0 || p[IndexCode] != code)
-                        flg = false;
+                        inRun = false;
                 }
                 p += SizeP;
             }

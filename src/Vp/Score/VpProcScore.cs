@@ -2070,7 +2070,7 @@ namespace BRANENO.Vp.Score
         private unsafe void BrushEncodeFillSearch(CoreBitmapLayer layer, int x1, int x2, int y)
         {
             int x;
-            bool flg = false;
+            bool inRun = false;
 
             fixed (byte* pDst = &layer.Bitmap[0])
             {
@@ -2078,11 +2078,11 @@ namespace BRANENO.Vp.Score
                 byte* qx = pDst + layer.GetIndex(x1, y);
                 for (x = x1; x <= x2; x++)
                 {
-                    if (flg == false)
+                    if (inRun == false)
                     {
                         if ((qx[3] == 0) && (qx[2] != 0))// マジックナンバー（大元の数字）
                         {
-                            flg = true;
+                            inRun = true;
                             PropertySeed[NumberOfPropertySeed].x = x;
                             PropertySeed[NumberOfPropertySeed].y = y;
                             NumberOfPropertySeed++;
@@ -2095,7 +2095,7 @@ namespace BRANENO.Vp.Score
                     }
                     else if ((qx[3] != 0) || (qx[2] == 0)) // マジックナンバー（大元の数字）
                     {
-                        flg = false;
+                        inRun = false;
                     }
 
                     qx += layer.SizeP;
@@ -2746,18 +2746,18 @@ namespace BRANENO.Vp.Score
             try
             {
                 int x;
-                bool flg = false;
+                bool inRun = false;
 
                 fixed (byte* pScore = &BitmapScoore.Bitmap[0])
                 {
                     byte* qx = pScore + BitmapScoore.GetIndex(x1, y);
                     for (x = x1; x <= x2; x++)
                     {
-                        if (flg == false)
+                        if (inRun == false)
                         {
                             if ((qx[4] == code) && (qx[5] == 0))
                             {
-                                flg = true;
+                                inRun = true;
                                 ClassSeed[NumberOfClassSeed].x = x;
                                 ClassSeed[NumberOfClassSeed].y = y;
                                 NumberOfClassSeed++;
@@ -2769,7 +2769,7 @@ namespace BRANENO.Vp.Score
                         }
                         else if ((qx[4] != code) || (qx[5] != 0))
                         {
-                            flg = false;
+                            inRun = false;
                         }
                         qx += BitmapScoore.SizeP;
                     }
@@ -3161,18 +3161,18 @@ namespace BRANENO.Vp.Score
             {
                 int x;
                 // マジックナンバー（大元の数字）
-                bool flg = false;
+                bool inRun = false;
                 fixed (byte* pScore = &BitmapScoore.Bitmap[0])
 
                 {
                     byte* qx = pScore + BitmapScoore.GetIndex(x1, y);
                     for (x = x1; x <= x2; x++)
                     {
-                        if (flg == false)
+                        if (inRun == false)
                         {
                             if ((qx[4] == code) && (qx[5] == 0))
                             {
-                                flg = true;
+                                inRun = true;
                                 PropertySeed[NumberOfPropertySeed].x = x;
                                 PropertySeed[NumberOfPropertySeed].y = y;
                                 NumberOfPropertySeed++;
@@ -3184,7 +3184,7 @@ namespace BRANENO.Vp.Score
                         }
                         else if ((qx[4] != code) || (qx[5] != 0))
                         {
-                            flg = false;
+                            inRun = false;
                         }
                         qx += BitmapScoore.SizeP;
                     }
