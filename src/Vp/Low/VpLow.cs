@@ -164,46 +164,46 @@ namespace BRANENO.Vp.Low
                         byte* p1 = pBitmap + pCanvas.GetIndex(1, y, 0);
                         for (int x = 1; x < pCanvas.SizeX - 1; x++) {
                             if (isFilter && b > (max * pTbl[p1[9]] / 256)) {
-                                p1[10] = (byte)p1[a];
+                                p1[10] = p1[a];
                             }
                             else {
-                                byte s2 = (byte)p1[layer8];
-                                byte s8 = (byte)p1[layer2];
+                                byte s2 = p1[layer8];
+                                byte s8 = p1[layer2];
                                 if (s2 != s8) {
-                                    s2 = (byte)p1[layer10];
-                                    s8 = (byte)p1[layer4];
+                                    s2 = p1[layer10];
+                                    s8 = p1[layer4];
                                     if (s2 != s8) {
-                                        s2 = (byte)p1[layer9];
-                                        s8 = (byte)p1[layer3];
+                                        s2 = p1[layer9];
+                                        s8 = p1[layer3];
                                         if (s2 != s8) {
-                                            s2 = (byte)p1[layer12];
-                                            s8 = (byte)p1[layer6];
+                                            s2 = p1[layer12];
+                                            s8 = p1[layer6];
                                             if (s2 != s8) {
-                                                s2 = (byte)p1[layer9];
-                                                s8 = (byte)p1[layer2];
+                                                s2 = p1[layer9];
+                                                s8 = p1[layer2];
                                                 if (s2 != s8) {
-                                                    s2 = (byte)p1[layer9];
-                                                    s8 = (byte)p1[layer4];
+                                                    s2 = p1[layer9];
+                                                    s8 = p1[layer4];
                                                     if (s2 != s8) {
-                                                        s2 = (byte)p1[layer12];
-                                                        s8 = (byte)p1[layer8];
+                                                        s2 = p1[layer12];
+                                                        s8 = p1[layer8];
                                                         if (s2 != s8) {
-                                                            s2 = (byte)p1[layer12];
-                                                            s8 = (byte)p1[layer4];
+                                                            s2 = p1[layer12];
+                                                            s8 = p1[layer4];
                                                             if (s2 != s8) {
-                                                                s2 = (byte)p1[layer6];
-                                                                s8 = (byte)p1[layer2];
+                                                                s2 = p1[layer6];
+                                                                s8 = p1[layer2];
                                                                 if (s2 != s8) {
-                                                                    s2 = (byte)p1[layer6];
-                                                                    s8 = (byte)p1[layer10];
+                                                                    s2 = p1[layer6];
+                                                                    s8 = p1[layer10];
                                                                     if (s2 != s8) {
-                                                                        s2 = (byte)p1[layer3];
-                                                                        s8 = (byte)p1[layer8];
+                                                                        s2 = p1[layer3];
+                                                                        s8 = p1[layer8];
                                                                         if (s2 != s8) {
-                                                                            s2 = (byte)p1[layer3];
-                                                                            s8 = (byte)p1[layer10];
+                                                                            s2 = p1[layer3];
+                                                                            s8 = p1[layer10];
                                                                             if (s2 != s8) {
-                                                                                s2 = (byte)p1[a];
+                                                                                s2 = p1[a];
                                                                             }
                                                                         }
                                                                     }
@@ -234,46 +234,46 @@ namespace BRANENO.Vp.Low
                         byte* p1 = pBitmap + pCanvas.GetIndex(pCanvas.SizeX - 2, y, 0);
                         for (int x = pCanvas.SizeX - 2; x >= 1; x--) {
                             if (isFilter && b > (max * pTbl[p1[9]] / 256)) {
-                                p1[6] = (byte)p1[a];
+                                p1[6] = p1[a];
                             }
                             else {
-                                byte s2 = (byte)p1[layer8];
-                                byte s8 = (byte)p1[layer2];
+                                byte s2 = p1[layer8];
+                                byte s8 = p1[layer2];
                                 if (s2 != s8) {
-                                    s2 = (byte)p1[layer10];
-                                    s8 = (byte)p1[layer4];
+                                    s2 = p1[layer10];
+                                    s8 = p1[layer4];
                                     if (s2 != s8) {
-                                        s2 = (byte)p1[layer9];
-                                        s8 = (byte)p1[layer3];
+                                        s2 = p1[layer9];
+                                        s8 = p1[layer3];
                                         if (s2 != s8) {
-                                            s2 = (byte)p1[layer12];
-                                            s8 = (byte)p1[layer6];
+                                            s2 = p1[layer12];
+                                            s8 = p1[layer6];
                                             if (s2 != s8) {
-                                                s2 = (byte)p1[layer9];
-                                                s8 = (byte)p1[layer2];
+                                                s2 = p1[layer9];
+                                                s8 = p1[layer2];
                                                 if (s2 != s8) {
-                                                    s2 = (byte)p1[layer9];
-                                                    s8 = (byte)p1[layer4];
+                                                    s2 = p1[layer9];
+                                                    s8 = p1[layer4];
                                                     if (s2 != s8) {
-                                                        s2 = (byte)p1[layer12];
-                                                        s8 = (byte)p1[layer8];
+                                                        s2 = p1[layer12];
+                                                        s8 = p1[layer8];
                                                         if (s2 != s8) {
-                                                            s2 = (byte)p1[layer12];
-                                                            s8 = (byte)p1[layer4];
+                                                            s2 = p1[layer12];
+                                                            s8 = p1[layer4];
                                                             if (s2 != s8) {
-                                                                s2 = (byte)p1[layer6];
-                                                                s8 = (byte)p1[layer2];
+                                                                s2 = p1[layer6];
+                                                                s8 = p1[layer2];
                                                                 if (s2 != s8) {
-                                                                    s2 = (byte)p1[layer6];
-                                                                    s8 = (byte)p1[layer10];
+                                                                    s2 = p1[layer6];
+                                                                    s8 = p1[layer10];
                                                                     if (s2 != s8) {
-                                                                        s2 = (byte)p1[layer3];
-                                                                        s8 = (byte)p1[layer8];
+                                                                        s2 = p1[layer3];
+                                                                        s8 = p1[layer8];
                                                                         if (s2 != s8) {
-                                                                            s2 = (byte)p1[layer3];
-                                                                            s8 = (byte)p1[layer10];
+                                                                            s2 = p1[layer3];
+                                                                            s8 = p1[layer10];
                                                                             if (s2 != s8) {
-                                                                                s2 = (byte)p1[a];
+                                                                                s2 = p1[a];
                                                                             }
                                                                         }
                                                                     }
