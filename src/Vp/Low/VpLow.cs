@@ -92,9 +92,9 @@ namespace BRANENO.Vp.Low
                     LevelPalette[layerDefine - loop, i] = LevelPalette[layerDefine - loop + 1, i];
                 }
 
-                int minIndex = 256;
+                int minDistance = 256;
                 int removePaletteFirst = 0;
-                int removePaletteCount = 0;
+                int removePaletteSecond = 0;
                 int removeCodeA = 0, removeCodeB = 0;
                 for (int i = 0; i < Palette.NumberOfColor; i++) {
                     if (WorkHist[i] > 0) {
@@ -103,10 +103,10 @@ namespace BRANENO.Vp.Low
                             if (WorkHist[k] > 0) {
                                 int codeB = LevelPalette[layerDefine - loop, k];
                                 c = Palette.GetDistance(codeA, codeB);
-                                if (c < minIndex) {
-                                    minIndex = c;
+                                if (c < minDistance) {
+                                    minDistance = c;
                                     removePaletteFirst = i;
-                                    removePaletteCount = k;
+                                    removePaletteSecond = k;
                                     removeCodeA = codeA;
                                     removeCodeB = codeB;
                                 }
@@ -114,9 +114,9 @@ namespace BRANENO.Vp.Low
                         }
                     }
                 }
-                if (WorkHist[removePaletteFirst] < WorkHist[removePaletteCount]) {
+                if (WorkHist[removePaletteFirst] < WorkHist[removePaletteSecond]) {
                     CoreMath.Swap(ref removeCodeA, ref removeCodeB);
-                    CoreMath.Swap(ref removePaletteFirst, ref removePaletteCount);
+                    CoreMath.Swap(ref removePaletteFirst, ref removePaletteSecond);
                 }
                 for (int i = 0; i < Palette.NumberOfColor; i++) {
                     if (LevelPalette[layerDefine - loop, i] == (byte)removeCodeB) {
