@@ -191,12 +191,12 @@ namespace BRANENO.Vp.Material
 								if (eWight != 0) {
 									m = (int)p1[6];
 									if (eWight > 0) {
-										if ((int)m == escCode) {
+										if (m == escCode) {
 											weight = (weight * (256 - eWight) / 256);
 										}
 									}
 									else {
-										if ((int)m != escCode) {
+										if (m != escCode) {
 											weight = (weight * (256 + eWight) / 256);
 										}
 									}
