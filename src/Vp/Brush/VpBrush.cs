@@ -27,8 +27,8 @@ namespace BRANENO.Vp.Brush
             Head.HoleZoom=100;
             for(i=0;i<3;++i)
             {
-                x = CulcXRun(bitmap,i,mask);
-                y = CulcYRun(bitmap,i,mask);
+                x = CalcXRun(bitmap,i,mask);
+                y = CalcYRun(bitmap,i,mask);
                 if((x<=0)||(y<=0))
                 {
                     z=0;
@@ -74,7 +74,7 @@ namespace BRANENO.Vp.Brush
             }
         }
 
-        public unsafe int CulcXRun(CoreBitmapLayer bitmap,int layer,int mask)
+        public unsafe int CalcXRun(CoreBitmapLayer bitmap,int layer,int mask)
         {
             bool flag = false;
             int x,y,first,gw0,gw1,count,total;
@@ -115,7 +115,7 @@ namespace BRANENO.Vp.Brush
             if(flag==false)total=0;
             return total;
         }
-        public unsafe int CulcYRun(CoreBitmapLayer bitmap,int layer,int mask)
+        public unsafe int CalcYRun(CoreBitmapLayer bitmap,int layer,int mask)
         {
             bool flag = false;
             int x,y,first,gw0,gw1,count,total;
