@@ -76,7 +76,7 @@ namespace BRANENO.Vp.Brush
 
         public unsafe int CalcXRun(CoreBitmapLayer bitmap,int layer,int mask)
         {
-            bool flag = false;
+            bool isVaried = false;
             int x,y,first,gw0,gw1,count,total;
             total=0;
             fixed(byte*br=&bitmap.Bitmap[0])
@@ -93,7 +93,7 @@ namespace BRANENO.Vp.Brush
                         if(x < Head.SizeX)
                         {
                             gw1=cp[layer]&mask;
-                            if(gw1 != first){flag = true;}
+                            if(gw1 != first){isVaried = true;}
                         }
                         else
                         {
@@ -112,12 +112,12 @@ namespace BRANENO.Vp.Brush
                     }
                 }
             }
-            if(flag==false)total=0;
+            if(isVaried==false)total=0;
             return total;
         }
         public unsafe int CalcYRun(CoreBitmapLayer bitmap,int layer,int mask)
         {
-            bool flag = false;
+            bool isVaried = false;
             int x,y,first,gw0,gw1,count,total;
             total=0;
             fixed(byte*br=&bitmap.Bitmap[0])
@@ -134,7 +134,7 @@ namespace BRANENO.Vp.Brush
                         if(y < Head.SizeY)
                         {
                             gw1=cp[layer]&mask;
-                            if(gw1 != first){flag = true;}
+                            if(gw1 != first){isVaried = true;}
                         }
                         else
                         {
@@ -153,7 +153,7 @@ namespace BRANENO.Vp.Brush
                     }
                 }
             }
-            if(flag==false)total=0;
+            if(isVaried==false)total=0;
             return total;
         }
         public unsafe int AddXRun(int offset,CoreBitmapLayer bitmap,int layer,int mask)
