@@ -41,7 +41,7 @@ namespace BRANENO.Vp.Progress
 			LevelMax = 1 + 7 * persent / 100;  //.  //.= 1 - 8
 			ThFocus = 128+(-192 * persent) / 100;  //.  //.= 128 - -64
 			Area.Set (0, 0, Canvas.SizeX, Canvas.SizeY);
-			Devide (0);
+			Divide (0);
 		}
 
 		public void Flat(int persent)
@@ -50,10 +50,10 @@ namespace BRANENO.Vp.Progress
 			LevelMax = 1 + 8 * persent / 100;
 			ThFocus = 0;
 			Area.Set (0, 0, Canvas.SizeX, Canvas.SizeY);
-			Devide (0);
+			Divide (0);
 		}
 
-		public unsafe void Devide(int level)
+		public unsafe void Divide(int level)
 		{
 			int i, j;
 			int left, top, right, bottom,xc,yc,xd,yd,xe,ye;
@@ -105,13 +105,13 @@ namespace BRANENO.Vp.Progress
 				}
 			} else {
 				Area.Set (left, top, xc, yc);
-				Devide (level + 1);
+				Divide (level + 1);
 				Area.Set (xc, top, right, yc);
-				Devide (level + 1);
+				Divide (level + 1);
 				Area.Set (left, yc, xc, bottom);
-				Devide (level + 1);
+				Divide (level + 1);
 				Area.Set (xc, yc, right, bottom);
-				Devide (level + 1);
+				Divide (level + 1);
 			}
 		}
     }
