@@ -35,19 +35,19 @@ namespace BRANENO.Vp.Progress
 			TblProgress.Sigmoid (0.02, 0, 0, 1);
 		}
 
-		public void Exe(int persent)
+		public void Exe(int percent)
 		{
-			LevelMin = 1 + 4 * persent / 100;  //.  //.= 1 - 5
-			LevelMax = 1 + 7 * persent / 100;  //.  //.= 1 - 8
-			ThFocus = 128+(-192 * persent) / 100;  //.  //.= 128 - -64
+			LevelMin = 1 + 4 * percent / 100;  //.  //.= 1 - 5
+			LevelMax = 1 + 7 * percent / 100;  //.  //.= 1 - 8
+			ThFocus = 128+(-192 * percent) / 100;  //.  //.= 128 - -64
 			Area.Set (0, 0, Canvas.SizeX, Canvas.SizeY);
 			Divide (0);
 		}
 
-		public void Flat(int persent)
+		public void Flat(int percent)
 		{
 			LevelMin = 1;
-			LevelMax = 1 + 8 * persent / 100;
+			LevelMax = 1 + 8 * percent / 100;
 			ThFocus = 0;
 			Area.Set (0, 0, Canvas.SizeX, Canvas.SizeY);
 			Divide (0);
