@@ -58,7 +58,7 @@ namespace BRANENO.Vp.Progress
 			int i, j;
 			int left, top, right, bottom,xc,yc,xd,yd,xe,ye;
 			byte rr, gg, bb;
-			bool flg = false;
+			bool doFill = false;
 
 			left = Area.x1;
 			top = Area.y1;
@@ -72,7 +72,7 @@ namespace BRANENO.Vp.Progress
 			ye = top + (bottom - top) * 90 / 100;
 			if (level >= LevelMin) {
 				if (level > LevelMax || Area.Width () <= 2 || Area.Height () <= 2) {
-					flg = true;
+					doFill = true;
 				} else if (ThFocus > 0) {
 					fixed (byte *ptr=&Abstract.Bitmap[0]) {
 						if ((ptr [Abstract.GetIndex (Abstract.SizeX * xc / Canvas.SizeX, Abstract.SizeY * yc / Canvas.SizeY, 7)]
@@ -80,12 +80,12 @@ namespace BRANENO.Vp.Progress
 						+ ptr [Abstract.GetIndex (Abstract.SizeX * xe / Canvas.SizeX, Abstract.SizeY * yd / Canvas.SizeY, 7)]
 						+ ptr [Abstract.GetIndex (Abstract.SizeX * xd / Canvas.SizeX, Abstract.SizeY * ye / Canvas.SizeY, 7)]
 						+ ptr [Abstract.GetIndex (Abstract.SizeX * xe / Canvas.SizeX, Abstract.SizeY * ye / Canvas.SizeY, 7)]) / 5 < ThFocus) {
-							flg = true;
+							doFill = true;
 						}
 					}
 				}
 			}
-			if (flg) {
+			if (doFill) {
 				fixed (byte *ptr=&Canvas.Bitmap[0]) {
 					fixed (byte *ptr2=&Source.Bitmap[0]) {
 						byte* p2 = ptr2 + Source.GetIndex (Source.SizeX * xc / Canvas.SizeX, Source.SizeY * yc / Canvas.SizeY, 0);
