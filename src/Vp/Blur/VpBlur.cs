@@ -536,8 +536,8 @@ namespace BRANENO.Vp.Blur
         {
             CoreAngle angle = new CoreAngle();
 
-            var capaFlag = param.TblSlickLen.IsValid;
-            var lenFlag = param.TblSlickCapa.IsValid;
+            var isSlickLenValid = param.TblSlickLen.IsValid;
+            var isSlickCapaValid = param.TblSlickCapa.IsValid;
 
             var skip = param.SlickSkip;
             var minLen = param.SlickMinLen;
@@ -621,12 +621,12 @@ namespace BRANENO.Vp.Blur
 
                                     var edgeValue = p[9];
 
-                                    if (capaFlag == true)
+                                    if (isSlickLenValid == true)
                                     {
                                         capaLocal = param.TblSlickLen.Tbl[edgeValue] + 1;
                                     }
 
-                                    if (lenFlag == true)
+                                    if (isSlickCapaValid == true)
                                     {
                                         capaLenLocal = capax * (param.TblSlickCapa.Tbl[edgeValue] + 1) / 256;
                                     }
