@@ -631,7 +631,7 @@ namespace BRANENO.Vp.Blur
                                         capaLenLocal = capax * (param.TblSlickCapa.Tbl[edgeValue] + 1) / 256;
                                     }
 
-                                    var flag = 0;
+                                    var bestDir = 0;
                                     var min = int.MaxValue;
                                     var currentY = p[(int)CoreBitmapLayer.Channel.Edge0];
 
@@ -663,14 +663,14 @@ namespace BRANENO.Vp.Blur
                                             if (f < min)
                                             {
                                                 min = f;
-                                                flag = i;
+                                                bestDir = i;
                                             }
                                         }
 
                                         index += 64;
                                     }
 
-                                    var crt2 = flag * 64;
+                                    var crt2 = bestDir * 64;
 
                                     int n;
 
