@@ -71,7 +71,7 @@ namespace BRANENO.Vp.Stroke
 			SizeY = param.Canvas.SizeY;
 		}
 		public unsafe int SetupBrush( VpStrokeBrushParam param )
-		{	int i, j, ns, ne, x, lx, ly, SizeR, MinX, MaxX, BrushDensity, px, py, DensityMax,
+		{	int i, j, ns, ne, x, lx, ly, SizeR, RunEnd, RunStart, BrushDensity, px, py, RunLength,
 				pc, pcp, NumberOfV;
 			double ScalePower;
 			byte* pb, pt;
@@ -108,19 +108,19 @@ namespace BRANENO.Vp.Stroke
 				for (i = 0; i < ns; i++)
 				{	if (BrushIsXrun) py = i; else px = i;
 
-					MaxX = ne; MinX = 0;
+					RunStart = ne; RunEnd = 0;
 					for (j = 0; j < ne; j++)
 					{	if (BrushIsXrun) px = j; else py = j;
 						pb = p00 + LayerBrush.GetIndex(px, py, 0);
 						if (pb[2] > 32)
-						{	CoreMath.MaxLimit( ref MaxX, j );
-							CoreMath.MinLimit( ref MinX, j );
+						{	CoreMath.MaxLimit( ref RunStart, j );
+							CoreMath.MinLimit( ref RunEnd, j );
 							StatX.Set( px ); StatY.Set( py );
 						}
 					}
-					DensityMax = CoreMath.Max(0, MinX - MaxX + 1);
+					RunLength = CoreMath.Max(0, RunEnd - RunStart + 1);
 
-					for (j = MaxX; j <= MinX; j++)
+					for (j = RunStart; j <= RunEnd; j++)
 					{	if (BrushIsXrun) px = j; else py = j;
 						pb = p00 + LayerBrush.GetIndex(px, py, 0);
 
@@ -132,9 +132,9 @@ namespace BRANENO.Vp.Stroke
 						*pt++ = (byte)pc; *pt++ = (byte)pcp;
 					}
 
-					BrushRunLength[i] = DensityMax;
-					BrushRunStart[i] = MaxX;
-					BrushPixel += DensityMax;
+					BrushRunLength[i] = RunLength;
+					BrushRunStart[i] = RunStart;
+					BrushPixel += RunLength;
 				}
 			}
 
