@@ -802,7 +802,7 @@ namespace BRANENO.Vp.Score
             CoreTable tbl2;
             string s;
 
-            for (int reqPrimary = 0; reqPrimary < 3; reqPrimary++)
+            for (int reqPrimary = 0; reqPrimary < REQUEST_RANGE; reqPrimary++)
             {
                 tbl1 = OverrideCorrect_MakeTableCore(nProc, nPropT1, reqPrimary);
                 tbl2 = OverrideCorrect_MakeTableCore(nProc, nPropT2, reqPrimary);
@@ -814,7 +814,7 @@ namespace BRANENO.Vp.Score
                 s = "";
                 for (int i = 0; i < PROC_MAX; ++i)
                 {
-                    Procedure[nProc].TableExpand[nPropDstT, reqPrimary, i] = (byte)cCalc.Tbl[i];
+                    Procedure[nProc].TableExpand[nPropDstT, reqPrimary, i] = cCalc.Tbl[i];
                     s += string.Format("{0} ", cCalc.Tbl[i]);
                 }
                 Procedure[nProc].ParamTable[nPropDstT, reqPrimary, 1] = -1;
