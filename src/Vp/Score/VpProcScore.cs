@@ -2838,7 +2838,7 @@ namespace BRANENO.Vp.Score
                         for (x = bound.x1; x < bound.x2 - w1 - 2; x++)
                         {
                             flg = false;
-                            if (((qx[a1] & qx[a2] & qx[a3] & qx[a4]) == 32) && ((qx[a5] | qx[a6] | qx[a7] | qx[a8]) == 0)) // マジックナンバー（大元の数字）
+                            if (((qx[a1] & qx[a2] & qx[a3] & qx[a4]) == FlagClass) && ((qx[a5] | qx[a6] | qx[a7] | qx[a8]) == 0)) // マジックナンバー（大元の数字）
                             {
                                 for (int j = 0; (j < 3) && (flg == false); j++)
                                 {
@@ -2848,17 +2848,17 @@ namespace BRANENO.Vp.Score
                                     switch (j)
                                     {
                                         case 0:
-                                            max = 16;
+                                            max = NumberOfBase;
                                             pict = BitmapPictClass;
                                             detectedPict = DetectedPictClass;
                                             break;
                                         case 1:
-                                            max = 8;
+                                            max = NumberOfSuffix;
                                             pict = BitmapPictSuffix;
                                             detectedPict = DetectedPictSuffix;
                                             break;
                                         default:
-                                            max = 3;
+                                            max = NumberOfAtr;
                                             pict = BitmapPictAtr;
                                             detectedPict = DetectedPictAtr;
                                             break;
