@@ -559,11 +559,11 @@ namespace BRANENO.Vp.Score
                 int code = Procedure[i].ProcedureCode;
                 switch (code)
                 {
-                    case 1:
+                    case PROC_AWARE:
                         OverrideCheckInvalidTable(i, 0, 0, 0, 0, ValueResolution);
                         break;
 
-                    case 2:
+                    case PROC_COLOR:
                         Procedure[i].ParamInt[0, 1] = 0;
                         OverrideCheckInvalidTable(i, 0, 0, 0, 0, ValueResolution);
                         OverrideCheckInvalidTable(i, 1, 0, 0, 0, ValueResolution);
@@ -589,26 +589,26 @@ namespace BRANENO.Vp.Score
                         }
                         break;
 
-                    case 3:
+                    case PROC_FORM:
                         OverrideCheckInvalidTable(i, 0, 0, 0, ValueResolution, ValueResolution);
                         break;
 
-                    case 4:
+                    case PROC_GROUND:
                         OverrideCheckInvalidTable(i, 0, 0, 0, ValueResolution, ValueResolution);
                         OverrideCheckInvalidTable(i, 1, 0, 0, 0, 0);
                         OverrideCheckInvalidTable(i, 2, 0, 0, ValueResolution, ValueResolution);
                         break;
 
-                    case 5:
+                    case PROC_LOW:
                         OverrideCheckInvalidTable(i, 0, 0, 0, ValueResolution, ValueResolution);
                         OverrideCheckInvalidTable(i, 1, 0, 0, ValueResolution, ValueResolution);
                         break;
 
-                    case 6:
+                    case PROC_REGION:
                         OverrideCheckInvalidTable(i, 0, 0, 0, ValueResolution, ValueResolution);
                         break;
 
-                    case 7:
+                    case PROC_PLANE:
                         OverrideCheckInvalidTable(i, 0, 0, 0, ValueResolution, ValueResolution);
                         OverrideCheckInvalidTable(i, 1, 0, 0, ValueResolution, ValueResolution);
                         OverrideCheckInvalidTable(i, 2, 0, 0, ValueResolution, ValueResolution);
@@ -617,17 +617,17 @@ namespace BRANENO.Vp.Score
                         OverrideCheckInvalidTable(i, 5, 0, 0, ValueResolution, ValueResolution);
                         break;
 
-                    case 8:
+                    case PROC_LINE:
                         OverrideCheckInvalidTable(i, 0, 0, 0, ValueResolution, ValueResolution);
                         OverrideCheckInvalidTable(i, 1, 0, 0, ValueResolution, ValueResolution);
                         OverrideCheckInvalidTable(i, 2, 0, 0, ValueResolution, ValueResolution);
                         break;
 
-                    case 9:
+                    case PROC_RENDER:
                         OverrideCheckInvalidTable(i, 0, 0, 0, ValueResolution, ValueResolution);
                         break;
 
-                    case 10:
+                    case PROC_BLOT:
                         OverrideCheckInvalidTable(i, 0, 0, 0, ValueResolution, ValueResolution);
                         OverrideCheckInvalidTable(i, 1, 0, 0, 0, 0);
                         OverrideCheckInvalidTable(i, 2, 0, 0, ValueResolution, ValueResolution);
@@ -637,7 +637,7 @@ namespace BRANENO.Vp.Score
                         OverrideCheckInvalidTable(i, 6, 0, 0, 0, ValueResolution);
                         break;
 
-                    case 11:
+                    case PROC_FILTER:
                         OverrideCorrectInt(i, 5, 1, 10);
                         OverrideCheckInvalidTable(i, 0, 0, 0, ValueResolution, ValueResolution);
                         OverrideCheckInvalidTable(i, 1, 0, 0, 0, ValueResolution);
@@ -649,7 +649,7 @@ namespace BRANENO.Vp.Score
                         OverrideCheckInvalidTable(i, 7, 0, 0, 0, 0);
                         break;
 
-                    case 12:
+                    case PROC_BRUSH:
                         // マジックナンバー（大元の数字）
                         // OverrideProcでの並びに依存。筆致操作用ブラシ番号の統一。
                         if (isFromRegular)
@@ -696,14 +696,14 @@ namespace BRANENO.Vp.Score
                         OverrideCheckInvalidTable(i, 1, 0, 0, ValueResolution, ValueResolution);
                         break;
 
-                    case 13:
+                    case PROC_BRUSH_WIPE:
                         OverrideCheckInvalidTable(i, 0, 0, 0, 0, 0);
                         OverrideCheckInvalidTable(i, 1, 0, 0, ValueResolution, ValueResolution);
                         OverrideCheckInvalidTable(i, 2, 0, 0, 0, 0);
                         OverrideCheckInvalidTable(i, 3, 0, 0, ValueResolution, ValueResolution);
                         break;
 
-                    case 14:
+                    case PROC_BRUSH_TRACE:
                         OverrideCheckInvalidTable(i, 0, 0, 0, ValueResolution, ValueResolution);
                         OverrideCheckInvalidTable(i, 1, 0, 0, ValueResolution, ValueResolution);
                         OverrideCheckInvalidTable(i, 2, 0, 0, ValueResolution, ValueResolution);
@@ -711,7 +711,7 @@ namespace BRANENO.Vp.Score
                         OverrideCheckInvalidTable(i, 4, 0, 0, 0, 0);
                         break;
 
-                    case 15:
+                    case PROC_DETAIL:
                         // マジックナンバー（大元の数字）
                         // OverrideProcでの並びに依存。Detailブラシ番号の統一。
                         if (isFromRegular)
@@ -992,7 +992,7 @@ namespace BRANENO.Vp.Score
             int backupBrushProc = -1;
             if ((codeProp >= CodeProp_BrushTop) && (codeProp <= CodeProp_BrushBottom) && (data.IndexBaseProc > 0))
             {
-                if (Math.Abs(Procedure[data.IndexBaseProc - 1].ProcedureCode) == 12)
+                if (Math.Abs(Procedure[data.IndexBaseProc - 1].ProcedureCode) == PROC_BRUSH)
                 {
                     backupBrushProc = data.IndexBaseProc;
                     data.IndexBaseProc--;
@@ -1442,10 +1442,10 @@ namespace BRANENO.Vp.Score
             try
             {
                 int code = Math.Abs(Procedure[indexProc].ProcedureCode);
-                if ((code == 13) || (code == 14))
+                if ((code == PROC_BRUSH_WIPE) || (code == PROC_BRUSH_TRACE))
                 {
                     int prevProc = indexProc - 1;
-                    if (Math.Abs(Procedure[prevProc].ProcedureCode) != 12)
+                    if (Math.Abs(Procedure[prevProc].ProcedureCode) != PROC_BRUSH)
                     {
                         Console.WriteLine(string.Format("DeleteClass invalid"));
                         return;
@@ -1458,7 +1458,7 @@ namespace BRANENO.Vp.Score
                     for (int j = 0; j < NumberOfProcedure; j++)
                     {
                         code = Math.Abs(Procedure[j].ProcedureCode);
-                        if (code == 12)
+                        if (code == PROC_BRUSH)
                         {
                             int brTarget = Procedure[j].ParamInt[1, 1];
                             if (brTarget > br)
@@ -1533,14 +1533,14 @@ namespace BRANENO.Vp.Score
                 bool isClassExist;
 
                 VpProcSt stNew = new VpProcSt();
-                if ((codeProc == 13) || (codeProc == 14))
+                if ((codeProc == PROC_BRUSH_WIPE) || (codeProc == PROC_BRUSH_TRACE))
                 {
                     isClassExist = false;
                     br = 1;
                     for (int j = 0; j < NumberOfProcedure; j++)
                     {
                         proc = Math.Abs(Procedure[j].ProcedureCode);
-                        if (proc == 12)
+                        if (proc == PROC_BRUSH)
                         {
                             br++;
                         }
@@ -1558,15 +1558,15 @@ namespace BRANENO.Vp.Score
                         for (int j = 0; j < NumberOfProcedure; j++)
                         {
                             proc = Math.Abs(Procedure[j].ProcedureCode);
-                            if ((proc == 10) || (proc == 15) || ((proc == 9) && (Procedure[j].ParamInt[0, 1] == 1)))
+                            if ((proc == PROC_BLOT) || (proc == PROC_DETAIL) || ((proc == PROC_RENDER) && (Procedure[j].ParamInt[0, 1] == 1)))
                             {
                                 pointInsert = j;
                                 Console.WriteLine(string.Format("このコードの前に入れる:{0} {1}", proc, Procedure[j].NameProc));
                                 break;
                             }
-                            else if (proc == 14)
+                            else if (proc == PROC_BRUSH_TRACE)
                             {
-                                if ((j > 0) && (Math.Abs(Procedure[j - 1].ProcedureCode) == 12))
+                                if ((j > 0) && (Math.Abs(Procedure[j - 1].ProcedureCode) == PROC_BRUSH))
                                 {
                                     pointInsert = j - 1;
                                     Console.WriteLine(string.Format("このコードの前に入れる(PROC_BRUSH)"));
@@ -1577,7 +1577,7 @@ namespace BRANENO.Vp.Score
                     }
 
                     VpProcSt stStart = new VpProcSt();
-                    stStart.ProcedureCode = 12;
+                    stStart.ProcedureCode = PROC_BRUSH;
                     Default(stStart);
                     stStart.ParamInt[1, 1] = br; // マジックナンバー（大元の数字）
 
@@ -1644,7 +1644,7 @@ namespace BRANENO.Vp.Score
 
                     if (DetectedInstance[code] >= 0) // マジックナンバー（大元の数字）
                     {
-                        if ((code == 13) || (code == 14))
+                        if ((code == PROC_BRUSH_WIPE) || (code == PROC_BRUSH_TRACE))
                         {
                             if (detectedInstance[code] > DetectedInstance[code])
                             {
@@ -1692,7 +1692,7 @@ namespace BRANENO.Vp.Score
             for (int i = 0; i < NumberOfProcedure; i++)
             {
                 int code = Math.Abs(Procedure[i].ProcedureCode);
-                if ((code == 13) || (code == 14))
+                if ((code == PROC_BRUSH_WIPE) || (code == PROC_BRUSH_TRACE))
                 {
                     if (detectedInstance[code] > 1)
                     {
@@ -1700,11 +1700,11 @@ namespace BRANENO.Vp.Score
                         {
                             VpProcSt prevProc = Procedure[i - 1];
                             int prevCode = Math.Abs(prevProc.ProcedureCode);
-                            if (prevCode == 12) // マジックナンバー（大元の数字）
+                            if (prevCode == PROC_BRUSH) // マジックナンバー（大元の数字）
                             {
                                 int paramIndex = 6; // マジックナンバー（大元の数字）
                                 int power = prevProc.ParamInt[paramIndex, 1];
-                                if (code == 14)
+                                if (code == PROC_BRUSH_TRACE)
                                 {
                                     power = 950;
                                 }
@@ -2619,7 +2619,7 @@ namespace BRANENO.Vp.Score
 
                 if (IsSkeletonModified == false)
                 {
-                    if ((DetectedInstance[13] >= 0) || (DetectedInstance[14] >= 0))
+                    if ((DetectedInstance[PROC_BRUSH_WIPE] >= 0) || (DetectedInstance[PROC_BRUSH_TRACE] >= 0))
                     {
                         TrimProcedureWithScore(); // Procedure[]数をBitmapPictClass[]に合わせてカット
                     }
@@ -2989,7 +2989,7 @@ namespace BRANENO.Vp.Score
 
                     if ((IndexProcedure < 0) && (IndexClass != 0))
                     {
-                        if ((IndexClass == 13) || (IndexClass == 14))
+                        if ((IndexClass == PROC_BRUSH_WIPE) || (IndexClass == PROC_BRUSH_TRACE))
                         {
                             Console.WriteLine(string.Format("現Proc[]には存在しないパートのスコアを追加します)：ProcCode:{0} SuffixClass:{1}", IndexClass, SuffixClass));
 
@@ -3299,7 +3299,7 @@ namespace BRANENO.Vp.Score
                         {
                             for (int k = 0; k < NumberOfProcedure; k++)
                             {
-                                if (Math.Abs(Procedure[k].ProcedureCode) == 2)
+                                if (Math.Abs(Procedure[k].ProcedureCode) == PROC_COLOR)
                                 {
                                     j = k;
                                     break;
