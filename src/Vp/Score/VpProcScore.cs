@@ -655,21 +655,21 @@ namespace BRANENO.Vp.Score
                         if (isFromRegular)
                         {
                             br = Procedure[i].ParamInt[1, 1];
-                            string tmpPath = string.Format("{0}{1}.brs", NameBrush[Math.Max(0, Procedure[i].ParamInt[0, 1] - 1)], br);
+                            string path = string.Format("{0}{1}.brs", NameBrush[Math.Max(0, Procedure[i].ParamInt[0, 1] - 1)], br);
                             // カレントフォルダ上のファイル（＝レギュラー）
-                            if (AppFile.FileData.LoadCache(tmpPath))
+                            if (AppFile.FileData.LoadCache(path))
                             {
                                 AppFile.Save(GetSlotFilename(string.Format("OR{0}.brs", iBrush + 1)));
                                 OverrideCorrectInt(i, 1, iBrush + 1, iBrush + 1);
                             }
                             else
                             {
-                                Console.WriteLine(string.Format("err LoadCache:{0}", tmpPath));
+                                Console.WriteLine(string.Format("err LoadCache:{0}", path));
                             }
 
-                            tmpPath = string.Format("Score\\{0}_Brs{1}", RegularName, br);
+                            path = string.Format("Score\\{0}_Brs{1}", RegularName, br);
                             // Assetsフォルダ上のファイル（＝ビルトイン）
-                            if (CoreFileDT.MakePath(out string PathLocal, tmpPath, "png", CoreFileDT.LocationType.Assets))
+                            if (CoreFileDT.MakePath(out string PathLocal, path, "png", CoreFileDT.LocationType.Assets))
                             {
                                 AppFile.Load(PathLocal);
                                 AppFile.Save(GetSlotFilename(string.Format("Brs{0}_OR.png", iBrush + 1))); // チェック用。実際に展開されるスコアは、ここの値ではなく、Brsで指定された値
@@ -717,21 +717,21 @@ namespace BRANENO.Vp.Score
                         if (isFromRegular)
                         {
                             br = Math.Max(0, Procedure[i].ParamInt[0, 1]);
-                            string tmpPath = string.Format("{0}.mat", NameDetail[br]);
+                            string path = string.Format("{0}.mat", NameDetail[br]);
                             // カレントフォルダ上のファイル（＝レギュラー）
-                            if (AppFile.FileData.LoadCache(tmpPath))
+                            if (AppFile.FileData.LoadCache(path))
                             {
                                 AppFile.Save(GetSlotFilename("OR.mat"));
                                 AppFile.Save(GetSlotFilename("Base.mat"));
                             }
                             else
                             {
-                                Console.WriteLine(string.Format("err LoadCache:{0}", tmpPath));
+                                Console.WriteLine(string.Format("err LoadCache:{0}", path));
                             }
 
-                            tmpPath = string.Format("Score\\{0}_Mat.png", RegularName);
+                            path = string.Format("Score\\{0}_Mat.png", RegularName);
                             // Assetsフォルダ上のファイル（＝ビルトイン）
-                            if (CoreFileDT.MakePath(out string PathLocal, tmpPath, CoreFileDT.LocationType.Assets))
+                            if (CoreFileDT.MakePath(out string PathLocal, path, CoreFileDT.LocationType.Assets))
                             {
                                 AppFile.Load(PathLocal);
                                 AppFile.Save(GetSlotFilename(string.Format("Mat_OR.png"))); // チェック用。実際に展開されるスコアは、ここの値ではなく、Brsで指定された値
