@@ -1072,7 +1072,7 @@ namespace BRANENO.Vp.Score
             bool isModified = false;
             int iProc = data.IndexBaseProc;
             int iProp = data.IndexBaseProp;
-            int num, tmp, lim;
+            int num, halfStep, lim;
 
             // 加減可・不可
             lim = OverridePropertyDivide[data.CodeProp];
@@ -1094,8 +1094,8 @@ namespace BRANENO.Vp.Score
 
                     if ((data.Volume != 0) && (lim > ValueResolution))
                     {
-                        tmp = Math.Max(1, ValueResolution / (2 * (lim + 1)));
-                        data.Volume = tmp + (ValueResolution * data.Volume / (lim + 1));
+                        halfStep = Math.Max(1, ValueResolution / (2 * (lim + 1)));
+                        data.Volume = halfStep + (ValueResolution * data.Volume / (lim + 1));
                     }
 
                     data.Volume = Math.Max(0, data.Volume);
