@@ -2827,7 +2827,7 @@ namespace BRANENO.Vp.Score
                 int a8 = a4 + BitmapScoore.SizeP - BitmapScoore.SizeL;
 
                 int detected = 0;
-                bool flg;
+                bool isDetected;
                 CoreBitmapLayer picture;
 
                 fixed (byte* qScore = &BitmapScoore.Bitmap[0])
@@ -2837,10 +2837,10 @@ namespace BRANENO.Vp.Score
                         byte* qx = qScore + BitmapScoore.GetIndex(bound.x1, y);
                         for (x = bound.x1; x < bound.x2 - w1 - 2; x++)
                         {
-                            flg = false;
+                            isDetected = false;
                             if (((qx[a1] & qx[a2] & qx[a3] & qx[a4]) == FlagClass) && ((qx[a5] | qx[a6] | qx[a7] | qx[a8]) == 0)) // マジックナンバー（大元の数字）
                             {
-                                for (int j = 0; (j < 3) && (flg == false); j++)
+                                for (int j = 0; (j < 3) && (isDetected == false); j++)
                                 {
                                     int max;
                                     CoreBitmapLayer[] pict;
@@ -2888,7 +2888,7 @@ namespace BRANENO.Vp.Score
                                         }
                                         if (isMatch)
                                         {
-                                            flg = true;
+                                            isDetected = true;
                                             detectedPict[i]++;
                                             detected++;
                                             break;
@@ -2897,7 +2897,7 @@ namespace BRANENO.Vp.Score
                                 }
                             }
 
-                            if (flg)
+                            if (isDetected)
                             {
                                 for (h = 0; h < h1; h++)
                                 {
