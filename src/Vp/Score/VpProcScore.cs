@@ -3028,31 +3028,31 @@ namespace BRANENO.Vp.Score
             try
             {
                 int x, y, x1;
-                bool flg2;
-                bool flg3 = false;
+                bool isInClass;
+                bool isFound = false;
                 fixed (byte* qScore = &BitmapScoore.Bitmap[0])
                 {
                     for (y = bound.y2 - 1; y >= bound.y1; y--)
                     {
                         byte* qx = qScore + BitmapScoore.GetIndex(bound.x1, y);
-                        flg2 = ((qx[5] & VpProcScore.FlagClass) != 0);
+                        isInClass = ((qx[5] & VpProcScore.FlagClass) != 0);
                         x1 = -1;
                         byte code = 0;
                         for (x = bound.x1; x < bound.x2; x++)
                         {
-                            if (flg2)
+                            if (isInClass)
                             {
                                 if ((qx[5] & FlagClass) == 0)
                                 {
-                                    flg2 = false;
+                                    isInClass = false;
                                     x1 = x;
                                     code = qx[4];
                                 }
                             }
                             else if ((qx[5] & FlagClass) != 0)
                             {
-                                flg2 = true;
-                                flg3 = true;
+                                isInClass = true;
+                                isFound = true;
                                 if (x1 >= 0)
                                 {
                                     RegionPropertyFill(x1, y, code);
@@ -3063,7 +3063,7 @@ namespace BRANENO.Vp.Score
                         }
                     }
                 }
-                return flg3;
+                return isFound;
             }
             catch (Exception ex)
             {
