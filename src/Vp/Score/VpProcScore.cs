@@ -3374,10 +3374,10 @@ namespace BRANENO.Vp.Score
                 int x, y, iw, th;
                 int maxLeft, maxRight, maxTop, maxBottom;
                 int x1, x2, y1, y2;
-                int[] crs = new int[bound.Width()];
-                int[] clf = new int[bound.Width()];
-                int[] crs2 = new int[bound.Height()];
-                int[] clf2 = new int[bound.Height()];
+                int[] countLeft = new int[bound.Width()];
+                int[] countRight = new int[bound.Width()];
+                int[] countTop = new int[bound.Height()];
+                int[] countBottom = new int[bound.Height()];
 
                 boundObj.InitBound();
                 maxLeft = maxRight = maxTop = maxBottom = 0;
@@ -3385,11 +3385,11 @@ namespace BRANENO.Vp.Score
 
                 for (x = 0; x < bound.Width(); x++)
                 {
-                    crs[x] = clf[x] = 0;
+                    countLeft[x] = countRight[x] = 0;
                 }
                 for (y = 0; y < bound.Height(); y++)
                 {
-                    crs2[y] = clf2[y] = 0;
+                    countTop[y] = countBottom[y] = 0;
                 }
 
                 fixed (byte* qScore = &BitmapScoore.Bitmap[0])
@@ -3406,37 +3406,37 @@ namespace BRANENO.Vp.Score
                             {
                                 if ((qy - BitmapScoore.SizeP)[5] == flg)
                                 {
-                                    crs[iw]++;
-                                    if (crs[iw] > maxLeft)
+                                    countLeft[iw]++;
+                                    if (countLeft[iw] > maxLeft)
                                     {
-                                        maxLeft = crs[iw];
+                                        maxLeft = countLeft[iw];
                                         x1 = x;
                                     }
                                 }
                                 if ((qy + BitmapScoore.SizeP)[5] == flg)
                                 {
-                                    clf[iw]++;
-                                    if (clf[iw] > maxRight)
+                                    countRight[iw]++;
+                                    if (countRight[iw] > maxRight)
                                     {
-                                        maxRight = clf[iw];
+                                        maxRight = countRight[iw];
                                         x2 = x;
                                     }
                                 }
                                 if ((qy - BitmapScoore.SizeL)[5] == flg)
                                 {
-                                    crs2[th]++;
-                                    if (crs2[th] > maxTop)
+                                    countTop[th]++;
+                                    if (countTop[th] > maxTop)
                                     {
-                                        maxTop = crs2[th];
+                                        maxTop = countTop[th];
                                         y1 = y;
                                     }
                                 }
                                 if ((qy + BitmapScoore.SizeL)[5] == flg)
                                 {
-                                    clf2[th]++;
-                                    if (clf2[th] > maxBottom)
+                                    countBottom[th]++;
+                                    if (countBottom[th] > maxBottom)
                                     {
-                                        maxBottom = clf2[th];
+                                        maxBottom = countBottom[th];
                                         y2 = y;
                                     }
                                 }
