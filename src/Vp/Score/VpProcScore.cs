@@ -3590,7 +3590,7 @@ namespace BRANENO.Vp.Score
             try
             {
                 int i, j, xx, yy, tw, th;
-                int[] xyTmp = new int[PROC_MAX];
+                int[] xyRead = new int[PROC_MAX];
 
                 if (layer == null)
                 {
@@ -3621,7 +3621,7 @@ namespace BRANENO.Vp.Score
                 // テーブル分割値の取得
                 for (i = 0; i < PROC_MAX; i++)
                 {
-                    xyTmp[i] = -1;
+                    xyRead[i] = -1;
                 }
                 int xyMinimam = -1;
 
@@ -3639,7 +3639,7 @@ namespace BRANENO.Vp.Score
                         }
                         xx = Math.Min((PROC_MAX * (i - bound.x1) / tw), 255);
                         yy = Math.Min((PROC_MAX * (j - bound.y1) / th), 255);
-                        xyTmp[xx] = yy;
+                        xyRead[xx] = yy;
                         if (xyMinimam < 0)
                         {
                             xyMinimam = yy;
@@ -3650,10 +3650,10 @@ namespace BRANENO.Vp.Score
                 // 読み取り失敗値の補間を行い、値を格納
                 for (i = 0; i < PROC_MAX; i++)
                 {
-                    if (xyTmp[i] >= 0)
+                    if (xyRead[i] >= 0)
                     {
-                        data.Table.Tbl[i] = (byte)xyTmp[i];
-                        xyMinimam = xyTmp[i];
+                        data.Table.Tbl[i] = (byte)xyRead[i];
+                        xyMinimam = xyRead[i];
                     }
                     else
                     {
@@ -3665,7 +3665,7 @@ namespace BRANENO.Vp.Score
                 {
                     for (j = 254; j > 0; j--)
                     {
-                        if (xyTmp[j] < 0)
+                        if (xyRead[j] < 0)
                         {
                             data.Table.Tbl[j] = (byte)((data.Table.Tbl[j - 1] + data.Table.Tbl[j + 1]) / 2);
                         }
