@@ -3623,7 +3623,7 @@ namespace BRANENO.Vp.Score
                 {
                     xyRead[i] = -1;
                 }
-                int xyMinimam = -1;
+                int xyLast = -1;
 
                 fixed (byte* qSrc = &layer.Bitmap[0])
                 {
@@ -3640,9 +3640,9 @@ namespace BRANENO.Vp.Score
                         xx = Math.Min((PROC_MAX * (i - bound.x1) / tw), 255);
                         yy = Math.Min((PROC_MAX * (j - bound.y1) / th), 255);
                         xyRead[xx] = yy;
-                        if (xyMinimam < 0)
+                        if (xyLast < 0)
                         {
-                            xyMinimam = yy;
+                            xyLast = yy;
                         }
                     }
                 }
@@ -3653,11 +3653,11 @@ namespace BRANENO.Vp.Score
                     if (xyRead[i] >= 0)
                     {
                         data.Table.Tbl[i] = (byte)xyRead[i];
-                        xyMinimam = xyRead[i];
+                        xyLast = xyRead[i];
                     }
                     else
                     {
-                        data.Table.Tbl[i] = (byte)xyMinimam;
+                        data.Table.Tbl[i] = (byte)xyLast;
                     }
                 }
 
