@@ -851,7 +851,7 @@ namespace BRANENO.Vp.Form
             }
             else
             {
-                Abstract.CopyMove(Awareness.Abstract, 12, 0, (CoreRect)null, 0, null, (FuncBitmapCopyMix)null);
+                Abstract.CopyMove(Awareness.Abstract, 12, 0, null, 0, null, (FuncBitmapCopyMix)null);
                 Abstract.Table(7, Param.TblFocus.Tbl);
             }
         }

@@ -1922,8 +1922,8 @@ namespace BRANENO.Vp.Score
             CoreBitmapLayer code = new CoreBitmapLayer(10);
             code.Setup(bound.Width(), bound.Height(), 4, false); // マジックナンバー（大元の数字）
 
-            code.Set(0xff, 2, (CoreRect)null); // マジックナンバー（大元の数字）
-            code.Set(0x00, 0, (CoreRect)null); // マジックナンバー（大元の数字）
+            code.Set(0xff, 2, null); // マジックナンバー（大元の数字）
+            code.Set(0x00, 0, null); // マジックナンバー（大元の数字）
 
             code.Copy(layer, 1, 3, null, 3, bound);	// マジックナンバー（大元の数字）
 
@@ -3819,10 +3819,10 @@ namespace BRANENO.Vp.Score
             sizeYTotal = Math.Max(sizeYTotal, posLine);
             sizeYTotal += 5; // マジックナンバー（大元の数字）
             BitmapScoore.Setup(sum, sizeYTotal, 4, false); // マジックナンバー（大元の数字）
-            BitmapScoore.Set(255, 0, (CoreRect)null); // マジックナンバー（大元の数字）
-            BitmapScoore.Set(255, 1, (CoreRect)null); // マジックナンバー（大元の数字）
-            BitmapScoore.Set(255, 2, (CoreRect)null); // マジックナンバー（大元の数字）
-            BitmapScoore.Set(255, 3, (CoreRect)null); // マジックナンバー（大元の数字）
+            BitmapScoore.Set(255, 0, null); // マジックナンバー（大元の数字）
+            BitmapScoore.Set(255, 1, null); // マジックナンバー（大元の数字）
+            BitmapScoore.Set(255, 2, null); // マジックナンバー（大元の数字）
+            BitmapScoore.Set(255, 3, null); // マジックナンバー（大元の数字）
         }
 
         private void EncodeScoreDrawItems(bool isFull, int[,] numProp, CoreRect[] rectClass, CoreBitmapLayer layerProp, bool[] mask = null)
@@ -3940,14 +3940,14 @@ namespace BRANENO.Vp.Score
 
                     case OrType.Volume:
                         layerProp.Setup(ScoreVolumeSizeX, ScoreVolumeSizeY, 4, false); // マジックナンバー（大元の数字）
-                        layerProp.Set(255, 3, (CoreRect)null); // マジックナンバー（大元の数字）
+                        layerProp.Set(255, 3, null); // マジックナンバー（大元の数字）
                         data.Layer = layerProp;
                         OverrideValue(data);
                         break;
 
                     case OrType.Table:
                         layerProp.Setup(ScoreTableSizeX, ScoreTableSizeY, 4, false); // マジックナンバー（大元の数字）
-                        layerProp.Set(255, 3, (CoreRect)null); // マジックナンバー（大元の数字）
+                        layerProp.Set(255, 3, null); // マジックナンバー（大元の数字）
                         data.Layer = layerProp;
                         OverrideValue(data);
                         break;
