@@ -64,7 +64,7 @@ namespace BRANENO.Vp.Stroke
 
 		public void Setup( Base.VpCommonParam param )
 		{	BrushPixel = 0;
-			Random.Randomize( (uint)param.ImageID + RandomMagic );
+			Random.Randomize( param.ImageID + RandomMagic );
 
 			Canvas = param.Canvas;
 			SizeX = param.Canvas.SizeX;
