@@ -335,12 +335,12 @@ namespace BRANENO.Vp.Blot
 
             // 流向
 
-            var iduP = stackalloc int[4];
+            var neighborOffset = stackalloc int[4];
 
-            iduP[0] = dst.SizeP;
-            iduP[1] = dst.SizeL;
-            iduP[2] = -dst.SizeP;
-            iduP[3] = -dst.SizeL;
+            neighborOffset[0] = dst.SizeP;
+            neighborOffset[1] = dst.SizeL;
+            neighborOffset[2] = -dst.SizeP;
+            neighborOffset[3] = -dst.SizeL;
 
             unsafe
             {
@@ -419,9 +419,9 @@ namespace BRANENO.Vp.Blot
 
                                 for (var i = 0; i < 4; i++)
                                 {
-                                    var rr = p2[iduP[i] + 0];
-                                    var rg = p2[iduP[i] + 1];
-                                    var rb = p2[iduP[i] + 2];
+                                    var rr = p2[neighborOffset[i] + 0];
+                                    var rg = p2[neighborOffset[i] + 1];
+                                    var rb = p2[neighborOffset[i] + 2];
 
                                     if ((rb > rg) == true)
                                     {
