@@ -268,11 +268,11 @@ namespace BRANENO.Vp.Blot
 
                         if (work > 1)
                         {
-                            var hoseX = x & 255;
-                            var hoseY = y & 255;
+                            var tileX = x & 255;
+                            var tileY = y & 255;
 
-                            var ax = 256 * (x + detailL * (NoiseX.Get(hoseX, hoseY) - 128) / 128);
-                            var ay = 256 * (y + detailL * (NoiseY.Get(hoseX, hoseY) - 128) / 128);
+                            var ax = 256 * (x + detailL * (NoiseX.Get(tileX, tileY) - 128) / 128);
+                            var ay = 256 * (y + detailL * (NoiseY.Get(tileX, tileY) - 128) / 128);
 
                             ax = CoreMath.MinMax(ax, 0, xLim);
                             ay = CoreMath.MinMax(ay, 0, yLim);
