@@ -556,10 +556,10 @@ namespace BRANENO.Vp.Blur
                 slong = CoreMath.MinMax(-param.SlickLen * Bitmap.SizeR / 400, 2, 64);
             }
 
-            var _iduX = stackalloc int[64 * 64];
-            var _iduY = stackalloc int[64 * 64];
-            var _iduPL = stackalloc int[64 * 64];
-            var _lumPv = stackalloc int[64 + 1];
+            var pathX = stackalloc int[64 * 64];
+            var pathY = stackalloc int[64 * 64];
+            var pathOffset = stackalloc int[64 * 64];
+            var pathLum = stackalloc int[64 + 1];
 
             var index = 0;
 
@@ -571,9 +571,9 @@ namespace BRANENO.Vp.Blur
 
                 for (var k = 0; k < slong; k++)
                 {
-                    _iduX[index + k] = cosX * (k + 1) / slong;
-                    _iduY[index + k] = sinX * (k + 1) / slong;
-                    _iduPL[index + k] = _iduX[index + k] * SizeP + _iduY[index + k] * SizeL;
+                    pathX[index + k] = cosX * (k + 1) / slong;
+                    pathY[index + k] = sinX * (k + 1) / slong;
+                    pathOffset[index + k] = pathX[index + k] * SizeP + pathY[index + k] * SizeL;
                 }
 
                 index += 64;
@@ -643,14 +643,14 @@ namespace BRANENO.Vp.Blur
 
                                     for (var i = 0; i < div; i++)
                                     {
-                                        var xx = x + _iduX[index + length];
-                                        var yy = y + _iduY[index + length];
+                                        var xx = x + pathX[index + length];
+                                        var yy = y + pathY[index + length];
 
                                         if (xx >= 0 && xx < SizeX && yy >= 0 && yy < SizeY)
                                         {
-                                            var yl = (p + _iduPL[index + lengthL])[(int)CoreBitmapLayer.Channel.Edge0];
-                                            var yh = (p + _iduPL[index + lengthH])[(int)CoreBitmapLayer.Channel.Edge0];
-                                            var yu = (p + _iduPL[index + length])[(int)CoreBitmapLayer.Channel.Edge0];
+                                            var yl = (p + pathOffset[index + lengthL])[(int)CoreBitmapLayer.Channel.Edge0];
+                                            var yh = (p + pathOffset[index + lengthH])[(int)CoreBitmapLayer.Channel.Edge0];
+                                            var yu = (p + pathOffset[index + length])[(int)CoreBitmapLayer.Channel.Edge0];
 
                                             var mean = (currentY + yl + yh + yu) / 4;
 
@@ -678,24 +678,24 @@ namespace BRANENO.Vp.Blur
                                     int g = currentG;
                                     int b = currentB;
 
-                                    _lumPv[0] = currentY;
+                                    pathLum[0] = currentY;
 
                                     int sum = currentY;
 
                                     for (n = 1; min != int.MaxValue && n < CoreMath.Max(2, slong * capaLocal / 256); n++)
                                     {
-                                        var p2r = p + _iduPL[crt2];
+                                        var p2r = p + pathOffset[crt2];
                                         var yu = p2r[(int)CoreBitmapLayer.Channel.Edge0];
 
                                         sum += yu;
-                                        _lumPv[n] = yu;
+                                        pathLum[n] = yu;
 
                                         var mean = sum / (n + 1);
                                         var v = 0;
 
                                         for (var k = 0; k <= n; k++)
                                         {
-                                            v += (mean - _lumPv[k]) * (mean - _lumPv[k]);
+                                            v += (mean - pathLum[k]) * (mean - pathLum[k]);
                                         }
 
                                         if (v / (n + 1) > capaLenLocal && n >= minLen)
