@@ -33,7 +33,7 @@ namespace BRANENO.Vp.Material
 		private Lib.Table.CoreTable TblCromaD = new Lib.Table.CoreTable();
 		private Lib.Table.CoreTable TblCromaU = new Lib.Table.CoreTable();
 		private Lib.Geometric.CoreAngle Angle = new Lib.Geometric.CoreAngle();
-		private int[] AffinAngle = new int[256];
+		private int[] AffineAngle = new int[256];
 		private int[] AffineMoveX = new int[256];
 		private int[] AffineMoveY = new int[256];
 
@@ -94,7 +94,7 @@ namespace BRANENO.Vp.Material
 				NoiseY.New(Canvas.SizeX, Canvas.SizeY, false, param.Common.ImageID + RandomMagic + 1);
 				int numberOfPalette = param.Common.Palette.NumberOfPalette;
 				for (int code = 0; code < numberOfPalette; code++) {
-					AffinAngle[code] = (Param.CodeRotation * code / numberOfPalette);
+					AffineAngle[code] = (Param.CodeRotation * code / numberOfPalette);
 					AffineMoveX[code] = (Canvas.SizeX * Param.CodeMoveX / 256 * code / numberOfPalette);
 					AffineMoveY[code] = (Canvas.SizeY * Param.CodeMoveY / 256 * code / numberOfPalette);
 				}
@@ -210,8 +210,8 @@ namespace BRANENO.Vp.Material
 									indexM = y;
 									if (isAffin) {
 										s = (int)p1[6];
-										index = (Angle.CosX(AffinAngle[s], x) - Angle.SinX(AffinAngle[s], y) + AffineMoveX[s]);
-										indexM = (Angle.SinX(AffinAngle[s], x) + Angle.CosX(AffinAngle[s], y) + AffineMoveY[s]);
+										index = (Angle.CosX(AffineAngle[s], x) - Angle.SinX(AffineAngle[s], y) + AffineMoveX[s]);
+										indexM = (Angle.SinX(AffineAngle[s], x) + Angle.CosX(AffineAngle[s], y) + AffineMoveY[s]);
 									}
 									index = Circular(index + Head.WaveA * NoiseX.SmoothGet(x, y) / 256, Material.SizeX);
 									indexM = Circular(indexM + Head.WaveA * NoiseY.SmoothGet(x, y) / 256, Material.SizeY);
