@@ -160,7 +160,7 @@ namespace BRANENO.Vp.Material
 			int b, g, r;
 			int d;
 			int dm, dp, ds, f, h, l, m, q, s, w, z;
-			bool isAffin = false;
+			bool isAffine = false;
 			if (Size > 0) {
 				int mUp = Max(1, Head.M - Head.MinV);
 				int mDwn = Max(1, Head.MaxV - Head.M);
@@ -174,7 +174,7 @@ namespace BRANENO.Vp.Material
 				double curveP = (double)Param.CurveP * 0.001;
 				double curveM = (double)Param.CurveM * 0.01;
 				if (Param.CodeRotation != 0 || Param.CodeMoveX != 0 || Param.CodeMoveY != 0) {
-					isAffin = true;
+					isAffine = true;
 				}
 				Table.Sigmoid(curveP, curveM, 0.0, 1.0);
 				TblLightD.Copy(Table);
@@ -208,7 +208,7 @@ namespace BRANENO.Vp.Material
 									Color.SetRgb(r, g, b);
 									index = x;
 									indexM = y;
-									if (isAffin) {
+									if (isAffine) {
 										s = (int)p1[6];
 										index = (Angle.CosX(AffineAngle[s], x) - Angle.SinX(AffineAngle[s], y) + AffineMoveX[s]);
 										indexM = (Angle.SinX(AffineAngle[s], x) + Angle.CosX(AffineAngle[s], y) + AffineMoveY[s]);
