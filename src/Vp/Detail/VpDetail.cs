@@ -111,7 +111,7 @@ namespace BRANENO.Vp.Detail
                                         Color.SetHsl(x0,y0,z0);
                                         r=Color.R;g=Color.G;b=Color.B;
                                     }
-                                    else // CONTRACT_RGB
+                                    else // CONTRAST_RGB
                                     {
                                         r=param.TblContrast.Tbl[r];
                                         g=param.TblContrast.Tbl[g];
