@@ -132,7 +132,7 @@ namespace BRANENO.Vp.Region
 		NumberOfSeed = 1;
 		Seed [0].x = x;
 		Seed [0].y = y;
-		int n, red = 0, green = 0, blue = 0, cc = 0, ff = 0, q = 0, start;
+		int n, red = 0, green = 0, blue = 0, pixels = 0, sumFocus = 0, outside = 0, start;
 		int i,a,b,c,d;
 		start = NumberOfStroke;
 		Boundary.InitBound ();
@@ -167,13 +167,13 @@ namespace BRANENO.Vp.Region
                     for (i = c; i <= d; i++)
                     {
                         q0[IndexWork] = (byte)BIT_DONE;
-                        ff += (int)q0[IndexFocus];
+                        sumFocus += (int)q0[IndexFocus];
                         red += (int)q0[IndexRed];
                         green += (int)q0[IndexGreen];
                         blue += (int)q0[IndexBlue];
                         q0 += SizeP;
                     }
-                    cc += d - c + 1;
+                    pixels += d - c + 1;
                     Boundary.SetBound(c, b);
                     Boundary.SetBound(d, b);
                     if (NumberOfStroke >= this.Stroke.Length)
@@ -185,11 +185,11 @@ namespace BRANENO.Vp.Region
                     this.Stroke[NumberOfStroke].y = b;
                     NumberOfStroke++;
                     if (c == 0)
-                        q++;
+                        outside++;
                     if (d == SizeX - 1)
-                        q++;
+                        outside++;
                     if (b == 0 || b == SizeY - 1)
-                        q += d - c + 1;
+                        outside += d - c + 1;
                     if (b > 0)
                     {
                         RegionFillSearch(c, d, b - 1, code);
@@ -201,12 +201,12 @@ namespace BRANENO.Vp.Region
                 }
             }
         }
-		if (cc > 0) {
+		if (pixels > 0) {
 			Boundary.FixBound ();
-			if (q == 0)
-				n = ff / cc;
+			if (outside == 0)
+				n = sumFocus / pixels;
 			else
-				n = ff / (cc+ (int)((double)q * Math.Sqrt ((double)cc)));
+				n = sumFocus / (pixels+ (int)((double)outside * Math.Sqrt ((double)pixels)));
 			if (NumberOfRegion >= this.Region.Length) {
 				Array.Resize (ref this.Region, NumberOfRegion + 1000);
 			}
@@ -214,18 +214,18 @@ namespace BRANENO.Vp.Region
 			this.Region [NumberOfRegion].y1 = Boundary.y1;
 			this.Region [NumberOfRegion].x2 = Boundary.x2;
 			this.Region [NumberOfRegion].y2 = Boundary.y2;
-			this.Region [NumberOfRegion].R = (byte)(red / cc);
-			this.Region [NumberOfRegion].G = (byte)(green / cc);
-			this.Region [NumberOfRegion].B = (byte)(blue / cc);
+			this.Region [NumberOfRegion].R = (byte)(red / pixels);
+			this.Region [NumberOfRegion].G = (byte)(green / pixels);
+			this.Region [NumberOfRegion].B = (byte)(blue / pixels);
 			this.Region [NumberOfRegion].A = (byte)255;
 			this.Region [NumberOfRegion].Focus = (byte)n;
 			this.Region [NumberOfRegion].Code = (byte)code;
-			this.Region [NumberOfRegion].Pixels = cc;
+			this.Region [NumberOfRegion].Pixels = pixels;
 			this.Region [NumberOfRegion].NumberOfStroke = NumberOfStroke - start;
 			this.Region [NumberOfRegion].IndexStroke = start;
-			HistgramFocus [n] += cc;
-			if (q > MaxOutside) {
-				MaxOutside = q;
+			HistgramFocus [n] += pixels;
+			if (outside > MaxOutside) {
+				MaxOutside = outside;
 				BackIndex = NumberOfRegion;
 			}
 			NumberOfRegion++;
