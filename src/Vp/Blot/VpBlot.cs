@@ -268,11 +268,11 @@ namespace BRANENO.Vp.Blot
 
                         if (work > 1)
                         {
-                            var hoseX = x & 255;
-                            var hoseY = y & 255;
+                            var tileX = x & 255;
+                            var tileY = y & 255;
 
-                            var ax = 256 * (x + detailL * (NoiseX.Get(hoseX, hoseY) - 128) / 128);
-                            var ay = 256 * (y + detailL * (NoiseY.Get(hoseX, hoseY) - 128) / 128);
+                            var ax = 256 * (x + detailL * (NoiseX.Get(tileX, tileY) - 128) / 128);
+                            var ay = 256 * (y + detailL * (NoiseY.Get(tileX, tileY) - 128) / 128);
 
                             ax = CoreMath.MinMax(ax, 0, xLim);
                             ay = CoreMath.MinMax(ay, 0, yLim);
@@ -335,12 +335,12 @@ namespace BRANENO.Vp.Blot
 
             // 流向
 
-            var iduP = stackalloc int[4];
+            var neighborOffset = stackalloc int[4];
 
-            iduP[0] = dst.SizeP;
-            iduP[1] = dst.SizeL;
-            iduP[2] = -dst.SizeP;
-            iduP[3] = -dst.SizeL;
+            neighborOffset[0] = dst.SizeP;
+            neighborOffset[1] = dst.SizeL;
+            neighborOffset[2] = -dst.SizeP;
+            neighborOffset[3] = -dst.SizeL;
 
             unsafe
             {
@@ -419,9 +419,9 @@ namespace BRANENO.Vp.Blot
 
                                 for (var i = 0; i < 4; i++)
                                 {
-                                    var rr = p2[iduP[i] + 0];
-                                    var rg = p2[iduP[i] + 1];
-                                    var rb = p2[iduP[i] + 2];
+                                    var rr = p2[neighborOffset[i] + 0];
+                                    var rg = p2[neighborOffset[i] + 1];
+                                    var rb = p2[neighborOffset[i] + 2];
 
                                     if ((rb > rg) == true)
                                     {

@@ -33,7 +33,7 @@ namespace BRANENO.Vp.Material
 		private Lib.Table.CoreTable TblCromaD = new Lib.Table.CoreTable();
 		private Lib.Table.CoreTable TblCromaU = new Lib.Table.CoreTable();
 		private Lib.Geometric.CoreAngle Angle = new Lib.Geometric.CoreAngle();
-		private int[] AffinAngle = new int[256];
+		private int[] AffineAngle = new int[256];
 		private int[] AffineMoveX = new int[256];
 		private int[] AffineMoveY = new int[256];
 
@@ -94,7 +94,7 @@ namespace BRANENO.Vp.Material
 				NoiseY.New(Canvas.SizeX, Canvas.SizeY, false, param.Common.ImageID + RandomMagic + 1);
 				int numberOfPalette = param.Common.Palette.NumberOfPalette;
 				for (int code = 0; code < numberOfPalette; code++) {
-					AffinAngle[code] = (Param.CodeRotation * code / numberOfPalette);
+					AffineAngle[code] = (Param.CodeRotation * code / numberOfPalette);
 					AffineMoveX[code] = (Canvas.SizeX * Param.CodeMoveX / 256 * code / numberOfPalette);
 					AffineMoveY[code] = (Canvas.SizeY * Param.CodeMoveY / 256 * code / numberOfPalette);
 				}
@@ -160,7 +160,7 @@ namespace BRANENO.Vp.Material
 			int b, g, r;
 			int d;
 			int dm, dp, ds, f, h, l, m, q, s, w, z;
-			bool isAffin = false;
+			bool isAffine = false;
 			if (Size > 0) {
 				int mUp = Max(1, Head.M - Head.MinV);
 				int mDwn = Max(1, Head.MaxV - Head.M);
@@ -174,7 +174,7 @@ namespace BRANENO.Vp.Material
 				double curveP = (double)Param.CurveP * 0.001;
 				double curveM = (double)Param.CurveM * 0.01;
 				if (Param.CodeRotation != 0 || Param.CodeMoveX != 0 || Param.CodeMoveY != 0) {
-					isAffin = true;
+					isAffine = true;
 				}
 				Table.Sigmoid(curveP, curveM, 0.0, 1.0);
 				TblLightD.Copy(Table);
@@ -191,12 +191,12 @@ namespace BRANENO.Vp.Material
 								if (eWight != 0) {
 									m = (int)p1[6];
 									if (eWight > 0) {
-										if ((int)m == escCode) {
+										if (m == escCode) {
 											weight = (weight * (256 - eWight) / 256);
 										}
 									}
 									else {
-										if ((int)m != escCode) {
+										if (m != escCode) {
 											weight = (weight * (256 + eWight) / 256);
 										}
 									}
@@ -208,10 +208,10 @@ namespace BRANENO.Vp.Material
 									Color.SetRgb(r, g, b);
 									index = x;
 									indexM = y;
-									if (isAffin) {
+									if (isAffine) {
 										s = (int)p1[6];
-										index = (Angle.CosX(AffinAngle[s], x) - Angle.SinX(AffinAngle[s], y) + AffineMoveX[s]);
-										indexM = (Angle.SinX(AffinAngle[s], x) + Angle.CosX(AffinAngle[s], y) + AffineMoveY[s]);
+										index = (Angle.CosX(AffineAngle[s], x) - Angle.SinX(AffineAngle[s], y) + AffineMoveX[s]);
+										indexM = (Angle.SinX(AffineAngle[s], x) + Angle.CosX(AffineAngle[s], y) + AffineMoveY[s]);
 									}
 									index = Circular(index + Head.WaveA * NoiseX.SmoothGet(x, y) / 256, Material.SizeX);
 									indexM = Circular(indexM + Head.WaveA * NoiseY.SmoothGet(x, y) / 256, Material.SizeY);

@@ -35,30 +35,30 @@ namespace BRANENO.Vp.Progress
 			TblProgress.Sigmoid (0.02, 0, 0, 1);
 		}
 
-		public void Exe(int persent)
+		public void Exe(int percent)
 		{
-			LevelMin = 1 + 4 * persent / 100;  //.  //.= 1 - 5
-			LevelMax = 1 + 7 * persent / 100;  //.  //.= 1 - 8
-			ThFocus = 128+(-192 * persent) / 100;  //.  //.= 128 - -64
+			LevelMin = 1 + 4 * percent / 100;  //.  //.= 1 - 5
+			LevelMax = 1 + 7 * percent / 100;  //.  //.= 1 - 8
+			ThFocus = 128+(-192 * percent) / 100;  //.  //.= 128 - -64
 			Area.Set (0, 0, Canvas.SizeX, Canvas.SizeY);
-			Devide (0);
+			Divide (0);
 		}
 
-		public void Flat(int persent)
+		public void Flat(int percent)
 		{
 			LevelMin = 1;
-			LevelMax = 1 + 8 * persent / 100;
+			LevelMax = 1 + 8 * percent / 100;
 			ThFocus = 0;
 			Area.Set (0, 0, Canvas.SizeX, Canvas.SizeY);
-			Devide (0);
+			Divide (0);
 		}
 
-		public unsafe void Devide(int level)
+		public unsafe void Divide(int level)
 		{
 			int i, j;
 			int left, top, right, bottom,xc,yc,xd,yd,xe,ye;
 			byte rr, gg, bb;
-			bool flg = false;
+			bool doFill = false;
 
 			left = Area.x1;
 			top = Area.y1;
@@ -72,7 +72,7 @@ namespace BRANENO.Vp.Progress
 			ye = top + (bottom - top) * 90 / 100;
 			if (level >= LevelMin) {
 				if (level > LevelMax || Area.Width () <= 2 || Area.Height () <= 2) {
-					flg = true;
+					doFill = true;
 				} else if (ThFocus > 0) {
 					fixed (byte *ptr=&Abstract.Bitmap[0]) {
 						if ((ptr [Abstract.GetIndex (Abstract.SizeX * xc / Canvas.SizeX, Abstract.SizeY * yc / Canvas.SizeY, 7)]
@@ -80,12 +80,12 @@ namespace BRANENO.Vp.Progress
 						+ ptr [Abstract.GetIndex (Abstract.SizeX * xe / Canvas.SizeX, Abstract.SizeY * yd / Canvas.SizeY, 7)]
 						+ ptr [Abstract.GetIndex (Abstract.SizeX * xd / Canvas.SizeX, Abstract.SizeY * ye / Canvas.SizeY, 7)]
 						+ ptr [Abstract.GetIndex (Abstract.SizeX * xe / Canvas.SizeX, Abstract.SizeY * ye / Canvas.SizeY, 7)]) / 5 < ThFocus) {
-							flg = true;
+							doFill = true;
 						}
 					}
 				}
 			}
-			if (flg) {
+			if (doFill) {
 				fixed (byte *ptr=&Canvas.Bitmap[0]) {
 					fixed (byte *ptr2=&Source.Bitmap[0]) {
 						byte* p2 = ptr2 + Source.GetIndex (Source.SizeX * xc / Canvas.SizeX, Source.SizeY * yc / Canvas.SizeY, 0);
@@ -105,13 +105,13 @@ namespace BRANENO.Vp.Progress
 				}
 			} else {
 				Area.Set (left, top, xc, yc);
-				Devide (level + 1);
+				Divide (level + 1);
 				Area.Set (xc, top, right, yc);
-				Devide (level + 1);
+				Divide (level + 1);
 				Area.Set (left, yc, xc, bottom);
-				Devide (level + 1);
+				Divide (level + 1);
 				Area.Set (xc, yc, right, bottom);
-				Devide (level + 1);
+				Divide (level + 1);
 			}
 		}
     }

@@ -418,31 +418,31 @@ namespace BRANENO.Vp.Score
             int count = 0;
             DefineOverrideClassInit(0, "C_Header", ref count);
             DefineOverrideClassAdd(0, level, 1, 4, ref count);
-            DefineOverrideClassInit(1, "C_Focus", ref count);
-            DefineOverrideClassAdd(1, level, 5, 6, ref count);
-            DefineOverrideClassInit(2, "C_Color", ref count);
-            DefineOverrideClassAdd(2, level, 7, 19, ref count);
-            DefineOverrideClassInit(3, "C_Form", ref count);
-            DefineOverrideClassAdd(3, level, 20, 28, ref count);
-            DefineOverrideClassInit(4, "C_Ground", ref count);
-            DefineOverrideClassAdd(4, level, 29, 35, ref count);
-            DefineOverrideClassInit(11, "C_Filter", ref count);
-            DefineOverrideClassAdd(11, level, 36, 41, ref count);
-            DefineOverrideClassInit(5, "C_Mask", ref count);
-            DefineOverrideClassAdd(5, level, 42, 44, ref count);
-            DefineOverrideClassInit(8, "C_Line", ref count);
-            DefineOverrideClassAdd(8, level, 45, 47, ref count);
-            DefineOverrideClassInit(10, "C_Blot", ref count);
-            DefineOverrideClassAdd(10, level, 48, 51, ref count);
-            DefineOverrideClassInit(13, "C_Wipe", ref count);
-            DefineOverrideClassAdd(13, level, 52, 69, ref count);
-            DefineOverrideClassInit(14, "C_Trace", ref count);
-            DefineOverrideClassAdd(14, level, 52, 56, ref count);
-            DefineOverrideClassAdd(14, level, 59, 60, ref count);
-            DefineOverrideClassAdd(14, level, CodeProp_BrushBottom, CodeProp_BrushBottom, ref count);
-            DefineOverrideClassAdd(14, level, 70, 73, ref count);
-            DefineOverrideClassInit(15, "C_Detail", ref count);
-            DefineOverrideClassAdd(15, level, CodeProp_Mat, NumberOfProperty, ref count);
+            DefineOverrideClassInit(PROC_AWARE, "C_Focus", ref count);
+            DefineOverrideClassAdd(PROC_AWARE, level, 5, 6, ref count);
+            DefineOverrideClassInit(PROC_COLOR, "C_Color", ref count);
+            DefineOverrideClassAdd(PROC_COLOR, level, 7, 19, ref count);
+            DefineOverrideClassInit(PROC_FORM, "C_Form", ref count);
+            DefineOverrideClassAdd(PROC_FORM, level, 20, 28, ref count);
+            DefineOverrideClassInit(PROC_GROUND, "C_Ground", ref count);
+            DefineOverrideClassAdd(PROC_GROUND, level, 29, 35, ref count);
+            DefineOverrideClassInit(PROC_FILTER, "C_Filter", ref count);
+            DefineOverrideClassAdd(PROC_FILTER, level, 36, 41, ref count);
+            DefineOverrideClassInit(PROC_LOW, "C_Mask", ref count);
+            DefineOverrideClassAdd(PROC_LOW, level, 42, 44, ref count);
+            DefineOverrideClassInit(PROC_LINE, "C_Line", ref count);
+            DefineOverrideClassAdd(PROC_LINE, level, 45, 47, ref count);
+            DefineOverrideClassInit(PROC_BLOT, "C_Blot", ref count);
+            DefineOverrideClassAdd(PROC_BLOT, level, 48, 51, ref count);
+            DefineOverrideClassInit(PROC_BRUSH_WIPE, "C_Wipe", ref count);
+            DefineOverrideClassAdd(PROC_BRUSH_WIPE, level, CodeProp_BrushTop, 69, ref count);
+            DefineOverrideClassInit(PROC_BRUSH_TRACE, "C_Trace", ref count);
+            DefineOverrideClassAdd(PROC_BRUSH_TRACE, level, CodeProp_BrushTop, 56, ref count);
+            DefineOverrideClassAdd(PROC_BRUSH_TRACE, level, 59, 60, ref count);
+            DefineOverrideClassAdd(PROC_BRUSH_TRACE, level, CodeProp_BrushBottom, CodeProp_BrushBottom, ref count);
+            DefineOverrideClassAdd(PROC_BRUSH_TRACE, level, 70, 73, ref count);
+            DefineOverrideClassInit(PROC_DETAIL, "C_Detail", ref count);
+            DefineOverrideClassAdd(PROC_DETAIL, level, CodeProp_Mat, NumberOfProperty, ref count);
         }
 
         public bool InitOverride(int indexSlot, int indexPainter, string painterName, string painterInfo, bool isLoad = true)
@@ -559,11 +559,11 @@ namespace BRANENO.Vp.Score
                 int code = Procedure[i].ProcedureCode;
                 switch (code)
                 {
-                    case 1:
+                    case PROC_AWARE:
                         OverrideCheckInvalidTable(i, 0, 0, 0, 0, ValueResolution);
                         break;
 
-                    case 2:
+                    case PROC_COLOR:
                         Procedure[i].ParamInt[0, 1] = 0;
                         OverrideCheckInvalidTable(i, 0, 0, 0, 0, ValueResolution);
                         OverrideCheckInvalidTable(i, 1, 0, 0, 0, ValueResolution);
@@ -589,26 +589,26 @@ namespace BRANENO.Vp.Score
                         }
                         break;
 
-                    case 3:
+                    case PROC_FORM:
                         OverrideCheckInvalidTable(i, 0, 0, 0, ValueResolution, ValueResolution);
                         break;
 
-                    case 4:
+                    case PROC_GROUND:
                         OverrideCheckInvalidTable(i, 0, 0, 0, ValueResolution, ValueResolution);
                         OverrideCheckInvalidTable(i, 1, 0, 0, 0, 0);
                         OverrideCheckInvalidTable(i, 2, 0, 0, ValueResolution, ValueResolution);
                         break;
 
-                    case 5:
+                    case PROC_LOW:
                         OverrideCheckInvalidTable(i, 0, 0, 0, ValueResolution, ValueResolution);
                         OverrideCheckInvalidTable(i, 1, 0, 0, ValueResolution, ValueResolution);
                         break;
 
-                    case 6:
+                    case PROC_REGION:
                         OverrideCheckInvalidTable(i, 0, 0, 0, ValueResolution, ValueResolution);
                         break;
 
-                    case 7:
+                    case PROC_PLANE:
                         OverrideCheckInvalidTable(i, 0, 0, 0, ValueResolution, ValueResolution);
                         OverrideCheckInvalidTable(i, 1, 0, 0, ValueResolution, ValueResolution);
                         OverrideCheckInvalidTable(i, 2, 0, 0, ValueResolution, ValueResolution);
@@ -617,17 +617,17 @@ namespace BRANENO.Vp.Score
                         OverrideCheckInvalidTable(i, 5, 0, 0, ValueResolution, ValueResolution);
                         break;
 
-                    case 8:
+                    case PROC_LINE:
                         OverrideCheckInvalidTable(i, 0, 0, 0, ValueResolution, ValueResolution);
                         OverrideCheckInvalidTable(i, 1, 0, 0, ValueResolution, ValueResolution);
                         OverrideCheckInvalidTable(i, 2, 0, 0, ValueResolution, ValueResolution);
                         break;
 
-                    case 9:
+                    case PROC_RENDER:
                         OverrideCheckInvalidTable(i, 0, 0, 0, ValueResolution, ValueResolution);
                         break;
 
-                    case 10:
+                    case PROC_BLOT:
                         OverrideCheckInvalidTable(i, 0, 0, 0, ValueResolution, ValueResolution);
                         OverrideCheckInvalidTable(i, 1, 0, 0, 0, 0);
                         OverrideCheckInvalidTable(i, 2, 0, 0, ValueResolution, ValueResolution);
@@ -637,7 +637,7 @@ namespace BRANENO.Vp.Score
                         OverrideCheckInvalidTable(i, 6, 0, 0, 0, ValueResolution);
                         break;
 
-                    case 11:
+                    case PROC_FILTER:
                         OverrideCorrectInt(i, 5, 1, 10);
                         OverrideCheckInvalidTable(i, 0, 0, 0, ValueResolution, ValueResolution);
                         OverrideCheckInvalidTable(i, 1, 0, 0, 0, ValueResolution);
@@ -649,27 +649,27 @@ namespace BRANENO.Vp.Score
                         OverrideCheckInvalidTable(i, 7, 0, 0, 0, 0);
                         break;
 
-                    case 12:
+                    case PROC_BRUSH:
                         // マジックナンバー（大元の数字）
                         // OverrideProcでの並びに依存。筆致操作用ブラシ番号の統一。
                         if (isFromRegular)
                         {
                             br = Procedure[i].ParamInt[1, 1];
-                            string tmpPath = string.Format("{0}{1}.brs", NameBrush[Math.Max(0, Procedure[i].ParamInt[0, 1] - 1)], br);
+                            string path = string.Format("{0}{1}.brs", NameBrush[Math.Max(0, Procedure[i].ParamInt[0, 1] - 1)], br);
                             // カレントフォルダ上のファイル（＝レギュラー）
-                            if (AppFile.FileData.LoadCache(tmpPath))
+                            if (AppFile.FileData.LoadCache(path))
                             {
                                 AppFile.Save(GetSlotFilename(string.Format("OR{0}.brs", iBrush + 1)));
                                 OverrideCorrectInt(i, 1, iBrush + 1, iBrush + 1);
                             }
                             else
                             {
-                                Console.WriteLine(string.Format("err LoadCache:{0}", tmpPath));
+                                Console.WriteLine(string.Format("err LoadCache:{0}", path));
                             }
 
-                            tmpPath = string.Format("Score\\{0}_Brs{1}", RegularName, br);
+                            path = string.Format("Score\\{0}_Brs{1}", RegularName, br);
                             // Assetsフォルダ上のファイル（＝ビルトイン）
-                            if (CoreFileDT.MakePath(out string PathLocal, tmpPath, "png", CoreFileDT.LocationType.Assets))
+                            if (CoreFileDT.MakePath(out string PathLocal, path, "png", CoreFileDT.LocationType.Assets))
                             {
                                 AppFile.Load(PathLocal);
                                 AppFile.Save(GetSlotFilename(string.Format("Brs{0}_OR.png", iBrush + 1))); // チェック用。実際に展開されるスコアは、ここの値ではなく、Brsで指定された値
@@ -696,14 +696,14 @@ namespace BRANENO.Vp.Score
                         OverrideCheckInvalidTable(i, 1, 0, 0, ValueResolution, ValueResolution);
                         break;
 
-                    case 13:
+                    case PROC_BRUSH_WIPE:
                         OverrideCheckInvalidTable(i, 0, 0, 0, 0, 0);
                         OverrideCheckInvalidTable(i, 1, 0, 0, ValueResolution, ValueResolution);
                         OverrideCheckInvalidTable(i, 2, 0, 0, 0, 0);
                         OverrideCheckInvalidTable(i, 3, 0, 0, ValueResolution, ValueResolution);
                         break;
 
-                    case 14:
+                    case PROC_BRUSH_TRACE:
                         OverrideCheckInvalidTable(i, 0, 0, 0, ValueResolution, ValueResolution);
                         OverrideCheckInvalidTable(i, 1, 0, 0, ValueResolution, ValueResolution);
                         OverrideCheckInvalidTable(i, 2, 0, 0, ValueResolution, ValueResolution);
@@ -711,27 +711,27 @@ namespace BRANENO.Vp.Score
                         OverrideCheckInvalidTable(i, 4, 0, 0, 0, 0);
                         break;
 
-                    case 15:
+                    case PROC_DETAIL:
                         // マジックナンバー（大元の数字）
                         // OverrideProcでの並びに依存。Detailブラシ番号の統一。
                         if (isFromRegular)
                         {
                             br = Math.Max(0, Procedure[i].ParamInt[0, 1]);
-                            string tmpPath = string.Format("{0}.mat", NameDetail[br]);
+                            string path = string.Format("{0}.mat", NameDetail[br]);
                             // カレントフォルダ上のファイル（＝レギュラー）
-                            if (AppFile.FileData.LoadCache(tmpPath))
+                            if (AppFile.FileData.LoadCache(path))
                             {
                                 AppFile.Save(GetSlotFilename("OR.mat"));
                                 AppFile.Save(GetSlotFilename("Base.mat"));
                             }
                             else
                             {
-                                Console.WriteLine(string.Format("err LoadCache:{0}", tmpPath));
+                                Console.WriteLine(string.Format("err LoadCache:{0}", path));
                             }
 
-                            tmpPath = string.Format("Score\\{0}_Mat.png", RegularName);
+                            path = string.Format("Score\\{0}_Mat.png", RegularName);
                             // Assetsフォルダ上のファイル（＝ビルトイン）
-                            if (CoreFileDT.MakePath(out string PathLocal, tmpPath, CoreFileDT.LocationType.Assets))
+                            if (CoreFileDT.MakePath(out string PathLocal, path, CoreFileDT.LocationType.Assets))
                             {
                                 AppFile.Load(PathLocal);
                                 AppFile.Save(GetSlotFilename(string.Format("Mat_OR.png"))); // チェック用。実際に展開されるスコアは、ここの値ではなく、Brsで指定された値
@@ -802,7 +802,7 @@ namespace BRANENO.Vp.Score
             CoreTable tbl2;
             string s;
 
-            for (int reqPrimary = 0; reqPrimary < 3; reqPrimary++)
+            for (int reqPrimary = 0; reqPrimary < REQUEST_RANGE; reqPrimary++)
             {
                 tbl1 = OverrideCorrect_MakeTableCore(nProc, nPropT1, reqPrimary);
                 tbl2 = OverrideCorrect_MakeTableCore(nProc, nPropT2, reqPrimary);
@@ -814,7 +814,7 @@ namespace BRANENO.Vp.Score
                 s = "";
                 for (int i = 0; i < PROC_MAX; ++i)
                 {
-                    Procedure[nProc].TableExpand[nPropDstT, reqPrimary, i] = (byte)cCalc.Tbl[i];
+                    Procedure[nProc].TableExpand[nPropDstT, reqPrimary, i] = cCalc.Tbl[i];
                     s += string.Format("{0} ", cCalc.Tbl[i]);
                 }
                 Procedure[nProc].ParamTable[nPropDstT, reqPrimary, 1] = -1;
@@ -992,7 +992,7 @@ namespace BRANENO.Vp.Score
             int backupBrushProc = -1;
             if ((codeProp >= CodeProp_BrushTop) && (codeProp <= CodeProp_BrushBottom) && (data.IndexBaseProc > 0))
             {
-                if (Math.Abs(Procedure[data.IndexBaseProc - 1].ProcedureCode) == 12)
+                if (Math.Abs(Procedure[data.IndexBaseProc - 1].ProcedureCode) == PROC_BRUSH)
                 {
                     backupBrushProc = data.IndexBaseProc;
                     data.IndexBaseProc--;
@@ -1072,7 +1072,7 @@ namespace BRANENO.Vp.Score
             bool isModified = false;
             int iProc = data.IndexBaseProc;
             int iProp = data.IndexBaseProp;
-            int num, tmp, lim;
+            int num, halfStep, lim;
 
             // 加減可・不可
             lim = OverridePropertyDivide[data.CodeProp];
@@ -1094,8 +1094,8 @@ namespace BRANENO.Vp.Score
 
                     if ((data.Volume != 0) && (lim > ValueResolution))
                     {
-                        tmp = Math.Max(1, ValueResolution / (2 * (lim + 1)));
-                        data.Volume = tmp + (ValueResolution * data.Volume / (lim + 1));
+                        halfStep = Math.Max(1, ValueResolution / (2 * (lim + 1)));
+                        data.Volume = halfStep + (ValueResolution * data.Volume / (lim + 1));
                     }
 
                     data.Volume = Math.Max(0, data.Volume);
@@ -1442,10 +1442,10 @@ namespace BRANENO.Vp.Score
             try
             {
                 int code = Math.Abs(Procedure[indexProc].ProcedureCode);
-                if ((code == 13) || (code == 14))
+                if ((code == PROC_BRUSH_WIPE) || (code == PROC_BRUSH_TRACE))
                 {
                     int prevProc = indexProc - 1;
-                    if (Math.Abs(Procedure[prevProc].ProcedureCode) != 12)
+                    if (Math.Abs(Procedure[prevProc].ProcedureCode) != PROC_BRUSH)
                     {
                         Console.WriteLine(string.Format("DeleteClass invalid"));
                         return;
@@ -1458,7 +1458,7 @@ namespace BRANENO.Vp.Score
                     for (int j = 0; j < NumberOfProcedure; j++)
                     {
                         code = Math.Abs(Procedure[j].ProcedureCode);
-                        if (code == 12)
+                        if (code == PROC_BRUSH)
                         {
                             int brTarget = Procedure[j].ParamInt[1, 1];
                             if (brTarget > br)
@@ -1533,14 +1533,14 @@ namespace BRANENO.Vp.Score
                 bool isClassExist;
 
                 VpProcSt stNew = new VpProcSt();
-                if ((codeProc == 13) || (codeProc == 14))
+                if ((codeProc == PROC_BRUSH_WIPE) || (codeProc == PROC_BRUSH_TRACE))
                 {
                     isClassExist = false;
                     br = 1;
                     for (int j = 0; j < NumberOfProcedure; j++)
                     {
                         proc = Math.Abs(Procedure[j].ProcedureCode);
-                        if (proc == 12)
+                        if (proc == PROC_BRUSH)
                         {
                             br++;
                         }
@@ -1558,15 +1558,15 @@ namespace BRANENO.Vp.Score
                         for (int j = 0; j < NumberOfProcedure; j++)
                         {
                             proc = Math.Abs(Procedure[j].ProcedureCode);
-                            if ((proc == 10) || (proc == 15) || ((proc == 9) && (Procedure[j].ParamInt[0, 1] == 1)))
+                            if ((proc == PROC_BLOT) || (proc == PROC_DETAIL) || ((proc == PROC_RENDER) && (Procedure[j].ParamInt[0, 1] == 1)))
                             {
                                 pointInsert = j;
                                 Console.WriteLine(string.Format("このコードの前に入れる:{0} {1}", proc, Procedure[j].NameProc));
                                 break;
                             }
-                            else if (proc == 14)
+                            else if (proc == PROC_BRUSH_TRACE)
                             {
-                                if ((j > 0) && (Math.Abs(Procedure[j - 1].ProcedureCode) == 12))
+                                if ((j > 0) && (Math.Abs(Procedure[j - 1].ProcedureCode) == PROC_BRUSH))
                                 {
                                     pointInsert = j - 1;
                                     Console.WriteLine(string.Format("このコードの前に入れる(PROC_BRUSH)"));
@@ -1577,7 +1577,7 @@ namespace BRANENO.Vp.Score
                     }
 
                     VpProcSt stStart = new VpProcSt();
-                    stStart.ProcedureCode = 12;
+                    stStart.ProcedureCode = PROC_BRUSH;
                     Default(stStart);
                     stStart.ParamInt[1, 1] = br; // マジックナンバー（大元の数字）
 
@@ -1644,7 +1644,7 @@ namespace BRANENO.Vp.Score
 
                     if (DetectedInstance[code] >= 0) // マジックナンバー（大元の数字）
                     {
-                        if ((code == 13) || (code == 14))
+                        if ((code == PROC_BRUSH_WIPE) || (code == PROC_BRUSH_TRACE))
                         {
                             if (detectedInstance[code] > DetectedInstance[code])
                             {
@@ -1692,7 +1692,7 @@ namespace BRANENO.Vp.Score
             for (int i = 0; i < NumberOfProcedure; i++)
             {
                 int code = Math.Abs(Procedure[i].ProcedureCode);
-                if ((code == 13) || (code == 14))
+                if ((code == PROC_BRUSH_WIPE) || (code == PROC_BRUSH_TRACE))
                 {
                     if (detectedInstance[code] > 1)
                     {
@@ -1700,11 +1700,11 @@ namespace BRANENO.Vp.Score
                         {
                             VpProcSt prevProc = Procedure[i - 1];
                             int prevCode = Math.Abs(prevProc.ProcedureCode);
-                            if (prevCode == 12) // マジックナンバー（大元の数字）
+                            if (prevCode == PROC_BRUSH) // マジックナンバー（大元の数字）
                             {
                                 int paramIndex = 6; // マジックナンバー（大元の数字）
                                 int power = prevProc.ParamInt[paramIndex, 1];
-                                if (code == 14)
+                                if (code == PROC_BRUSH_TRACE)
                                 {
                                     power = 950;
                                 }
@@ -1922,8 +1922,8 @@ namespace BRANENO.Vp.Score
             CoreBitmapLayer code = new CoreBitmapLayer(10);
             code.Setup(bound.Width(), bound.Height(), 4, false); // マジックナンバー（大元の数字）
 
-            code.Set(0xff, 2, (CoreRect)null); // マジックナンバー（大元の数字）
-            code.Set(0x00, 0, (CoreRect)null); // マジックナンバー（大元の数字）
+            code.Set(0xff, 2, null); // マジックナンバー（大元の数字）
+            code.Set(0x00, 0, null); // マジックナンバー（大元の数字）
 
             code.Copy(layer, 1, 3, null, 3, bound);	// マジックナンバー（大元の数字）
 
@@ -2070,7 +2070,7 @@ namespace BRANENO.Vp.Score
         private unsafe void BrushEncodeFillSearch(CoreBitmapLayer layer, int x1, int x2, int y)
         {
             int x;
-            bool flg = false;
+            bool inRun = false;
 
             fixed (byte* pDst = &layer.Bitmap[0])
             {
@@ -2078,11 +2078,11 @@ namespace BRANENO.Vp.Score
                 byte* qx = pDst + layer.GetIndex(x1, y);
                 for (x = x1; x <= x2; x++)
                 {
-                    if (flg == false)
+                    if (inRun == false)
                     {
                         if ((qx[3] == 0) && (qx[2] != 0))// マジックナンバー（大元の数字）
                         {
-                            flg = true;
+                            inRun = true;
                             PropertySeed[NumberOfPropertySeed].x = x;
                             PropertySeed[NumberOfPropertySeed].y = y;
                             NumberOfPropertySeed++;
@@ -2095,7 +2095,7 @@ namespace BRANENO.Vp.Score
                     }
                     else if ((qx[3] != 0) || (qx[2] == 0)) // マジックナンバー（大元の数字）
                     {
-                        flg = false;
+                        inRun = false;
                     }
 
                     qx += layer.SizeP;
@@ -2619,7 +2619,7 @@ namespace BRANENO.Vp.Score
 
                 if (IsSkeletonModified == false)
                 {
-                    if ((DetectedInstance[13] >= 0) || (DetectedInstance[14] >= 0))
+                    if ((DetectedInstance[PROC_BRUSH_WIPE] >= 0) || (DetectedInstance[PROC_BRUSH_TRACE] >= 0))
                     {
                         TrimProcedureWithScore(); // Procedure[]数をBitmapPictClass[]に合わせてカット
                     }
@@ -2746,18 +2746,18 @@ namespace BRANENO.Vp.Score
             try
             {
                 int x;
-                bool flg = false;
+                bool inRun = false;
 
                 fixed (byte* pScore = &BitmapScoore.Bitmap[0])
                 {
                     byte* qx = pScore + BitmapScoore.GetIndex(x1, y);
                     for (x = x1; x <= x2; x++)
                     {
-                        if (flg == false)
+                        if (inRun == false)
                         {
                             if ((qx[4] == code) && (qx[5] == 0))
                             {
-                                flg = true;
+                                inRun = true;
                                 ClassSeed[NumberOfClassSeed].x = x;
                                 ClassSeed[NumberOfClassSeed].y = y;
                                 NumberOfClassSeed++;
@@ -2769,7 +2769,7 @@ namespace BRANENO.Vp.Score
                         }
                         else if ((qx[4] != code) || (qx[5] != 0))
                         {
-                            flg = false;
+                            inRun = false;
                         }
                         qx += BitmapScoore.SizeP;
                     }
@@ -2827,7 +2827,7 @@ namespace BRANENO.Vp.Score
                 int a8 = a4 + BitmapScoore.SizeP - BitmapScoore.SizeL;
 
                 int detected = 0;
-                bool flg;
+                bool isDetected;
                 CoreBitmapLayer picture;
 
                 fixed (byte* qScore = &BitmapScoore.Bitmap[0])
@@ -2837,10 +2837,10 @@ namespace BRANENO.Vp.Score
                         byte* qx = qScore + BitmapScoore.GetIndex(bound.x1, y);
                         for (x = bound.x1; x < bound.x2 - w1 - 2; x++)
                         {
-                            flg = false;
-                            if (((qx[a1] & qx[a2] & qx[a3] & qx[a4]) == 32) && ((qx[a5] | qx[a6] | qx[a7] | qx[a8]) == 0)) // マジックナンバー（大元の数字）
+                            isDetected = false;
+                            if (((qx[a1] & qx[a2] & qx[a3] & qx[a4]) == FlagClass) && ((qx[a5] | qx[a6] | qx[a7] | qx[a8]) == 0)) // マジックナンバー（大元の数字）
                             {
-                                for (int j = 0; (j < 3) && (flg == false); j++)
+                                for (int j = 0; (j < 3) && (isDetected == false); j++)
                                 {
                                     int max;
                                     CoreBitmapLayer[] pict;
@@ -2848,17 +2848,17 @@ namespace BRANENO.Vp.Score
                                     switch (j)
                                     {
                                         case 0:
-                                            max = 16;
+                                            max = NumberOfBase;
                                             pict = BitmapPictClass;
                                             detectedPict = DetectedPictClass;
                                             break;
                                         case 1:
-                                            max = 8;
+                                            max = NumberOfSuffix;
                                             pict = BitmapPictSuffix;
                                             detectedPict = DetectedPictSuffix;
                                             break;
                                         default:
-                                            max = 3;
+                                            max = NumberOfAtr;
                                             pict = BitmapPictAtr;
                                             detectedPict = DetectedPictAtr;
                                             break;
@@ -2888,7 +2888,7 @@ namespace BRANENO.Vp.Score
                                         }
                                         if (isMatch)
                                         {
-                                            flg = true;
+                                            isDetected = true;
                                             detectedPict[i]++;
                                             detected++;
                                             break;
@@ -2897,7 +2897,7 @@ namespace BRANENO.Vp.Score
                                 }
                             }
 
-                            if (flg)
+                            if (isDetected)
                             {
                                 for (h = 0; h < h1; h++)
                                 {
@@ -2989,7 +2989,7 @@ namespace BRANENO.Vp.Score
 
                     if ((IndexProcedure < 0) && (IndexClass != 0))
                     {
-                        if ((IndexClass == 13) || (IndexClass == 14))
+                        if ((IndexClass == PROC_BRUSH_WIPE) || (IndexClass == PROC_BRUSH_TRACE))
                         {
                             Console.WriteLine(string.Format("現Proc[]には存在しないパートのスコアを追加します)：ProcCode:{0} SuffixClass:{1}", IndexClass, SuffixClass));
 
@@ -3028,31 +3028,31 @@ namespace BRANENO.Vp.Score
             try
             {
                 int x, y, x1;
-                bool flg2;
-                bool flg3 = false;
+                bool isInClass;
+                bool isFound = false;
                 fixed (byte* qScore = &BitmapScoore.Bitmap[0])
                 {
                     for (y = bound.y2 - 1; y >= bound.y1; y--)
                     {
                         byte* qx = qScore + BitmapScoore.GetIndex(bound.x1, y);
-                        flg2 = ((qx[5] & VpProcScore.FlagClass) != 0);
+                        isInClass = ((qx[5] & VpProcScore.FlagClass) != 0);
                         x1 = -1;
                         byte code = 0;
                         for (x = bound.x1; x < bound.x2; x++)
                         {
-                            if (flg2)
+                            if (isInClass)
                             {
                                 if ((qx[5] & FlagClass) == 0)
                                 {
-                                    flg2 = false;
+                                    isInClass = false;
                                     x1 = x;
                                     code = qx[4];
                                 }
                             }
                             else if ((qx[5] & FlagClass) != 0)
                             {
-                                flg2 = true;
-                                flg3 = true;
+                                isInClass = true;
+                                isFound = true;
                                 if (x1 >= 0)
                                 {
                                     RegionPropertyFill(x1, y, code);
@@ -3063,7 +3063,7 @@ namespace BRANENO.Vp.Score
                         }
                     }
                 }
-                return flg3;
+                return isFound;
             }
             catch (Exception ex)
             {
@@ -3161,18 +3161,18 @@ namespace BRANENO.Vp.Score
             {
                 int x;
                 // マジックナンバー（大元の数字）
-                bool flg = false;
+                bool inRun = false;
                 fixed (byte* pScore = &BitmapScoore.Bitmap[0])
 
                 {
                     byte* qx = pScore + BitmapScoore.GetIndex(x1, y);
                     for (x = x1; x <= x2; x++)
                     {
-                        if (flg == false)
+                        if (inRun == false)
                         {
                             if ((qx[4] == code) && (qx[5] == 0))
                             {
-                                flg = true;
+                                inRun = true;
                                 PropertySeed[NumberOfPropertySeed].x = x;
                                 PropertySeed[NumberOfPropertySeed].y = y;
                                 NumberOfPropertySeed++;
@@ -3184,7 +3184,7 @@ namespace BRANENO.Vp.Score
                         }
                         else if ((qx[4] != code) || (qx[5] != 0))
                         {
-                            flg = false;
+                            inRun = false;
                         }
                         qx += BitmapScoore.SizeP;
                     }
@@ -3299,7 +3299,7 @@ namespace BRANENO.Vp.Score
                         {
                             for (int k = 0; k < NumberOfProcedure; k++)
                             {
-                                if (Math.Abs(Procedure[k].ProcedureCode) == 2)
+                                if (Math.Abs(Procedure[k].ProcedureCode) == PROC_COLOR)
                                 {
                                     j = k;
                                     break;
@@ -3374,10 +3374,10 @@ namespace BRANENO.Vp.Score
                 int x, y, iw, th;
                 int maxLeft, maxRight, maxTop, maxBottom;
                 int x1, x2, y1, y2;
-                int[] crs = new int[bound.Width()];
-                int[] clf = new int[bound.Width()];
-                int[] crs2 = new int[bound.Height()];
-                int[] clf2 = new int[bound.Height()];
+                int[] countLeft = new int[bound.Width()];
+                int[] countRight = new int[bound.Width()];
+                int[] countTop = new int[bound.Height()];
+                int[] countBottom = new int[bound.Height()];
 
                 boundObj.InitBound();
                 maxLeft = maxRight = maxTop = maxBottom = 0;
@@ -3385,11 +3385,11 @@ namespace BRANENO.Vp.Score
 
                 for (x = 0; x < bound.Width(); x++)
                 {
-                    crs[x] = clf[x] = 0;
+                    countLeft[x] = countRight[x] = 0;
                 }
                 for (y = 0; y < bound.Height(); y++)
                 {
-                    crs2[y] = clf2[y] = 0;
+                    countTop[y] = countBottom[y] = 0;
                 }
 
                 fixed (byte* qScore = &BitmapScoore.Bitmap[0])
@@ -3406,37 +3406,37 @@ namespace BRANENO.Vp.Score
                             {
                                 if ((qy - BitmapScoore.SizeP)[5] == flg)
                                 {
-                                    crs[iw]++;
-                                    if (crs[iw] > maxLeft)
+                                    countLeft[iw]++;
+                                    if (countLeft[iw] > maxLeft)
                                     {
-                                        maxLeft = crs[iw];
+                                        maxLeft = countLeft[iw];
                                         x1 = x;
                                     }
                                 }
                                 if ((qy + BitmapScoore.SizeP)[5] == flg)
                                 {
-                                    clf[iw]++;
-                                    if (clf[iw] > maxRight)
+                                    countRight[iw]++;
+                                    if (countRight[iw] > maxRight)
                                     {
-                                        maxRight = clf[iw];
+                                        maxRight = countRight[iw];
                                         x2 = x;
                                     }
                                 }
                                 if ((qy - BitmapScoore.SizeL)[5] == flg)
                                 {
-                                    crs2[th]++;
-                                    if (crs2[th] > maxTop)
+                                    countTop[th]++;
+                                    if (countTop[th] > maxTop)
                                     {
-                                        maxTop = crs2[th];
+                                        maxTop = countTop[th];
                                         y1 = y;
                                     }
                                 }
                                 if ((qy + BitmapScoore.SizeL)[5] == flg)
                                 {
-                                    clf2[th]++;
-                                    if (clf2[th] > maxBottom)
+                                    countBottom[th]++;
+                                    if (countBottom[th] > maxBottom)
                                     {
-                                        maxBottom = clf2[th];
+                                        maxBottom = countBottom[th];
                                         y2 = y;
                                     }
                                 }
@@ -3590,7 +3590,7 @@ namespace BRANENO.Vp.Score
             try
             {
                 int i, j, xx, yy, tw, th;
-                int[] xyTmp = new int[PROC_MAX];
+                int[] xyRead = new int[PROC_MAX];
 
                 if (layer == null)
                 {
@@ -3621,9 +3621,9 @@ namespace BRANENO.Vp.Score
                 // テーブル分割値の取得
                 for (i = 0; i < PROC_MAX; i++)
                 {
-                    xyTmp[i] = -1;
+                    xyRead[i] = -1;
                 }
-                int xyMinimam = -1;
+                int xyLast = -1;
 
                 fixed (byte* qSrc = &layer.Bitmap[0])
                 {
@@ -3639,10 +3639,10 @@ namespace BRANENO.Vp.Score
                         }
                         xx = Math.Min((PROC_MAX * (i - bound.x1) / tw), 255);
                         yy = Math.Min((PROC_MAX * (j - bound.y1) / th), 255);
-                        xyTmp[xx] = yy;
-                        if (xyMinimam < 0)
+                        xyRead[xx] = yy;
+                        if (xyLast < 0)
                         {
-                            xyMinimam = yy;
+                            xyLast = yy;
                         }
                     }
                 }
@@ -3650,14 +3650,14 @@ namespace BRANENO.Vp.Score
                 // 読み取り失敗値の補間を行い、値を格納
                 for (i = 0; i < PROC_MAX; i++)
                 {
-                    if (xyTmp[i] >= 0)
+                    if (xyRead[i] >= 0)
                     {
-                        data.Table.Tbl[i] = (byte)xyTmp[i];
-                        xyMinimam = xyTmp[i];
+                        data.Table.Tbl[i] = (byte)xyRead[i];
+                        xyLast = xyRead[i];
                     }
                     else
                     {
-                        data.Table.Tbl[i] = (byte)xyMinimam;
+                        data.Table.Tbl[i] = (byte)xyLast;
                     }
                 }
 
@@ -3665,7 +3665,7 @@ namespace BRANENO.Vp.Score
                 {
                     for (j = 254; j > 0; j--)
                     {
-                        if (xyTmp[j] < 0)
+                        if (xyRead[j] < 0)
                         {
                             data.Table.Tbl[j] = (byte)((data.Table.Tbl[j - 1] + data.Table.Tbl[j + 1]) / 2);
                         }
@@ -3819,10 +3819,10 @@ namespace BRANENO.Vp.Score
             sizeYTotal = Math.Max(sizeYTotal, posLine);
             sizeYTotal += 5; // マジックナンバー（大元の数字）
             BitmapScoore.Setup(sum, sizeYTotal, 4, false); // マジックナンバー（大元の数字）
-            BitmapScoore.Set(255, 0, (CoreRect)null); // マジックナンバー（大元の数字）
-            BitmapScoore.Set(255, 1, (CoreRect)null); // マジックナンバー（大元の数字）
-            BitmapScoore.Set(255, 2, (CoreRect)null); // マジックナンバー（大元の数字）
-            BitmapScoore.Set(255, 3, (CoreRect)null); // マジックナンバー（大元の数字）
+            BitmapScoore.Set(255, 0, null); // マジックナンバー（大元の数字）
+            BitmapScoore.Set(255, 1, null); // マジックナンバー（大元の数字）
+            BitmapScoore.Set(255, 2, null); // マジックナンバー（大元の数字）
+            BitmapScoore.Set(255, 3, null); // マジックナンバー（大元の数字）
         }
 
         private void EncodeScoreDrawItems(bool isFull, int[,] numProp, CoreRect[] rectClass, CoreBitmapLayer layerProp, bool[] mask = null)
@@ -3940,14 +3940,14 @@ namespace BRANENO.Vp.Score
 
                     case OrType.Volume:
                         layerProp.Setup(ScoreVolumeSizeX, ScoreVolumeSizeY, 4, false); // マジックナンバー（大元の数字）
-                        layerProp.Set(255, 3, (CoreRect)null); // マジックナンバー（大元の数字）
+                        layerProp.Set(255, 3, null); // マジックナンバー（大元の数字）
                         data.Layer = layerProp;
                         OverrideValue(data);
                         break;
 
                     case OrType.Table:
                         layerProp.Setup(ScoreTableSizeX, ScoreTableSizeY, 4, false); // マジックナンバー（大元の数字）
-                        layerProp.Set(255, 3, (CoreRect)null); // マジックナンバー（大元の数字）
+                        layerProp.Set(255, 3, null); // マジックナンバー（大元の数字）
                         data.Layer = layerProp;
                         OverrideValue(data);
                         break;
