@@ -20,10 +20,6 @@ namespace BRANENO.Lib.Color
     public int S;
     public int L;
 
-    public CoreColor(int flag) : this((eCoreColorFlag)flag)
-    {
-    }
-
     public CoreColor(eCoreColorFlag flag)
     {
       SetRgb(0, 0, 0);

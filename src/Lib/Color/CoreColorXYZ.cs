@@ -113,10 +113,6 @@ namespace BRANENO.Lib.Color
       }
     }
 
-    public CoreColorXYZ(int mode) : this((Mode)mode)
-    {
-    }
-
     public CoreColorXYZ(Mode mode) : base(eCoreColorFlag.COLOR)
     {
       Form = mode;

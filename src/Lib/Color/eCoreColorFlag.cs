@@ -1,6 +1,5 @@
 /*
- * Colour model of a CoreColor. COLOR (= 1, the value callers also pass as an int) is full-colour
- * RGB with its HSL form.
+ * Colour model of a CoreColor. COLOR is full-colour RGB with its HSL form.
  */
 namespace BRANENO.Lib.Color
 {

@@ -55,8 +55,8 @@ namespace BRANENO.Vp.Color
     {
         const int RandomMagic=101;
 
-        CoreColorXYZ ColorHcl = new CoreColorXYZ(2);
-        CoreColorXYZ Color = new CoreColorXYZ(1);
+        CoreColorXYZ ColorHcl = new CoreColorXYZ(CoreColorXYZ.Mode.HCL);
+        CoreColorXYZ Color = new CoreColorXYZ(CoreColorXYZ.Mode.RECT);
         CoreColorMap ColorMap = new CoreColorMap();
         CoreConstPalette ConstPalette = new CoreConstPalette();
         CoreTable TblHistL = new CoreTable();

@@ -19,7 +19,7 @@ namespace BRANENO.Vp.Detail
         CoreBitmapLayer Material = new CoreBitmapLayer(0);
         public String Name="";
 
-        CoreColorXYZ Color = new CoreColorXYZ(1);
+        CoreColorXYZ Color = new CoreColorXYZ(CoreColorXYZ.Mode.RECT);
         RandomMD Random = new RandomMD();
         FractalNoise NoiseX = new FractalNoise();
         FractalNoise NoiseY = new FractalNoise();

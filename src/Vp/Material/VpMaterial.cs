@@ -21,7 +21,7 @@ namespace BRANENO.Vp.Material
 		public int Size;
 		private int Wight;
 		private string Name = "";
-		private Lib.Color.CoreColor Color = new Lib.Color.CoreColor(1);
+		private Lib.Color.CoreColor Color = new Lib.Color.CoreColor(Lib.Color.eCoreColorFlag.COLOR);
 		private Lib.Table.CoreTable Table = new Lib.Table.CoreTable();
 		private Lib.Noise.FractalNoise NoiseX = new Lib.Noise.FractalNoise();
 		private Lib.Noise.FractalNoise NoiseY = new Lib.Noise.FractalNoise();

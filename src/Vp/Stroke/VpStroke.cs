@@ -24,7 +24,7 @@ namespace BRANENO.Vp.Stroke
 		// instance
 		private VpBrush Brush = new VpBrush();
 		private Lib.Bitmap.CoreBitmapLayer LayerBrush = new Lib.Bitmap.CoreBitmapLayer(10);
-		private Lib.Color.CoreColor Color = new Lib.Color.CoreColor(1);
+		private Lib.Color.CoreColor Color = new Lib.Color.CoreColor(Lib.Color.eCoreColorFlag.COLOR);
 		private Lib.Noise.RandomMD Random = new Lib.Noise.RandomMD();
 		private CoreStat StatX = new CoreStat(), StatY = new CoreStat();
 
