@@ -144,7 +144,7 @@ namespace MirageFlickr.Tests
                 score.SetupPictProperty(i, pict);
             }
             Assert.True(Load(score, Encoding.ASCII.GetBytes("VPS1\nP 5\n")));
-            CoreBitmapLayer layer = score.BitmapScoore;
+            CoreBitmapLayer layer = score.BitmapScore;
             layer.Setup(200, 200, 6);
             layer.Set(255, 0, 3);
             score.EncodeAddClass(0, 30, 30, 1, 0, 190);

@@ -119,7 +119,7 @@ namespace BRANENO.Vp.Score
         public string[] TextClass;	// オーバーライドのクラスインデックス
         public string[] TextProperty;// Procedure[] 内プロパティ名称（説明用：暫定）
 
-        public CoreBitmapLayer BitmapScoore;
+        public CoreBitmapLayer BitmapScore;
         public CoreBitmapLayer BitmapOverrideBrush; // ブラシ試行用レイヤー
         public int[] DetectedPictBase; // ベース検出回数
         public int[] DetectedPictClass; // 演算クラス検出回数
@@ -207,7 +207,7 @@ namespace BRANENO.Vp.Score
             BitmapPictSuffix = new CoreBitmapLayer[NumberOfSuffix];
             BitmapPictAtr = new CoreBitmapLayer[NumberOfAtr];
             BitmapPictProperty = new CoreBitmapLayer[NumberOfProperty + 1];
-            BitmapScoore = new CoreBitmapLayer(10);
+            BitmapScore = new CoreBitmapLayer(10);
             BitmapOverrideBrush = new CoreBitmapLayer(10);
             TextClass = new string[NumberOfBase];
             TextProperty = new string[NumberOfProperty + 1];
@@ -2288,9 +2288,9 @@ namespace BRANENO.Vp.Score
             y2 = y1 + sizeY - 5;// マジックナンバー（大元の数字）
 
             rect.Set(x1, y1, x2, y2);
-            BitmapScoore.Set(ColorClass, 0, rect);
-            BitmapScoore.Set(ColorClass, 1, rect);
-            BitmapScoore.Set(ColorClass, 2, rect);
+            BitmapScore.Set(ColorClass, 0, rect);
+            BitmapScore.Set(ColorClass, 1, rect);
+            BitmapScore.Set(ColorClass, 2, rect);
 
             x1 = posX + 10; // マジックナンバー（大元の数字）
             y1 = posY - 10 - BitmapPictClass[codeProc].SizeY;// マジックナンバー（大元の数字）
@@ -2298,7 +2298,7 @@ namespace BRANENO.Vp.Score
             y2 = y1 + BitmapPictClass[codeProc].SizeY;
 
             rect.Set(x1, y1, x2, y2);
-            BitmapScoore.CopyMove(BitmapPictClass[codeProc], 3, 0, rect, 0, null, null); // マジックナンバー（大元の数字）
+            BitmapScore.CopyMove(BitmapPictClass[codeProc], 3, 0, rect, 0, null, null); // マジックナンバー（大元の数字）
 
             instance--;
             if (instance > 0)
@@ -2308,7 +2308,7 @@ namespace BRANENO.Vp.Score
                 y2 = y1 + BitmapPictSuffix[instance].SizeY;
 
                 rect.Set(x1, y1, x2, y2);
-                BitmapScoore.CopyMove(BitmapPictSuffix[instance], 3, 0, rect, 0, null, null); // マジックナンバー（大元の数字）
+                BitmapScore.CopyMove(BitmapPictSuffix[instance], 3, 0, rect, 0, null, null); // マジックナンバー（大元の数字）
             }
         }
 
@@ -2334,9 +2334,9 @@ namespace BRANENO.Vp.Score
                     y2 = y1 + sy;
 
                     rect.Set(x1, y1, x2, y2);
-                    BitmapScoore.Set(ColorProperty, 0, rect);
-                    BitmapScoore.Set(ColorProperty, 1, rect);
-                    BitmapScoore.Set(ColorProperty, 2, rect);
+                    BitmapScore.Set(ColorProperty, 0, rect);
+                    BitmapScore.Set(ColorProperty, 1, rect);
+                    BitmapScore.Set(ColorProperty, 2, rect);
 
                     sx = BitmapPictProperty[codeProp].SizeX;
                     sy = BitmapPictProperty[codeProp].SizeY;
@@ -2347,7 +2347,7 @@ namespace BRANENO.Vp.Score
                     y2 = y1 + sy;
 
                     rect.Set(x1, y1, x2, y2);
-                    BitmapScoore.CopyMove(BitmapPictProperty[codeProp], 3, 0, rect, 0, null, null); // マジックナンバー（大元の数字）
+                    BitmapScore.CopyMove(BitmapPictProperty[codeProp], 3, 0, rect, 0, null, null); // マジックナンバー（大元の数字）
 
                     sx = layerProp.SizeX;
                     sy = layerProp.SizeY;
@@ -2358,7 +2358,7 @@ namespace BRANENO.Vp.Score
                     y2 = y1 + sy;
 
                     rect.Set(x1, y1, x2, y2);
-                    BitmapScoore.CopyMove(layerProp, 4, 0, rect, 0, null, null); // マジックナンバー（大元の数字）
+                    BitmapScore.CopyMove(layerProp, 4, 0, rect, 0, null, null); // マジックナンバー（大元の数字）
                 }
             }
             catch (Exception ex)
@@ -2450,18 +2450,18 @@ namespace BRANENO.Vp.Score
             w = picture.SizeX;
             h = picture.SizeY;
 
-            fixed (byte* qSrc = &BitmapScoore.Bitmap[0], qTag = &picture.Bitmap[0])
+            fixed (byte* qSrc = &BitmapScore.Bitmap[0], qTag = &picture.Bitmap[0])
             {
-                for (y = BitmapScoore.SizeY - h - 1; y >= 0; y--)
+                for (y = BitmapScore.SizeY - h - 1; y >= 0; y--)
                 {
-                    for (x = 0; x < BitmapScoore.SizeX - w - 1; x++)
+                    for (x = 0; x < BitmapScore.SizeX - w - 1; x++)
                     {
-                        byte* qs = qSrc + BitmapScoore.GetIndex(x, y);
+                        byte* qs = qSrc + BitmapScore.GetIndex(x, y);
                         bool isMatch = true;
                         for (r = 0; (r < h) && isMatch; r++)
                         {
                             byte* qx;
-                            byte* qy = qs + (r * BitmapScoore.SizeL);
+                            byte* qy = qs + (r * BitmapScore.SizeL);
                             qx = qTag + picture.GetIndex(0, r);
                             for (int i = 0; i < w; i++)
                             {
@@ -2470,7 +2470,7 @@ namespace BRANENO.Vp.Score
                                     isMatch = false;
                                     break;
                                 }
-                                qy += BitmapScoore.SizeP;
+                                qy += BitmapScore.SizeP;
                                 qx += picture.SizeP;
                             }
                         }
@@ -2492,18 +2492,18 @@ namespace BRANENO.Vp.Score
             w = picture.SizeX;
             h = picture.SizeY;
 
-            fixed (byte* qSrc = &BitmapScoore.Bitmap[0], qTag = &picture.Bitmap[0])
+            fixed (byte* qSrc = &BitmapScore.Bitmap[0], qTag = &picture.Bitmap[0])
             {
-                for (y = BitmapScoore.SizeY - h - 1; y >= 0; y--)
+                for (y = BitmapScore.SizeY - h - 1; y >= 0; y--)
                 {
-                    for (x = 0; x < BitmapScoore.SizeX - w - 1; x++)
+                    for (x = 0; x < BitmapScore.SizeX - w - 1; x++)
                     {
-                        byte* qs = qSrc + BitmapScoore.GetIndex(x, y);
+                        byte* qs = qSrc + BitmapScore.GetIndex(x, y);
                         bool isMatch = true;
                         for (r = 0; (r < h) && isMatch; r++)
                         {
                             byte* qx;
-                            byte* qy = qs + (r * BitmapScoore.SizeL);
+                            byte* qy = qs + (r * BitmapScore.SizeL);
                             qx = qTag + picture.GetIndex(0, r);
                             for (int i = 0; i < w; i++)
                             {
@@ -2512,7 +2512,7 @@ namespace BRANENO.Vp.Score
                                     isMatch = false;
                                     break;
                                 }
-                                qy += BitmapScoore.SizeP;
+                                qy += BitmapScore.SizeP;
                                 qx += picture.SizeP;
                             }
                         }
@@ -2552,12 +2552,12 @@ namespace BRANENO.Vp.Score
                 }
 
                 // Score内容の抽出前処理
-                fixed (byte* pScore = &BitmapScoore.Bitmap[0])
+                fixed (byte* pScore = &BitmapScore.Bitmap[0])
                 {
-                    for (y = 0; y < this.BitmapScoore.SizeY; ++y)
+                    for (y = 0; y < this.BitmapScore.SizeY; ++y)
                     {
-                        byte* qx = pScore + BitmapScoore.GetIndex(0, y);
-                        for (x = 0; x < BitmapScoore.SizeX; ++x)
+                        byte* qx = pScore + BitmapScore.GetIndex(0, y);
+                        for (x = 0; x < BitmapScore.SizeX; ++x)
                         {
                             r = qx[2];
                             g = qx[1];
@@ -2577,15 +2577,15 @@ namespace BRANENO.Vp.Score
                             }
 
                             qx[5] = 0; // マジックナンバー（大元の数字）
-                            qx += BitmapScoore.SizeP;
+                            qx += BitmapScore.SizeP;
                         }
                     }
 
-                    for (y = BitmapScoore.SizeY - 1; y >= 0; --y)
+                    for (y = BitmapScore.SizeY - 1; y >= 0; --y)
                     {
-                        for (x = 0; x < BitmapScoore.SizeX; ++x)
+                        for (x = 0; x < BitmapScore.SizeX; ++x)
                         {
-                            byte* qx = pScore + BitmapScoore.GetIndex(x, y);
+                            byte* qx = pScore + BitmapScore.GetIndex(x, y);
                             if (qx[5] == 0)
                             {
                                 byte code = qx[4];
@@ -2674,7 +2674,7 @@ namespace BRANENO.Vp.Score
                 ClassSeed[0].x = x;
                 ClassSeed[0].y = y;
 
-                fixed (byte* pScore = &BitmapScoore.Bitmap[0])
+                fixed (byte* pScore = &BitmapScore.Bitmap[0])
                 {
                     byte* qy;
                     while (NumberOfClassSeed > 0)
@@ -2682,11 +2682,11 @@ namespace BRANENO.Vp.Score
                         NumberOfClassSeed--;
                         i = ClassSeed[NumberOfClassSeed].x;
                         j = ClassSeed[NumberOfClassSeed].y;
-                        byte* qx = pScore + BitmapScoore.GetIndex(i, j);
+                        byte* qx = pScore + BitmapScore.GetIndex(i, j);
 
                         if (qx[5] == 0)
                         {
-                            qy = qx - BitmapScoore.SizeP;
+                            qy = qx - BitmapScore.SizeP;
                             x = i - 1;
                             for (; x >= 0; x--)
                             {
@@ -2694,26 +2694,26 @@ namespace BRANENO.Vp.Score
                                 {
                                     break;
                                 }
-                                qy -= BitmapScoore.SizeP;
+                                qy -= BitmapScore.SizeP;
                             }
                             x1 = x + 1;
-                            qy = qx + BitmapScoore.SizeP;
+                            qy = qx + BitmapScore.SizeP;
                             x = i + 1;
-                            for (; x < BitmapScoore.SizeX; x++)
+                            for (; x < BitmapScore.SizeX; x++)
                             {
                                 if ((qy[4] != code) || (qy[5] != 0))
                                 {
                                     break;
                                 }
-                                qy += BitmapScoore.SizeP;
+                                qy += BitmapScore.SizeP;
                             }
                             x2 = x - 1;
 
-                            qy = pScore + BitmapScoore.GetIndex(x1, j);
+                            qy = pScore + BitmapScore.GetIndex(x1, j);
                             for (x = x1; x <= x2; x++)
                             {
                                 qy[5] |= FlagClass;
-                                qy += BitmapScoore.SizeP;
+                                qy += BitmapScore.SizeP;
                             }
 
                             region.SetBound(x1, j);
@@ -2723,7 +2723,7 @@ namespace BRANENO.Vp.Score
                             {
                                 RegionClassFillSearch(x1, x2, j - 1, code);
                             }
-                            if (j < BitmapScoore.SizeY - 1)
+                            if (j < BitmapScore.SizeY - 1)
                             {
                                 RegionClassFillSearch(x1, x2, j + 1, code);
                             }
@@ -2748,9 +2748,9 @@ namespace BRANENO.Vp.Score
                 int x;
                 bool inRun = false;
 
-                fixed (byte* pScore = &BitmapScoore.Bitmap[0])
+                fixed (byte* pScore = &BitmapScore.Bitmap[0])
                 {
-                    byte* qx = pScore + BitmapScoore.GetIndex(x1, y);
+                    byte* qx = pScore + BitmapScore.GetIndex(x1, y);
                     for (x = x1; x <= x2; x++)
                     {
                         if (inRun == false)
@@ -2771,7 +2771,7 @@ namespace BRANENO.Vp.Score
                         {
                             inRun = false;
                         }
-                        qx += BitmapScoore.SizeP;
+                        qx += BitmapScore.SizeP;
                     }
                 }
             }
@@ -2787,18 +2787,18 @@ namespace BRANENO.Vp.Score
             {
                 int x, y;
 
-                fixed (byte* qScore = &BitmapScoore.Bitmap[0])
+                fixed (byte* qScore = &BitmapScore.Bitmap[0])
                 {
                     for (y = bound.y1; y < bound.y2; y++)
                     {
-                        byte* qx = qScore + BitmapScoore.GetIndex(bound.x1, y);
+                        byte* qx = qScore + BitmapScore.GetIndex(bound.x1, y);
                         for (x = bound.x1; x < bound.x2; x++)
                         {
                             if ((qx[5] & VpProcScore.FlagClass) != 0)
                             {
                                 qx[4] = 128; // マジックナンバー（大元の数字）
                             }
-                            qx += BitmapScoore.SizeP;
+                            qx += BitmapScore.SizeP;
                         }
                     }
                 }
@@ -2818,23 +2818,23 @@ namespace BRANENO.Vp.Score
                 int h1 = BitmapPictClass[0].SizeY;
 
                 int a1 = 5;
-                int a2 = ((w1 + 1) * BitmapScoore.SizeP) + 5;
-                int a3 = ((w1 + 1) * BitmapScoore.SizeP) + ((h1 + 1) * BitmapScoore.SizeL) + 5;
-                int a4 = ((h1 + 1) * BitmapScoore.SizeL) + 5;
-                int a5 = a1 + BitmapScoore.SizeP + BitmapScoore.SizeL;
-                int a6 = a2 - BitmapScoore.SizeP + BitmapScoore.SizeL;
-                int a7 = a3 - BitmapScoore.SizeP - BitmapScoore.SizeL;
-                int a8 = a4 + BitmapScoore.SizeP - BitmapScoore.SizeL;
+                int a2 = ((w1 + 1) * BitmapScore.SizeP) + 5;
+                int a3 = ((w1 + 1) * BitmapScore.SizeP) + ((h1 + 1) * BitmapScore.SizeL) + 5;
+                int a4 = ((h1 + 1) * BitmapScore.SizeL) + 5;
+                int a5 = a1 + BitmapScore.SizeP + BitmapScore.SizeL;
+                int a6 = a2 - BitmapScore.SizeP + BitmapScore.SizeL;
+                int a7 = a3 - BitmapScore.SizeP - BitmapScore.SizeL;
+                int a8 = a4 + BitmapScore.SizeP - BitmapScore.SizeL;
 
                 int detected = 0;
                 bool isDetected;
                 CoreBitmapLayer picture;
 
-                fixed (byte* qScore = &BitmapScoore.Bitmap[0])
+                fixed (byte* qScore = &BitmapScore.Bitmap[0])
                 {
                     for (y = bound.y2 - h1 - 1; y >= bound.y1; y--)
                     {
-                        byte* qx = qScore + BitmapScoore.GetIndex(bound.x1, y);
+                        byte* qx = qScore + BitmapScore.GetIndex(bound.x1, y);
                         for (x = bound.x1; x < bound.x2 - w1 - 2; x++)
                         {
                             isDetected = false;
@@ -2872,7 +2872,7 @@ namespace BRANENO.Vp.Score
                                             for (h = 0; (h < h1) && isMatch; h++)
                                             {
                                                 byte* qy;
-                                                byte* qz = qx + ((h + 1) * BitmapScoore.SizeL) + BitmapScoore.SizeP;
+                                                byte* qz = qx + ((h + 1) * BitmapScore.SizeL) + BitmapScore.SizeP;
                                                 qy = qTag + picture.GetIndex(0, h);
                                                 for (w = 0; w < w1; w++)
                                                 {
@@ -2881,7 +2881,7 @@ namespace BRANENO.Vp.Score
                                                         isMatch = false;
                                                         break;
                                                     }
-                                                    qz += BitmapScoore.SizeP;
+                                                    qz += BitmapScore.SizeP;
                                                     qy += picture.SizeP;
                                                 }
                                             }
@@ -2901,16 +2901,16 @@ namespace BRANENO.Vp.Score
                             {
                                 for (h = 0; h < h1; h++)
                                 {
-                                    byte* qz = qx + ((h + 1) * BitmapScoore.SizeL) + BitmapScoore.SizeP;
+                                    byte* qz = qx + ((h + 1) * BitmapScore.SizeL) + BitmapScore.SizeP;
                                     for (w = 0; w < w1; w++)
                                     {
                                         qz[5] |= FlagClass;
-                                        qz += BitmapScoore.SizeP;
+                                        qz += BitmapScore.SizeP;
                                     }
                                 }
                             }
 
-                            qx += BitmapScoore.SizeP;
+                            qx += BitmapScore.SizeP;
                         }
                     }
                 }
@@ -3030,11 +3030,11 @@ namespace BRANENO.Vp.Score
                 int x, y, x1;
                 bool isInClass;
                 bool isFound = false;
-                fixed (byte* qScore = &BitmapScoore.Bitmap[0])
+                fixed (byte* qScore = &BitmapScore.Bitmap[0])
                 {
                     for (y = bound.y2 - 1; y >= bound.y1; y--)
                     {
-                        byte* qx = qScore + BitmapScoore.GetIndex(bound.x1, y);
+                        byte* qx = qScore + BitmapScore.GetIndex(bound.x1, y);
                         isInClass = ((qx[5] & VpProcScore.FlagClass) != 0);
                         x1 = -1;
                         byte code = 0;
@@ -3059,7 +3059,7 @@ namespace BRANENO.Vp.Score
                                     x1 = -1;
                                 }
                             }
-                            qx += BitmapScoore.SizeP;
+                            qx += BitmapScore.SizeP;
                         }
                     }
                 }
@@ -3084,7 +3084,7 @@ namespace BRANENO.Vp.Score
                 PropertySeed[0].x = x;
                 PropertySeed[0].y = y;
 
-                fixed (byte* pScore = &BitmapScoore.Bitmap[0])
+                fixed (byte* pScore = &BitmapScore.Bitmap[0])
                 {
                     byte* qz;
                     while (NumberOfPropertySeed > 0)
@@ -3093,11 +3093,11 @@ namespace BRANENO.Vp.Score
                         int xx = PropertySeed[NumberOfPropertySeed].x;
                         int yy = PropertySeed[NumberOfPropertySeed].y;
 
-                        byte* qx = pScore + BitmapScoore.GetIndex(xx, yy);
+                        byte* qx = pScore + BitmapScore.GetIndex(xx, yy);
 
                         if (qx[5] == 0)
                         {
-                            qz = qx - BitmapScoore.SizeP;
+                            qz = qx - BitmapScore.SizeP;
                             x = xx - 1;
 
                             for (; x >= 0; x--)
@@ -3106,29 +3106,29 @@ namespace BRANENO.Vp.Score
                                 {
                                     break;
                                 }
-                                qz -= BitmapScoore.SizeP;
+                                qz -= BitmapScore.SizeP;
                             }
 
                             x1 = x + 1;
-                            qz = qx + BitmapScoore.SizeP;
+                            qz = qx + BitmapScore.SizeP;
                             x = xx + 1;
 
-                            for (; x < BitmapScoore.SizeX; x++)
+                            for (; x < BitmapScore.SizeX; x++)
                             {
                                 if ((qz[4] != code) || (qz[5] != 0))
                                 {
                                     break;
                                 }
-                                qz += BitmapScoore.SizeP;
+                                qz += BitmapScore.SizeP;
                             }
 
                             x2 = x - 1;
-                            qz = pScore + BitmapScoore.GetIndex(x1, yy);
+                            qz = pScore + BitmapScore.GetIndex(x1, yy);
 
                             for (x = x1; x <= x2; x++)
                             {
                                 qz[5] |= FlagClass | FlagProperty;
-                                qz += BitmapScoore.SizeP;
+                                qz += BitmapScore.SizeP;
                             }
 
                             region.SetBound(x1, yy);
@@ -3139,7 +3139,7 @@ namespace BRANENO.Vp.Score
                                 RegionPropertyFillSearch(x1, x2, yy - 1, code);
                             }
 
-                            if (yy < BitmapScoore.SizeY - 1)
+                            if (yy < BitmapScore.SizeY - 1)
                             {
                                 RegionPropertyFillSearch(x1, x2, yy + 1, code);
                             }
@@ -3162,10 +3162,10 @@ namespace BRANENO.Vp.Score
                 int x;
                 // マジックナンバー（大元の数字）
                 bool inRun = false;
-                fixed (byte* pScore = &BitmapScoore.Bitmap[0])
+                fixed (byte* pScore = &BitmapScore.Bitmap[0])
 
                 {
-                    byte* qx = pScore + BitmapScoore.GetIndex(x1, y);
+                    byte* qx = pScore + BitmapScore.GetIndex(x1, y);
                     for (x = x1; x <= x2; x++)
                     {
                         if (inRun == false)
@@ -3186,7 +3186,7 @@ namespace BRANENO.Vp.Score
                         {
                             inRun = false;
                         }
-                        qx += BitmapScoore.SizeP;
+                        qx += BitmapScore.SizeP;
                     }
                 }
             }
@@ -3207,20 +3207,20 @@ namespace BRANENO.Vp.Score
                 int h1 = BitmapPictProperty[0].SizeY;
 
                 int a1 = 5;
-                int a2 = ((w1 + 1) * BitmapScoore.SizeP) + 5;
-                int a3 = ((w1 + 1) * BitmapScoore.SizeP) + ((h1 + 1) * BitmapScoore.SizeL) + 5;
-                int a4 = ((h1 + 1) * BitmapScoore.SizeL) + 5;
-                int a5 = a1 + BitmapScoore.SizeP + BitmapScoore.SizeL;
-                int a6 = a2 - BitmapScoore.SizeP + BitmapScoore.SizeL;
-                int a7 = a3 - BitmapScoore.SizeP - BitmapScoore.SizeL;
-                int a8 = a4 + BitmapScoore.SizeP - BitmapScoore.SizeL;
+                int a2 = ((w1 + 1) * BitmapScore.SizeP) + 5;
+                int a3 = ((w1 + 1) * BitmapScore.SizeP) + ((h1 + 1) * BitmapScore.SizeL) + 5;
+                int a4 = ((h1 + 1) * BitmapScore.SizeL) + 5;
+                int a5 = a1 + BitmapScore.SizeP + BitmapScore.SizeL;
+                int a6 = a2 - BitmapScore.SizeP + BitmapScore.SizeL;
+                int a7 = a3 - BitmapScore.SizeP - BitmapScore.SizeL;
+                int a8 = a4 + BitmapScore.SizeP - BitmapScore.SizeL;
                 // マジックナンバー（大元の数字）
-                fixed (byte* qScore = &BitmapScoore.Bitmap[0])
+                fixed (byte* qScore = &BitmapScore.Bitmap[0])
 
                 {
                     for (y = bound.y2 - h1 - 1; y >= bound.y1; y--)
                     {
-                        byte* qx = qScore + BitmapScoore.GetIndex(bound.x1, y);
+                        byte* qx = qScore + BitmapScore.GetIndex(bound.x1, y);
                         for (x = bound.x1; x < bound.x2 - w1 - 2; x++)
                         {
                             if (((qx[a1] & qx[a2] & qx[a3] & qx[a4]) == 96) && ((qx[a5] | qx[a6] | qx[a7] | qx[a8]) == 0))
@@ -3236,7 +3236,7 @@ namespace BRANENO.Vp.Score
                                         for (h = 0; (h < h1) && isMatch; h++)
                                         {
                                             byte* qy;
-                                            byte* qz = qx + ((h + 1) * BitmapScoore.SizeL) + BitmapScoore.SizeP;
+                                            byte* qz = qx + ((h + 1) * BitmapScore.SizeL) + BitmapScore.SizeP;
                                             qy = qTag + picture.GetIndex(0, h);
                                             for (w = 0; w < w1; w++)
                                             {
@@ -3245,7 +3245,7 @@ namespace BRANENO.Vp.Score
                                                     isMatch = false;
                                                     break;
                                                 }
-                                                qz += BitmapScoore.SizeP;
+                                                qz += BitmapScore.SizeP;
                                                 qy += picture.SizeP;
                                             }
                                         }
@@ -3255,11 +3255,11 @@ namespace BRANENO.Vp.Score
                                     {
                                         for (h = 0; h < h1; h++)
                                         {
-                                            byte* qz = qx + ((h + 1) * BitmapScoore.SizeL) + BitmapScoore.SizeP;
+                                            byte* qz = qx + ((h + 1) * BitmapScore.SizeL) + BitmapScore.SizeP;
                                             for (w = 0; w < w1; w++)
                                             {
                                                 qz[5] |= FlagClass | FlagProperty;
-                                                qz += BitmapScoore.SizeP;
+                                                qz += BitmapScore.SizeP;
                                             }
                                         }
 
@@ -3267,7 +3267,7 @@ namespace BRANENO.Vp.Score
                                     }
                                 }
                             }
-                            qx += BitmapScoore.SizeP;
+                            qx += BitmapScore.SizeP;
                         }
                     }
                 }
@@ -3348,7 +3348,7 @@ namespace BRANENO.Vp.Score
                             case OrType.Bitmap:
                                 if (SearchPropertyRect(bound, ref rect))
                                 {
-                                    data.Layer = BitmapScoore;
+                                    data.Layer = BitmapScore;
                                     data.Bound = rect;
                                     OverrideValue(data);
 
@@ -3392,19 +3392,19 @@ namespace BRANENO.Vp.Score
                     countTop[y] = countBottom[y] = 0;
                 }
 
-                fixed (byte* qScore = &BitmapScoore.Bitmap[0])
+                fixed (byte* qScore = &BitmapScore.Bitmap[0])
                 {
                     byte* qy;
                     for (y = bound.y1; y < bound.y2; y++)
                     {
                         th = y - bound.y1;
-                        qy = qScore + BitmapScoore.GetIndex(bound.x1, y);
+                        qy = qScore + BitmapScore.GetIndex(bound.x1, y);
                         for (x = bound.x1; x < bound.x2; x++)
                         {
                             iw = x - bound.x1;
                             if (qy[5] == 0)
                             {
-                                if ((qy - BitmapScoore.SizeP)[5] == flg)
+                                if ((qy - BitmapScore.SizeP)[5] == flg)
                                 {
                                     countLeft[iw]++;
                                     if (countLeft[iw] > maxLeft)
@@ -3413,7 +3413,7 @@ namespace BRANENO.Vp.Score
                                         x1 = x;
                                     }
                                 }
-                                if ((qy + BitmapScoore.SizeP)[5] == flg)
+                                if ((qy + BitmapScore.SizeP)[5] == flg)
                                 {
                                     countRight[iw]++;
                                     if (countRight[iw] > maxRight)
@@ -3422,7 +3422,7 @@ namespace BRANENO.Vp.Score
                                         x2 = x;
                                     }
                                 }
-                                if ((qy - BitmapScoore.SizeL)[5] == flg)
+                                if ((qy - BitmapScore.SizeL)[5] == flg)
                                 {
                                     countTop[th]++;
                                     if (countTop[th] > maxTop)
@@ -3431,7 +3431,7 @@ namespace BRANENO.Vp.Score
                                         y1 = y;
                                     }
                                 }
-                                if ((qy + BitmapScoore.SizeL)[5] == flg)
+                                if ((qy + BitmapScore.SizeL)[5] == flg)
                                 {
                                     countBottom[th]++;
                                     if (countBottom[th] > maxBottom)
@@ -3441,7 +3441,7 @@ namespace BRANENO.Vp.Score
                                     }
                                 }
                             }
-                            qy += BitmapScoore.SizeP;
+                            qy += BitmapScore.SizeP;
                         }
                     }
 
@@ -3451,41 +3451,41 @@ namespace BRANENO.Vp.Score
                     if ((boundObj.Width() >= 8) && (boundObj.Height() >= 8))
                     {
                         iw = 0;
-                        qy = qScore + BitmapScoore.GetIndex(boundObj.x1, boundObj.y1);
+                        qy = qScore + BitmapScore.GetIndex(boundObj.x1, boundObj.y1);
                         for (x = boundObj.x1; x < boundObj.x2; x++)
                         {
-                            if ((qy[5] == 0) && ((qy - BitmapScoore.SizeL)[5] == flg))
+                            if ((qy[5] == 0) && ((qy - BitmapScore.SizeL)[5] == flg))
                             {
                                 iw++;
                             }
-                            qy += BitmapScoore.SizeP;
+                            qy += BitmapScore.SizeP;
                         }
-                        qy = qScore + BitmapScoore.GetIndex(boundObj.x1, boundObj.y2 - 1);
+                        qy = qScore + BitmapScore.GetIndex(boundObj.x1, boundObj.y2 - 1);
                         for (x = boundObj.x1; x < boundObj.x2; x++)
                         {
-                            if ((qy[5] == 0) && ((qy + BitmapScoore.SizeL)[5] == flg))
+                            if ((qy[5] == 0) && ((qy + BitmapScore.SizeL)[5] == flg))
                             {
                                 iw++;
                             }
-                            qy += BitmapScoore.SizeP;
+                            qy += BitmapScore.SizeP;
                         }
-                        qy = qScore + BitmapScoore.GetIndex(boundObj.x1, boundObj.y1);
+                        qy = qScore + BitmapScore.GetIndex(boundObj.x1, boundObj.y1);
                         for (y = boundObj.y1; y < boundObj.y2; y++)
                         {
-                            if ((qy[5] == 0) && ((qy - BitmapScoore.SizeP)[5] == flg))// マジックナンバー（大元の数字）
+                            if ((qy[5] == 0) && ((qy - BitmapScore.SizeP)[5] == flg))// マジックナンバー（大元の数字）
                             {
                                 iw++;
                             }
-                            qy += BitmapScoore.SizeL;
+                            qy += BitmapScore.SizeL;
                         }
-                        qy = qScore + BitmapScoore.GetIndex(boundObj.x2 - 1, boundObj.y1);
+                        qy = qScore + BitmapScore.GetIndex(boundObj.x2 - 1, boundObj.y1);
                         for (y = boundObj.y1; y < boundObj.y2; y++)
                         {
-                            if ((qy[5] == 0) && ((qy + BitmapScoore.SizeP)[5] == flg))// マジックナンバー（大元の数字）
+                            if ((qy[5] == 0) && ((qy + BitmapScore.SizeP)[5] == flg))// マジックナンバー（大元の数字）
                             {
                                 iw++;
                             }
-                            qy += BitmapScoore.SizeL;
+                            qy += BitmapScore.SizeL;
                         }
 
                         // 境界処理による欠損線合計が枠全体の半分以下（最小限）
@@ -3520,11 +3520,11 @@ namespace BRANENO.Vp.Score
 
                     if (s2 > 0)
                     {
-                        fixed (byte* qScore = &BitmapScoore.Bitmap[0])
+                        fixed (byte* qScore = &BitmapScore.Bitmap[0])
                         {
                             if (divide < 0)
                             {
-                                byte* qx = qScore + BitmapScoore.GetIndex(rect.x2 - 1, rect.CenterY());
+                                byte* qx = qScore + BitmapScore.GetIndex(rect.x2 - 1, rect.CenterY());
                                 if ((qx[2] == 0) && (qx[1] == 0) && (qx[0] == 0))
                                 {
                                     value = -1;
@@ -3534,14 +3534,14 @@ namespace BRANENO.Vp.Score
                             byte* qy;
                             for (y = rect.y1; y < rect.y2; y++)
                             {
-                                qy = qScore + BitmapScoore.GetIndex(rect.x1, y);
+                                qy = qScore + BitmapScore.GetIndex(rect.x1, y);
                                 for (x = rect.x1; x < rect.x2; x++)
                                 {
                                     if (qy[2] + qy[1] + qy[0] < (255 * 3)) // マジックナンバー（大元の数字） ＞Layerのカラー
                                     {
                                         s1++;
                                     }
-                                    qy += BitmapScoore.SizeP;
+                                    qy += BitmapScore.SizeP;
                                 }
                             }
                         }
@@ -3572,7 +3572,7 @@ namespace BRANENO.Vp.Score
                     py = rect.Height();
                     if ((px >= 4) && (py >= 4))
                     {
-                        DecodePropertyTable(data, this.BitmapScoore, rect);
+                        DecodePropertyTable(data, this.BitmapScore, rect);
                         return true;
                     }
                 }
@@ -3818,11 +3818,11 @@ namespace BRANENO.Vp.Score
             sum += sizeXBase;
             sizeYTotal = Math.Max(sizeYTotal, posLine);
             sizeYTotal += 5; // マジックナンバー（大元の数字）
-            BitmapScoore.Setup(sum, sizeYTotal, 4, false); // マジックナンバー（大元の数字）
-            BitmapScoore.Set(255, 0, null); // マジックナンバー（大元の数字）
-            BitmapScoore.Set(255, 1, null); // マジックナンバー（大元の数字）
-            BitmapScoore.Set(255, 2, null); // マジックナンバー（大元の数字）
-            BitmapScoore.Set(255, 3, null); // マジックナンバー（大元の数字）
+            BitmapScore.Setup(sum, sizeYTotal, 4, false); // マジックナンバー（大元の数字）
+            BitmapScore.Set(255, 0, null); // マジックナンバー（大元の数字）
+            BitmapScore.Set(255, 1, null); // マジックナンバー（大元の数字）
+            BitmapScore.Set(255, 2, null); // マジックナンバー（大元の数字）
+            BitmapScore.Set(255, 3, null); // マジックナンバー（大元の数字）
         }
 
         private void EncodeScoreDrawItems(bool isFull, int[,] numProp, CoreRect[] rectClass, CoreBitmapLayer layerProp, bool[] mask = null)
@@ -3841,7 +3841,7 @@ namespace BRANENO.Vp.Score
                 {
                     detectedClassInstance[codeProc]++;
                     x = rectClass[iFlow].x1;
-                    y = this.BitmapScoore.SizeY - 1 - rectClass[iFlow].y1;
+                    y = this.BitmapScore.SizeY - 1 - rectClass[iFlow].y1;
                     EncodeAddClass(codeProc, rectClass[iFlow].Width(), rectClass[iFlow].Height(), detectedClassInstance[codeProc], x, y);
                     y -= BitmapPictClass[codeProc].SizeY + 10; // マジックナンバー（大元の数字）
 
