@@ -30,8 +30,8 @@ namespace BRANENO.Vp.Material
 		private Lib.Noise.FractalNoise NoiseL = new Lib.Noise.FractalNoise();
 		private Lib.Table.CoreTable TblLightD = new Lib.Table.CoreTable();
 		private Lib.Table.CoreTable TblLightU = new Lib.Table.CoreTable();
-		private Lib.Table.CoreTable TblCromaD = new Lib.Table.CoreTable();
-		private Lib.Table.CoreTable TblCromaU = new Lib.Table.CoreTable();
+		private Lib.Table.CoreTable TblChromaD = new Lib.Table.CoreTable();
+		private Lib.Table.CoreTable TblChromaU = new Lib.Table.CoreTable();
 		private Lib.Geometric.CoreAngle Angle = new Lib.Geometric.CoreAngle();
 		private int[] AffineAngle = new int[256];
 		private int[] AffineMoveX = new int[256];
@@ -179,8 +179,8 @@ namespace BRANENO.Vp.Material
 				Table.Sigmoid(curveP, curveM, 0.0, 1.0);
 				TblLightD.Copy(Table);
 				TblLightU.Copy(Table);
-				TblCromaD.Copy(Table);
-				TblCromaU.Copy(Table);
+				TblChromaD.Copy(Table);
+				TblChromaU.Copy(Table);
 				fixed (byte* pCanvas = &Canvas.Bitmap[0], pMaterial = &Material.Bitmap[0]) {
 					for (y = 0; y < Canvas.SizeY; y++) {
 						byte* p1 = pCanvas + Canvas.GetIndex(0, y, 0);
@@ -219,12 +219,12 @@ namespace BRANENO.Vp.Material
 									if (materialWeight < Head.M) {
 										l = MinMax(255 * (Head.M - materialWeight) / mUp, 0, 255);
 										dp = vecLightU * TblLightD.Tbl[l] / 256;
-										ds = vecChromaU * TblCromaD.Tbl[l] / 256;
+										ds = vecChromaU * TblChromaD.Tbl[l] / 256;
 									}
 									else {
 										l = MinMax(255 * (materialWeight - Head.M) / mDwn, 0, 255);
 										dp = vecLightD * TblLightU.Tbl[l] / 256;
-										ds = vecChromaD * TblCromaU.Tbl[l] / 256;
+										ds = vecChromaD * TblChromaU.Tbl[l] / 256;
 									}
 									h = Color.H;
 									s = MinMax(Color.S + ds, 0, 255);

@@ -18,7 +18,7 @@ namespace BRANENO.Vp.Stroke
 		private bool IsValidTblTexture;
 		private int ModeContrast,
 			ScanMinF, ScanMaxF, ScanMinL, ScanMaxL, ScanRandomRGB,
-			ScanRandomHue, ScanRandomCroma, ScanRandomLightUp, ScanRandomLightDown, ScanAddHue, ScanAddCroma, ScanAddLight,
+			ScanRandomHue, ScanRandomChroma, ScanRandomLightUp, ScanRandomLightDown, ScanAddHue, ScanAddChroma, ScanAddLight,
 			EscCode, EscWight, EscTexture;
 
 		// instance
@@ -161,16 +161,16 @@ namespace BRANENO.Vp.Stroke
 
 			ScanRandomRGB = CoreMath.Max( 0, param.RandRGB );
 			ScanRandomHue = CoreMath.Max( 0, param.RandH );
-			ScanRandomCroma = CoreMath.Max( 0, param.RandC );
+			ScanRandomChroma = CoreMath.Max( 0, param.RandC );
 			ScanRandomLightUp = CoreMath.Max( 0, param.RandLU );
 			ScanRandomLightDown = CoreMath.Max( 0, param.RandLD );
-			ScanAddHue = param.AddH; ScanAddCroma = param.AddC; ScanAddLight = param.AddL;
+			ScanAddHue = param.AddH; ScanAddChroma = param.AddC; ScanAddLight = param.AddL;
 
-			if ((ScanRandomHue != 0) || (ScanRandomCroma != 0) || (ScanRandomLightUp != 0) || (ScanRandomLightDown != 0) || (ScanAddHue != 0) || (ScanAddCroma != 0) || (ScanAddLight != 0))
+			if ((ScanRandomHue != 0) || (ScanRandomChroma != 0) || (ScanRandomLightUp != 0) || (ScanRandomLightDown != 0) || (ScanAddHue != 0) || (ScanAddChroma != 0) || (ScanAddLight != 0))
 			{	DoHCL = true;
 				for (i = 0; i < 256; i++)
 				{	TblColorH[i] = (byte)CoreMath.Circular( i + ScanAddHue, 252 );
-					x = i + ScanAddCroma; CoreMath.MinMaxLimit( ref x, 0, 255 ); TblColorC[i] = (byte)x;
+					x = i + ScanAddChroma; CoreMath.MinMaxLimit( ref x, 0, 255 ); TblColorC[i] = (byte)x;
 					x = i + ScanAddLight; CoreMath.MinMaxLimit( ref x, 0, 255 ); TblColorL[i] = (byte)x;
 					TblColorHU[i] = (byte)CoreMath.Circular( i + ScanAddHue + ScanRandomHue, 252 );
 					TblColorHD[i] = (byte)CoreMath.Circular( i + ScanAddHue - ScanRandomHue, 252 );
