@@ -127,24 +127,24 @@ namespace BRANENO.Lib.Polygon
 		/// <param name="isExpand">滑らかさ補正フラグ</param>
 		public void Decode( CorePolygonParam param , bool isFirst , bool isLast , bool isExpand = false )
 		{
-			int d;
-			int e;
-			int g;
-			int h;
-			int k;
-			int l;
-			int m;
-			int p;
-			int q;
-			int r;
-			int s;
-			int v;
-			int w;
-			int x;
-			int y;
-			int z;
-			int ae;
-			int @as;
+			int offset;
+			int numPoint;
+			int moveX;
+			int moveY;
+			int indexPrev;
+			int i;
+			int indexStart;
+			int indexEnd;
+			int indexNext;
+			int x0;
+			int y0;
+			int x1;
+			int y1;
+			int x2;
+			int y2;
+			int scale;
+			int x3;
+			int y3;
 
 			// 
 			Param = param;
@@ -154,57 +154,55 @@ namespace BRANENO.Lib.Polygon
 				NumberOfFill = 0;
 			}
 
-			d = Param.OffsetData;
-			w = Param.Bitmap.SizeX;
-			x = Param.Bitmap.SizeY;
+			offset = Param.OffsetData;
 
 			// ジャギー補正の座標サイズを決める。
 			AjagScale = MxS.MinMax( Param.AjagScale , 1 , 16 );
 			AjagMask = AjagScale - 1;
 			AjagTotal = AjagScale * AjagScale;
-			AjagSizeX = AjagScale * w;
-			AjagSizeY = AjagScale * x;
+			AjagSizeX = AjagScale * Param.Bitmap.SizeX;
+			AjagSizeY = AjagScale * Param.Bitmap.SizeY;
 
 			// 
-			g = Param.MoveX;
-			h = Param.MoveY;
+			moveX = Param.MoveX;
+			moveY = Param.MoveY;
 			if ( Param.IsScaled ) {
-				z = 1;
+				scale = 1;
 			} else {
-				z = AjagScale;
+				scale = AjagScale;
 			}
 
 			//
-			e = Param.NumberOfPoint;
-			if ( e > 2 ) {
-				k = d + MxS.Circular( -1 , e );
-				m = d;
-				p = d + MxS.Circular( 1 , e );
-				q = d + MxS.Circular( 2 , e );
-				r = (Param.PolygonData[k].x + g) * z;
-				s = (Param.PolygonData[k].y + h) * z;
-				v = (Param.PolygonData[m].x + g) * z;
-				w = (Param.PolygonData[m].y + h) * z;
-				x = (Param.PolygonData[p].x + g) * z;
-				y = (Param.PolygonData[p].y + h) * z;
-				ae = (Param.PolygonData[q].x + g) * z;
-				@as = (Param.PolygonData[q].y + h) * z;
-				for ( l = 0 ; l < e ; l++ ) {
-					Boundary.SetBound( v , w );
+			numPoint = Param.NumberOfPoint;
+			if ( numPoint > 2 ) {
+				indexPrev = offset + MxS.Circular( -1 , numPoint );
+				indexStart = offset;
+				indexEnd = offset + MxS.Circular( 1 , numPoint );
+				indexNext = offset + MxS.Circular( 2 , numPoint );
+				x0 = (Param.PolygonData[indexPrev].x + moveX) * scale;
+				y0 = (Param.PolygonData[indexPrev].y + moveY) * scale;
+				x1 = (Param.PolygonData[indexStart].x + moveX) * scale;
+				y1 = (Param.PolygonData[indexStart].y + moveY) * scale;
+				x2 = (Param.PolygonData[indexEnd].x + moveX) * scale;
+				y2 = (Param.PolygonData[indexEnd].y + moveY) * scale;
+				x3 = (Param.PolygonData[indexNext].x + moveX) * scale;
+				y3 = (Param.PolygonData[indexNext].y + moveY) * scale;
+				for ( i = 0 ; i < numPoint ; i++ ) {
+					Boundary.SetBound( x1 , y1 );
 					if ( isExpand ) {
-						Expand( r , s , v , w , x , y , ae , @as );
+						Expand( x0 , y0 , x1 , y1 , x2 , y2 , x3 , y3 );
 					} else {
-						AddLine( r , s , v , w , x , y , ae , @as );
+						AddLine( x0 , y0 , x1 , y1 , x2 , y2 , x3 , y3 );
 					}
-					q = d + MxS.Circular( l + 3 , e );
-					r = v;
-					s = w;
-					v = x;
-					w = y;
-					x = ae;
-					y = @as;
-					ae = (Param.PolygonData[q].x + g) * z;
-					@as = (Param.PolygonData[q].y + h) * z;
+					indexNext = offset + MxS.Circular( i + 3 , numPoint );
+					x0 = x1;
+					y0 = y1;
+					x1 = x2;
+					y1 = y2;
+					x2 = x3;
+					y2 = y3;
+					x3 = (Param.PolygonData[indexNext].x + moveX) * scale;
+					y3 = (Param.PolygonData[indexNext].y + moveY) * scale;
 				}
 
 			}
@@ -231,91 +229,91 @@ namespace BRANENO.Lib.Polygon
 		/// <param name="y3">頂点y4</param>
 		public void Expand( int x0 , int y0 , int x1 , int y1 , int x2 , int y2 , int x3 , int y3 )
 		{
-			int[] ax = new int[256];
-			int[] ay = new int[256];
-			int e;
-			int h = 5;
-			int k;
-			int l = 2 * h + 1;
-			int m = 2 + l;
-			int p = m + 2;
+			int[] pointX = new int[256];
+			int[] pointY = new int[256];
+			int index;
+			int numStep = 5;
+			int step;
+			int numInner = 2 * numStep + 1;
+			int numCurve = 2 + numInner;
+			int numPoint = numCurve + 2;
 
-			ax[0] = x0;
-			ay[0] = y0;
-			ax[p - 1] = x3;
-			ay[p - 1] = y3;
+			pointX[0] = x0;
+			pointY[0] = y0;
+			pointX[numPoint - 1] = x3;
+			pointY[numPoint - 1] = y3;
 
-			e = 0;
-			double q = (double)( x0 );
-			double r = (double)( y0 );
-			double s = (double)( x1 );
-			double v = (double)( y1 );
-			double w = (double)( x2 );
-			double x = (double)( y2 );
-			double y = (double)( x3 );
-			double z = (double)( y3 );
+			index = 0;
+			double fx0 = x0;
+			double fy0 = y0;
+			double fx1 = x1;
+			double fy1 = y1;
+			double fx2 = x2;
+			double fy2 = y2;
+			double fx3 = x3;
+			double fy3 = y3;
 
 			// 中央P1の外側の内挿
-			double ae;
-			double @as;
-			double ag;
-			double ah;
-			double ap;
-			double aq;
-			double cp = GeoS.AngleInnerProduct( q , r , s , v , w , x );
-			double ar = 0.5 + 0.5 * ( cp - (-0.9) ) / ( 1.0 - 0.9 );
-			ar = MxS.MinMax( ar , 0.5 , 1.0 );
-			ae = q + ( s - q ) * ar;
-			@as = r + ( v - r ) * ar;
-			ag = w + ( s - w ) * ar;
-			ah = x + ( v - x ) * ar;
+			double startX;
+			double startY;
+			double endX;
+			double endY;
+			double slopeX;
+			double slopeY;
+			double cosine = GeoS.AngleInnerProduct( fx0 , fy0 , fx1 , fy1 , fx2 , fy2 );
+			double ratio = 0.5 + 0.5 * ( cosine - (-0.9) ) / ( 1.0 - 0.9 );
+			ratio = MxS.MinMax( ratio , 0.5 , 1.0 );
+			startX = fx0 + ( fx1 - fx0 ) * ratio;
+			startY = fy0 + ( fy1 - fy0 ) * ratio;
+			endX = fx2 + ( fx1 - fx2 ) * ratio;
+			endY = fy2 + ( fy1 - fy2 ) * ratio;
 
-			ap = 2.0 * ( s - ae );
-			aq = 2.0 * ( v - @as );
-			double ai = ae - 2.0 * s + ag;
-			double aj = @as - 2.0 * v + ah;
-			k = 0;
-			while ( k < h + 2 )
+			slopeX = 2.0 * ( fx1 - startX );
+			slopeY = 2.0 * ( fy1 - startY );
+			double curveX = startX - 2.0 * fx1 + endX;
+			double curveY = startY - 2.0 * fy1 + endY;
+			step = 0;
+			while ( step < numStep + 2 )
 			{
-				ar = (double)( k ) / (double)( h + 1 );
-				ax[1 + k] = (int)( ae + ap * ar + ai * ar * ar );
-				ay[1 + k] = (int)( @as + aq * ar + aj * ar * ar );
-				k++;
+				ratio = (double)( step ) / (double)( numStep + 1 );
+				pointX[1 + step] = (int)( startX + slopeX * ratio + curveX * ratio * ratio );
+				pointY[1 + step] = (int)( startY + slopeY * ratio + curveY * ratio * ratio );
+				step++;
 			}
 
 			// 中央P2の外側の内挿
-			double ak;
-			double al;
-			double ao;
-			double au;
-			double av;
-			double aw;
-			cp = GeoS.AngleInnerProduct( s , v , w , x , y , z );
-			ar = 0.5 + 0.5 * ( cp - (-0.9) ) / ( 1.0 - 0.9 );
-			ar = MxS.MinMax( ar , 0.5 , 1.0 );
-			ak = s + ( w - s ) * ar;
-			al = v + ( x - v ) * ar;
-			ao = y + ( w - y ) * ar;
-			au = z + ( x - z ) * ar;
-			av = 2.0 * ( w - ak );
-			aw = 2.0 * ( x - al );
-			double at = ak - 2.0 * w + ao;
-			double ax0 = al - 2.0 * x + au;
-			k = 1;
-			while ( k < h + 2 )
+			double start2X;
+			double start2Y;
+			double end2X;
+			double end2Y;
+			double slope2X;
+			double slope2Y;
+			cosine = GeoS.AngleInnerProduct( fx1 , fy1 , fx2 , fy2 , fx3 , fy3 );
+			ratio = 0.5 + 0.5 * ( cosine - (-0.9) ) / ( 1.0 - 0.9 );
+			ratio = MxS.MinMax( ratio , 0.5 , 1.0 );
+			start2X = fx1 + ( fx2 - fx1 ) * ratio;
+			start2Y = fy1 + ( fy2 - fy1 ) * ratio;
+			end2X = fx3 + ( fx2 - fx3 ) * ratio;
+			end2Y = fy3 + ( fy2 - fy3 ) * ratio;
+			slope2X = 2.0 * ( fx2 - start2X );
+			slope2Y = 2.0 * ( fy2 - start2Y );
+			double curve2X = start2X - 2.0 * fx2 + end2X;
+			double curve2Y = start2Y - 2.0 * fy2 + end2Y;
+			step = 1;
+			while ( step < numStep + 2 )
 			{
-				ar = (double)( k ) / (double)( h + 1 );
-				ax[1 + h + 1 + k] = (int)( ak + av * ar + at * ar * ar );
-				ay[1 + h + 1 + k] = (int)( al + aw * ar + ax0 * ar * ar );
-				k++;
+				ratio = (double)( step ) / (double)( numStep + 1 );
+				pointX[1 + numStep + 1 + step] = (int)( start2X + slope2X * ratio + curve2X * ratio * ratio );
+				pointY[1 + numStep + 1 + step] = (int)( start2Y + slope2Y * ratio + curve2Y * ratio * ratio );
+				step++;
 			}
 
 			// 逐次内挿
-			e = 1;
-			while ( e < h + 2 )
+			index = 1;
+			while ( index < numStep + 2 )
 			{
-				AddLine( ax[( e ) + 0] , ay[( e ) + 0] , ax[( e ) + 1] , ay[( e ) + 1] , ax[( e ) + 2] , ay[( e ) + 2] , ax[( e ) + 3] , ay[( e ) + 3] );
-				e++;
+				AddLine( pointX[( index ) + 0] , pointY[( index ) + 0] , pointX[( index ) + 1] , pointY[( index ) + 1] , pointX[( index ) + 2] , pointY[( index ) + 2] , pointX[( index ) + 3] , pointY[( index ) + 3] );
+				index++;
 			}
 
 		}
