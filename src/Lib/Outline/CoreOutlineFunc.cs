@@ -606,7 +606,7 @@ namespace BRANENO.Lib.Outline
                 str = string.Format("<svg  version=\"1.1\" xmlns=\"http://www.w3.org/2000/svg\" width=\"{0}px\" height=\"{1}px\">\r\n", sizeX, sizeY);
                 outputFile.WriteLine(str);
                 int numGeo, numElement;
-                int iElemet = 0;
+                int firstPoint = 0;
                 for (int i = 0; i < NumberOfGeo; i++) {
                     str = string.Format(CultureInfo.InvariantCulture, "<path opacity=\"{0:0.00}\" fill=\"#{1:X2}{2:X2}{3:X2}\" ", Geo[i].ColorFill.A / 255.0, Geo[i].ColorFill.R, Geo[i].ColorFill.G, Geo[i].ColorFill.B);
                     outputFile.WriteLine(str);
@@ -614,24 +614,24 @@ namespace BRANENO.Lib.Outline
                     numGeo = Geo[i].NumberOfElement;
                     int ptElement = Geo[i].PointOfElement;
                     for (int j = 0; j < numGeo; j++) {
-                        iElemet = Element[ptElement + j];
+                        firstPoint = Element[ptElement + j];
                         if (ptElement + j + 1 < NumberOfElement) {
-                            numElement = Element[ptElement + j + 1] - iElemet;
+                            numElement = Element[ptElement + j + 1] - firstPoint;
                         }
                         else {
-                            numElement = NumberOfPoint - iElemet;
+                            numElement = NumberOfPoint - firstPoint;
                         }
-                        str = string.Format(CultureInfo.InvariantCulture, "{0}M{1:0.00},{2:0.00}", str, (double)sizeX * Point[iElemet].x / BASE_OUTLINE, (double)sizeY * Point[iElemet].y / BASE_OUTLINE);
+                        str = string.Format(CultureInfo.InvariantCulture, "{0}M{1:0.00},{2:0.00}", str, (double)sizeX * Point[firstPoint].x / BASE_OUTLINE, (double)sizeY * Point[firstPoint].y / BASE_OUTLINE);
                         for (int k = 0; k < numElement - 1; k = k + 3) {
                             int i2 = (k + 1) % numElement;
                             int i3 = (k + 2) % numElement;
                             int i4 = (k + 3) % numElement;
-                            double x2 = (double)sizeX * Point[iElemet + i2].x / BASE_OUTLINE;
-                            double y2 = (double)sizeY * Point[iElemet + i2].y / BASE_OUTLINE;
-                            double x3 = (double)sizeX * Point[iElemet + i3].x / BASE_OUTLINE;
-                            double y3 = (double)sizeY * Point[iElemet + i3].y / BASE_OUTLINE;
-                            double x4 = (double)sizeX * Point[iElemet + i4].x / BASE_OUTLINE;
-                            double y4 = (double)sizeY * Point[iElemet + i4].y / BASE_OUTLINE;
+                            double x2 = (double)sizeX * Point[firstPoint + i2].x / BASE_OUTLINE;
+                            double y2 = (double)sizeY * Point[firstPoint + i2].y / BASE_OUTLINE;
+                            double x3 = (double)sizeX * Point[firstPoint + i3].x / BASE_OUTLINE;
+                            double y3 = (double)sizeY * Point[firstPoint + i3].y / BASE_OUTLINE;
+                            double x4 = (double)sizeX * Point[firstPoint + i4].x / BASE_OUTLINE;
+                            double y4 = (double)sizeY * Point[firstPoint + i4].y / BASE_OUTLINE;
                             str = string.Format(CultureInfo.InvariantCulture, "{0}C{1:0.00},{2:0.00} {3:0.00},{4:0.00} {5:0.00},{6:0.00}", str, x2, y2, x3, y3, x4, y4);
                         }
                         str = string.Format("{0}z", str);
@@ -739,7 +739,7 @@ namespace BRANENO.Lib.Outline
         {
             int i;
             int numElement, numPoint;
-            int iElemet;
+            int firstPoint;
 
             MessageBox.Show(string.Format("NumberOfGeo:{0} NumberOfElement: {1} NumberOfPoint: {2}", NumberOfGeo, NumberOfElement, NumberOfPoint));
             for (int j = 0; j < NumberOfGeo; j++) {
@@ -748,14 +748,14 @@ namespace BRANENO.Lib.Outline
                 MessageBox.Show(string.Format("Geo:{0} colF: {1} {2} {3} colS:{4} {5} {6} widthStroke:{7} numElement:{8} pointElement:{9}",
                     j + 1, Geo[j].ColorFill.R, Geo[j].ColorFill.G, Geo[j].ColorFill.B, Geo[j].ColorStroke.R, Geo[j].ColorStroke.G, Geo[j].ColorStroke.B, Geo[j].WidthStroke, numElement, ptElement));
                 for (i = 0; i < numElement; i++) {
-                    iElemet = Element[ptElement + i];
+                    firstPoint = Element[ptElement + i];
                     if (ptElement + i + 1 < NumberOfElement) {
-                        numPoint = Element[ptElement + i + 1] - iElemet;
+                        numPoint = Element[ptElement + i + 1] - firstPoint;
                     }
                     else {
-                        numPoint = NumberOfPoint - iElemet;
+                        numPoint = NumberOfPoint - firstPoint;
                     }
-                    MessageBox.Show(string.Format("Element:{0} numPoint: {1} indexPoint: {2}", i + 1, numPoint, iElemet));
+                    MessageBox.Show(string.Format("Element:{0} numPoint: {1} indexPoint: {2}", i + 1, numPoint, firstPoint));
                 }
             }
         }
@@ -810,7 +810,7 @@ namespace BRANENO.Lib.Outline
         public void DrawLayer(CoreOutline obj, CorePolygonParam param, double resolution, bool isRvsY)
         {
             int numGeo, numElement;
-            int iElemet;
+            int firstPoint;
             int x, y;
             double cx0, cx1, cx2, cx3;
             double cy0, cy1, cy2, cy3;
@@ -870,21 +870,21 @@ namespace BRANENO.Lib.Outline
                 int ptElement = obj.Geo[k].PointOfElement;
                 for (int i = 0; i < numGeo; i++) {
                     NumberOfPointPolygon = 0;
-                    iElemet = obj.Element[ptElement + i];
+                    firstPoint = obj.Element[ptElement + i];
                     if (ptElement + i + 1 < obj.NumberOfElement) {
-                        numElement = obj.Element[ptElement + i + 1] - iElemet;
+                        numElement = obj.Element[ptElement + i + 1] - firstPoint;
                     }
                     else {
-                        numElement = obj.NumberOfPoint - iElemet;
+                        numElement = obj.NumberOfPoint - firstPoint;
                     }
                     for (int j = 0; j < numElement - 1; j = j + 3) {
                         int i2 = (j + 1) % numElement;
                         int i3 = (j + 2) % numElement;
                         int i4 = (j + 3) % numElement;
-                        x = obj.Point[iElemet + j].x; y = obj.Point[iElemet + j].y;
-                        int x2 = obj.Point[iElemet + i2].x; int y2 = obj.Point[iElemet + i2].y;
-                        int x3 = obj.Point[iElemet + i3].x; int y3 = obj.Point[iElemet + i3].y;
-                        int x4 = obj.Point[iElemet + i4].x; int y4 = obj.Point[iElemet + i4].y;
+                        x = obj.Point[firstPoint + j].x; y = obj.Point[firstPoint + j].y;
+                        int x2 = obj.Point[firstPoint + i2].x; int y2 = obj.Point[firstPoint + i2].y;
+                        int x3 = obj.Point[firstPoint + i3].x; int y3 = obj.Point[firstPoint + i3].y;
+                        int x4 = obj.Point[firstPoint + i4].x; int y4 = obj.Point[firstPoint + i4].y;
 
                         cx0 = a11 * x + a12 * y + a13;
                         cy0 = a21 * x + a22 * y + a23;
@@ -964,37 +964,37 @@ namespace BRANENO.Lib.Outline
             if (obj.NumberOfGeo > 0 && obj.NumberOfPoint < 5000) {
                 // 曲線の分割
                 int numGeo, numElement;
-                int iElemet;
+                int firstPoint;
                 for (int i = 0; i < obj.NumberOfGeo; i++) {
                     AddGeo(obj.Geo[i].Id, obj.Geo[i].ColorFill, obj.Geo[i].ColorStroke, obj.Geo[i].WidthStroke);
                     numGeo = obj.Geo[i].NumberOfElement;
                     int ptElement = obj.Geo[i].PointOfElement;
                     for (int j = 0; j < numGeo; j++) {
                         AddElement();
-                        iElemet = obj.Element[ptElement + j];
+                        firstPoint = obj.Element[ptElement + j];
                         if (ptElement + j + 1 < obj.NumberOfElement) {
-                            numElement = obj.Element[ptElement + j + 1] - iElemet;
+                            numElement = obj.Element[ptElement + j + 1] - firstPoint;
                         }
                         else {
-                            numElement = obj.NumberOfPoint - iElemet;
+                            numElement = obj.NumberOfPoint - firstPoint;
                         }
                         float x, y;
-                        x = obj.Point[iElemet].x;
-                        y = obj.Point[iElemet].y;
+                        x = obj.Point[firstPoint].x;
+                        y = obj.Point[firstPoint].y;
                         AddPoint(x, y);
                         for (int k = 0; k < numElement - 1; k = k + 3) {
                             int i2 = (k + 1) % numElement;
                             int i3 = (k + 2) % numElement;
                             int i4 = (k + 3) % numElement;
                             float cx0, cy0, cx1, cy1, cx2, cy2, cx3, cy3;
-                            cx0 = obj.Point[iElemet + k].x;
-                            cy0 = obj.Point[iElemet + k].y;
-                            cx1 = obj.Point[iElemet + i2].x;
-                            cy1 = obj.Point[iElemet + i2].y;
-                            cx2 = obj.Point[iElemet + i3].x;
-                            cy2 = obj.Point[iElemet + i3].y;
-                            cx3 = obj.Point[iElemet + i4].x;
-                            cy3 = obj.Point[iElemet + i4].y;
+                            cx0 = obj.Point[firstPoint + k].x;
+                            cy0 = obj.Point[firstPoint + k].y;
+                            cx1 = obj.Point[firstPoint + i2].x;
+                            cy1 = obj.Point[firstPoint + i2].y;
+                            cx2 = obj.Point[firstPoint + i3].x;
+                            cy2 = obj.Point[firstPoint + i3].y;
+                            cx3 = obj.Point[firstPoint + i4].x;
+                            cy3 = obj.Point[firstPoint + i4].y;
                             // 制御点間の距離を求める
                             var d0 = BRANENO.Lib.Geometric.CoreGeometric.Distance(cx0, cy0, cx1, cy1);
                             float d1 = BRANENO.Lib.Geometric.CoreGeometric.Distance(cx1, cy1, cx2, cy2);
@@ -1033,7 +1033,7 @@ namespace BRANENO.Lib.Outline
             Bound.InitBound();
             NumberOfPointPolygon = 0;
             int numGeo, numElement;
-            int iElemet;
+            int firstPoint;
             double t, dt;
             double xMax, xMin, yMax, yMin;
             double x, y;
@@ -1045,12 +1045,12 @@ namespace BRANENO.Lib.Outline
                 numGeo = Geo[k].NumberOfElement;
                 int ptElement = Geo[k].PointOfElement;
                 for (int i = 0; i < numGeo; i++) {
-                    iElemet = Element[ptElement + i];
+                    firstPoint = Element[ptElement + i];
                     if (ptElement + i + 1 < NumberOfElement) {
-                        numElement = Element[ptElement + i + 1] - iElemet;
+                        numElement = Element[ptElement + i + 1] - firstPoint;
                     }
                     else {
-                        numElement = NumberOfPoint - iElemet;
+                        numElement = NumberOfPoint - firstPoint;
                     }
                     if (isOpen) {
                         numElement -= 3;
@@ -1059,14 +1059,14 @@ namespace BRANENO.Lib.Outline
                         int i2 = (j + 1) % numElement;
                         int i3 = (j + 2) % numElement;
                         int i4 = (j + 3) % numElement;
-                        x0 = Point[iElemet + j].x;
-                        y0 = Point[iElemet + j].y;
-                        x1 = Point[iElemet + i2].x;
-                        y1 = Point[iElemet + i2].y;
-                        x2 = Point[iElemet + i3].x;
-                        y2 = Point[iElemet + i3].y;
-                        x3 = Point[iElemet + i4].x;
-                        y3 = Point[iElemet + i4].y;
+                        x0 = Point[firstPoint + j].x;
+                        y0 = Point[firstPoint + j].y;
+                        x1 = Point[firstPoint + i2].x;
+                        y1 = Point[firstPoint + i2].y;
+                        x2 = Point[firstPoint + i3].x;
+                        y2 = Point[firstPoint + i3].y;
+                        x3 = Point[firstPoint + i4].x;
+                        y3 = Point[firstPoint + i4].y;
                         xMax = Math.Max(x0, Math.Max(x1, Math.Max(x2, x3)));
                         xMin = Math.Min(x0, Math.Min(x1, Math.Min(x2, x3)));
                         yMax = Math.Max(y0, Math.Max(y1, Math.Max(y2, y3)));
@@ -1204,19 +1204,19 @@ namespace BRANENO.Lib.Outline
         public void DeformMelt(CoreOutline obj, int wight, int numLoops, int parity)
         {
             int numGeo, numElement;
-            int iElemet;
+            int firstPoint;
             for (int i = 0; i < obj.NumberOfGeo; i++) {
                 numGeo = obj.Geo[i].NumberOfElement;
                 int ptElement = obj.Geo[i].PointOfElement;
                 for (int j = 0; j < numGeo; j++) {
-                    iElemet = obj.Element[ptElement + j];
+                    firstPoint = obj.Element[ptElement + j];
                     if (ptElement + j + 1 < obj.NumberOfElement) {
-                        numElement = obj.Element[ptElement + j + 1] - iElemet;
+                        numElement = obj.Element[ptElement + j + 1] - firstPoint;
                     }
                     else {
-                        numElement = obj.NumberOfPoint - iElemet;
+                        numElement = obj.NumberOfPoint - firstPoint;
                     }
-                    DeformMeltCore(obj, iElemet, numElement, wight, numLoops, parity);
+                    DeformMeltCore(obj, firstPoint, numElement, wight, numLoops, parity);
                 }
             }
         }
@@ -1260,28 +1260,28 @@ namespace BRANENO.Lib.Outline
             if (obj.NumberOfGeo > 0 && obj.NumberOfPoint < 16666) {
                 Clear();
                 int numGeo, numElement;
-                int iElemet;
+                int firstPoint;
                 for (int i = 0; i < obj.NumberOfGeo; i++) {
                     AddGeo(obj.Geo[i].Id, obj.Geo[i].ColorFill, obj.Geo[i].ColorStroke, obj.Geo[i].WidthStroke);
                     numGeo = obj.Geo[i].NumberOfElement;
                     int ptElement = obj.Geo[i].PointOfElement;
                     for (int j = 0; j < numGeo; j++) {
                         AddElement();
-                        iElemet = obj.Element[ptElement + j];
+                        firstPoint = obj.Element[ptElement + j];
                         if (ptElement + j + 1 < obj.NumberOfElement) {
-                            numElement = obj.Element[ptElement + j + 1] - iElemet;
+                            numElement = obj.Element[ptElement + j + 1] - firstPoint;
                         }
                         else {
-                            numElement = obj.NumberOfPoint - iElemet;
+                            numElement = obj.NumberOfPoint - firstPoint;
                         }
                         for (int k = 0; k < numElement; k++) {
-                            x = obj.Point[iElemet + k].x;
-                            y = obj.Point[iElemet + k].y;
+                            x = obj.Point[firstPoint + k].x;
+                            y = obj.Point[firstPoint + k].y;
                             AddPoint((float)x, (float)y);
                             if (k % 3 == 1) {
                                 int nextP = (k + 3) % numElement;
-                                nextX = obj.Point[iElemet + nextP].x;
-                                nextY = obj.Point[iElemet + nextP].y;
+                                nextX = obj.Point[firstPoint + nextP].x;
+                                nextY = obj.Point[firstPoint + nextP].y;
                                 dx = x - nextX;
                                 dy = nextY - y;
                                 avgX = (x + nextX) * 0.5;
